@@ -1,0 +1,90 @@
+using System.Drawing.Drawing2D;
+using Microsoft.Win32;
+
+namespace App.Widgets;
+
+// Chooses the app's colour theme: dark, light, or "system", which follows the Windows light/dark setting.
+public static class ThemeManager
+{
+    /// <summary>
+    /// Stores the theme choice as Orientation values: Normal means dark, Rotated90 light and
+    /// Rotated180 system. ParsePreference and FormatPreference use the same mapping.
+    /// </summary>
+    private static Orientation currentPreference = Orientation.Normal;
+
+    // The palette controls read their colours from. ApplyPreference() switches it.
+    public static Palette AppliedTheme { get; private set; } = Palette.DarkTheme;
+
+    public static Orientation Preference => currentPreference;
+
+    public static bool IsDark => AppliedTheme == Palette.DarkTheme;
+
+    public static event Action? ThemeChanged;
+
+    static ThemeManager()
+    {
+        // Only in "system" mode does a change to the Windows General preferences re-read the
+        // registry and re-apply the theme. A fixed dark or light choice ignores these events.
+        SystemEvents.UserPreferenceChanged += delegate(object? _, UserPreferenceChangedEventArgs e)
+        {
+            if (currentPreference == Orientation.Rotated180 && e.Category == UserPreferenceCategory.General)
+            {
+                ApplyPreference(Orientation.Rotated180);
+            }
+        };
+    }
+
+    // Switches to the given theme and notifies the subscribers (open windows repaint themselves).
+    public static void ApplyPreference(Orientation value)
+    {
+        currentPreference = value;
+        // Anything other than light or system gives the dark palette, so unknown values fall back
+        // to dark.
+        AppliedTheme = value switch
+        {
+            Orientation.Rotated90 => Palette.LightTheme,
+            Orientation.Rotated180 => (SystemUsesLightTheme() ? Palette.LightTheme : Palette.DarkTheme),
+            _ => Palette.DarkTheme,
+        };
+        ThemeChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// Null, empty or unrecognised text parses as dark. Matching ignores case.
+    /// </summary>
+    public static Orientation ParsePreference(string? text)
+    {
+        return text?.ToLowerInvariant() switch
+        {
+            "light" => Orientation.Rotated90,
+            "system" => Orientation.Rotated180,
+            _ => Orientation.Normal,
+        };
+    }
+
+    public static string FormatPreference(Orientation value)
+    {
+        return value switch
+        {
+            Orientation.Rotated90 => "light",
+            Orientation.Rotated180 => "system",
+            _ => "dark",
+        };
+    }
+
+    /// <summary>
+    /// Any failure to read the key, or a missing or non-integer value, counts as dark.
+    /// </summary>
+    private static bool SystemUsesLightTheme()
+    {
+        try
+        {
+            using RegistryKey? registryKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize");
+            return registryKey?.GetValue("AppsUseLightTheme") is int num && num != 0;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}

@@ -1,0 +1,1017 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using App.Themes;
+using App.Widgets;
+using Fenteria;
+
+namespace ScreenRecorder
+{
+    public sealed partial class MainForm : Form
+    {
+        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
+        private static extern int SetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
+
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+        private static extern bool DestroyIcon(IntPtr icon);
+
+        [DllImport("user32.dll", EntryPoint = "WindowFromPoint")]
+        private static extern IntPtr WindowFromPoint(Point point);
+
+        internal static Action<string> LogAction = new Action<string>(LambdaCache.Instance.ShowErrorBox);
+
+        internal static readonly int[] ChoiceOrder = new int[5] { 2, 1, 4, 5, 3 };
+
+        internal static Func<int, bool> IsValidChoice = new Func<int, bool>(LambdaCache.Instance.IsKeyDown);
+
+        internal static Action ResetAction = new Action(LambdaCache.Instance.ResetHotkeyState);
+
+        private static readonly int[] ShortcutKeys = new int[7] { 113, 114, 115, 117, 118, 122, 0 };
+
+        internal static Func<Point> CursorPosition = new Func<Point>(LambdaCache.Instance.GetCursorPosition);
+
+        private static readonly Color AccentColor = Color.FromArgb(255, 190, 0);
+
+        internal static TimeSpan ToastDuration = TimeSpan.FromSeconds(2);
+
+        internal static Func<IWin32Window, string, string, FreeLimitChoice> ShowFreeLimitDialog = new Func<IWin32Window, string, string, FreeLimitChoice>(LambdaCache.Instance.ShowFreeLimitDialog);
+
+        internal static Func<string, string, DialogResult> ConfirmDialog = new Func<string, string, DialogResult>(LambdaCache.Instance.AskYesNo);
+
+        internal static Func<string, string, DialogResult> InfoDialog = new Func<string, string, DialogResult>(LambdaCache.Instance.AskContinueWarning);
+
+        private static readonly int[] ZoomLevels = new int[4] { 1, 2, 3, 4 };
+
+        private static readonly int[] FreezeKeys = new int[4] { 18, 17, 16, 0 };
+
+        private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
+
+        internal static Action<string, string> NotifyAction = new Action<string, string>(LambdaCache.Instance.ShowInfoMessage);
+
+        internal static TimeSpan StatusDuration = TimeSpan.FromSeconds(10);
+
+        internal static Func<string, string, bool, string, bool> ValidateLicense = new Func<string, string, bool, string, bool>(LambdaCache.Instance.ConfirmWithButton);
+
+        internal static Action<string> WarnAction = new Action<string>(LambdaCache.Instance.OpenUrl);
+
+        internal static Action<string, string, bool> ShowMessageAction = new Action<string, string, bool>(LambdaCache.Instance.ShowMessage);
+
+        internal static readonly int ActivationMutexId = NativeMethods.RegisterWindowMessage("Fenteria.Activate");
+
+        private void BuildSettingsPanels(StackPanel panel)
+        {
+            // Items are added in display order. The second argument is the spacing before the next
+            // item.
+            panel.AddItem<TextLabel>(settingsPanel, 0f);
+            soundTab = AddPanel(panel, "set.sound", 10f);
+            cameraSourceLabel = soundTab.AddItem(new LabeledRow("", null)
+            {
+                PreferredHeight2 = 24f
+            }, 8);
+            soundTab.AddItem(groupHeader, 7);
+            soundTab.AddItem(leftMeterPanel, 4);
+            micSourceLabel = soundTab.AddItem(new LabeledRow("", null)
+            {
+                PreferredHeight2 = 24f
+            }, 12);
+            soundTab.AddItem(cameraNote, 8);
+            soundTab.AddItem(helpButton, 6);
+            soundTab.AddItem(rightMeter, 8);
+            soundTab.AddItem(microphoneVolume, 4);
+            outputLabel = soundTab.AddItem(new LabeledRow("", null)
+            {
+                PreferredHeight2 = 34f
+            }, 10);
+            ColorModeControl cameraPanel = AddPanel(panel, "set.camera", 10f);
+            cameraDeviceLabel = cameraPanel.AddItem(new TextLabel("")
+            {
+                Style = ExposureMode.Manual
+            }, 8);
+            cameraPanel.AddItem(zoomSlider, 6);
+            cameraModeLabel = cameraPanel.AddItem(new LabeledRow("", cursorSlider)
+            {
+                PreferredHeight2 = 34f
+            }, 10);
+            cameraShapeLabel = cameraPanel.AddItem(new TextLabel("")
+            {
+                Style = ExposureMode.Manual
+            }, 10);
+            cameraPanel.AddItem(smoothingSlider, 6);
+            cameraMirrorLabel = cameraPanel.AddItem(new LabeledRow("", followSwitch), 10);
+            cameraBorderLabel = cameraPanel.AddItem(new LabeledRow("", dimSwitch));
+            cameraKeyFullLabel = cameraPanel.AddItem(new LabeledRow("", fullHotkeyPicker), 6);
+            cameraKeyShowLabel = cameraPanel.AddItem(new LabeledRow("", freezeLabel));
+            cameraPanel.AddItem(modifierTipLabel, 6);
+            cameraPanel.AddItem(titleLabel, 10);
+            ColorModeControl framePanel = AddPanel(panel, "set.frame", 10f);
+            Fc = framePanel.AddItem(new LabeledRow("", invertWheelSwitch), 8);
+            zoneLabel = framePanel.AddItem(new LabeledRow("", null)
+            {
+                PreferredHeight2 = 24f
+            }, 6);
+            framePanel.AddItem(zoneSlider, 4);
+            framePanel.AddItem(zoneLabelCaption, 4);
+            framePanel.AddItem(zoneHint, 12);
+            framePanel.AddItem(smoothingControl, 8);
+            Fd = framePanel.AddItem(new LabeledRow("", freezeHotkeyLabel), 12);
+            FE = framePanel.AddItem(new LabeledRow("", zoomKeyBox));
+            framePanel.AddItem(cursorHint, 2);
+            framePanel.AddItem(cameraBusyHint, 2);
+            Fk = framePanel.AddItem(new LabeledRow("", pauseHotkeyBox));
+            framePanel.AddItem(followCaption, 2);
+            framePanel.AddItem(followHint, 2);
+            invertWheelTip = framePanel.AddItem(new LabeledRow("", invertWheelFlag));
+            Fe = framePanel.AddItem(new LabeledRow("", zoomSpeedBox));
+            maxZoomTip = framePanel.AddItem(new LabeledRow("", maxZoomBox));
+            framePanel.AddItem(loggingCaption, 2);
+            ColorModeControl lookPanel = AddPanel(panel, "set.look", 10f);
+            Fq = lookPanel.AddItem(new LabeledRow("", frameThicknessBox), 8);
+            FR = lookPanel.AddItem(new LabeledRow("", dimOutsideToggle));
+            Fr = lookPanel.AddItem(new LabeledRow("", null)
+            {
+                Compact = true
+            }, 6);
+            lookPanel.AddItem(dimOpacityControl, 4);
+            FS = lookPanel.AddItem(new LabeledRow("", excludeSwitch), 8);
+            ColorModeControl videoPanel = AddPanel(panel, "set.video", 10f);
+            Ft = videoPanel.AddItem(new LabeledRow("", FT)
+            {
+                PreferredHeight2 = 34f
+            }, 8);
+            encoderLabel = videoPanel.AddItem(new LabeledRow("", null)
+            {
+                PreferredHeight2 = 34f
+            });
+            ColorModeControl filesPanel = AddPanel(panel, "set.files", 10f);
+            Fv = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
+            FW = filesPanel.AddItem(new LabeledRow("", startHotkeyLabel));
+            Fw = filesPanel.AddItem(new LabeledRow("", pauseHotkeyLabel));
+            ColorModeControl generalPanel = AddPanel(panel, "set.general", 10f);
+            generalPanel.AddItem(templateHint, 8);
+            generalPanel.AddItem(smoothingInput, 8);
+            Fy = generalPanel.AddItem(new LabeledRow("", fpsSwitchBox)
+            {
+                PreferredHeight2 = 34f
+            }, 12);
+            FZ = generalPanel.AddItem(new LabeledRow("", loggingSwitchBox));
+            panel.AddItem(proLabel, 16);
+            // Only these six sections are kept in settingsControls. The sound section is not
+            // included.
+            settingsControls.AddRange(new ColorModeControl[6] { cameraPanel, framePanel, lookPanel, videoPanel, filesPanel, generalPanel });
+        }
+
+        private void BuildAboutPanel(StackPanel panel)
+        {
+            panel.AddItem<BrandHeader>(proFeatures, 4);
+            ColorModeControl licensePanel = AddPanel(panel, "about.license", 10f);
+            licensePanel.AddItem<LicenseRow>(aboutPanel, 10);
+            licensePanel.AddItem<ActionButton>(upgradeButton, 14);
+            licensePanel.AddItem<TextLabel>(aboutNote, 14);
+            licensePanel.AddItem<LicenseKeyPanel>(licenseButton, 8);
+            licensePanel.AddItem<TextLabel>(bannerLabel, 6);
+            licensePanel.AddItem<TextLabel>(renewLabel, 14);
+            licensePanel.AddItem<ActionButton>(activateButton, 8);
+            licensePanel.AddItem<ActionButton>(buyButton, 6);
+            licensePanel.AddItem<ActionButton>(renewButton, 14);
+            ColorModeControl linksPanel = panel.AddItem(new ColorModeControl
+            {
+                Gap = 0f,
+                TopPadding = 4f,
+                BottomPadding = 4f
+            });
+            // Each contact link is added only when its address string is non-empty.
+            if ("https://recorder-site.example".Length > 0)
+            {
+                linksPanel.AddItem(websiteLink);
+            }
+            if ("support@recorder-site.example".Length > 0)
+            {
+                linksPanel.AddItem(supportLink);
+            }
+            linksPanel.AddItem(noticesLink);
+            panel.AddItem(licenseHint, 40);
+            panel.AddItem(licenseStatus, 4);
+        }
+
+        private void ApplyLocalizedText()
+        {
+            // The tab captions follow the order of the page panels: record, settings, about.
+            TabBar.Labels = new string[3]
+            {
+                App.Widgets.Translations.Translate("tab.record"),
+                App.Widgets.Translations.Translate("tab.settings"),
+                App.Widgets.Translations.Translate("tab.about")
+            };
+            // The toggle has two positions. Any language other than 0 maps to the second position.
+            TitleBar.LanguageToggle.SelectedIndex = ((App.Widgets.Translations.CurrentLanguage != 0) ? 1 : 0);
+            foreach (var entry in deviceNames)
+            {
+                TextLabel label = entry.Item1;
+                string key = entry.Item2;
+                label.Text = App.Widgets.Translations.Translate(key);
+            }
+            advancedLabel.Text = App.Widgets.Translations.Translate("ui.sound");
+            startPanelLabel.Text = App.Widgets.Translations.Translate("ui.systemSound");
+            microphoneLabel.Text = App.Widgets.Translations.Translate("ui.microphone");
+            audioSectionNote.Text = App.Widgets.Translations.Translate("ui.camera");
+            advancedSpacer.Text = App.Widgets.Translations.Translate("cam.none");
+            cameraDeviceLabel.Text = App.Widgets.Translations.Translate("cam.device");
+            cameraModeLabel.Text = App.Widgets.Translations.Translate("cam.mode");
+            cameraShapeLabel.Text = App.Widgets.Translations.Translate("cam.shape");
+            smoothingSlider.Items = new string[2]
+            {
+                App.Widgets.Translations.Translate("cam.circle"),
+                App.Widgets.Translations.Translate("cam.rounded")
+            };
+            cameraMirrorLabel.Text = App.Widgets.Translations.Translate("cam.mirror");
+            cameraBorderLabel.Text = App.Widgets.Translations.Translate("cam.border");
+            cameraKeyFullLabel.Text = App.Widgets.Translations.Translate("cam.keyFull");
+            cameraKeyShowLabel.Text = App.Widgets.Translations.Translate("cam.keyShow");
+            Fk.Text = App.Widgets.Translations.Translate("set.cameraKey");
+            UpdateModifierTip();
+            titleLabel.Text = App.Widgets.Translations.Translate("cam.reset");
+            // The hotkey pickers are refreshed only after their item lists exist. Before that, the
+            // refresh is skipped.
+            if (fullHotkeyPicker.Items != null)
+            {
+                RefreshHotkeyPickers();
+            }
+            cameraSourceLabel.Text = App.Widgets.Translations.Translate("ui.systemSound");
+            micSourceLabel.Text = App.Widgets.Translations.Translate("ui.microphone");
+            helpButton.Text = App.Widgets.Translations.Translate("quiet.link");
+            settingsPanel.Text = App.Widgets.Translations.Translate("set.lockedWhileRecording");
+            UpdateSourceLabels();
+            zoomSpeedSlider.Text = App.Widgets.Translations.Translate("ui.bigger");
+            dimOpacitySlider.Text = App.Widgets.Translations.Translate("ui.cursor");
+            borderSlider.Text = App.Widgets.Translations.Translate("ui.follow");
+            cameraPreview.Text = App.Widgets.Translations.Translate("ui.center");
+            hotkeyStartButton.Text = App.Widgets.Translations.Translate("ui.pause");
+            openLastButton.Text = App.Widgets.Translations.Translate("ui.playLast");
+            openFolderButton.Text = App.Widgets.Translations.Translate("ui.recordings");
+            finishButton.Text = App.Widgets.Translations.Translate("ui.stopSave");
+            Fc.Text = App.Widgets.Translations.Translate("set.follow");
+            zoneLabel.Text = App.Widgets.Translations.Translate("set.zone");
+            zoneLabelCaption.Text = App.Widgets.Translations.Translate("set.zoneHint");
+            zoneHint.Text = App.Widgets.Translations.Translate("set.smooth");
+            // Five smoothing captions are produced, indexes 0 to 4. OnSmoothingIndexChanged casts
+            // the selected index to FollowSmoothing, so this count must match that enum.
+            smoothingControl.Items = Enumerable.Range(0, 5).Select(LambdaCache.Instance.GetSmartMessageText).ToArray();
+            Fd.Text = App.Widgets.Translations.Translate("set.freeze");
+            FE.Text = App.Widgets.Translations.Translate("set.zoomKey");
+            Fe.Text = App.Widgets.Translations.Translate("set.zoomStep");
+            invertWheelTip.Text = App.Widgets.Translations.Translate("set.invertWheel");
+            maxZoomTip.Text = App.Widgets.Translations.Translate("set.maxZoom");
+            // The hint embeds the current maximum zoom. OnMaxZoomChanged rebuilds it with the same
+            // key whenever the value changes.
+            loggingCaption.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
+            Fq.Text = App.Widgets.Translations.Translate("set.thickness");
+            FR.Text = App.Widgets.Translations.Translate("set.dim");
+            Fr.Text = App.Widgets.Translations.Translate("set.dimStrength");
+            FS.Text = App.Widgets.Translations.Translate("set.exclude");
+            Ft.Text = App.Widgets.Translations.Translate("set.quality");
+            encoderLabel.Text = App.Widgets.Translations.Translate("set.encoder");
+            outputLabel.Text = App.Widgets.Translations.Translate("set.output");
+            Fv.Text = App.Widgets.Translations.Translate("set.fileName");
+            fileTemplateBox.Value = App.Widgets.Translations.Translate("set.fileSuffix");
+            FW.Text = App.Widgets.Translations.Translate("set.startStop");
+            Fw.Text = App.Widgets.Translations.Translate("set.pause");
+            templateHint.Text = App.Widgets.Translations.Translate("set.theme");
+            smoothingInput.Items = new string[3]
+            {
+                App.Widgets.Translations.Translate("theme.dark"),
+                App.Widgets.Translations.Translate("theme.light"),
+                App.Widgets.Translations.Translate("theme.system")
+            };
+            Fy.Text = App.Widgets.Translations.Translate("set.language");
+            FZ.Text = App.Widgets.Translations.Translate("set.logging");
+            proLabel.Text = App.Widgets.Translations.Translate("set.reset");
+            proFeatures.Subtitle = App.Widgets.Translations.Translate("about.tagline");
+            // The version string comes from GetInformationalVersion, including its fallback when
+            // the attribute is absent.
+            proFeatures.Description = string.Format(App.Widgets.Translations.Translate("about.version"), GetInformationalVersion());
+            renewButton.Text = App.Widgets.Translations.Translate("lic.deactivate");
+            activateButton.Text = App.Widgets.Translations.Translate("lic.renew");
+            buyButton.Text = App.Widgets.Translations.Translate("lic.renewLater");
+            RefreshLicenseUi();
+            // The price is formatted into the button text on every language change.
+            upgradeButton.Text = string.Format(App.Widgets.Translations.Translate("about.buyPrice"), ProPriceText());
+            aboutNote.Text = App.Widgets.Translations.Translate("about.haveKey");
+            licenseButton.ActivateButton.Text = App.Widgets.Translations.Translate("about.activate");
+            websiteLink.Text = App.Widgets.Translations.Translate("about.site");
+            supportLink.Text = App.Widgets.Translations.Translate("about.support");
+            emailLink.Text = App.Widgets.Translations.Translate("about.updates");
+            emailLink.Detail = App.Widgets.Translations.Translate("about.updatesNote");
+            noticesLink.Text = App.Widgets.Translations.Translate("about.logs");
+            noticesLink.Detail = App.Widgets.Translations.Translate("about.logsNote");
+            licenseHint.Text = App.Widgets.Translations.Translate("about.copyright");
+            licenseStatus.Text = App.Widgets.Translations.Translate("about.thirdParty");
+            // Translated texts change in length, so every page panel and the form are laid out and
+            // repainted again at the end.
+            ScrollablePanel[] panels = GetPanels();
+            foreach (ScrollablePanel panel in panels)
+            {
+                panel.PerformLayout();
+            }
+            Invalidate(invalidateChildren: true);
+        }
+
+        private static string GetInformationalVersion()
+        {
+            // If the assembly has no informational-version attribute, the fixed fallback string is
+            // shown in the About text.
+            return typeof(MainForm).Assembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), inherit: false).OfType<AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion ?? "0.9.0";
+        }
+
+        private void ShowTab(int index)
+        {
+            // A disabled tab is never shown. The request falls back to the first tab instead.
+            if (!TabBar.IsItemEnabled(index))
+            {
+                index = 0;
+            }
+            TabBar.SelectedIndex = index;
+            // Exactly one page panel is visible at a time, the one whose position matches the
+            // selected tab index.
+            for (int i = 0; i < GetPanels().Length; i++)
+            {
+                GetPanels()[i].Visible = i == index;
+            }
+            // Entering the settings tab starts encoder detection and the overlay, but only when no
+            // recording work is in progress.
+            if (index == 1 && !IsBusy())
+            {
+                StartEncoderDetection();
+                ShowOverlayAsync();
+            }
+            UpdatePreviewState();
+        }
+
+        private Size ComputeWindowSize()
+        {
+            // The working-area height is converted to logical units so that the 480 to 778 clamp
+            // and the 24-unit margin hold at any DPI. The width is always 440 logical units.
+            Rectangle workingArea = Screen.FromControl(this).WorkingArea;
+            int availableHeight = (int)((float)workingArea.Height / Dpi.Scale()) - 24;
+            // Worked example: a 1040 px working area at scale 1.25 gives 832 - 24 = 808, which is
+            // clamped to 778. A 500 px area at scale 1.0 gives 476, which is raised to the 480
+            // floor even though that is taller than the screen.
+            return new Size(440, Math.Min(778, Math.Max(480, availableHeight)));
+        }
+
+        private void ApplyBounds(Rectangle? bounds = null)
+        {
+            // ComputeWindowSize returns logical units, so the size is scaled to pixels here. A
+            // passed rectangle contributes only its location, and the size is always recomputed.
+            Size size = ComputeWindowSize();
+            Size scaledSize = new Size(Dpi.ScaleToPixels(size.Width), Dpi.ScaleToPixels(size.Height));
+            if (bounds.HasValue)
+            {
+                Rectangle valueOrDefault = bounds.GetValueOrDefault();
+                base.Bounds = new Rectangle(valueOrDefault.Location, scaledSize);
+            }
+            else
+            {
+                base.Size = scaledSize;
+            }
+        }
+
+        protected override void OnLayout(LayoutEventArgs e)
+        {
+            base.OnLayout(e);
+            int width = base.ClientSize.Width;
+            int height = base.ClientSize.Height;
+            // The border is at least 1 px even if scaling rounds it down to 0, so the outline
+            // drawn in OnPaint never overlaps the children.
+            int border = Math.Max(1, Dpi.ScaleToPixels(1f));
+            int titleHeight = Dpi.ScaleToPixels(44f);
+            int tabHeight = Dpi.ScaleToPixels(40f);
+            int statusHeight = Dpi.ScaleToPixels(32f);
+            TitleBar.SetBounds(border, border, width - 2 * border, titleHeight);
+            TabBar.SetBounds(border, border + titleHeight, width - 2 * border, tabHeight);
+            statusBar.SetBounds(border, height - border - statusHeight, width - 2 * border, statusHeight);
+            // Every page panel gets the same rectangle, which is the client area minus the title
+            // bar, the tab bar and the status bar. ShowTab decides which one is visible.
+            ScrollablePanel[] panels = GetPanels();
+            foreach (ScrollablePanel panel in panels)
+            {
+                // Worked example at 100%: a 440x778 client gives panels of 438 by 778 - 2 - 44 -
+                // 40 - 32 = 660 px.
+                panel.SetBounds(border, border + titleHeight + tabHeight, width - 2 * border, height - 2 * border - titleHeight - tabHeight - statusHeight);
+            }
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            // BaseDpi must be set before ApplyBounds, because the pixel scaling in ApplyBounds
+            // reads it.
+            Dpi.BaseDpi = base.DeviceDpi;
+            ApplyBounds();
+            int cornerPreference = 2;
+            // This is the DWM window-corner-preference attribute with value 2, which asks for
+            // rounded corners. It needs a live handle, so it is applied here and not in the
+            // constructor.
+            SetWindowAttribute(base.Handle, 33, ref cornerPreference, 4);
+            ApplyTheme();
+            // The form registers itself as the dialog owner only once its handle exists.
+            // OnHandleDestroyed undoes this.
+            WindowDialogs.MainForm = this;
+        }
+
+        protected override void OnHandleDestroyed(EventArgs e)
+        {
+            // The owner is cleared only if it is still this form, so another form that registered
+            // later is not unset.
+            if (WindowDialogs.MainForm == this)
+            {
+                WindowDialogs.MainForm = null;
+            }
+            base.OnHandleDestroyed(e);
+        }
+
+        protected override void OnDpiChanged(DpiChangedEventArgs e)
+        {
+            base.OnDpiChanged(e);
+            // The new DPI is stored before the suggested rectangle is applied and the layout is
+            // redone, so all scaled sizes use the new factor.
+            Dpi.BaseDpi = e.DeviceDpiNew;
+            ApplyBounds(e.SuggestedRectangle);
+            PerformLayout();
+            ScrollablePanel[] panels = GetPanels();
+            foreach (ScrollablePanel panel in panels)
+            {
+                panel.PerformLayout();
+            }
+            Invalidate(invalidateChildren: true);
+        }
+
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                CreateParams createParams = base.CreateParams;
+                // These flags add WS_MINIMIZEBOX and WS_SYSMENU, so the borderless window keeps
+                // minimize and taskbar system-menu behaviour.
+                createParams.Style |= 655360;
+                // CS_DROPSHADOW gives the borderless window a shadow.
+                createParams.ClassStyle |= 131072;
+                return createParams;
+            }
+        }
+
+        private void ApplyTheme()
+        {
+            BackColor = ThemeManager.AppliedTheme().a();
+            int darkMode = (ThemeManager.IsDark() ? 1 : 0);
+            if (base.IsHandleCreated)
+            {
+                // This is the DWM immersive-dark-mode attribute. Before the handle exists it is
+                // skipped, and OnHandleCreated calls ApplyTheme again to apply it.
+                SetWindowAttribute(base.Handle, 20, ref darkMode, 4);
+            }
+            Invalidate(invalidateChildren: true);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            using (Pen pen = new Pen(ThemeManager.AppliedTheme().b(), Math.Max(1, Dpi.ScaleToPixels(1f))))
+            {
+                // Width and height are reduced by 1 so the right and bottom edges of the outline
+                // fall inside the client area.
+                e.Graphics.DrawRectangle(pen, 0, 0, base.ClientSize.Width - 1, base.ClientSize.Height - 1);
+            }
+        }
+
+        private static Icon CreateTrayIcon()
+        {
+            using Bitmap bitmap = new Bitmap(64, 64);
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                Painter.DrawGlyph(graphics, FrameFormat.Rgb32, new RectangleF(2f, 2f, 60f, 60f), Color.White);
+            }
+            // Icon.FromHandle does not own the HICON. The icon is cloned so the result owns its
+            // own copy, and the temporary handle is then released with DestroyIcon to avoid a GDI
+            // leak.
+            IntPtr hicon = bitmap.GetHicon();
+            Icon result = (Icon)Icon.FromHandle(hicon).Clone();
+            DestroyIcon(hicon);
+            return result;
+        }
+
+        private Camera GetPresenter()
+        {
+            return Controller?.pc;
+        }
+
+        private void SaveAndClose()
+        {
+            SaveSettings2();
+        }
+
+        private void ApplyHotkeyChoice(int index)
+        {
+            Recorder.MoveToCorner(index, CaptureAspect());
+            SaveSettings2();
+            RefreshOverlayLayout();
+        }
+
+        private void ApplyCameraShape(Verbosity shape)
+        {
+            ApplyOverlayShape(shape);
+        }
+
+        private void RefreshCameraList2()
+        {
+            ToggleVisibility();
+        }
+
+        private void OnTabChanged(object sender, EventArgs e)
+        {
+            RefreshOverlayLayout();
+        }
+
+        private void OnCloseRequested(object sender, EventArgs e)
+        {
+            RefreshOverlayVisibility();
+        }
+
+        private void OnTabIndexChanged(object sender, int index)
+        {
+            OnCameraModifierChanged(index);
+        }
+
+        private void OnInvokeClose(object sender, EventArgs e)
+        {
+            if (CloseAction != null)
+            {
+                CloseAction();
+            }
+        }
+
+        private void OnInvokeCloseAlt(object sender, EventArgs e)
+        {
+            if (CloseAction != null)
+            {
+                CloseAction();
+            }
+        }
+
+        private void OnSoundToggled(object sender, EventArgs e)
+        {
+            // Changes made while IsLoading is set come from restoring saved values, so they are
+            // not written back. The same guard is used by the handlers below.
+            if (!IsLoading)
+            {
+                SaveSettings2();
+                RefreshOverlayLayout();
+            }
+        }
+
+        private void OnRecordToggled(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                RefreshCameraCandidates();
+                SaveSettings2();
+                ShowOverlayAsync();
+            }
+        }
+
+        private void OnMicToggled(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnThemeIndexChanged(object sender, int index)
+        {
+            ApplyOverlayShape((Verbosity)index);
+        }
+
+        private void OnSystemSoundToggled(object sender, EventArgs e)
+        {
+            // The mirror setting reaches the recorder even during loading. Only the save is
+            // skipped.
+            Recorder.Mirror(followSwitch.Checked);
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+            RefreshOverlayLayout();
+        }
+
+        private void OnMicSettingChanged(object sender, EventArgs e)
+        {
+            Recorder.Border(dimSwitch.Checked);
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+            RefreshOverlayLayout();
+        }
+
+        private void OnRecordEnabledChanged(object sender, int index)
+        {
+            SetHotkeySlot(true, index);
+        }
+
+        private void OnRecordDisabledChanged(object sender, int index)
+        {
+            SetHotkeySlot(false, index);
+        }
+
+        private void OnResetRequested(object sender, EventArgs e)
+        {
+            Recorder.ResetLayout(CaptureAspect());
+            Recorder.SetFull(false, false);
+            Recorder.SetZoomed(true, false);
+            SaveSettings2();
+            RefreshOverlayLayout();
+        }
+
+        private void OnGeneralTabShown(object sender, EventArgs e)
+        {
+            if (!IsBusy())
+            {
+                RefreshCameraList();
+            }
+        }
+
+        private bool MatchesClipboardText(CaptureJob job)
+        {
+            // A job matches when its B() value equals the selected value of the zoom slider,
+            // compared as a string. A null selection matches only a null B().
+            return job.B() == zoomSlider.GetSelectedValue() as string;
+        }
+
+        private bool MatchesCameraSize(CameraSize size)
+        {
+            // Both width and height must match the stored camera size.
+            if (size.A() == recorderSettings.CameraWidth)
+            {
+                return size.a() == recorderSettings.CameraHeight;
+            }
+            return false;
+        }
+
+        private void OnRegisterHotkeys(object sender, EventArgs e)
+        {
+            // Any previous registrar gets A() before it is replaced, and the new one is bound to
+            // this window's handle.
+            HotkeyRegistrar?.A();
+            HotkeyRegistrar = new GlobalHotkeys(base.Handle);
+            HotkeyRegistrar.A(recorderSettings, followSettings.FreezeHotkeyVk);
+            Logger.Info("Global hotkeys registered");
+        }
+
+        private void OnAspectChoiceChanged(object sender, int index)
+        {
+            // The first four choices map straight to a fixed zoom level. Any later index opens a
+            // menu of the preset names instead.
+            if (index < ZoomLevels.Length)
+            {
+                SetAspectIndex(ZoomLevels[index]);
+                return;
+            }
+            ListItemClosure closure = new ListItemClosure();
+            closure.owner = this;
+            closure.itemIndexes = Enumerable.ToList(Enumerable.Where(Enumerable.Range(0, AspectPresets.cn.Length), LambdaCache.Instance.IsNotReservedKey));
+            // If the current aspect index is not in the filtered list, IndexOf returns -1 and the
+            // menu opens with nothing preselected.
+            PopupMenu.ShowMenu(aspectChoiceBox, Enumerable.ToList(Enumerable.Select(closure.itemIndexes, LambdaCache.Instance.GetPresetName)), closure.itemIndexes.IndexOf(aspectIndex), closure.ApplyItem, aspectChoiceBox.Width / 2);
+        }
+
+        private void HandleClose(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+                RefreshStatusBar();
+            }
+        }
+
+        private void OnCameraChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnCameraSettingChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnShapeChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+            UpdateSourceLabels();
+            UpdatePreviewState();
+        }
+
+        private void HandleStateChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+            UpdateSourceLabels();
+            UpdatePreviewState();
+        }
+
+        private void OnBorderChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+            UpdatePreviewState();
+        }
+
+        private void OnCameraScaleChanged(object sender, EventArgs e)
+        {
+            if (OverlayEffect != null)
+            {
+                // The percent value becomes a 0 to 1 gain. For example, 75 gives 0.75.
+                OverlayEffect.SetSystemVolume((float)leftMeterPanel.PercentControl.Value / 100f);
+            }
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnCameraOpacityChanged(object sender, EventArgs e)
+        {
+            if (OverlayEffect != null)
+            {
+                OverlayEffect.SetMicrophoneVolume((float)microphoneVolume.PercentControl.Value / 100f);
+            }
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnResetCamera(object sender, EventArgs e)
+        {
+            ZoomSettingsStore.SetFitInside(loggingSwitch.Checked);
+            OnFrameAvailable();
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnFollowChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnZoneChanged(object sender, EventArgs e)
+        {
+            SetFollowEnabled(cameraHost.Checked);
+        }
+
+        private void OnFreezeChanged(object sender, EventArgs e)
+        {
+            SetFollowEnabled(invertWheelSwitch.Checked);
+        }
+
+        private void OnZonePercentChanged(object sender, EventArgs e)
+        {
+            // Follow settings are stored separately from the main settings through
+            // followSettings.Save().
+            followSettings.ZonePercent = zoneSlider.Value;
+            UpdateZoneLabel();
+            ApplyZoomSettings();
+            if (!IsLoading)
+            {
+                followSettings.Save();
+            }
+        }
+
+        private void OnSmoothingIndexChanged(object sender, int index)
+        {
+            smoothingControl.SelectedIndex = index;
+            followSettings.Smoothing = (FollowSmoothing)index;
+            ApplyZoomSettings();
+            // This handler saves without checking IsLoading.
+            followSettings.Save();
+        }
+
+        private void OnLanguageIndexChanged(object sender, int index)
+        {
+            OnZoomModifierChanged(index);
+        }
+
+        private void OnSmoothingChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnMaxZoomChanged(object sender, EventArgs e)
+        {
+            recorderSettings.MaxZoomInPercent = maxZoomBox.Value;
+            ZoomSettingsStore.SetZoomPercent(maxZoomBox.Value);
+            loggingCaption.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnInvertWheelChanged(object sender, EventArgs e)
+        {
+            recorderSettings.InvertZoomWheel = invertWheelFlag.Checked;
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnZoomKeyChanged(object sender, EventArgs e)
+        {
+            Overlay.SetThickness(frameThicknessBox.Value);
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnDimToggled(object sender, EventArgs e)
+        {
+            Overlay.SetActive(dimOutsideToggle.Checked);
+            // The dim-strength row and slider are usable only while dimming is turned on.
+            dimOpacityControl.Enabled = (Fr.Enabled = dimOutsideToggle.Checked);
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnDimStrengthChanged(object sender, EventArgs e)
+        {
+            Overlay.SetOpacity(dimOpacityControl.Value);
+            // The trailing text shows the raw value, for example "40%".
+            Fr.SetTrailingText($"{dimOpacityControl.Value}%");
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnExcludeChanged(object sender, EventArgs e)
+        {
+            Overlay.SetExcludeFromCapture(excludeSwitch.Checked);
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnQualityChanged(object sender, EventArgs e)
+        {
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnThemeChangedByIndex(object sender, int index)
+        {
+            smoothingInput.SelectedIndex = index;
+            ThemeManager.ApplyPreference((App.Widgets.Orientation)index);
+            // The theme choice is applied and saved at once, without checking IsLoading.
+            SaveSettings2();
+        }
+
+        private void OnLanguageChanged(object sender, EventArgs e)
+        {
+            if (IsLoading)
+            {
+                return;
+            }
+            string text = fpsSwitchBox.GetSelectedValue() as string;
+            if (text != null)
+            {
+                // Only the value "en" selects language 0. Any other value selects language 1, and
+                // a null value is ignored.
+                SetLanguage((App.Widgets.ScaleMode)((!(text == "en")) ? 1 : 0));
+            }
+        }
+
+        private void OnLanguageChangedByIndex(object sender, int index)
+        {
+            // Index 0 maps to language 0, and every other index maps to language 1.
+            SetLanguage((App.Widgets.ScaleMode)((index != 0) ? 1 : 0));
+        }
+
+        private void OnLoggingToggled(object sender, EventArgs e)
+        {
+            Logger.Enabled = loggingSwitchBox.Checked;
+            // The message is logged after the new state is applied, so "disabled" is written only
+            // if the logger still records it.
+            Logger.Info("File logging " + (Logger.Enabled ? "enabled" : "disabled") + " by user");
+            if (!IsLoading)
+            {
+                SaveSettings2();
+            }
+        }
+
+        private void OnOpenOutput(object sender, EventArgs e)
+        {
+            ResetSettingsToDefaults();
+        }
+
+        private void OnRecordButtonClicked(object sender, EventArgs e)
+        {
+            if (IsRecordingMode)
+            {
+                OnSecondaryButtonClicked(sender, e);
+            }
+            else
+            {
+                OnPrimaryButtonClicked(sender, e);
+            }
+        }
+
+        private void OnPauseClicked(object sender, EventArgs e)
+        {
+            ToggleFreezeHotkey();
+        }
+
+        private void OnLicenseClicked(object sender, EventArgs e)
+        {
+            OpenRecordingsFolder();
+        }
+
+        private void OnRenewClicked(object sender, EventArgs e)
+        {
+            LocalizedText();
+        }
+
+        private void OnBrowseFolder(object sender, EventArgs e)
+        {
+            // The output folder cannot be changed while recording work is in progress.
+            if (!IsBusy())
+            {
+                FolderBrowserDialog dialog = new FolderBrowserDialog();
+                dialog.Description = App.Widgets.Translations.Translate("dlg.folder");
+                dialog.SelectedPath = outputFolder;
+                using FolderBrowserDialog folderBrowserDialog = dialog;
+                if (folderBrowserDialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    outputFolder = folderBrowserDialog.SelectedPath;
+                    // The play-last button is enabled only if a recording is found in the new
+                    // folder.
+                    openLastButton.Enabled = FindLastRecordingPath() != null;
+                    UpdateSaveToText();
+                    SaveSettings2();
+                }
+            }
+        }
+
+        private void OnOpenFolder(object sender, EventArgs e)
+        {
+            OpenProPage();
+        }
+
+        private void OnSupportClicked(object sender, EventArgs e)
+        {
+            InitializeAsync();
+        }
+
+        private void OnKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Return)
+            {
+                // Enter is consumed so the control does not also handle it, for example with a
+                // beep.
+                e.SuppressKeyPress = true;
+                InitializeAsync();
+            }
+        }
+    }
+}

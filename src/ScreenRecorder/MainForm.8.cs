@@ -1,0 +1,120 @@
+using ScreenRecorder;
+using App.Widgets;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace ScreenRecorder;
+
+public sealed partial class MainForm : Form
+    {
+        internal enum FreeLimitChoice { OpenVideo, BuyPro, Close }
+        /// <summary>
+        /// Opens the preferred camera off the UI thread. The cameraOpening flag makes a second call
+        /// return early while an open is still running.
+        /// </summary>
+        async void StartCameraAsync()
+        {
+            var open = new CameraOpenState { owner = this };
+            if (Controller != null || cameraOpening) return;
+            var w = PreferredCamera; if (w == null) { UpdateCameraControls(); return; }
+            cameraOpening = true;
+            open.openClock = Stopwatch.StartNew();
+            this.Recorder.ShowPlaceholder(false, false);
+            var prev = cursorSlider.GetSelectedItem() as CameraSize?;
+            // The default request height is half the capture height, capped at 1080. For example,
+            // a capture 1440 high asks for 720.
+            open.camera = CameraFactory?.Invoke(w) ?? new CameraDevice(w, prev, Math.Min(1080, (int)Math.Ceiling(ComputeCaptureHeight() * 0.5f)));
+            try { await Task.Run(open.camera.Open); }
+            catch (Exception e)
+            {
+                var match = new ResolutionMatchClosure();
+                cameraOpening = false; open.camera.Dispose();
+                match.target = e as TargetResolution;
+                // A TargetResolution failure removes that size from the camera's saved mode list
+                // and resets the selection to the first entry, so the same mode is not tried
+                // again.
+                if (match.target != null) { if (hotkeyHandlers.TryGetValue(w.GetId(), out var rm)) rm.RemoveAll(match.MatchesTargetResolution); Logger.Info($"Camera size {match.target.GetSize()} removed from the list: {e.Message}"); RefreshCameraCandidates(); cursorSlider.SelectedIndex = 0; SaveSettings2(); }
+                var s = e is TargetResolution ja ? string.Format(Translations.Translate("cam.modeUnsupported"), ja.GetSize()) : Translations.Translate(MediaFoundationCamera.DescribeCameraError(e));
+                Logger.Error($"Camera could not start: {w.GetName()}: {s}", e);
+                this.Recorder.ShowPlaceholder(true, false); audioSectionTag.SetOn(false); SaveSettings2();
+                if (overlayVisible) cameraStartWarning = string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s); else LogAction(string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s));
+                return;
+            }
+            cameraOpening = false; open.openMs = open.openClock.ElapsedMilliseconds;
+            // The overlay may have been turned off or the form closed during the await. In that
+            // case the camera that just opened is released instead of being kept.
+            if (!audioSectionTag.IsOn || IsDisposed || !overlayVisible) { open.camera.Dispose(); this.Recorder.ShowPlaceholder(true, false); return; }
+            // Fills the mode list from the device only when none has been saved yet.
+            if (!(hotkeyHandlers.TryGetValue(w.GetId(), out var ck) && ck.Count > 0)) { hotkeyHandlers[w.GetId()] = open.camera.GetModes().ToList(); RefreshCameraCandidates(); }
+            open.camera.SetStatusHandler(open.ReportStatus); Controller = open.camera; open.openStarted = 0; open.camera.SetFrameHandler(open.OpenCameraOnce); if (open.camera.LastFrame != null) open.OpenCameraOnce();
+            RefreshOverlayLayout();
+        }
+        /// <summary>
+        /// Stops capture and saves. The finally block always resets the recording state and reports
+        /// the result, even if stopping throws.
+        /// </summary>
+        async Task StopRecordingAsync()
+        {
+            finalizing = true;
+            statusKey = "ui.stFinalizing";
+            BeginSaving();
+            ApplyRecordingLayout();
+            Exception? stopFailure = null;
+            try
+            {
+                OverlayEffect?.MarkFirstFrameTime();
+                Logger.Info($"Stopping recording. frames={OverlayEffect?.GetFramesWritten() ?? 0}");
+                limitTimer.Stop();
+                clickTimer.Stop();
+                countdownPanel.Hide();
+                ClearNotice();
+                uiRefreshTimer.Stop(); frameClock.Reset(); mouseHook?.Stop();
+                Overlay.Redraw();
+                // The field is cleared before disposal so nothing on the UI thread can use the
+                // meter while it is disposed in the background.
+                var release = new DisposeClosure { ownedResource = frameRateMeter }; frameRateMeter = null;
+                await Task.Run(release.DisposeResource);
+                CancelCameraPick();
+                await Task.Run(StopRecorder);
+                // On a clean stop, the progress bar is shown at full for a quarter second before
+                // the outcome appears.
+                if (OverlayEffect is { } stopped && stopped.GetErrorMessage() == null && !stopped.IsRecoveryAttempted())
+                {
+                    saveProgress = 1; UpdateSaveProgress();
+                    await Task.Delay(250);
+                }
+            }
+            catch (Exception e) { Logger.Error("Recording stop failed", e); stopFailure = e; }
+            finally
+            {
+                if (overlayVisible) CancelCameraPick(); IsRecordingMode = false; finalizing = false; isIdle = false; SetRecordingActive(false); Overlay.Redraw();
+                lastSavedPath = OverlayEffect?.GetOutputPath(); bool saved = !string.IsNullOrEmpty(lastSavedPath) && File.Exists(lastSavedPath); statusKey = !string.IsNullOrEmpty(OverlayEffect?.GetErrorMessage()) ? "ui.stError" : saved ? "ui.stSaved" : "ui.stReady"; ApplyRecordingLayout(); RefreshRecordingState();
+                // A save counts as successful only if the file exists, the stop did not throw and
+                // the recorder reported no error.
+                bool saveSucceeded = saved && stopFailure == null && string.IsNullOrEmpty(OverlayEffect?.GetErrorMessage());
+                FinishSaving(saveSucceeded);
+                Logger.Info("Recording stop completed");
+                // A close that was requested during saving goes ahead now, and no outcome is
+                // shown.
+                if (closePending) { closeConfirmed = true; BeginInvoke(Close); }
+                else
+                {
+                    var apply = new ApplyPathClosure { owner = this };
+                    ShowRecordingOutcome(OverlayEffect, stopFailure);
+                    if (freeLimitStopped && saveSucceeded)
+                    {
+                        apply.text = lastSavedPath;
+                        if (apply.text != null) BeginInvoke(apply.ApplyPath);
+                    }
+                }
+                // Cleared on every path so the next recording does not inherit the free-limit
+                // state.
+                freeLimitStopped = false;
+            }
+        }
+    }

@@ -1,0 +1,661 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using App.Themes;
+using App.Widgets;
+using Fenteria;
+
+namespace ScreenRecorder;
+
+public sealed partial class MainForm : Form
+{
+    // ---- camera overlay state ----
+    private CameraDevice Controller;
+    private CameraPreviewForm overlay;
+    private bool previewPending;
+    private (double, string)? pendingSaveProgress;
+    private int pendingWheelDelta;
+    internal static Func<List<CaptureJob>> DeviceListOverride;
+    internal static Func<CaptureJob, CameraDevice> DeviceOpenerOverride;
+    internal static Point OverlayOffset;
+    private bool cameraRequested;
+    private string cameraStartWarning;
+    internal const int ModifierCtrlFlag = 1;
+    internal const int ModifierAltFlag = 2;
+    internal const int ModifierShiftFlag = 4;
+    private bool altLatched;
+    private Action CloseAction;
+
+    // ---- recording state ----
+    private ScreenCapture frameRateMeter;
+    private ScreenRecorder2 OverlayEffect;
+    private MouseHook mouseHook;
+    private HotkeyBinder HotkeyRegistrar;
+    private bool isIdle;
+    private bool IsRecordingMode;
+    private bool finalizing;
+    private bool stopRequested;
+    private DateTime recordingStartedUtc;
+    private TimeSpan pausedTotal;
+    private DateTime pauseStartedUtc;
+    private string lastSavedPath;
+    private bool warnedNotRunning;
+    private bool zoomActive;
+    private Point zoomAnchor;
+    private Rectangle? zoomRegionCache;
+    private Rectangle clientBounds;
+    private Rectangle currentRegion;
+    private DateTime lastRegionChangeUtc;
+    private Color originalIndicatorColor;
+    private LevelSource levelMeterLeft;
+    private LevelSource levelMeterRight;
+    private string previewDeviceId;
+    private int accumulatedWheelDelta;
+    private Point lastPoint;
+    private bool IsLoading;
+    private string encoderName;
+    private bool saving;
+    private bool savePending;
+    private TimeSpan savedElapsed;
+    private double? saveProgress;
+    private TimeSpan saveTimeOffset;
+    private bool licenseExpired;
+    private string pendingNotice;
+    private DateTime noticeDeadlineUtc;
+    private bool freeLimitStopped;
+    private (long, long) diskRequirement;
+    private string recordingDrive;
+    private bool lowDiskWarned;
+    private DiskInfo fullDrive;
+    private bool freeLimitReached;
+    private bool encoderDetectionStarted;
+
+    private const string OutputFileSuffix = "_{0:yyyyMMdd_HHmmss}.mp4";
+    private const int ColumnWidth = 440;
+    private const int FormHeight = 778;
+    private const int HeaderHeight = 44;
+    private const int RowPadding = 40;
+    private const int QuestionIcon = 32;
+
+    // ---- layout controls ----
+    private SplitPanel cameraSlider;
+    private LabeledRow startPanelLabel;
+    private LabeledRow microphoneLabel;
+    private LabeledRow audioSectionNote;
+    private TextLabel cameraDeviceLabel;
+    private TextLabel cameraShapeLabel;
+    private LabeledRow cameraModeLabel;
+    private LabeledRow cameraMirrorLabel;
+    private LabeledRow cameraBorderLabel;
+    private LabeledRow cameraKeyFullLabel;
+    private LabeledRow cameraKeyShowLabel;
+    private ColorModeControl soundTab;
+    private LabeledRow cameraSourceLabel;
+    private LabeledRow micSourceLabel;
+    private LabeledRow zoomSpeedSlider;
+    private LabeledRow dimOpacitySlider;
+    private LabeledRow borderSlider;
+    private LabeledRow settingsRow1;
+    private LabeledRow zoneLabel;
+    private LabeledRow settingsRow2;
+    private LabeledRow settingsRow3;
+    private LabeledRow settingsRow4;
+    private LabeledRow invertWheelTip;
+    private LabeledRow maxZoomTip;
+    private LabeledRow settingsRow5;
+    private LabeledRow settingsRow6;
+    private LabeledRow settingsRow7;
+    private LabeledRow settingsRow8;
+    private LabeledRow settingsRow9;
+    private LabeledRow settingsRow10;
+    private LabeledRow encoderLabel;
+    private LabeledRow outputLabel;
+    private LabeledRow settingsRow11;
+    private LabeledRow settingsRow12;
+    private LabeledRow settingsRow13;
+    private LabeledRow settingsRow14;
+    private LabeledRow settingsRow15;
+
+    [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
+    private static extern int SetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
+
+    [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
+    private static extern bool DestroyIcon(nint icon);
+
+    [DllImport("user32.dll", EntryPoint = "WindowFromPoint")]
+    private static extern nint WindowFromPoint(Point point);
+
+    /// <summary>Width-to-height ratio of the captured area; 9:16 as a fallback while it has no height.</summary>
+    private float CaptureAspect()
+    {
+        var bounds = ZoomSettingsStore.GetBounds();
+        if (bounds.Height <= 0)
+            return 0.5625f;
+        // For example, a 1920×1080 area gives about 1.778.
+        return (float)bounds.Width / bounds.Height;
+    }
+
+    private void BindEvents()
+    {
+        overlay = new CameraPreviewForm(Recorder) { FrameSource = GetPresenter, Localizer = Translations.Translate };
+        overlay.AddReleased(SaveAndClose);
+        overlay.AddMenuItemPicked(new Action<int>(ApplyHotkeyChoice));
+        overlay.AddMenuItemPicked(new Action<Verbosity>(ApplyCameraShape));
+        overlay.AddResetRequested(RefreshCameraList2);
+        overlay.AddMenuItemPicked(new Action(UpdateAltState));
+        overlayTimer.Tick += OnTabChanged;
+        followTimer.Tick += OnCloseRequested;
+        pauseHotkeyBox.AddSelectionChanged(OnTabIndexChanged);
+        cameraBusyHint.Click += OnInvokeClose;
+        followHint.Click += OnInvokeCloseAlt;
+        audioSectionTag.AddCheckedChanged(OnSoundToggled);
+        zoomSlider.AddSelectionChanged(OnRecordToggled);
+        cursorSlider.AddSelectionChanged(OnMicToggled);
+        smoothingSlider.AddSelectionChanged(OnThemeIndexChanged);
+        followSwitch.AddCheckedChanged(OnSystemSoundToggled);
+        dimSwitch.AddCheckedChanged(OnMicSettingChanged);
+        fullHotkeyPicker.AddSelectionChanged(OnRecordEnabledChanged);
+        freezeLabel.AddSelectionChanged(OnRecordDisabledChanged);
+        titleLabel.Click += OnResetRequested;
+        Activated += OnGeneralTabShown;
+    }
+
+    private void RefreshCameraList()
+    {
+        List<CaptureJob> devices = DeviceListOverride?.Invoke() ?? CameraDevice.ListDevices();
+        // The list counts as changed when its length differs or any device Id differs at the same
+        // position. A reorder alone therefore also rebuilds the list.
+        bool changed = devices.Count != cameraDevices.Count
+            || devices.Zip(cameraDevices).Any(pair => pair.First.Id != pair.Second.Id);
+        cameraDevices = devices;
+        if (changed)
+        {
+            // IsLoading stops selection handlers from saving while items are repopulated. The
+            // previous value is restored, not false, so nested loading stays suppressed.
+            bool wasLoading = IsLoading;
+            IsLoading = true;
+            try
+            {
+                // The on-screen selection is kept if there is one. Otherwise the saved device is
+                // used.
+                object selected = zoomSlider.GetSelectedValue() ?? recorderSettings.CameraDevice;
+                zoomSlider.SetItems(cameraDevices.Select(d => (d.Name, (object)d.Id)), selected);
+                // If neither is in the new list, the first device is selected. An empty list
+                // leaves nothing selected.
+                if (zoomSlider.SelectedIndex < 0 && cameraDevices.Count > 0)
+                    zoomSlider.SelectedIndex = 0;
+                RefreshCameraCandidates();
+            }
+            finally
+            {
+                IsLoading = wasLoading;
+            }
+        }
+        UpdateCameraControls();
+    }
+
+    private CaptureJob PreferredCamera => cameraDevices.FirstOrDefault(MatchesClipboardText) ?? cameraDevices.FirstOrDefault();
+
+    private void RefreshCameraCandidates()
+    {
+        bool wasLoading = IsLoading;
+        IsLoading = true;
+        try
+        {
+            CaptureJob camera = PreferredCamera;
+            List<CameraSize> sizes = camera != null && hotkeyHandlers.TryGetValue(camera.Id, out var known) ? known : new List<CameraSize>();
+            // With no known sizes for the camera, the saved size is offered alone so it stays
+            // selectable.
+            if (sizes.Count == 0 && recorderSettings.CameraWidth > 0)
+                sizes = new List<CameraSize> { new CameraSize(recorderSettings.CameraWidth, recorderSettings.CameraHeight, 30d) };
+
+            // The null item means automatic size and is always first, so index 0 is a valid
+            // fallback.
+            var items = new List<(string, object)> { (Translations.Translate("cam.auto"), (object)null) };
+            // Only sizes up to 1080 high are listed.
+            items.AddRange(sizes.Where(s => s.Height <= 1080).Select(s => ($"{s.Width} × {s.Height}", (object)s)));
+
+            CameraSize? saved = recorderSettings.CameraWidth > 0 ? sizes.FirstOrDefault(MatchesCameraSize) : null;
+            cursorSlider.SetItems(items, saved is { Width: > 0 } size ? size : null);
+            if (cursorSlider.SelectedIndex < 0)
+                cursorSlider.SelectedIndex = 0;
+        }
+        finally
+        {
+            IsLoading = wasLoading;
+        }
+    }
+
+    private void UpdateCameraControls()
+    {
+        bool hasCamera = cameraDevices.Count > 0;
+        audioSectionTag.Enabled = hasCamera;
+        audioSectionNote.Enabled = hasCamera;
+        advancedSpacer.Visible = !hasCamera;
+        // When the last camera disappears, the camera switch is turned off and the overlay closed,
+        // so it never stays on without a device.
+        if (!hasCamera && audioSectionTag.Checked)
+        {
+            audioSectionTag.SetChecked(false);
+            HideOverlay();
+        }
+        statusTips.SetToolTip(audioSectionNote, hasCamera ? null : Translations.Translate("cam.none"));
+        leftPanel.PerformLayout();
+    }
+
+    private void BeginCameraPick()
+    {
+        cameraRequested = true;
+        cameraStartWarning = null;
+        if (audioSectionTag.Checked)
+            PickCameraAsync();
+    }
+
+    private void CancelCameraPick()
+    {
+        cameraRequested = false;
+        HideOverlay();
+    }
+
+    private void HideOverlay()
+    {
+        overlayTimer.Stop();
+        // The field is cleared before Dispose, so frame rendering that reads Controller sees null
+        // rather than a device being torn down.
+        CameraDevice controller = Controller;
+        Controller = null;
+        controller?.Dispose();
+        overlay?.Hide();
+        lastCaptureRect = RectangleF.Empty;
+        RefreshOverlayLayout();
+    }
+
+    private void ApplyOverlayShape(Verbosity shape)
+    {
+        // Centre and size are read before the shape changes, then reapplied so the new shape keeps
+        // the same place and scale for the current aspect.
+        var (centerX, centerY, size) = Recorder.CenterAndSize;
+        Recorder.Shape = shape;
+        Recorder.SetTarget(centerX, centerY, size, CaptureAspect());
+        smoothingSlider.SelectedIndex = (int)shape;
+        if (!IsLoading)
+            SaveSettings2();
+        RefreshOverlayLayout();
+    }
+
+    private void ToggleFill()
+    {
+        if (!audioSectionTag.Checked)
+            return;
+        Recorder.SetFull(!Recorder.IsFullShown(), true);
+        // Toggling fill also makes sure the camera is visible. Otherwise filling a hidden camera
+        // would show nothing.
+        if (!Recorder.IsZoomed())
+            Recorder.SetZoomed(true, true);
+        Logger.Info("Camera " + (Recorder.IsFullShown() ? "fills the frame" : "back in its window"));
+        RefreshOverlayLayout();
+    }
+
+    private void ToggleVisibility()
+    {
+        if (!audioSectionTag.Checked)
+            return;
+        Recorder.SetZoomed(!Recorder.IsZoomed(), true);
+        Logger.Info("Camera " + (Recorder.IsZoomed() ? "shown" : "hidden"));
+        RefreshOverlayLayout();
+    }
+
+    internal bool ContainsPoint(Point point) => ((RectangleF)lastCaptureRect).Contains(point);
+
+    /// <summary>Maps a modifier virtual key (Ctrl, Alt, Shift) to its flag.</summary>
+    internal static int ModifierToVk(int vk) => vk switch
+    {
+        17 => ModifierCtrlFlag,
+        18 => ModifierAltFlag,
+        16 => ModifierShiftFlag,
+        _ => 0,
+    };
+
+    internal static string DescribeModifiers(int flags) =>
+        string.Join("+", new (int Flag, string Name)[] { (1, "Ctrl"), (2, "Alt"), (4, "Shift") }
+            .Where(m => (flags & m.Flag) != 0)
+            .Select(m => m.Name));
+
+    internal static bool IsModifierHeld(int flags)
+    {
+        if (flags == 0)
+            return false;
+        // Every flag in the mask must be held. Flags not in the mask are ignored, and a mask of 0
+        // never counts as held.
+        return ((flags & 1) == 0 || IsValidChoice(17))
+            && ((flags & 2) == 0 || IsValidChoice(18))
+            && ((flags & 4) == 0 || IsValidChoice(16));
+    }
+
+    private bool IsCameraModifierHeld() => IsModifierHeld(recorderSettings.CameraModifier);
+
+    internal static int ResolveHotkey(int modifier, int zoomVk)
+    {
+        // A keep-or-replace rule applies. The modifier is kept only when it is a listed choice and
+        // differs from the zoom key's flag. Otherwise the first listed choice that does not clash
+        // is used.
+        int excluded = ModifierToVk(zoomVk);
+        if (Array.IndexOf(ChoiceOrder, modifier) >= 0 && modifier != excluded)
+            return modifier;
+        return ChoiceOrder.First(m => m != excluded);
+    }
+
+    private void UpdateAltState()
+    {
+        if (!IsValidChoice(18))
+        {
+            altLatched = false;
+            return;
+        }
+        // The latch makes ResetAction run once per Alt press. It is released only when Alt is seen
+        // up.
+        if (altLatched)
+            return;
+        altLatched = true;
+        ResetAction();
+    }
+
+    private void RefreshOverlayVisibility()
+    {
+        if (overlay == null)
+            return;
+        if (!IsValidChoice(18))
+            altLatched = false;
+        // The overlay is excluded from capture only while it is on screen, not filling the frame,
+        // and the camera modifier is held.
+        bool exclude = overlay.Visible && !Recorder.IsFullShown() && IsCameraModifierHeld();
+        if (overlay.ApplyCaptureExclusion(exclude))
+            RefreshOverlayLayout();
+    }
+
+    private void UpdateModifierTip()
+    {
+        string keys = DescribeModifiers(recorderSettings.CameraModifier);
+        modifierTipLabel.Text = string.Format(Translations.Translate("cam.tip"), keys);
+        string[] names = ChoiceOrder.Select(DescribeModifiers).ToArray();
+        pauseHotkeyBox.Items = names;
+        // An unlisted camera modifier falls back to the first entry, which keeps the following
+        // lookup in range.
+        pauseHotkeyBox.SelectedIndex = Math.Max(0, Array.IndexOf(ChoiceOrder, recorderSettings.CameraModifier));
+        pauseHotkeyBox.Text = names[pauseHotkeyBox.SelectedIndex];
+        if (overlay != null)
+            RefreshOverlayLayout();
+    }
+
+    private void ShowHintPair(TextLabel hint, TextLabel swapLink, string text, string swap)
+    {
+        // All four hints are hidden first, so at most one hint and link pair is on screen.
+        foreach (Control label in new Control[] { cursorHint, cameraBusyHint, followCaption, followHint })
+            label.Visible = false;
+        hint.Text = text;
+        // An empty text hides the hint, and a null swap text hides the link. ResetModifierBindings
+        // relies on this to clear both.
+        hint.Visible = text.Length > 0;
+        swapLink.Text = swap ?? "";
+        swapLink.Visible = swap != null;
+        hint.Parent?.PerformLayout();
+    }
+
+    internal void OnCameraModifierChanged(int index)
+    {
+        // The index is clamped so an out-of-range picker index maps to the first or last choice.
+        int cameraModifier = ChoiceOrder[Math.Clamp(index, 0, ChoiceOrder.Length - 1)];
+        int zoomFlag = ModifierToVk(recorderSettings.ZoomModifierVk);
+        if (cameraModifier == zoomFlag)
+        {
+            // the zoom key already uses this modifier: offer to swap the two
+            int current = recorderSettings.CameraModifier;
+            // The offer gives the zoom key the camera's current modifier when that is a single
+            // Ctrl, Alt or Shift flag. Otherwise it gives the first single flag other than the one
+            // just picked, so the two keys stay distinct after the swap.
+            int newZoomFlag = current is 1 or 2 or 4 ? current : new[] { 1, 2, 4 }.First(m => m != cameraModifier);
+            // The swap is only stored here, not applied. Settings change only if this action is
+            // invoked later, and ResetModifierBindings clears it either way.
+            CloseAction = () =>
+            {
+                recorderSettings.ZoomModifierVk = ModifierFlagToVk(newZoomFlag);
+                recorderSettings.CameraModifier = cameraModifier;
+                ResetModifierBindings();
+            };
+            // The camera setting is unchanged at this point, so this puts the picker back on the
+            // stored modifier while the swap offer shows.
+            UpdateModifierTip();
+            ShowHintPair(followCaption, followHint,
+                string.Format(Translations.Translate("key.busyZoom"), DescribeModifiers(cameraModifier)),
+                string.Format(Translations.Translate("key.swapZoom"), DescribeModifiers(newZoomFlag)));
+            return;
+        }
+        recorderSettings.CameraModifier = cameraModifier;
+        ResetModifierBindings();
+    }
+
+    internal void OnZoomModifierChanged(int index)
+    {
+        int zoomVk = FreezeKeys[Math.Clamp(index, 0, FreezeKeys.Length - 1)];
+        int zoomFlag = ModifierToVk(zoomVk);
+        // Only a zoom key that maps to a modifier flag can clash. Any other key gives 0 and is
+        // stored directly.
+        if (zoomFlag != 0 && zoomFlag == recorderSettings.CameraModifier)
+        {
+            // the camera key already uses this modifier: offer to swap the two
+            int current = ModifierToVk(recorderSettings.ZoomModifierVk);
+            // This mirrors the camera-side offer. The camera key takes the zoom key's current
+            // flag, or the first choice that differs from the new zoom flag when the current zoom
+            // key is not a modifier.
+            int newCameraModifier = current != 0 ? current : ChoiceOrder.First(m => m != zoomFlag);
+            CloseAction = () =>
+            {
+                recorderSettings.CameraModifier = newCameraModifier;
+                recorderSettings.ZoomModifierVk = zoomVk;
+                ResetModifierBindings();
+            };
+            // The zoom setting is not changed yet, so the picker is resynced to the stored key
+            // while the offer is pending.
+            SyncZoomPicker();
+            ShowHintPair(cursorHint, cameraBusyHint,
+                string.Format(Translations.Translate("key.busyCamera"), DescribeModifiers(zoomFlag)),
+                string.Format(Translations.Translate("key.swapCamera"), DescribeModifiers(newCameraModifier)));
+            return;
+        }
+        recorderSettings.ZoomModifierVk = zoomVk;
+        ResetModifierBindings();
+    }
+
+    /// <summary>Maps a modifier flag back to its virtual key (Ctrl, Alt, Shift).</summary>
+    private static int ModifierFlagToVk(int flag) => flag switch
+    {
+        1 => 17,
+        2 => 18,
+        4 => 16,
+        _ => 0,
+    };
+
+    private void ResetModifierBindings()
+    {
+        // Any pending swap offer is dropped once a binding is applied directly.
+        CloseAction = null;
+        ShowHintPair(cursorHint, cameraBusyHint, "", null);
+        SyncZoomPicker();
+        UpdateModifierTip();
+        statusTips.SetToolTip(cameraPreview, string.Format(Translations.Translate("ui.centerTip"), zoomKeyBox.Text));
+        if (!IsLoading)
+            SaveSettings2();
+    }
+
+    private void SyncZoomPicker()
+    {
+        int index = Array.IndexOf(FreezeKeys, recorderSettings.ZoomModifierVk);
+        // An unlisted stored zoom key falls back to the second entry.
+        zoomKeyBox.SelectedIndex = index >= 0 ? index : 1;
+        zoomKeyBox.Text = zoomKeyBox.Items[zoomKeyBox.SelectedIndex];
+        zoomKeyBox.Parent?.PerformLayout();
+    }
+
+    private void ZoomBy(int steps)
+    {
+        var (centerX, centerY, size) = Recorder.CenterAndSize;
+        // Each step scales the size by 1.1, so 2 steps give ×1.21 and -1 gives about ×0.909. Steps
+        // of 0 leave the size unchanged.
+        Recorder.SetTarget(centerX, centerY, size * (float)Math.Pow(1.1, steps), CaptureAspect());
+        RefreshOverlayLayout();
+        if (!IsLoading)
+            SaveSettings2();
+    }
+
+    private void RefreshOverlayLayout()
+    {
+        if (overlay == null)
+            return;
+        bool shown = Overlay.GetShown();
+        // The placeholder is a frameless hint shown when the camera is switched on but no device
+        // has been requested yet.
+        bool placeholder = Controller == null && audioSectionTag.Checked && !cameraRequested;
+        if (Controller == null && !placeholder || !shown)
+        {
+            if (overlay.Visible)
+                overlay.Hide();
+            lastCaptureRect = RectangleF.Empty;
+            overlayTimer.Stop();
+            followTimer.Stop();
+            overlay.ApplyCaptureExclusion(false);
+            return;
+        }
+        overlay.ShowWithoutFrame = placeholder;
+        overlay.Label = placeholder
+            ? string.Format(Translations.Translate("cam.keyHint"), DescribeModifiers(recorderSettings.CameraModifier))
+            : "";
+        followTimer.Start();
+        Rectangle bounds = ZoomSettingsStore.GetBounds();
+        overlay.UpdateLayout(OverlayOffset.IsEmpty
+            ? bounds
+            : new Rectangle(bounds.X + OverlayOffset.X, bounds.Y + OverlayOffset.Y, bounds.Width, bounds.Height));
+        RectangleF captureRect = Recorder.IsFullShown() ? RectangleF.Empty : overlay.GetOverlayBounds();
+        lastCaptureRect = captureRect;
+        // The timer runs at about 66 fps while the overlay animates and about 30 fps otherwise.
+        overlayTimer.Interval = Recorder.IsAnimating() ? 15 : 33;
+        if (Controller != null || Recorder.IsAnimating())
+        {
+            overlayTimer.Start();
+            return;
+        }
+        overlayTimer.Stop();
+    }
+
+    private unsafe void RenderFrame(nint buffer, int width, int height, int stride, long timestamp)
+    {
+        // The field is copied once so that a HideOverlay running between the null check and the
+        // frame read cannot clear it underneath this call.
+        CameraDevice controller = Controller;
+        if (controller == null)
+            return;
+        Camera camera = controller.CurrentFrame;
+        var state = Recorder.GetStateAt(timestamp);
+        // Nothing is drawn while the overlay is effectively invisible at this timestamp, for
+        // example during a fade-out.
+        if (camera == null || state.Visible <= 0.001f)
+            return;
+        OverlayRenderer.RenderOverlay((byte*)buffer, width, height, stride, 0f, 0f, width, height, camera, state);
+        OverlayEffect?.AddTimingSample(timestamp, camera.Timestamp);
+    }
+
+    private int ComputeCaptureHeight()
+    {
+        Rectangle bounds = ZoomSettingsStore.GetBounds();
+        int shortSide = aspectSource.GetSelectedValue() is int selected ? selected : recorderSettings.QualityShortSide;
+        if (bounds.Width > bounds.Height)
+            return (int)((double)shortSide * bounds.Width / Math.Max(1, bounds.Height));
+        return shortSide;
+    }
+
+    private void RefreshHotkeyPickers()
+    {
+        string[] labels = ShortcutKeys.Select(KeyName).ToArray();
+        fullHotkeyPicker.Items = labels;
+        freezeLabel.Items = labels;
+        // Keys not in the list show as the first entry.
+        fullHotkeyPicker.SelectedIndex = Math.Max(0, Array.IndexOf(ShortcutKeys, recorderSettings.HotkeyCameraFull));
+        freezeLabel.SelectedIndex = Math.Max(0, Array.IndexOf(ShortcutKeys, recorderSettings.HotkeyCameraShow));
+        fullHotkeyPicker.Text = labels[fullHotkeyPicker.SelectedIndex];
+        freezeLabel.Text = labels[freezeLabel.SelectedIndex];
+    }
+
+    private void SetHotkeySlot(bool full, int index)
+    {
+        int key = ShortcutKeys[index];
+        if (full)
+        {
+            // Picking a key the other slot already holds swaps the two slots, so one key never
+            // drives both actions. Key 0 means unbound and may sit in both slots.
+            if (key != 0 && key == recorderSettings.HotkeyCameraShow)
+                recorderSettings.HotkeyCameraShow = recorderSettings.HotkeyCameraFull;
+            recorderSettings.HotkeyCameraFull = key;
+        }
+        else
+        {
+            if (key != 0 && key == recorderSettings.HotkeyCameraFull)
+                recorderSettings.HotkeyCameraFull = recorderSettings.HotkeyCameraShow;
+            recorderSettings.HotkeyCameraShow = key;
+        }
+        RefreshHotkeyPickers();
+        recorderSettings.Save();
+        // The old hotkeys are released before the new set is registered, so a key moved between
+        // slots is not still held by its previous registration.
+        HotkeyRegistrar?.Unregister();
+        HotkeyRegistrar?.Register(recorderSettings, followSettings.FreezeHotkeyVk);
+    }
+
+    private void ApplyCameraRect()
+    {
+        Recorder.SetTarget((float)recorderSettings.CameraX, (float)recorderSettings.CameraY, (float)recorderSettings.CameraSize, CaptureAspect());
+    }
+
+    private void LoadSettings()
+    {
+        RefreshCameraList();
+        if (recorderSettings.CameraDevice.Length > 0)
+            zoomSlider.SelectValue(recorderSettings.CameraDevice);
+        RefreshCameraCandidates();
+        // Only shapes 0 and 1 are accepted, so a bad stored value cannot select an undefined
+        // shape.
+        Recorder.Shape = (Verbosity)Math.Clamp(recorderSettings.CameraShape, 0, 1);
+        smoothingSlider.SelectedIndex = (int)Recorder.Shape;
+        Recorder.Mirror = recorderSettings.CameraMirror;
+        Recorder.Border = recorderSettings.CameraBorder;
+        followSwitch.SetChecked(recorderSettings.CameraMirror);
+        dimSwitch.SetChecked(recorderSettings.CameraBorder);
+        RefreshHotkeyPickers();
+        // This runs before UpdateModifierTip, so stored settings where the camera and zoom keys
+        // collide are repaired on load before the picker shows them.
+        recorderSettings.CameraModifier = ResolveHotkey(recorderSettings.CameraModifier, recorderSettings.ZoomModifierVk);
+        UpdateModifierTip();
+        // The camera starts switched on only if it was enabled and at least one device exists.
+        audioSectionTag.SetChecked(recorderSettings.CameraEnabled && cameraDevices.Count > 0);
+    }
+
+    private void SaveSettings()
+    {
+        recorderSettings.CameraEnabled = audioSectionTag.Checked;
+        if (zoomSlider.GetSelectedValue() is string device)
+            recorderSettings.CameraDevice = device;
+        CameraSize? selectedSize = cursorSlider.GetSelectedValue() as CameraSize?;
+        // 0×0 is stored for the automatic size.
+        recorderSettings.CameraWidth = selectedSize.HasValue ? selectedSize.Value.Width : 0;
+        recorderSettings.CameraHeight = selectedSize.HasValue ? selectedSize.Value.Height : 0;
+        recorderSettings.CameraShape = (int)Recorder.Shape;
+        recorderSettings.CameraMirror = Recorder.Mirror;
+        recorderSettings.CameraBorder = Recorder.Border;
+        var (centerX, centerY, scale) = Recorder.CenterAndSize;
+        // Position and size are rounded to 4 decimals before being stored.
+        recorderSettings.CameraX = Math.Round((double)centerX, 4);
+        recorderSettings.CameraY = Math.Round((double)centerY, 4);
+        recorderSettings.CameraSize = Math.Round((double)scale, 4);
+    }
+}

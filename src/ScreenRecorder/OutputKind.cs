@@ -1,0 +1,12 @@
+namespace ScreenRecorder;
+
+/// <summary>
+/// Kinds of log output destination.
+/// </summary>
+internal enum OutputKind
+{
+    Console,
+    Debug,
+    File,
+    Trace,
+}

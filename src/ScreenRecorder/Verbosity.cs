@@ -1,0 +1,10 @@
+namespace ScreenRecorder;
+
+/// <summary>
+/// Logging detail: quiet or verbose.
+/// </summary>
+public enum Verbosity
+{
+    Quiet,
+    Verbose,
+}
