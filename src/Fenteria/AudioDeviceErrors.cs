@@ -1,29 +1,6 @@
 using System;
 using Microsoft.Win32;
 
-namespace Fenteria
-{
-    /// <summary>Why a microphone or system audio device could not be opened when a recording started.</summary>
-    public enum SoundOpenProblem
-    {
-        None,
-        
-        NotFound,
-        
-        Denied,
-        
-        Busy,
-        
-        Format,
-        
-        NoResponse,
-        
-        Service,
-        
-        Other
-    }
-}
-
 namespace App.Widgets
 {
     using Fenteria;

@@ -92,7 +92,7 @@ internal static class Ed25519Curve {
         return new ExtendedPoint(x, y, 1, Mod(x * y));
     }
 
-    private static BigInteger Read(ReadOnlySpan<byte> bytes) => new(bytes, isUnsigned: true, isBigEndian: false);
+    private static BigInteger Read(ReadOnlySpan<byte> bytes) => new([.. bytes, 0]);
 
     private static byte[] Put(BigInteger value) {
         var bytes = new byte[32];

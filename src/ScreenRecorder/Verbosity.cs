@@ -6,5 +6,6 @@ namespace ScreenRecorder;
 public enum Verbosity
 {
     Quiet,
+    Circle = Quiet,
     Verbose,
 }

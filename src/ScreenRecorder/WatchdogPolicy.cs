@@ -104,7 +104,7 @@ namespace ScreenRecorder
 				byte[] signature = DecodeBase64Url(parts[2]);
 				// The signed bytes are the ASCII signature prefix followed by the raw payload, so
 				// the payload is trusted only after this check passes.
-				if (!r.A(GetPublicKey(), ((IEnumerable<byte>)Encoding.ASCII.GetBytes(SignaturePrefix)).Concat(payload).ToArray(), signature))
+				if (!Ed25519Curve.Verify(GetPublicKey(), ((IEnumerable<byte>)Encoding.ASCII.GetBytes(SignaturePrefix)).Concat(payload).ToArray(), signature))
 				{
 					return null;
 				}

@@ -32,15 +32,15 @@ internal sealed class ColorModeControl : StackPanel
             switch (Mode)
             {
                 case CaptureState.Starting:
-                    color = Theme.GetPauseBack();
+                    color = Theme().GetPauseBack();
                     break;
                 case CaptureState.Running:
                     // While running, it returns the background inherited from ancestors, so
                     // children see the same surface as the card's own area.
-                    color = EffectiveBackColor;
+                    color = EffectiveBackColor();
                     break;
                 default:
-                    color = Theme.GetCard();
+                    color = Theme().GetCard();
                     break;
             }
             return color;
@@ -51,7 +51,7 @@ internal sealed class ColorModeControl : StackPanel
     {
         // Repeats the base clear with the inherited color, so the corners outside the rounded card
         // show the surface behind.
-        e.Graphics.Clear(EffectiveBackColor);
+        e.Graphics.Clear(EffectiveBackColor());
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -68,7 +68,7 @@ internal sealed class ColorModeControl : StackPanel
         Painter.FillRoundedRect(e.Graphics, BackColorOverride!.Value, fillBounds, ToPixels(10f));
         Painter.DrawRoundedRect(
             e.Graphics,
-            Mode == CaptureState.Starting ? Theme.GetPauseBorder() : Theme.GetCardBorder(),
+            Mode == CaptureState.Starting ? Theme().GetPauseBorder() : Theme().GetCardBorder(),
             new RectangleF(0f, 0f, Width, Height),
             ToPixels(10f),
             Math.Max(1, ToPixels(1f)));

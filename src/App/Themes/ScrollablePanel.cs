@@ -55,10 +55,7 @@ internal sealed class ScrollablePanel : ThemedControl
         _thumb.BringToFront();
     }
 
-    public override Color? BackColorOverride()
-    {
-        return Theme().a();
-    }
+    public override Color? BackColorOverride => Theme().a();
 
     protected override void OnPaintBackground(PaintEventArgs d)
     {

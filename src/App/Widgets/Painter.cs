@@ -155,7 +155,7 @@ internal static class Painter
             {
                 // Fills the tile with the theme accent, not the given color. The white corner
                 // brackets are drawn over it.
-                FillRoundedRect(Graphics, ThemeManager.AppliedTheme.GetAccent(), Shape, frame.Size * 0.22f);
+                FillRoundedRect(Graphics, ThemeManager.AppliedTheme().GetAccent(), Shape, frame.Size * 0.22f);
 
                 System.Drawing.Pen pen2 = new(Color.White, Math.Max(1.5f, frame.Size * 0.11f))
                 {

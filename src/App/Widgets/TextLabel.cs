@@ -94,20 +94,20 @@ internal sealed class TextLabel : ThemedControl
             }
             if (!Enabled)
             {
-                return Theme.GetTextDisabled();
+                return Theme().GetTextDisabled();
             }
             switch (Style)
             {
                 case ExposureMode.Manual:
                 case ExposureMode.Fixed:
                 case ExposureMode.Aperture:
-                    return Theme.GetTextMuted();
+                    return Theme().GetTextMuted();
                 case ExposureMode.Custom:
                     // Hovered Custom labels use the main text color. IsHovered is kept by the base
                     // class, which repaints on enter and leave.
-                    return IsHovered ? Theme.GetText() : Theme.GetTextMuted();
+                    return IsHovered ? Theme().GetText() : Theme().GetTextMuted();
                 default:
-                    return Theme.GetText();
+                    return Theme().GetText();
             }
         }
     }
@@ -122,7 +122,7 @@ internal sealed class TextLabel : ThemedControl
     /// <summary>
     /// Measured on one line with no width limit, plus 2 logical pixels of slack.
     /// </summary>
-    public override int PreferredWidth => Painter.MeasureText(DisplayText, LabelFont, int.MaxValue, false).Width + ToPixels(2f);
+    public override int PreferredWidth() => Painter.MeasureText(DisplayText, LabelFont, int.MaxValue, false).Width + ToPixels(2f);
 
     protected override void OnTextChanged(EventArgs e)
     {

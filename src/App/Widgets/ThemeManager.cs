@@ -13,13 +13,19 @@ public static class ThemeManager
     private static Orientation currentPreference = Orientation.Normal;
 
     // The palette controls read their colours from. ApplyPreference() switches it.
-    public static Palette AppliedTheme { get; private set; } = Palette.DarkTheme;
+    private static Palette appliedTheme = Palette.DarkTheme;
 
-    public static Orientation Preference => currentPreference;
+    public static Palette AppliedTheme() => appliedTheme;
 
-    public static bool IsDark => AppliedTheme == Palette.DarkTheme;
+    public static Orientation Preference() => currentPreference;
+
+    public static bool IsDark() => appliedTheme == Palette.DarkTheme;
 
     public static event Action? ThemeChanged;
+
+    public static void AddThemeChanged(Action handler) => ThemeChanged += handler;
+
+    public static void RemoveThemeChanged(Action handler) => ThemeChanged -= handler;
 
     static ThemeManager()
     {
@@ -40,7 +46,7 @@ public static class ThemeManager
         currentPreference = value;
         // Anything other than light or system gives the dark palette, so unknown values fall back
         // to dark.
-        AppliedTheme = value switch
+        appliedTheme = value switch
         {
             Orientation.Rotated90 => Palette.LightTheme,
             Orientation.Rotated180 => (SystemUsesLightTheme() ? Palette.LightTheme : Palette.DarkTheme),

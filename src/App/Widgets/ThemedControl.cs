@@ -45,7 +45,7 @@ internal abstract class ThemedControl : Control
     /// <summary>
     /// Current theme palette.
     /// </summary>
-    protected static Palette Theme => ThemeManager.AppliedTheme;
+    protected static Palette Theme() => ThemeManager.AppliedTheme();
 
     protected static int ToPixels(float Value) => Dpi.ScaleToPixels(Value);
 
@@ -69,16 +69,15 @@ internal abstract class ThemedControl : Control
     /// <summary>
     /// Width the control needs; containers measure with this.
     /// </summary>
-    public virtual int PreferredWidth => base.Width;
+    public virtual int PreferredWidth() => base.Width;
 
     /// <summary>
     /// Returns the effective background color by walking up the parent chain.
     /// Uses the first ancestor that provides an explicit color, falling back
     /// to the current theme's background when no ancestor does.
     /// </summary>
-    protected Color EffectiveBackColor
+    protected Color EffectiveBackColor()
     {
-        get
         {
             // Starts at the parent, not at this control. A control's own override is used only by
             // its children, so its own painted background comes from its ancestors.
@@ -94,7 +93,7 @@ internal abstract class ThemedControl : Control
                 }
                 Current = Current.Parent;
             }
-            return Theme.GetBackground();
+            return Theme().GetBackground();
         }
     }
 
@@ -120,7 +119,7 @@ internal abstract class ThemedControl : Control
     {
         // Clears the whole clip region with the inherited color, so the corners outside a rounded
         // body blend into the surface behind.
-        e.Graphics.Clear(EffectiveBackColor);
+        e.Graphics.Clear(EffectiveBackColor());
     }
 
     protected override void OnMouseEnter(EventArgs e)
@@ -190,7 +189,7 @@ internal abstract class ThemedControl : Control
         {
             // The pen width is at least 1.5 even when scaling would round it down. At 96 DPI,
             // ToPixels(1.5) gives 2 after midpoint-to-even rounding.
-            Painter.DrawRoundedRect(Graphics, Palette.Blend(Theme.GetAccent(), EffectiveBackColor, 0.2), Bounds, Radius, Math.Max(1.5f, ToPixels(1.5f)));
+            Painter.DrawRoundedRect(Graphics, Palette.Blend(Theme().GetAccent(), EffectiveBackColor(), 0.2), Bounds, Radius, Math.Max(1.5f, ToPixels(1.5f)));
         }
     }
 

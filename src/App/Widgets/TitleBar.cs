@@ -159,7 +159,7 @@ internal sealed class TitleBar : ThemedControl
             float iconSize = ToPixels(16f);
             Painter.DrawGlyph(
                 g,
-                index == 0 ? FrameFormat.Minimize : FrameFormat.Close,
+                index == 0 ? FrameFormat.Gray8 : FrameFormat.Bgr,
                 new RectangleF(
                     button.X + (button.Width - iconSize) / 2f,
                     button.Y + (button.Height - iconSize) / 2f,
