@@ -1390,8 +1390,8 @@ public sealed class ScreenRecorder2 : IDisposable
             var level = voiceAnalyzer.Analyze();
             voiceLevel = level;
             Logger.Info(
-                $"Voice level: speech {level.SpeechSeconds():0.0} s of {level.TotalSeconds():0.0} s, active level {level.SpeechLevelDb():0.0} dBFS, background {level.NoiseFloorDb():0.0} dBFS, " +
-                $"steady sound {level.SteadySeconds():0.0} s, mic volume {microphoneVolume * 100f:0}% → {(level.IsQuiet() ? "QUIET" : level.HasSpeech() ? "ok" : "too little speech to judge")}");
+                $"Voice level: speech {level.SpeechSeconds:0.0} s of {level.TotalSeconds:0.0} s, active level {level.SpeechLevelDb:0.0} dBFS, background {level.NoiseFloorDb:0.0} dBFS, " +
+                $"steady sound {level.SteadySeconds:0.0} s, mic volume {microphoneVolume * 100f:0}% → {(level.IsQuiet() ? "QUIET" : level.HasSpeech() ? "ok" : "too little speech to judge")}");
         }
         catch (Exception ex)
         {

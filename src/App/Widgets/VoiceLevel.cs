@@ -10,7 +10,7 @@ public sealed record VoiceLevel(double SpeechSeconds, double SpeechLevelDb, doub
     /// Both conditions must hold. For example, 4 s of speech with 5 s of steady tone gives 4 / 9 =
     /// 0.44, which passes the 0.4 ratio.
     /// </summary>
-    public bool HasSpeech => SpeechSeconds >= VoiceLevelAnalyzer.MinSpeechSeconds && SpeechSeconds >= VoiceLevelAnalyzer.MinSpeechRatio * (SpeechSeconds + SteadySeconds);
+    public bool HasSpeech() => SpeechSeconds >= VoiceLevelAnalyzer.MinSpeechSeconds && SpeechSeconds >= VoiceLevelAnalyzer.MinSpeechRatio * (SpeechSeconds + SteadySeconds);
 
-    public bool IsQuiet => HasSpeech && SpeechLevelDb < VoiceLevelAnalyzer.QuietThresholdDb;
+    public bool IsQuiet() => HasSpeech() && SpeechLevelDb < VoiceLevelAnalyzer.QuietThresholdDb;
 }
