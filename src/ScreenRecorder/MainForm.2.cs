@@ -16,10 +16,6 @@ namespace ScreenRecorder
 {
     public sealed partial class MainForm : Form
     {
-        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-        private static extern int SetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
-        [DllImport("user32.dll")]
-        private static extern bool DestroyIcon(nint handle);
         private List<CaptureJob> cameraDevices = new();
         private readonly FocusController Recorder = new();
         private readonly System.Windows.Forms.Timer overlayTimer = new() { Interval = 33 };

@@ -16,15 +16,6 @@ namespace ScreenRecorder
 {
     public sealed partial class MainForm : Form
     {
-        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-        private static extern int SetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
-
-        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-        private static extern bool DestroyIcon(nint handle);
-
-        [DllImport("user32.dll", EntryPoint = "WindowFromPoint")]
-        private static extern nint WindowFromPoint(Point point);
-
         private static string LicenseErrorText(string error)
         {
             string text;

@@ -16,12 +16,6 @@ namespace ScreenRecorder;
 
 public sealed partial class MainForm : Form
 {
-	[DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-	private static extern int SetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
-
-	[DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-	private static extern bool DestroyIcon(nint handle);
-
 	/// <summary>
 	/// Builds the timeline notes for a finished recording. Each note is paired with a time in
 	/// seconds for sorting, and only the texts are returned.

@@ -14,15 +14,6 @@ namespace ScreenRecorder
 {
     public sealed partial class MainForm : Form
     {
-        [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-        private static extern int SetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
-
-        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-        private static extern bool DestroyIcon(IntPtr icon);
-
-        [DllImport("user32.dll", EntryPoint = "WindowFromPoint")]
-        private static extern IntPtr WindowFromPoint(Point point);
-
         internal static Action<string> LogAction = new Action<string>(LambdaCache.Instance.ShowErrorBox);
 
         internal static readonly int[] ChoiceOrder = new int[5] { 2, 1, 4, 5, 3 };

@@ -119,15 +119,6 @@ public sealed partial class MainForm : Form
     private LabeledRow settingsRow14;
     private LabeledRow settingsRow15;
 
-    [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-    private static extern int SetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
-
-    [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-    private static extern bool DestroyIcon(nint icon);
-
-    [DllImport("user32.dll", EntryPoint = "WindowFromPoint")]
-    private static extern nint WindowFromPoint(Point point);
-
     /// <summary>Width-to-height ratio of the captured area; 9:16 as a fallback while it has no height.</summary>
     private float CaptureAspect()
     {
