@@ -599,8 +599,8 @@ namespace ScreenRecorder
                 Overlay.SetThickness(frameThicknessBox.Value);
                 dimOutsideToggle.SetChecked(recorderSettings.DimOutside);
                 dimOpacityControl.Value = Math.Clamp(recorderSettings.DimOpacityPercent, 0, 100);
-                dimOpacityRow.SetTrailingText($"{dimOpacityControl.Value}%");
-                dimOpacityControl.Enabled = dimOpacityRow.Enabled = recorderSettings.DimOutside;
+                settingsRow8.SetTrailingText($"{dimOpacityControl.Value}%");
+                dimOpacityControl.Enabled = settingsRow8.Enabled = recorderSettings.DimOutside;
                 Overlay.SetActive(recorderSettings.DimOutside);
                 Overlay.SetOpacity(recorderSettings.DimOpacityPercent);
                 excludeSwitch.SetChecked(recorderSettings.ExcludeFromCapture);

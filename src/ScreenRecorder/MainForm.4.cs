@@ -213,7 +213,7 @@ public sealed partial class MainForm : Form
 
 	private int ReadCrfSetting()
 	{
-		object value = FT.GetSelectedValue();
+		object value = crfSelector.GetSelectedValue();
 		// Falls back to 23 when nothing or a non-int is selected.
 		return (value is int crf) ? crf : 23;
 	}
@@ -478,7 +478,7 @@ public sealed partial class MainForm : Form
 		Controls.AddRange(new Control[6] { TitleBar, TabBar, leftPanel, centerHintRow, bottomRow, statusBar });
 		// The first tab is shown only after all the panels exist.
 		ShowTab(0);
-		base.Icon = this.CreateTrayIcon();
+		base.Icon = CreateTrayIcon();
 		ThemeManager.AddThemeChanged(ApplyTheme);
 		Application.AddMessageFilter(new MouseWheelFilter(this));
 	}

@@ -100,7 +100,7 @@ namespace ScreenRecorder
             cameraPanel.AddItem(modifierTipLabel, 6);
             cameraPanel.AddItem(titleLabel, 10);
             ColorModeControl framePanel = AddPanel(panel, "set.frame", 10f);
-            Fc = framePanel.AddItem(new LabeledRow("", invertWheelSwitch), 8);
+            settingsRow1 = framePanel.AddItem(new LabeledRow("", invertWheelSwitch), 8);
             zoneLabel = framePanel.AddItem(new LabeledRow("", null)
             {
                 PreferredHeight2 = 24f
@@ -109,28 +109,28 @@ namespace ScreenRecorder
             framePanel.AddItem(zoneLabelCaption, 4);
             framePanel.AddItem(zoneHint, 12);
             framePanel.AddItem(smoothingControl, 8);
-            Fd = framePanel.AddItem(new LabeledRow("", freezeHotkeyLabel), 12);
-            FE = framePanel.AddItem(new LabeledRow("", zoomKeyBox));
+            settingsRow2 = framePanel.AddItem(new LabeledRow("", freezeHotkeyLabel), 12);
+            settingsRow3 = framePanel.AddItem(new LabeledRow("", zoomKeyBox));
             framePanel.AddItem(cursorHint, 2);
             framePanel.AddItem(cameraBusyHint, 2);
-            Fk = framePanel.AddItem(new LabeledRow("", pauseHotkeyBox));
+            settingsRow4 = framePanel.AddItem(new LabeledRow("", pauseHotkeyBox));
             framePanel.AddItem(followCaption, 2);
             framePanel.AddItem(followHint, 2);
             invertWheelTip = framePanel.AddItem(new LabeledRow("", invertWheelFlag));
-            Fe = framePanel.AddItem(new LabeledRow("", zoomSpeedBox));
+            settingsRow5 = framePanel.AddItem(new LabeledRow("", zoomSpeedBox));
             maxZoomTip = framePanel.AddItem(new LabeledRow("", maxZoomBox));
             framePanel.AddItem(loggingCaption, 2);
             ColorModeControl lookPanel = AddPanel(panel, "set.look", 10f);
-            Fq = lookPanel.AddItem(new LabeledRow("", frameThicknessBox), 8);
-            FR = lookPanel.AddItem(new LabeledRow("", dimOutsideToggle));
-            Fr = lookPanel.AddItem(new LabeledRow("", null)
+            settingsRow6 = lookPanel.AddItem(new LabeledRow("", frameThicknessBox), 8);
+            settingsRow7 = lookPanel.AddItem(new LabeledRow("", dimOutsideToggle));
+            settingsRow8 = lookPanel.AddItem(new LabeledRow("", null)
             {
                 Compact = true
             }, 6);
             lookPanel.AddItem(dimOpacityControl, 4);
-            FS = lookPanel.AddItem(new LabeledRow("", excludeSwitch), 8);
+            settingsRow9 = lookPanel.AddItem(new LabeledRow("", excludeSwitch), 8);
             ColorModeControl videoPanel = AddPanel(panel, "set.video", 10f);
-            Ft = videoPanel.AddItem(new LabeledRow("", FT)
+            settingsRow10 = videoPanel.AddItem(new LabeledRow("", crfSelector)
             {
                 PreferredHeight2 = 34f
             }, 8);
@@ -139,17 +139,17 @@ namespace ScreenRecorder
                 PreferredHeight2 = 34f
             });
             ColorModeControl filesPanel = AddPanel(panel, "set.files", 10f);
-            Fv = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
-            FW = filesPanel.AddItem(new LabeledRow("", startHotkeyLabel));
-            Fw = filesPanel.AddItem(new LabeledRow("", pauseHotkeyLabel));
+            settingsRow11 = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
+            settingsRow12 = filesPanel.AddItem(new LabeledRow("", startHotkeyLabel));
+            settingsRow13 = filesPanel.AddItem(new LabeledRow("", pauseHotkeyLabel));
             ColorModeControl generalPanel = AddPanel(panel, "set.general", 10f);
             generalPanel.AddItem(templateHint, 8);
             generalPanel.AddItem(smoothingInput, 8);
-            Fy = generalPanel.AddItem(new LabeledRow("", fpsSwitchBox)
+            settingsRow14 = generalPanel.AddItem(new LabeledRow("", fpsSwitchBox)
             {
                 PreferredHeight2 = 34f
             }, 12);
-            FZ = generalPanel.AddItem(new LabeledRow("", loggingSwitchBox));
+            settingsRow15 = generalPanel.AddItem(new LabeledRow("", loggingSwitchBox));
             panel.AddItem(proLabel, 16);
             // Only these six sections are kept in settingsControls. The sound section is not
             // included.
@@ -223,7 +223,7 @@ namespace ScreenRecorder
             cameraBorderLabel.Text = App.Widgets.Translations.Translate("cam.border");
             cameraKeyFullLabel.Text = App.Widgets.Translations.Translate("cam.keyFull");
             cameraKeyShowLabel.Text = App.Widgets.Translations.Translate("cam.keyShow");
-            Fk.Text = App.Widgets.Translations.Translate("set.cameraKey");
+            settingsRow4.Text = App.Widgets.Translations.Translate("set.cameraKey");
             UpdateModifierTip();
             titleLabel.Text = App.Widgets.Translations.Translate("cam.reset");
             // The hotkey pickers are refreshed only after their item lists exist. Before that, the
@@ -245,32 +245,32 @@ namespace ScreenRecorder
             openLastButton.Text = App.Widgets.Translations.Translate("ui.playLast");
             openFolderButton.Text = App.Widgets.Translations.Translate("ui.recordings");
             finishButton.Text = App.Widgets.Translations.Translate("ui.stopSave");
-            Fc.Text = App.Widgets.Translations.Translate("set.follow");
+            settingsRow1.Text = App.Widgets.Translations.Translate("set.follow");
             zoneLabel.Text = App.Widgets.Translations.Translate("set.zone");
             zoneLabelCaption.Text = App.Widgets.Translations.Translate("set.zoneHint");
             zoneHint.Text = App.Widgets.Translations.Translate("set.smooth");
             // Five smoothing captions are produced, indexes 0 to 4. OnSmoothingIndexChanged casts
             // the selected index to FollowSmoothing, so this count must match that enum.
             smoothingControl.Items = Enumerable.Range(0, 5).Select(LambdaCache.Instance.GetSmartMessageText).ToArray();
-            Fd.Text = App.Widgets.Translations.Translate("set.freeze");
-            FE.Text = App.Widgets.Translations.Translate("set.zoomKey");
-            Fe.Text = App.Widgets.Translations.Translate("set.zoomStep");
+            settingsRow2.Text = App.Widgets.Translations.Translate("set.freeze");
+            settingsRow3.Text = App.Widgets.Translations.Translate("set.zoomKey");
+            settingsRow5.Text = App.Widgets.Translations.Translate("set.zoomStep");
             invertWheelTip.Text = App.Widgets.Translations.Translate("set.invertWheel");
             maxZoomTip.Text = App.Widgets.Translations.Translate("set.maxZoom");
             // The hint embeds the current maximum zoom. OnMaxZoomChanged rebuilds it with the same
             // key whenever the value changes.
             loggingCaption.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
-            Fq.Text = App.Widgets.Translations.Translate("set.thickness");
-            FR.Text = App.Widgets.Translations.Translate("set.dim");
-            Fr.Text = App.Widgets.Translations.Translate("set.dimStrength");
-            FS.Text = App.Widgets.Translations.Translate("set.exclude");
-            Ft.Text = App.Widgets.Translations.Translate("set.quality");
+            settingsRow6.Text = App.Widgets.Translations.Translate("set.thickness");
+            settingsRow7.Text = App.Widgets.Translations.Translate("set.dim");
+            settingsRow8.Text = App.Widgets.Translations.Translate("set.dimStrength");
+            settingsRow9.Text = App.Widgets.Translations.Translate("set.exclude");
+            settingsRow10.Text = App.Widgets.Translations.Translate("set.quality");
             encoderLabel.Text = App.Widgets.Translations.Translate("set.encoder");
             outputLabel.Text = App.Widgets.Translations.Translate("set.output");
-            Fv.Text = App.Widgets.Translations.Translate("set.fileName");
+            settingsRow11.Text = App.Widgets.Translations.Translate("set.fileName");
             fileTemplateBox.Value = App.Widgets.Translations.Translate("set.fileSuffix");
-            FW.Text = App.Widgets.Translations.Translate("set.startStop");
-            Fw.Text = App.Widgets.Translations.Translate("set.pause");
+            settingsRow12.Text = App.Widgets.Translations.Translate("set.startStop");
+            settingsRow13.Text = App.Widgets.Translations.Translate("set.pause");
             templateHint.Text = App.Widgets.Translations.Translate("set.theme");
             smoothingInput.Items = new string[3]
             {
@@ -278,8 +278,8 @@ namespace ScreenRecorder
                 App.Widgets.Translations.Translate("theme.light"),
                 App.Widgets.Translations.Translate("theme.system")
             };
-            Fy.Text = App.Widgets.Translations.Translate("set.language");
-            FZ.Text = App.Widgets.Translations.Translate("set.logging");
+            settingsRow14.Text = App.Widgets.Translations.Translate("set.language");
+            settingsRow15.Text = App.Widgets.Translations.Translate("set.logging");
             proLabel.Text = App.Widgets.Translations.Translate("set.reset");
             proFeatures.Subtitle = App.Widgets.Translations.Translate("about.tagline");
             // The version string comes from GetInformationalVersion, including its fallback when
@@ -663,7 +663,7 @@ namespace ScreenRecorder
             Logger.Info("Global hotkeys registered");
         }
 
-        private void OnAspectChoiceChanged(object sender, int index)
+        private void OnAspectIndexChanged(object sender, int index)
         {
             // The first four choices map straight to a fixed zoom level. Any later index opens a
             // menu of the preset names instead.
@@ -697,7 +697,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnCameraSettingChanged(object sender, EventArgs e)
+        private void OnCrfChanged(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -855,7 +855,7 @@ namespace ScreenRecorder
         {
             Overlay.SetActive(dimOutsideToggle.Checked);
             // The dim-strength row and slider are usable only while dimming is turned on.
-            dimOpacityControl.Enabled = (Fr.Enabled = dimOutsideToggle.Checked);
+            dimOpacityControl.Enabled = (settingsRow8.Enabled = dimOutsideToggle.Checked);
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -866,7 +866,7 @@ namespace ScreenRecorder
         {
             Overlay.SetOpacity(dimOpacityControl.Value);
             // The trailing text shows the raw value, for example "40%".
-            Fr.SetTrailingText($"{dimOpacityControl.Value}%");
+            settingsRow8.SetTrailingText($"{dimOpacityControl.Value}%");
             if (!IsLoading)
             {
                 SaveSettings2();

@@ -302,7 +302,7 @@ namespace ScreenRecorder {
 			ShowTab(az);
 		}
 
-		private async void ActivateLicence() {
+		private async void InitializeAsync() {
 			string? ba = global::ScreenRecorder.LicenseService.NormalizeKey(licenseButton.OE.nm.Text);
 			// A key that fails normalization is rejected locally, with no server call.
 			if (ba == null) {
@@ -316,7 +316,7 @@ namespace ScreenRecorder {
 			licenseButton.Oe.Enabled = false;
 			ServerResponse bb;
 			try {
-				bb = await FormSettings.AppInfo.a(ba);
+				bb = await AppInfo.a(ba);
 			}
 			finally {
 				licenseButton.Oe.Enabled = true;
@@ -330,7 +330,7 @@ namespace ScreenRecorder {
 				return;
 			}
 			// Reloads licence state after the server accepts, then clears the key text box.
-			licenseService = FormSettings.AppInfo.D();
+			licenseService = AppInfo.D();
 			licenseExpired = false;
 			licenseButton.OE.nm.Text = "";
 			Logger.Info("Pro activated on this computer");
@@ -339,14 +339,14 @@ namespace ScreenRecorder {
 			countdownPanel.Hide();
 		}
 
-		private async void DeactivateLicence() {
+		private async void FrameSource() {
 			if (ConfirmDialog(global::App.Widgets.Translations.Translate("lic.deactivateBody"), global::App.Widgets.Translations.Translate("lic.deactivateTitle")) != DialogResult.Yes)
 				return;
 			// renewButton stays disabled only for the length of the deactivation request.
 			renewButton.Enabled = false;
 			ServerResponse ba;
 			try {
-				ba = await FormSettings.AppInfo.e();
+				ba = await AppInfo.e();
 			}
 			finally {
 				renewButton.Enabled = true;
@@ -355,7 +355,7 @@ namespace ScreenRecorder {
 				ShowBanner(LicenseErrorText(ba.GetError()), true);
 				return;
 			}
-			licenseService = FormSettings.AppInfo.D();
+			licenseService = AppInfo.D();
 			licenseExpired = false;
 			Logger.Info("Pro deactivated on this computer");
 			// An empty banner clears any earlier licence message.
@@ -475,7 +475,7 @@ namespace ScreenRecorder {
 			}
 
 			internal string? GetPresetName(int aq) {
-				return FormSettings.AspectPresets.cn[aq].D();
+				return AspectPresets.cn[aq].D();
 			}
 
 			internal void OpenOutputFolder(object? s, EventArgs aq) {
@@ -496,7 +496,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void OnDiagnosticsClicked(object? s, EventArgs aq) {
-				FormSettings.AppInfo.f();
+				AppInfo.f();
 			}
 
 			internal bool IsValidFileNameChar(char aq) {
@@ -590,7 +590,7 @@ namespace ScreenRecorder {
 				be.Buttons.Add(bb);
 				// The Buy button is added only when AppInfo.A() is true. An unmatched result,
 				// including cancel, maps to Close.
-				if (FormSettings.AppInfo.A())
+				if (AppInfo.A())
 					be.Buttons.Add(bc);
 				be.Buttons.Add(bd);
 				TaskDialogButton bf = WindowDialogs.ShowTaskDialog(be);
@@ -767,7 +767,7 @@ namespace ScreenRecorder {
 			}
 
 			internal List<CameraSize>? GetModes() {
-				return FormSettings.CameraModes.A(source);
+				return CameraModes.A(source);
 			}
 		}
 

@@ -12,9 +12,9 @@ namespace ScreenRecorder {
 
 	public sealed partial class MainForm: Form {
 
-		private async void LoadCameraSizes() {
+		private async void ShowOverlayAsync() {
 			var context=new CameraSizeContext();
-			if(IsBusy() || ActiveCameraSession!=null) return;
+			if(IsBusy() || Controller!=null) return;
 			context.source=PreferredCamera;
 			if(context.source==null || hotkeyHandlers.ContainsKey(context.source.GetId())) return;
 			hotkeyHandlers[context.source.GetId()]=new List<CameraSize>();
@@ -55,21 +55,21 @@ namespace ScreenRecorder {
 
 		protected override async void OnFormClosing(FormClosingEventArgs e) {
 			// Closing is refused while recording or while a start, pause or stop is in progress,
-			// until closeAllowed is set.
-			if(!closeAllowed && (IsRecordingMode || finalizing)) {
+			// until stopRequested is set.
+			if(!stopRequested && (IsRecordingMode || finalizing)) {
 				e.Cancel=true;
 				base.OnFormClosing(e);
 				if(saving) {
 					// A second close request after the user already chose to wait is ignored
 					// silently.
-					if(closeAfterSave) return;
+					if(savePending) return;
 					if(InfoDialog(App.Widgets.Translations.Translate("save.closeBody"),App.Widgets.Translations.Translate("save.closeTitle"))==DialogResult.Yes) {
-						closeAfterSave=true;
+						savePending=true;
 						Logger.Info("Close requested while saving: the window closes after the save");
 						return;
 					}
 					Logger.Error("Closed while the video was still being saved; it may be incomplete",null);
-					closeAllowed=true;
+					stopRequested=true;
 					// Close is posted rather than called directly so it runs after this handler
 					// returns and the cancelled close is unwound.
 					BeginInvoke(new Action(Close));
@@ -78,10 +78,10 @@ namespace ScreenRecorder {
 				// A transition already in progress will finish on its own; stopping here would
 				// overlap it.
 				if(finalizing) return;
-				// Stops the recording first, then closes again with closeAllowed set so the
+				// Stops the recording first, then closes again with stopRequested set so the
 				// cleanup branch runs.
 				await AudioCapability();
-				closeAllowed=true;
+				stopRequested=true;
 				Close();
 				return;
 			}
@@ -108,7 +108,7 @@ namespace ScreenRecorder {
 			base.OnFormClosing(e);
 		}
 
-		private async void OnPauseClicked(object sender,EventArgs e) {
+		private async void OnSecondaryButtonClicked(object sender,EventArgs e) {
 			if(!IsRecordingMode || finalizing || frameRateMeter==null || OverlayEffect==null) return;
 			// Guards against re-entry: a second click during the awaits below returns early.
 			finalizing=true;
@@ -147,7 +147,7 @@ namespace ScreenRecorder {
 			}
 		}
 
-		private async void OnRecordButtonClicked(object sender,EventArgs e) {
+		private async void OnPrimaryButtonClicked(object sender,EventArgs e) {
 			var lookup=new DeviceLookupClosure();
 			lookup.owner=this;
 			if(finalizing) return;
@@ -274,7 +274,7 @@ namespace ScreenRecorder {
 					mouseHook?.Install();
 					limitTimer.Start();
 					freeLimitStopped=false;
-					freeLimitReached=AppInfo.IsFreeEdition();
+					freeLimitReached=AppInfo.IsUnlimited();
 					clickTimer.Start();
 					IsRecordingMode=true;
 					statusKey="ui.stRecording";
@@ -296,11 +296,11 @@ namespace ScreenRecorder {
 			}
 		}
 
-		private async void RequestStop() {
+		private async void OnTertiaryButtonClicked(object sender,EventArgs e) {
 			if(!finalizing) await AudioCapability();
 		}
 
-		private async void OnRenewClicked(object sender,EventArgs e) {
+		private async void HotkeyListener() {
 			string deviceId=AppInfo.GetDeviceId();
 			string licenseKey=SettingsReader.GetLicenseKey();
 			if(deviceId==null || licenseKey==null) {
@@ -310,7 +310,7 @@ namespace ScreenRecorder {
 			activateButton.Enabled=false;
 			ServerResponse response;
 			try {
-				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==Language.English?"en":"ru");
+				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==ScaleMode.English?"en":"ru");
 			} finally {
 				activateButton.Enabled=true;
 			}

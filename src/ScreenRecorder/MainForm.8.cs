@@ -14,26 +14,26 @@ public sealed partial class MainForm : Form
     {
         internal enum FreeLimitChoice { OpenVideo, BuyPro, Close }
         /// <summary>
-        /// Opens the preferred camera off the UI thread. The cameraOpening flag makes a second call
+        /// Opens the preferred camera off the UI thread. The previewPending flag makes a second call
         /// return early while an open is still running.
         /// </summary>
-        async void StartCameraAsync()
+        async void PickCameraAsync()
         {
             var open = new CameraOpenState { owner = this };
-            if (Controller != null || cameraOpening) return;
+            if (Controller != null || previewPending) return;
             var w = PreferredCamera; if (w == null) { UpdateCameraControls(); return; }
-            cameraOpening = true;
+            previewPending = true;
             open.openClock = Stopwatch.StartNew();
             this.Recorder.ShowPlaceholder(false, false);
             var prev = cursorSlider.GetSelectedItem() as CameraSize?;
             // The default request height is half the capture height, capped at 1080. For example,
             // a capture 1440 high asks for 720.
-            open.camera = CameraFactory?.Invoke(w) ?? new CameraDevice(w, prev, Math.Min(1080, (int)Math.Ceiling(ComputeCaptureHeight() * 0.5f)));
+            open.camera = DeviceOpenerOverride?.Invoke(w) ?? new CameraDevice(w, prev, Math.Min(1080, (int)Math.Ceiling(ComputeCaptureHeight() * 0.5f)));
             try { await Task.Run(open.camera.Open); }
             catch (Exception e)
             {
                 var match = new ResolutionMatchClosure();
-                cameraOpening = false; open.camera.Dispose();
+                previewPending = false; open.camera.Dispose();
                 match.target = e as TargetResolution;
                 // A TargetResolution failure removes that size from the camera's saved mode list
                 // and resets the selection to the first entry, so the same mode is not tried
@@ -42,13 +42,13 @@ public sealed partial class MainForm : Form
                 var s = e is TargetResolution ja ? string.Format(Translations.Translate("cam.modeUnsupported"), ja.GetSize()) : Translations.Translate(MediaFoundationCamera.DescribeCameraError(e));
                 Logger.Error($"Camera could not start: {w.GetName()}: {s}", e);
                 this.Recorder.ShowPlaceholder(true, false); audioSectionTag.SetOn(false); SaveSettings2();
-                if (overlayVisible) cameraStartWarning = string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s); else LogAction(string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s));
+                if (cameraRequested) cameraStartWarning = string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s); else LogAction(string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s));
                 return;
             }
-            cameraOpening = false; open.openMs = open.openClock.ElapsedMilliseconds;
+            previewPending = false; open.openMs = open.openClock.ElapsedMilliseconds;
             // The overlay may have been turned off or the form closed during the await. In that
             // case the camera that just opened is released instead of being kept.
-            if (!audioSectionTag.IsOn || IsDisposed || !overlayVisible) { open.camera.Dispose(); this.Recorder.ShowPlaceholder(true, false); return; }
+            if (!audioSectionTag.IsOn || IsDisposed || !cameraRequested) { open.camera.Dispose(); this.Recorder.ShowPlaceholder(true, false); return; }
             // Fills the mode list from the device only when none has been saved yet.
             if (!(hotkeyHandlers.TryGetValue(w.GetId(), out var ck) && ck.Count > 0)) { hotkeyHandlers[w.GetId()] = open.camera.GetModes().ToList(); RefreshCameraCandidates(); }
             open.camera.SetStatusHandler(open.ReportStatus); Controller = open.camera; open.openStarted = 0; open.camera.SetFrameHandler(open.OpenCameraOnce); if (open.camera.LastFrame != null) open.OpenCameraOnce();
@@ -58,7 +58,7 @@ public sealed partial class MainForm : Form
         /// Stops capture and saves. The finally block always resets the recording state and reports
         /// the result, even if stopping throws.
         /// </summary>
-        async Task StopRecordingAsync()
+        async Task AudioCapability()
         {
             finalizing = true;
             statusKey = "ui.stFinalizing";
@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
             catch (Exception e) { Logger.Error("Recording stop failed", e); stopFailure = e; }
             finally
             {
-                if (overlayVisible) CancelCameraPick(); IsRecordingMode = false; finalizing = false; isIdle = false; SetRecordingActive(false); Overlay.Redraw();
+                if (cameraRequested) CancelCameraPick(); IsRecordingMode = false; finalizing = false; isIdle = false; SetRecordingActive(false); Overlay.Redraw();
                 lastSavedPath = OverlayEffect?.GetOutputPath(); bool saved = !string.IsNullOrEmpty(lastSavedPath) && File.Exists(lastSavedPath); statusKey = !string.IsNullOrEmpty(OverlayEffect?.GetErrorMessage()) ? "ui.stError" : saved ? "ui.stSaved" : "ui.stReady"; ApplyRecordingLayout(); RefreshRecordingState();
                 // A save counts as successful only if the file exists, the stop did not throw and
                 // the recorder reported no error.
@@ -101,7 +101,7 @@ public sealed partial class MainForm : Form
                 Logger.Info("Recording stop completed");
                 // A close that was requested during saving goes ahead now, and no outcome is
                 // shown.
-                if (closePending) { closeConfirmed = true; BeginInvoke(Close); }
+                if (savePending) { stopRequested = true; BeginInvoke(Close); }
                 else
                 {
                     var apply = new ApplyPathClosure { owner = this };
