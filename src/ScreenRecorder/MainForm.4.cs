@@ -467,7 +467,7 @@ public sealed partial class MainForm : Form
 		DoubleBuffered = true;
 		KeyPreview = true;
 		// The base DPI is set before any layout is built, so the panels below size against it.
-		Dpi.BaseDpi = base.DeviceDpi;
+		Dpi.BaseDpi = 96;
 		TitleBar.AddMinimizeClicked(OnMinimizeClicked);
 		TitleBar.AddCloseClicked(OnExitClicked);
 		TabBar.AddItemClicked(ApplyCameraIndex);

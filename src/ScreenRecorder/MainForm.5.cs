@@ -347,7 +347,7 @@ namespace ScreenRecorder
             // The working-area height is converted to logical units so that the 480 to 778 clamp
             // and the 24-unit margin hold at any DPI. The width is always 440 logical units.
             Rectangle workingArea = Screen.FromControl(this).WorkingArea;
-            int availableHeight = (int)((float)workingArea.Height / Dpi.Scale()) - 24;
+            int availableHeight = (int)((float)workingArea.Height / Dpi.Scale) - 24;
             // Worked example: a 1040 px working area at scale 1.25 gives 832 - 24 = 808, which is
             // clamped to 778. A 500 px area at scale 1.0 gives 476, which is raised to the 480
             // floor even though that is taller than the screen.
@@ -401,7 +401,7 @@ namespace ScreenRecorder
             base.OnHandleCreated(e);
             // BaseDpi must be set before ApplyBounds, because the pixel scaling in ApplyBounds
             // reads it.
-            Dpi.BaseDpi = base.DeviceDpi;
+            Dpi.BaseDpi = 96;
             ApplyBounds();
             int cornerPreference = 2;
             // This is the DWM window-corner-preference attribute with value 2, which asks for
@@ -423,22 +423,6 @@ namespace ScreenRecorder
                 WindowDialogs.MainForm = null;
             }
             base.OnHandleDestroyed(e);
-        }
-
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
-        {
-            base.OnDpiChanged(e);
-            // The new DPI is stored before the suggested rectangle is applied and the layout is
-            // redone, so all scaled sizes use the new factor.
-            Dpi.BaseDpi = e.DeviceDpiNew;
-            ApplyBounds(e.SuggestedRectangle);
-            PerformLayout();
-            ScrollablePanel[] panels = GetPanels();
-            foreach (ScrollablePanel panel in panels)
-            {
-                panel.PerformLayout();
-            }
-            Invalidate(invalidateChildren: true);
         }
 
         protected override CreateParams CreateParams
