@@ -251,7 +251,7 @@ namespace ScreenRecorder
             if (problems.Count == 0)
                 return;
             foreach (SoundStartProblem problem in problems)
-                Logger.Info($"Recording started without the {(problem.GetMicrophoneActive() ? "microphone" : "system sound")}{(problem.GetDevice().Length > 0 ? " «" + problem.GetDevice() + "»" : "")}: {problem.GetProblem()} (0x{problem.GetCode():X8})");
+                Logger.Info($"Recording started without the {(problem.Microphone ? "microphone" : "system sound")}{(problem.Device.Length > 0 ? " «" + problem.Device + "»" : "")}: {problem.Problem} (0x{problem.Code:X8})");
             AppendNotice(string.Join("   •   ", problems.Select(LambdaCache.Instance.FormatSummary)));
         }
 

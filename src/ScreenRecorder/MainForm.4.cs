@@ -300,7 +300,7 @@ public sealed partial class MainForm : Form
 		return -1;
 	}
 
-	private CropSettings CurrentAspect => V.cn[this.aspectIndex];
+	private CropSettings CurrentAspect => AspectPresets.cn[this.aspectIndex];
 
 	private QualityOption? CurrentQuality => aspectSource.GetSelectedValue() as QualityOption;
 
@@ -468,9 +468,9 @@ public sealed partial class MainForm : Form
 		KeyPreview = true;
 		// The base DPI is set before any layout is built, so the panels below size against it.
 		Dpi.BaseDpi = 96;
-		TitleBar.AddMinimizeClicked(OnMinimizeClicked);
-		TitleBar.AddCloseClicked(OnExitClicked);
-		TabBar.AddItemClicked(ApplyCameraIndex);
+		TitleBar.MinimizeClicked += OnMinimizeClicked;
+		TitleBar.CloseClicked += OnExitClicked;
+		TabBar.ItemClicked += ApplyCameraIndex;
 		// Each builder fills the viewport of the panel that is added to Controls below.
 		BuildLayout(leftPanel.Viewport);
 		BuildSettingsPanels(centerHintRow.Viewport);

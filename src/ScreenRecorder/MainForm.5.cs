@@ -575,7 +575,7 @@ namespace ScreenRecorder
         {
             // The mirror setting reaches the recorder even during loading. Only the save is
             // skipped.
-            Recorder.Mirror(followSwitch.Checked);
+            Recorder.Mirror = followSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -585,7 +585,7 @@ namespace ScreenRecorder
 
         private void OnMicSettingChanged(object sender, EventArgs e)
         {
-            Recorder.Border(dimSwitch.Checked);
+            Recorder.Border = dimSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -642,7 +642,7 @@ namespace ScreenRecorder
             // Any previous registrar gets A() before it is replaced, and the new one is bound to
             // this window's handle.
             HotkeyRegistrar?.A();
-            HotkeyRegistrar = new GlobalHotkeys(base.Handle);
+            HotkeyRegistrar = new HotkeyBinder(base.Handle);
             HotkeyRegistrar.A(recorderSettings, followSettings.FreezeHotkeyVk);
             Logger.Info("Global hotkeys registered");
         }

@@ -510,7 +510,7 @@ namespace ScreenRecorder {
 			}
 
 			internal string? FormatSummary(SoundStartProblem aq) {
-				return global::App.Widgets.AudioDeviceErrors.GetBadge(aq.GetMicrophoneActive(), aq.GetProblem(), aq.GetCode());
+				return global::App.Widgets.AudioDeviceErrors.GetBadge(aq.Microphone, aq.Problem, aq.Code);
 			}
 
 			internal DateTime GetLastWriteUtc(FileInfo aq) {

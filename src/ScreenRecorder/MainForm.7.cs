@@ -42,7 +42,7 @@ namespace ScreenRecorder {
 			await Task.Delay(TimeSpan.FromSeconds(0.35));
 			// Re-checked because another session may have taken over during the delay.
 			if(Controller==session) HideOverlay();
-			audioSectionTag.SetActive(false);
+			audioSectionTag.SetChecked(false);
 			RefreshCameraList();
 			if(IsBusy()) {
 				// While busy, the notice is deferred and carries the recorded seconds; otherwise
@@ -174,13 +174,13 @@ namespace ScreenRecorder {
 			lookup.bitRate=ReadCrfSetting();
 			lookup.deviceName=ReadMicrophoneName();
 			CropSettings aspect=CurrentAspect;
-			if(aspect!=null && !aspect.IsFree()) ZoomSettingsStore.SetAspect(aspect.GetWidth(),aspect.GetHeight());
+			if(aspect!=null && !aspect.IsFree()) ZoomSettingsStore.SetAspectRatio(aspect.GetWidth(),aspect.GetHeight());
 			lock(zoomLock) {
 				zoomActive=false;
 			}
-			if(!IsFollowOff()) ZoomSettingsStore.CenterOn(CursorPosition());
+			if(!IsFollowOff()) ZoomSettingsStore.MoveCenterTo(CursorPosition());
 			OnFrameAvailable();
-			Rectangle region=ZoomSettingsStore.GetRegion();
+			Rectangle region=ZoomSettingsStore.GetBounds();
 			// Only warns when devices were enumerated; an empty list cannot tell whether the mic
 			// is really missing.
 			if(lookup.deviceName!=null && microphoneDevices.Count>0 && !microphoneDevices.Any(lookup.MatchesDeviceName)) {
@@ -261,17 +261,17 @@ namespace ScreenRecorder {
 						throw new InvalidOperationException("FFmpeg process exited immediately:\n"+error);
 					}
 					Logger.Info($"Recorder ready: running={OverlayEffect?.IsEncoderRunning()}, frames={OverlayEffect?.GetFramesWritten()}");
-					Overlay.SetExcluded(excludeSwitch.Checked);
+					Overlay.SetExcludeFromCapture(excludeSwitch.Checked);
 					Overlay.SetThickness(frameThicknessBox.Value);
-					Overlay.Show();
+					Overlay.ShowOverlay();
 					Overlay.SetRegion(region);
-					ZoomSettingsStore.StartFollowing();
+					ZoomSettingsStore.ResetState();
 					lock(syncRoot) {
 						accumulatedWheelDelta=0;
 					}
 					frameClock.Restart();
 					uiRefreshTimer.Start();
-					mouseHook?.Install();
+					mouseHook?.Start();
 					limitTimer.Start();
 					freeLimitStopped=false;
 					freeLimitReached=AppInfo.IsUnlimited();

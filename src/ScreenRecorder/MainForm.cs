@@ -281,12 +281,12 @@ public sealed partial class MainForm : Form
     {
         if (!audioSectionTag.Checked)
             return;
-        Recorder.SetFull(!Recorder.IsFullShown(), true);
+        Recorder.SetFull(!Recorder.IsFullShown, true);
         // Toggling fill also makes sure the camera is visible. Otherwise filling a hidden camera
         // would show nothing.
-        if (!Recorder.IsZoomed())
+        if (!Recorder.IsZoomed)
             Recorder.SetZoomed(true, true);
-        Logger.Info("Camera " + (Recorder.IsFullShown() ? "fills the frame" : "back in its window"));
+        Logger.Info("Camera " + (Recorder.IsFullShown ? "fills the frame" : "back in its window"));
         RefreshOverlayLayout();
     }
 
@@ -294,8 +294,8 @@ public sealed partial class MainForm : Form
     {
         if (!audioSectionTag.Checked)
             return;
-        Recorder.SetZoomed(!Recorder.IsZoomed(), true);
-        Logger.Info("Camera " + (Recorder.IsZoomed() ? "shown" : "hidden"));
+        Recorder.SetZoomed(!Recorder.IsZoomed, true);
+        Logger.Info("Camera " + (Recorder.IsZoomed ? "shown" : "hidden"));
         RefreshOverlayLayout();
     }
 
@@ -362,7 +362,7 @@ public sealed partial class MainForm : Form
             altLatched = false;
         // The overlay is excluded from capture only while it is on screen, not filling the frame,
         // and the camera modifier is held.
-        bool exclude = overlay.Visible && !Recorder.IsFullShown() && IsCameraModifierHeld();
+        bool exclude = overlay.Visible && !Recorder.IsFullShown && IsCameraModifierHeld();
         if (overlay.ApplyCaptureExclusion(exclude))
             RefreshOverlayLayout();
     }
@@ -528,11 +528,11 @@ public sealed partial class MainForm : Form
         overlay.UpdateLayout(OverlayOffset.IsEmpty
             ? bounds
             : new Rectangle(bounds.X + OverlayOffset.X, bounds.Y + OverlayOffset.Y, bounds.Width, bounds.Height));
-        RectangleF captureRect = Recorder.IsFullShown() ? RectangleF.Empty : overlay.GetOverlayBounds();
+        RectangleF captureRect = Recorder.IsFullShown ? RectangleF.Empty : overlay.GetOverlayBounds();
         lastCaptureRect = captureRect;
         // The timer runs at about 66 fps while the overlay animates and about 30 fps otherwise.
-        overlayTimer.Interval = Recorder.IsAnimating() ? 15 : 33;
-        if (Controller != null || Recorder.IsAnimating())
+        overlayTimer.Interval = Recorder.IsAnimating ? 15 : 33;
+        if (Controller != null || Recorder.IsAnimating)
         {
             overlayTimer.Start();
             return;

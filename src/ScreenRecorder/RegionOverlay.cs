@@ -138,7 +138,7 @@ namespace ScreenRecorder
             return region;
         }
 
-        private void SetRegion(Rectangle value)
+        public void SetRegion(Rectangle value)
         {
             region = value;
         }
@@ -292,6 +292,8 @@ namespace ScreenRecorder
             bottomRightCorner.Hide();
             UpdateDimmerVisibility(shown: false);
         }
+
+        public void Redraw() => LayoutPanels(region);
 
         public void UpdateRegion(Rectangle value)
         {

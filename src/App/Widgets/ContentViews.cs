@@ -408,6 +408,7 @@ internal sealed class LabeledRow : ThemedControl {
 /// <summary>Slider from 0 to 200 percent with the current percentage shown on the right.</summary>
 internal sealed class PercentageRow : ThemedControl {
     public readonly Slider PercentControl = new() { Maximum = 200, Step = 5, ResetValue = 100 };
+    public Slider Slider => PercentControl;
 
     public PercentageRow() {
         Controls.Add(PercentControl);
@@ -573,6 +574,8 @@ internal sealed class KeyValueLabel : ThemedControl {
 /// <summary>Borderless text box inside a rounded frame whose border turns to the accent while the box has focus.</summary>
 internal sealed class TextInputRow : ThemedControl {
     public readonly TextBox InputBox;
+    public TextBox Input => InputBox;
+    public TextBox nm => InputBox;
     public float PreferredRowHeight = 40f;
 
     public TextInputRow(string placeholder = "", TextBox? box = null) {
