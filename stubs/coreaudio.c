@@ -1,7 +1,8 @@
 /*
- * Stand-in for Windows Core Audio (the MMDevice API and the WASAPI audio client) and the two ole32
- * entry points that reach it: CoCreateInstance and PropVariantClear. Built as libole32.so, which Mono
- * loads for DllImport("ole32.dll") when the library's folder is on LD_LIBRARY_PATH.
+ * Stand-in for Windows Core Audio (the MMDevice API and the WASAPI audio client) and the ole32 entry
+ * point that reaches it, CoCreateInstance (which Mono's mscorlib calls to create a [ComImport] class).
+ * Built as libole32.so; Mono loads it for DllImport("ole32.dll") when its folder is on LD_LIBRARY_PATH
+ * (mscorlib's imports are looked for beside mscorlib and on the library path, not beside the program).
  *
  * CoCreateInstance answers only the MMDeviceEnumerator class with a C object implementing
  * IMMDeviceEnumerator. It knows two active endpoints:
@@ -820,12 +821,4 @@ HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const
     HRESULT hr = enumerator_qi(enumerator, iid, out);
     object_release(enumerator);
     return hr;
-}
-
-HRESULT PropVariantClear(PROPVARIANT *value)
-{
-    if (!value) return S_OK;
-    if (value->vt == VT_LPWSTR) free(value->value);
-    memset(value, 0, sizeof *value);
-    return S_OK;
 }
