@@ -41,7 +41,8 @@ namespace ScreenRecorder
 
 		public static string GetApiBaseUrl()
 		{
-			return ApiBaseUrl;
+			// FENTERIA_ACTIVATION_URL points the calls at another server (the stand-in in stubs/).
+			return Environment.GetEnvironmentVariable("FENTERIA_ACTIVATION_URL") ?? ApiBaseUrl;
 		}
 
 		public static byte[] GetPublicKey()
