@@ -433,11 +433,12 @@ BOOL RegisterHotKey(void *hwnd, int id, unsigned mods, unsigned vk)
 	if (!display() || ks == NoSymbol) return 0;
 	pthread_mutex_lock(&hk_lock);
 	if (!hk_dpy && (hk_dpy = XOpenDisplay(NULL))) pthread_create(&t, NULL, hotkey_thread, NULL);
-	for (int i = 0; i < nhotkeys; i++)
-		if (hotkeys[i].hwnd == (Window)hwnd && hotkeys[i].id == id) { pthread_mutex_unlock(&hk_lock); return 0; }
 	if (!hk_dpy || nhotkeys == 64 || !(code = XKeysymToKeycode(hk_dpy, ks))) { pthread_mutex_unlock(&hk_lock); return 0; }
-	/* A key another client has grabbed fails with BadAccess, as RegisterHotKey fails for a taken key. */
+	/* A key that is taken fails: by this process, or by another client (BadAccess). */
 	grab_failed = 0;
+	for (int i = 0; i < nhotkeys; i++)
+		if (hotkeys[i].code == code && hotkeys[i].mask == mod_mask(mods)) grab_failed = 1;
+	if (grab_failed) { pthread_mutex_unlock(&hk_lock); return 0; }
 	prev_handler = XSetErrorHandler(grab_error);
 	for (int i = 0; i < 4; i++)
 		XGrabKey(hk_dpy, code, mod_mask(mods) | lock_masks[i], DefaultRootWindow(hk_dpy), False, GrabModeAsync, GrabModeAsync);
@@ -467,9 +468,8 @@ BOOL UnregisterHotKey(void *hwnd, int id)
 			for (int k = 0; k < 4; k++)
 				XUngrabKey(hk_dpy, hotkeys[i].code, hotkeys[i].mask | lock_masks[k], DefaultRootWindow(hk_dpy));
 			XFlush(hk_dpy);
-			hotkeys[i] = hotkeys[--nhotkeys];
+			hotkeys[i--] = hotkeys[--nhotkeys];
 			found = 1;
-			break;
 		}
 	pthread_mutex_unlock(&hk_lock);
 	return found;
