@@ -264,7 +264,7 @@ namespace ScreenRecorder {
 					Overlay.SetExcludeFromCapture(excludeSwitch.Checked);
 					Overlay.SetThickness(frameThicknessBox.Value);
 					Overlay.ShowOverlay();
-					Overlay.SetRegion(region);
+					Overlay.UpdateRegion(region);
 					ZoomSettingsStore.ResetState();
 					lock(syncRoot) {
 						accumulatedWheelDelta=0;

@@ -138,7 +138,7 @@ namespace ScreenRecorder
             return region;
         }
 
-        public void SetRegion(Rectangle value)
+        private void SetRegion(Rectangle value)
         {
             region = value;
         }
