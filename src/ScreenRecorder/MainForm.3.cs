@@ -327,7 +327,7 @@ namespace ScreenRecorder
             return message;
         }
 
-        internal static string DiskFullMessage(DiskShortage shortage)
+        internal static string DiskFullMessage(DiskSpaceReport shortage)
         {
             return string.Format(Localization.Translate("disk.full"), shortage.GetDrive(), FormatByteSize(shortage.GetFreeBytes()), FormatByteSize(shortage.GetRequiredBytes()));
         }

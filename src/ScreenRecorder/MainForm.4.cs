@@ -142,14 +142,14 @@ public sealed partial class MainForm : Form
 	internal static string BuildStopFailedMessage(ScreenRecorder2 recorder, Exception error)
 	{
 		string format = Localization.Translate("msg.stopFailed");
-		Q disk = recorder.GetDiskSpaceReport();
+		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
 		// When a disk-space report exists, it replaces the exception text as the reason.
 		return string.Format(format, ((disk != null) ? (DiskFullMessage(disk) + "\n" + string.Format(Localization.Translate("disk.freeUp"), disk.a())) : TrimToLimit(error.Message)), recorder.GetSegmentDirectory());
 	}
 
 	internal static string BuildSavedMessage(ScreenRecorder2 recorder)
 	{
-		Q disk = recorder.GetDiskSpaceReport();
+		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
 		string reason = ((disk != null) ? DiskFullMessage(disk) : TrimToLimit(recorder.GetErrorMessage() ?? ""));
 		string message = ((recorder.PieceOutputPaths.Count <= 1) ? (recorder.IsVideoOnly() ? string.Format(Localization.Translate("msg.savedNoSound"), reason, recorder.GetOutputPath()) : string.Format(Localization.Translate("msg.recoveredBody"), reason, recorder.GetOutputPath())) : string.Format(Localization.Translate("msg.savedPieces"), reason, recorder.PieceOutputPaths.Count, string.Join("\n", recorder.PieceOutputPaths)));
 		if (recorder.IsVideoOnly())
@@ -162,7 +162,7 @@ public sealed partial class MainForm : Form
 		}
 		// The disk report is fetched again here, so the free-up hint is added whenever a report is
 		// present at this point.
-		Q diskAfter = recorder.GetDiskSpaceReport();
+		DiskSpaceReport diskAfter = recorder.GetDiskSpaceReport();
 		if (diskAfter != null)
 		{
 			message = message + "\n\n" + string.Format(Localization.Translate("disk.freeUp"), diskAfter.a());

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using App.Widgets;
 using Fenteria;
+using Timer = System.Threading.Timer;
 
 namespace ScreenRecorder;
 
