@@ -462,7 +462,18 @@ public sealed class ScreenRecorder2 : IDisposable
         encoderProcess.OutputDataReceived += delegate { };
         encoderProcess.Exited += delegate(object? sender, EventArgs _)
         {
-            var exitCode = ((Process)sender!).ExitCode;
+            int exitCode;
+            // Mono raises Exited on the thread pool, which can be after the stop has disposed the
+            // process; the stop has waited for the exit then.
+            try
+            {
+                exitCode = ((Process)sender!).ExitCode;
+            }
+            catch (InvalidOperationException)
+            {
+                return;
+            }
+
             Logger.Info($"ffmpeg exited with code {exitCode}, frames written: {framesWritten}");
             if (exitCode != 0)
             {
