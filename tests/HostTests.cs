@@ -55,7 +55,6 @@ public class HostTests
     private static unsafe uint Pixel(nint bits, int width, int x, int y) => ((uint*)bits)[y * width + x] & 0xFFFFFF;
 
     // GdiCapture and ScreenCapture join the build with GpuScreenCapture (issue 5); drop this #if then.
-#if CAPTURE_IN_BUILD
     [Fact]
     public void ScreenCaptureRecordsTheWindowUnderTheRegionWithTheCursorAtThePointer()
     {
@@ -124,7 +123,6 @@ public class HostTests
             Close(form);
         }
     }
-#endif
 
     [Fact]
     public void RegisteredHotkeyReachesTheWindowProcedure()
