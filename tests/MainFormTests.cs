@@ -11,7 +11,7 @@ namespace Fenteria.Tests;
 /// <summary>The main window's jobs, with the form created and run as Startup does it.</summary>
 public class MainFormTests
 {
-    private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
+    internal const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
 
     /// <summary>
     /// Mono posts every await continuation to the thread of the first control the process made; each test's window
@@ -28,7 +28,7 @@ public class MainFormTests
         public override void Send(SendOrPostCallback d, object state) => pump.Invoke(d, new[] { state });
     }
 
-    private static MainForm Open()
+    internal static MainForm Open()
     {
         MainForm form = null;
         var shown = new ManualResetEventSlim();
@@ -47,17 +47,17 @@ public class MainFormTests
         return form;
     }
 
-    private static void Close(MainForm form) => form.Invoke(new Action(form.Close));
+    internal static void Close(MainForm form) => form.Invoke(new Action(form.Close));
 
-    private static T Get<T>(MainForm form, string field) => (T)form.Invoke(new Func<object>(() => typeof(MainForm).GetField(field, Members).GetValue(form)));
+    internal static T Get<T>(MainForm form, string field) => (T)form.Invoke(new Func<object>(() => typeof(MainForm).GetField(field, Members).GetValue(form)));
 
-    private static object Call(MainForm form, string method, params object[] args) => form.Invoke(new Func<object>(() => typeof(MainForm).GetMethod(method, Members).Invoke(form, args)));
+    internal static object Call(MainForm form, string method, params object[] args) => form.Invoke(new Func<object>(() => typeof(MainForm).GetMethod(method, Members).Invoke(form, args)));
 
     /// <summary>Raises a control's Click as a mouse click does.</summary>
-    private static void Click(MainForm form, string control) => form.Invoke(new Action(() =>
+    internal static void Click(MainForm form, string control) => form.Invoke(new Action(() =>
         typeof(Control).GetMethod("OnClick", Members).Invoke(typeof(MainForm).GetField(control, Members).GetValue(form), new object[] { EventArgs.Empty })));
 
-    private static void Until(Func<bool> condition, int seconds = 30)
+    internal static void Until(Func<bool> condition, int seconds = 30)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())
@@ -67,9 +67,9 @@ public class MainFormTests
         }
     }
 
-    private static void Xdotool(string args) => Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }).WaitForExit();
+    internal static void Xdotool(string args) => Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }).WaitForExit();
 
-    private static double Probe(string mp4)
+    internal static double Probe(string mp4)
     {
         var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{mp4}\"") { UseShellExecute = false, RedirectStandardOutput = true });
         string output = probe.StandardOutput.ReadToEnd();
