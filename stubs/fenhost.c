@@ -345,33 +345,44 @@ BOOL SetLayeredWindowAttributes(void *hwnd, uint32_t key, uint8_t alpha, uint32_
 /* X has no capture exclusion; the frame windows lie outside the captured area anyway. */
 BOOL SetWindowDisplayAffinity(void *hwnd, uint32_t affinity) { return 1; }
 
-/* Without a compositor the per-pixel alpha cannot be shown: the fully transparent pixels of the source
- * bitmap (the dimmer's hole) are cut out of the window instead, so the screen shows through there. */
+/* Without a compositor the per-pixel alpha cannot be blended: the window shows black (a child window the X server
+ * fills, which Mono does not paint over) through a shape of lines, an ordered dither over 16 rows that keeps a pixel of
+ * alpha a on a share a/255 of the rows: 50 % dim blackens every second line, and the hole (alpha 0) shows the screen.
+ * Whole lines keep the shape to a few rectangles, so the windows below get few Expose events. */
 BOOL UpdateLayeredWindow(void *hwnd, void *hdst, POINT *pdst, void *psize, void *hsrc, POINT *psrc,
                          uint32_t key, void *blend, uint32_t flags)
 {
+	static const int order[16] = {0, 8, 4, 12, 2, 10, 6, 14, 1, 9, 5, 13, 3, 11, 7, 15};
+	static struct { Window w, black; } blacks[8];
 	Bitmap *b = hsrc ? ((DC *)hsrc)->sel : 0;
-	int hx0 = INT32_MAX, hy0 = INT32_MAX, hx1 = -1, hy1 = -1, n = 0;
-	XRectangle r[4];
+	Window w = (Window)hwnd, rt, parent, *kids;
+	unsigned nk;
+	int stride, k = 0;
 	if (!b || !display()) return 0;
+	stride = (b->w + 7) / 8;
+	char *mask = calloc((size_t)stride * b->h, 1);
 	for (int j = 0; j < b->h; j++)
 		for (int i = 0; i < b->w; i++)
-			if (!(b->bits[(size_t)j * b->w + i] >> 24)) {
-				if (i < hx0) hx0 = i;
-				if (i > hx1) hx1 = i;
-				if (j < hy0) hy0 = j;
-				if (j > hy1) hy1 = j;
-			}
-	if (hx1 < 0) {
-		r[n++] = (XRectangle){0, 0, b->w, b->h};
-	} else {
-		if (hy0 > 0) r[n++] = (XRectangle){0, 0, b->w, hy0};
-		if (hy1 + 1 < b->h) r[n++] = (XRectangle){0, hy1 + 1, b->w, b->h - hy1 - 1};
-		if (hx0 > 0) r[n++] = (XRectangle){0, hy0, hx0, hy1 + 1 - hy0};
-		if (hx1 + 1 < b->w) r[n++] = (XRectangle){hx1 + 1, hy0, b->w - hx1 - 1, hy1 + 1 - hy0};
+			if ((b->bits[(size_t)j * b->w + i] >> 24) * 32 > (2u * order[j & 15] + 1) * 255)
+				mask[(size_t)j * stride + i / 8] |= 1 << (i % 8);
+	Pixmap pm = XCreateBitmapFromData(dpy, w, mask, b->w, b->h);
+	free(mask);
+	while (k < 7 && blacks[k].w && blacks[k].w != w) k++;
+	if (blacks[k].w != w) {
+		blacks[k].w = w;
+		blacks[k].black = XCreateSimpleWindow(dpy, w, 0, 0, b->w, b->h, 0, 0, BlackPixel(dpy, DefaultScreen(dpy)));
+		XShapeCombineRectangles(dpy, blacks[k].black, ShapeInput, 0, 0, NULL, 0, ShapeSet, Unsorted);
+		XMapWindow(dpy, blacks[k].black);
 	}
-	set_shape((Window)hwnd, ShapeBounding, r, n);
-	if (!(*style_slot((Window)hwnd) & WS_EX_TRANSPARENT)) set_shape((Window)hwnd, ShapeInput, r, n);
+	/* The same shape on the window and on its parent, which is Mono's outer window of a form. */
+	XShapeCombineMask(dpy, w, ShapeBounding, 0, 0, pm, ShapeSet);
+	if (!(*style_slot(w) & WS_EX_TRANSPARENT)) XShapeCombineMask(dpy, w, ShapeInput, 0, 0, pm, ShapeSet);
+	if (XQueryTree(dpy, w, &rt, &parent, &kids, &nk)) {
+		if (kids) XFree(kids);
+		if (parent != rt) XShapeCombineMask(dpy, parent, ShapeBounding, 0, 0, pm, ShapeSet);
+	}
+	XFreePixmap(dpy, pm);
+	XFlush(dpy);
 	return 1;
 }
 
