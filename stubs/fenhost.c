@@ -8,7 +8,6 @@
 #include <X11/keysym.h>
 #include <X11/extensions/shape.h>
 #include <X11/extensions/Xfixes.h>
-#include <X11/extensions/XInput2.h>
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -503,25 +502,18 @@ short GetAsyncKeyState(int vk)
 /* The only input sent is the unassigned VK 0xE8, which has no X key: nothing to type. */
 unsigned SendInput(unsigned n, void *inputs, int size) { return n; }
 
-/* ---- low-level mouse hook: XInput2 raw events, fed to the hook on its own thread by PeekMessage ---- */
+/* ---- low-level mouse hook: button presses grabbed on the root, fed to the hook on its own thread by PeekMessage ---- */
 
 static Display *hook_dpy;
 static HOOKPROC hook_proc;
-static int xi_opcode, last_x = -1, last_y = -1;
+static int last_x = -1, last_y = -1;
 
 void *SetWindowsHookEx(int id, HOOKPROC proc, void *module, unsigned thread)
 {
-	int ev, err, major = 2, minor = 2;
-	unsigned char mask[XIMaskLen(XI_LASTEVENT)] = {0};
-	XIEventMask em = {XIAllMasterDevices, sizeof mask, mask};
 	if (id != 14 || hook_proc || !(hook_dpy = XOpenDisplay(NULL))) return 0;
-	if (!XQueryExtension(hook_dpy, "XInputExtension", &xi_opcode, &ev, &err) || XIQueryVersion(hook_dpy, &major, &minor) != Success) {
-		XCloseDisplay(hook_dpy);
-		return 0;
-	}
-	XISetMask(mask, XI_RawButtonPress);
-	XISetMask(mask, XI_RawButtonRelease);
-	XISelectEvents(hook_dpy, DefaultRootWindow(hook_dpy), &em, 1);
+	/* Every press comes here first and the pointer waits (GrabModeSync) until the hook has said whether it swallows it. */
+	XGrabButton(hook_dpy, AnyButton, AnyModifier, DefaultRootWindow(hook_dpy), False, ButtonPressMask | ButtonReleaseMask,
+	            GrabModeSync, GrabModeAsync, None, None);
 	XFlush(hook_dpy);
 	hook_proc = proc;
 	last_x = last_y = -1;
@@ -538,10 +530,10 @@ BOOL UnhookWindowsHookEx(void *hook)
 
 intptr_t CallNextHookEx(void *hook, int code, intptr_t w, intptr_t l) { return 0; }
 
-static void call_hook(int msg, int x, int y, int wheel)
+static intptr_t call_hook(int msg, int x, int y, int wheel)
 {
 	MSLLHOOKSTRUCT s = {{x, y}, (uint32_t)wheel << 16, 0, now_ms(), 0};
-	hook_proc(0, msg, (intptr_t)&s);
+	return hook_proc(0, msg, (intptr_t)&s);
 }
 
 BOOL PeekMessage(MSG *m, void *hwnd, unsigned min, unsigned max, unsigned remove)
@@ -559,12 +551,15 @@ BOOL PeekMessage(MSG *m, void *hwnd, unsigned min, unsigned max, unsigned remove
 	}
 	while (hook_proc && XPending(hook_dpy)) {
 		XNextEvent(hook_dpy, &ev);
-		if (ev.xcookie.type != GenericEvent || ev.xcookie.extension != xi_opcode || !XGetEventData(hook_dpy, &ev.xcookie)) continue;
-		int press = ev.xcookie.evtype == XI_RawButtonPress, button = ((XIRawEvent *)ev.xcookie.data)->detail;
-		XFreeEventData(hook_dpy, &ev.xcookie);
-		if (button == 1) call_hook(press ? 513 : 514, x, y, 0); /* WM_LBUTTONDOWN / UP */
+		if (ev.type != ButtonPress && ev.type != ButtonRelease) continue;
+		int press = ev.type == ButtonPress, button = ev.xbutton.button, bx = ev.xbutton.x_root, by = ev.xbutton.y_root;
+		intptr_t swallow = 0;
+		if (button == 1) swallow = call_hook(press ? 513 : 514, bx, by, 0); /* WM_LBUTTONDOWN / UP */
 		else if (press && button >= 4 && button <= 7) /* WM_MOUSEWHEEL up/down, WM_MOUSEHWHEEL left/right */
-			call_hook(button <= 5 ? 522 : 526, x, y, button == 4 || button == 7 ? 120 : -120);
+			swallow = call_hook(button <= 5 ? 522 : 526, bx, by, button == 4 || button == 7 ? 120 : -120);
+		/* A swallowed press keeps the pointer grabbed until its release, which comes here too; any other press goes
+		 * on to the window under the pointer as if there were no grab. */
+		if (press) XAllowEvents(hook_dpy, swallow ? AsyncPointer : ReplayPointer, CurrentTime);
 	}
 	return 0;
 }
