@@ -265,6 +265,7 @@ namespace ScreenRecorder {
 					Overlay.SetThickness(frameThicknessBox.Value);
 					Overlay.ShowOverlay();
 					Overlay.UpdateRegion(region);
+					RefreshOverlayLayout();
 					ZoomSettingsStore.ResetState();
 					lock(syncRoot) {
 						accumulatedWheelDelta=0;
