@@ -1,0 +1,89 @@
+using System.Diagnostics;
+using System.Drawing;
+using App.Widgets;
+using ScreenRecorder;
+using static Fenteria.Tests.MainFormTests;
+
+namespace Fenteria.Tests;
+
+/// <summary>The camera picture and its hotkeys, through the main window with the stand-in camera (stubs/libmfcamera.so).</summary>
+public class CameraJobTests
+{
+    /// <summary>One row of pixels of the frame at <paramref name="seconds"/>, as RGB.</summary>
+    private static byte[] Row(string mp4, double seconds, int x, int y, int width)
+    {
+        var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", FormattableString.Invariant($"-v error -ss {seconds} -i \"{mp4}\" -frames:v 1 -vf format=rgb24,crop={width}:1:{x}:{y} -f rawvideo -pix_fmt rgb24 -"))
+            { UseShellExecute = false, RedirectStandardOutput = true });
+        var pixels = new MemoryStream();
+        ffmpeg.StandardOutput.BaseStream.CopyTo(pixels);
+        ffmpeg.WaitForExit();
+        return pixels.ToArray();
+    }
+
+    [Fact]
+    public void WithTheCameraOnARecordingShowsThePictureOnScreenAndDrawsItIntoTheFrames()
+    {
+        Xdotool("mousemove 640 400");    // The frame centres on the pointer and stays still
+        MainForm form = Open();
+        try
+        {
+            Click(form, "audioSectionTag");
+            Click(form, "indicatorOverlay");
+            Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
+            var preview = Get<CameraPreviewForm>(form, "overlay");
+            var (shown, bounds, place) = ((bool, Rectangle, RectangleF))form.Invoke(new Func<object>(() => (preview.Visible, preview.Bounds, preview.GetOverlayBounds())));
+            Assert.True(shown, "the camera picture is not on screen");
+            Assert.Equal(Rectangle.Round(place), bounds);
+            Rectangle region = Get<ViewportController>(form, "ZoomSettingsStore").GetBounds();
+            Thread.Sleep(2000);
+            Click(form, "finishButton");
+            Until(() => !Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
+
+            // A row through the picture's centre, in output pixels: the test pattern's coloured bars.
+            string saved = Get<string>(form, "lastSavedPath");
+            double scale = 1080.0 / region.Width;
+            byte[] row = Row(saved, 1, (int)((place.X - region.X) * scale), (int)((place.Y + place.Height / 2 - region.Y) * scale), (int)(place.Width * scale));
+            int coloured = Enumerable.Range(0, row.Length / 3).Count(i => row.Skip(i * 3).Take(3).Max() - row.Skip(i * 3).Take(3).Min() > 100);
+            Assert.True(coloured > row.Length / 3 / 4, $"{coloured} coloured pixels of {row.Length / 3}");
+        }
+        finally
+        {
+            if (Get<ToggleSwitch>(form, "audioSectionTag").Checked)
+                Click(form, "audioSectionTag");
+            Close(form);
+        }
+    }
+
+    [Fact]
+    public void CameraHotkeysFillAndHideAndAPickedKeyIsSavedAndRegistered()
+    {
+        MainForm form = Open();
+        var camera = Get<FocusController>(form, "Recorder");
+        try
+        {
+            Click(form, "audioSectionTag");
+            Xdotool("key F6");
+            Until(() => camera.IsFullShown, 5);
+            Xdotool("key F6");
+            Until(() => !camera.IsFullShown, 5);
+            Xdotool("key F7");
+            Until(() => !camera.IsZoomed, 5);
+            Xdotool("key F7");
+            Until(() => camera.IsZoomed, 5);
+
+            Call(form, "OnRecordEnabledChanged", null, 0);    // F2 for fill ↔ window
+            Assert.Equal(113, RecorderSettings.Load().HotkeyCameraFull);
+            Xdotool("key F2");
+            Until(() => camera.IsFullShown, 5);
+            Xdotool("key F2");
+            Until(() => !camera.IsFullShown, 5);
+        }
+        finally
+        {
+            Call(form, "OnRecordEnabledChanged", null, 3);    // F6 again
+            if (Get<ToggleSwitch>(form, "audioSectionTag").Checked)
+                Click(form, "audioSectionTag");
+            Close(form);
+        }
+    }
+}
