@@ -375,6 +375,43 @@ BOOL UpdateLayeredWindow(void *hwnd, void *hdst, POINT *pdst, void *psize, void 
 	return 1;
 }
 
+/* A rounded-rectangle region: its box [x0, x1) x [y0, y1) and the corner ellipse's width and height. */
+typedef struct { int x0, y0, x1, y1, ew, eh; } RoundRgn;
+
+void *CreateRoundRectRgn(int x0, int y0, int x1, int y1, int ew, int eh)
+{
+	RoundRgn *g = malloc(sizeof *g);
+	*g = (RoundRgn){x0, y0, x1, y1, ew, eh};
+	return g;
+}
+
+/* The window is shaped to the region, one rectangle per row, and the region is then owned (freed) here. */
+int SetWindowRgn(void *hwnd, void *rgn, BOOL redraw)
+{
+	RoundRgn *g = rgn;
+	if (!display()) return 0;
+	if (!g) {
+		XShapeCombineMask(dpy, (Window)hwnd, ShapeBounding, 0, 0, None, ShapeSet);
+		return 1;
+	}
+	int h = g->y1 - g->y0, n = 0;
+	long a = g->ew / 2, b = g->eh / 2;
+	XRectangle *r = malloc(sizeof *r * (h > 0 ? h : 1));
+	for (int j = 0; j < h; j++) {
+		/* Doubled units, so the row's centre j + 1/2 stays whole: inside the corner ellipse when
+		 * (dx/a)^2 + (dy/b)^2 <= 1. */
+		long dy = j < b ? 2 * b - (2 * j + 1) : j >= h - b ? 2 * j + 1 - 2 * (h - b) : 0, inset = 0;
+		if (dy > 0 && a > 0)
+			while (inset < a && (2 * (a - inset) - 1) * (2 * (a - inset) - 1) * b * b + dy * dy * a * a > 4 * a * a * b * b) inset++;
+		if (g->x1 - g->x0 - 2 * inset > 0)
+			r[n++] = (XRectangle){g->x0 + inset, g->y0 + j, g->x1 - g->x0 - 2 * inset, 1};
+	}
+	set_shape((Window)hwnd, ShapeBounding, r, n);
+	free(r);
+	free(g);
+	return 1;
+}
+
 /* ---- keyboard: global hotkeys and key state ---- */
 
 static KeySym vk_keysym(unsigned vk)

@@ -131,6 +131,8 @@ public sealed class CameraPreviewForm : Form
             outline.AddArc(0, place.Height - d, d, d, 90, 90);
             outline.CloseFigure();
             Region = new Region(outline);
+            // Mono's X11 driver only clips painting to Region; the window itself is shaped as Windows shapes it.
+            NativeMethods.SetWindowRgn(Handle, NativeMethods.CreateRoundRectRgn(0, 0, place.Width + 1, place.Height + 1, (int)d, (int)d), true);
         }
         if (!Visible) Show();
         Invalidate();

@@ -75,6 +75,10 @@ internal static class NativeMethods
         public static extern int GetDIBits(nint hdc, nint bitmap, uint start, uint lines, nint bits, ref BitmapInfoHeader info, uint usage);
         [DllImport("user32.dll", EntryPoint = "SetWindowDisplayAffinity", SetLastError = true)]
         public static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
+        [DllImport("user32.dll", EntryPoint = "SetWindowRgn")]
+        public static extern int SetWindowRgn(nint hwnd, nint region, bool redraw);
+        [DllImport("gdi32.dll", EntryPoint = "CreateRoundRectRgn")]
+        public static extern nint CreateRoundRectRgn(int left, int top, int right, int bottom, int ellipseWidth, int ellipseHeight);
         [DllImport("user32.dll", EntryPoint = "SetWindowsHookEx")]
         public static extern nint SetWindowsHookEx(int hookId, HookProc proc, nint module, uint threadId);
         [DllImport("user32.dll", EntryPoint = "UnhookWindowsHookEx")]
