@@ -268,6 +268,7 @@ namespace ScreenRecorder {
 					Overlay.SetThickness(frameThicknessBox.Value);
 					Overlay.ShowOverlay();
 					Overlay.UpdateRegion(region);
+					RefreshOverlayLayout();
 					ZoomSettingsStore.ResetState();
 					lock(syncRoot) {
 						accumulatedWheelDelta=0;
