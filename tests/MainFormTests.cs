@@ -177,7 +177,10 @@ public class MainFormTests
             Assert.Equal("Stop and save", stop.Text);
             Call(form, "OnLanguageChangedByIndex", null, 1);
             Assert.Equal("Стоп и сохранить", stop.Text);
+            string[] Pickers() => new[] { "fpsSource", "crfSelector", "cameraNote" }.Select(name => Get<DropdownSelector>(form, name).SelectedText).ToArray();
+            Assert.Equal(new[] { "30 кадров/с", "Высокое (CRF 23)", "Микрофон по умолчанию" }, Pickers());
             Call(form, "OnLanguageChangedByIndex", null, 0);
+            Assert.Equal(new[] { "30 fps", "High (CRF 23)", "Default microphone" }, Pickers());
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 3);
             Assert.Equal(("en", 16.0), (RecorderSettings.Load().Language, RecorderSettings.Load().AspectWidth));
 

@@ -181,6 +181,10 @@ public class RecorderTests
         Assert.Equal(LogLevel.Warning, low.GetLevel());
         Assert.InRange(low.GetMinutesLeft(), 4.9, 5.1);
 
+        // The fourth and fifth arguments are the microphone and system sound switches.
+        Assert.Equal(new[] { (345600L, 0L), (345600L, 192000L), (345600L, 384000L) },
+            new[] { DiskSpace.Estimate(1280, 720, 30, false, false), DiskSpace.Estimate(1280, 720, 30, false, true), DiskSpace.Estimate(1280, 720, 30, true, true) });
+
         DiskInfo full = Assert.Single(DiskSpace.CheckDrives(temp, temp, (free / 60, 0), (0, 0), true));
         Assert.Equal(LogLevel.Error, full.GetLevel());
         Assert.Equal(LogLevel.Error, Assert.Single(DiskSpace.CheckDrives(temp, temp, (0, 0), (free, 0), false)).GetLevel());

@@ -269,10 +269,24 @@ public class WindowJobTests
         try
         {
             var logging = Get<ToggleSwitch>(form, "loggingSwitchBox");
+            // The next start's Logger, in a domain of its own, starts from the saved switch.
+            static bool EnabledAtStart()
+            {
+                AppDomain start = AppDomain.CreateDomain("start", null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    start.DoCallBack(() => AppDomain.CurrentDomain.SetData("enabled", Logger.Enabled));
+                    return (bool)start.GetData("enabled");
+                }
+                finally
+                {
+                    AppDomain.Unload(start);
+                }
+            }
             form.Invoke(new Action(() => logging.Checked = false));
-            Assert.Equal((false, false), (Logger.Enabled, RecorderSettings.Load().LoggingEnabled));
+            Assert.Equal((false, false, false), (Logger.Enabled, RecorderSettings.Load().LoggingEnabled, EnabledAtStart()));
             form.Invoke(new Action(() => logging.Checked = true));
-            Assert.Equal((true, true), (Logger.Enabled, RecorderSettings.Load().LoggingEnabled));
+            Assert.Equal((true, true, true), (Logger.Enabled, RecorderSettings.Load().LoggingEnabled, EnabledAtStart()));
         }
         finally
         {
@@ -283,23 +297,30 @@ public class WindowJobTests
     [Fact]
     public void ClosingWhileRecordingSavesThenClosesAndWhileSavingAsks()
     {
-        MainForm form = Open();
-        try
+        foreach (bool stopButton in new[] { false, true })
         {
-            StartRecording(form);
-            Thread.Sleep(1000);
-            // The answer to the "still saving" question comes only after the save ended.
-            Task<string> asked = Answer(form, dialog => dialog.DialogResult = DialogResult.Yes, () => !(bool)typeof(MainForm).GetField("saving", Members).GetValue(form));
-            form.BeginInvoke(new Action(form.Close));
-            form.BeginInvoke(new Action(form.Close));
-            Assert.Contains(Translations.Translate("save.closeBody"), asked.Result);
-            Until(() => form.IsDisposed, 10);
-            Assert.True(File.Exists(typeof(MainForm).GetField("lastSavedPath", Members).GetValue(form) as string));
-        }
-        finally
-        {
-            if (!form.IsDisposed)
-                Close(form);
+            MainForm form = Open();
+            try
+            {
+                StartRecording(form);
+                Thread.Sleep(1000);
+                // The answer to the "still saving" question comes only after the save ended.
+                Task<string> asked = Answer(form, dialog => dialog.DialogResult = DialogResult.Yes, () => !(bool)typeof(MainForm).GetField("saving", Members).GetValue(form));
+                // The save starts with a close while recording, or with "Stop and save"; a close during it asks.
+                if (stopButton)
+                    Click(form, "finishButton");
+                else
+                    form.BeginInvoke(new Action(form.Close));
+                form.BeginInvoke(new Action(form.Close));
+                Assert.Contains(Translations.Translate("save.closeBody"), asked.Result);
+                Until(() => form.IsDisposed, 10);
+                Assert.True(File.Exists(typeof(MainForm).GetField("lastSavedPath", Members).GetValue(form) as string));
+            }
+            finally
+            {
+                if (!form.IsDisposed)
+                    Close(form);
+            }
         }
     }
 }

@@ -33,20 +33,15 @@ internal static class DiskSpace
         Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
     /// <summary>
-    /// Bytes per second a recording of this size writes: the video (about 0.1 bit per pixel, half
-    /// as much again with the camera picture) and the captured sound (system sound, plus the
-    /// microphone). 1920x1080 at 30 fps without camera or microphone is about 0.97 MB/s.
+    /// Bytes per second a recording of this size writes: the video (about 0.1 bit per pixel) and
+    /// one sound rate for each captured source (microphone, system sound). 1920x1080 at 30 fps
+    /// without sound is about 0.78 MB/s.
     /// </summary>
     public static (long VideoBytesPerSecond, long AudioBytesPerSecond) Estimate(int width, int height, int fps,
-        bool microphone, bool camera)
+        bool microphone, bool systemSound)
     {
         var video = (long)width * height * fps / 80L;
-        if (camera)
-        {
-            video = video * 3 / 2;
-        }
-
-        return (video, microphone ? 2 * AudioBytesPerSecond : AudioBytesPerSecond);
+        return (video, ((microphone ? 1 : 0) + (systemSound ? 1 : 0)) * AudioBytesPerSecond);
     }
 
     public static IEnumerable<DiskInfo> Check(string tempDirectory, string targetDirectory,

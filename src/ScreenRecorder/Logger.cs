@@ -7,7 +7,7 @@ internal static class Logger
 {
     private static readonly object Sync = new();
 
-    public static bool Enabled { get; set; } = true;
+    public static bool Enabled { get; set; } = Fenteria.RecorderSettings.Load().LoggingEnabled;
 
     public static string LogDirectory => AppPaths.LogsDirectory;
 

@@ -196,10 +196,10 @@ namespace ScreenRecorder
             IsLoading = true;
             try
             {
-                aspectSource.SetItems(AspectPresets.Qualities.Select(quality => (ComboLabelText(quality), (object)quality)), null);
-                fpsSource.SetItems(new[] { 24, 30, 60 }.Select(fps => (fps + " fps", (object)fps)), null);
-                crfSelector.SetItems(new[] { 23, 18, 2, 1 }.Select(crf => (crf.ToString(), (object)crf)), null);
-                cameraNote.SetItems(microphoneDevices.Select(device => (device.Name, (object)device.AltName)), null);
+                aspectSource.SetItems(AspectPresets.Qualities.Select(LambdaCache.Instance.ToQualityOption), null);
+                fpsSource.SetItems(new[] { 24, 30, 60 }.Select(LambdaCache.Instance.ToFpsOption), null);
+                crfSelector.SetItems(new[] { 23, 18, 2, 1 }.Select(LambdaCache.Instance.ToCrfOption), null);
+                cameraNote.SetItems(microphoneDevices.Select(LambdaCache.Instance.ToDeviceOption), null);
                 fpsSwitchBox.SetItems(new (string, object)[] { ("Русский", "ru"), ("English", "en") }, null);
                 fpsSwitchBox.SelectValue(Translations.CurrentLanguage == ScaleMode.English ? "en" : "ru");
                 string[] array = new string[4];

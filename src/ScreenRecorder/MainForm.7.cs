@@ -68,7 +68,7 @@ namespace ScreenRecorder {
 						Logger.Info("Close requested while saving: the window closes after the save");
 						// Mono drops a Close made while this dialog was up (a disabled form), so a save
 						// that ended meanwhile closes the window now.
-						if(stopRequested) BeginInvoke(new Action(Close));
+						if(!saving) BeginInvoke(new Action(Close));
 						return;
 					}
 					Logger.Error("Closed while the video was still being saved; it may be incomplete",null);
