@@ -173,6 +173,8 @@ public class MainFormTests
         try
         {
             var stop = Get<ActionButton>(form, "finishButton");
+            // The pickers read below show what earlier tests saved; they are set here.
+            form.Invoke(new Action(() => { Get<DropdownSelector>(form, "fpsSource").SelectValue(30); Get<DropdownSelector>(form, "crfSelector").SelectValue(23); Get<DropdownSelector>(form, "cameraNote").SelectValue("wasapi:default"); }));
             Call(form, "OnLanguageChangedByIndex", null, 0);
             Assert.Equal("Stop and save", stop.Text);
             Call(form, "OnLanguageChangedByIndex", null, 1);
