@@ -156,6 +156,10 @@ public class HostTests
         // The press and release listeners hear only the clicks the filter takes.
         hook.SetClickFilter(p => true);
         Xdotool("mousemove 300 300");
+        // A Start right after a Stop, as when the frame is shown again, keeps the hook.
+        hook.Start();
+        Thread.Sleep(100);
+        hook.Stop();
         hook.Start();
         try
         {

@@ -234,9 +234,9 @@ public sealed class CameraSource : IDisposable
                             {
                                 buffer.Lock(out data, out length, out size);
                                 pitch = BottomUp ? -rowBytes : rowBytes;
-                                // Bottom-up rows start at the last row and step back: 720 rows of
-                                // 5120 bytes start 719 * 5120 bytes in.
-                                if (pitch < 0) data += (Format.Height - 1) * rowBytes;
+                                // Bottom-up rows start at the last row the buffer holds and step
+                                // back: 720 rows of 5120 bytes start 719 * 5120 bytes in.
+                                if (pitch < 0) data += (Math.Min(Format.Height, size / rowBytes) - 1) * rowBytes;
                             }
                             try
                             {

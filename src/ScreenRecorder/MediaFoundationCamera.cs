@@ -28,7 +28,7 @@ internal static class MediaFoundationCamera
     public static readonly Guid VideoMajorType = new("73646976-0000-0010-8000-00aa00389b71");
     public static readonly Guid VideoSubTypeUncompressed = new("00000016-0000-0010-8000-00aa00389b71");
     public static readonly Guid EnableVideoProcessing = new("fb394f3d-ccf1-42ee-bbb3-f9b845d5681d");
-    public static readonly Guid EnableAdvancedProcessing = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
+    public static readonly Guid EnableAdvancedProcessing = new("0f81da2c-b537-4672-a8b2-a681b17307a3");
     public static readonly Guid DefaultStrideAttribute = new("644b4e48-1e02-4516-b0eb-c01ca9d49ac6");
 
     private const int MfVersion = 0x00020070;

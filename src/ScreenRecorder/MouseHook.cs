@@ -50,6 +50,9 @@ public sealed class MouseHook : IDisposable
         public void Start()
         {
             if (installed) return;
+            // A thread left by a Stop just before still holds the hook: it unhooks and ends
+            // within one pass of its loop, before the new one sets its own.
+            thr?.Join();
             installed = true;
             // Keeps the delegate in a field so it stays alive while native code holds the
             // callback.
@@ -59,7 +62,8 @@ public sealed class MouseHook : IDisposable
             thr.Start();
         }
         /// <summary>
-        /// Only clears the flag. The hook thread unhooks itself on its next loop pass.
+        /// Only clears the flag. The hook thread unhooks itself on its next loop pass; a Start
+        /// before then waits for it.
         /// </summary>
         public void Stop() => installed = false;
         void Run()

@@ -569,6 +569,7 @@ public sealed class ScreenRecorder2 : IDisposable
             try
             {
                 capture.StopAt(0L);
+                capture.Dispose();
             }
             catch
             {

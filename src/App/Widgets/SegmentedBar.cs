@@ -121,8 +121,8 @@ internal sealed class SegmentedBar : ThemedControl
 
     protected override void OnMouseLeave(EventArgs e)
     {
-        // No repaint here, so a hover highlight can stay until the next paint.
         hoverIndex = -1;
+        Invalidate();
         base.OnMouseLeave(e);
     }
 
