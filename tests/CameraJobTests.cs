@@ -55,6 +55,32 @@ public class CameraJobTests
     }
 
     [Fact]
+    public void WithNoSizeChosenTheCameraIsAskedForHalfTheCaptureHeight()
+    {
+        MainForm form = Open();
+        var quality = Get<DropdownSelector>(form, "aspectSource");
+        var size = Get<DropdownSelector>(form, "cursorSlider");
+        try
+        {
+            // 9:16 at 720p is 1280 high: of the stand-in camera's sizes, 1280x720 has the 640 lines asked for, 640x480 not.
+            Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
+            form.Invoke(new Action(() => { quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 720)); size.SelectedIndex = 0; }));
+            Click(form, "audioSectionTag");
+            Call(form, "BeginCameraPick");    // As a recording's start does
+            Until(() => Get<CameraSource>(form, "Controller") != null, 10);
+            Assert.Equal(new CameraSize(1280, 720, 30), Get<CameraSource>(form, "Controller").GetCurrentFormat());
+        }
+        finally
+        {
+            Call(form, "CancelCameraPick");
+            form.Invoke(new Action(() => quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 1080))));
+            if (Get<ToggleSwitch>(form, "audioSectionTag").Checked)
+                Click(form, "audioSectionTag");
+            Close(form);
+        }
+    }
+
+    [Fact]
     public void CameraHotkeysFillAndHideAndAPickedKeyIsSavedAndRegistered()
     {
         MainForm form = Open();

@@ -561,8 +561,8 @@ public sealed partial class MainForm : Form
     {
         Rectangle bounds = ZoomSettingsStore.GetBounds();
         int shortSide = aspectSource.GetSelectedValue() is int selected ? selected : recorderSettings.QualityShortSide;
-        if (bounds.Width > bounds.Height)
-            return (int)((double)shortSide * bounds.Width / Math.Max(1, bounds.Height));
+        if (bounds.Height > bounds.Width)
+            return (int)((double)shortSide * bounds.Height / Math.Max(1, bounds.Width));
         return shortSide;
     }
 
