@@ -249,7 +249,7 @@ public sealed partial class MainForm : Form
 			try
 			{
 				// If this conversion fails, the name is treated as having no match.
-				savedName = aD.C(savedName);
+				savedName = MicrophoneHelpers.WasapiIdFromDirectShowName(savedName);
 			}
 			catch
 			{

@@ -71,7 +71,7 @@ namespace ScreenRecorder {
 		}
 
 		private void OnSourceChanged(object s, EventArgs aq) {
-			ShowTab(global::App.Widgets.aD.b(cameraNote.GetSelectedValue() as string));
+			ShowTab(global::App.Widgets.MicrophoneHelpers.OpenSoundSettings(cameraNote.GetSelectedValue() as string));
 		}
 
 		private bool HitTestPoint(Point aq) {
