@@ -441,7 +441,7 @@ namespace ScreenRecorder
 
         private void ApplyTheme()
         {
-            BackColor = ThemeManager.AppliedTheme().a();
+            BackColor = ThemeManager.AppliedTheme().GetBackground();
             int darkMode = (ThemeManager.IsDark() ? 1 : 0);
             if (base.IsHandleCreated)
             {
@@ -455,7 +455,7 @@ namespace ScreenRecorder
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using (Pen pen = new Pen(ThemeManager.AppliedTheme().b(), Math.Max(1, Dpi.ScaleToPixels(1f))))
+            using (Pen pen = new Pen(ThemeManager.AppliedTheme().GetCardBorder(), Math.Max(1, Dpi.ScaleToPixels(1f))))
             {
                 // Width and height are reduced by 1 so the right and bottom edges of the outline
                 // fall inside the client area.

@@ -506,7 +506,7 @@ namespace ScreenRecorder {
 			}
 
 			internal Color GetAccentColor() {
-				return global::App.Widgets.ThemeManager.AppliedTheme().i();
+				return global::App.Widgets.ThemeManager.AppliedTheme().GetAccent();
 			}
 
 			internal string? FormatSummary(SoundStartProblem aq) {

@@ -55,11 +55,11 @@ internal sealed class ScrollablePanel : ThemedControl
         _thumb.BringToFront();
     }
 
-    public override Color? BackColorOverride => Theme().a();
+    public override Color? BackColorOverride => Theme().GetBackground();
 
     protected override void OnPaintBackground(PaintEventArgs d)
     {
-        d.Graphics.Clear(Theme().a());
+        d.Graphics.Clear(Theme().GetBackground());
     }
 
     public new int EffectiveBackColor()
@@ -151,12 +151,12 @@ internal sealed class ScrollablePanel : ThemedControl
 
         protected override void OnPaintBackground(PaintEventArgs d)
         {
-            d.Graphics.Clear(Theme().a());
+            d.Graphics.Clear(Theme().GetBackground());
         }
 
         protected override void OnPaint(PaintEventArgs d)
         {
-            Painter.FillRoundedRect(d.Graphics, base.IsHovered || _dragging ? Theme().e() : Theme().H(), new RectangleF(0f, 0f, base.Width, base.Height), base.Width / 2f);
+            Painter.FillRoundedRect(d.Graphics, base.IsHovered || _dragging ? Theme().GetTextDisabled() : Theme().GetSeparator(), new RectangleF(0f, 0f, base.Width, base.Height), base.Width / 2f);
         }
 
         protected override void OnMouseDown(MouseEventArgs d)

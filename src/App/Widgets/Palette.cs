@@ -158,17 +158,6 @@ namespace App.Widgets
             get { return typeof(Palette); }
         }
 
-        // Short names that the form, the window border, the scroll thumb and the accent wrapper call.
-        public Color a() => background;
-
-        public Color b() => cardBorder;
-
-        public Color e() => textDisabled;
-
-        public Color H() => separator;
-
-        public Color i() => accent;
-
         public Color GetBackground()
         {
             return this.background;
