@@ -154,9 +154,9 @@ public class MainFormTests
         try
         {
             var name = Get<ValueRow>(form, "fileTemplateBox");
-            form.Invoke(new Action(() => name.ValueInput.Input.Text = " my clip! "));
+            form.Invoke(new Action(() => name.ValueInput.InputBox.Text = " my clip! "));
             Assert.StartsWith("myclip_", Path.GetFileName((string)Call(form, "BuildOutputPath")));
-            form.Invoke(new Action(() => name.ValueInput.Input.Text = "?!"));
+            form.Invoke(new Action(() => name.ValueInput.InputBox.Text = "?!"));
             string fallback = Path.GetFileName((string)Call(form, "BuildOutputPath"));
             Assert.Equal(("record_", ".mp4", "record_yyyyMMdd_HHmmss.mp4".Length), (fallback.Substring(0, 7), Path.GetExtension(fallback), fallback.Length));
         }

@@ -132,9 +132,9 @@ public class WindowJobTests
             Call(form, "OnBrowseFolder", null, EventArgs.Empty);
             Assert.Equal(parent, RecorderSettings.Load().OutputFolder);
             var name = Get<ValueRow>(form, "fileTemplateBox");
-            form.Invoke(new Action(() => name.ValueInput.Input.Text = "clip"));
+            form.Invoke(new Action(() => name.ValueInput.InputBox.Text = "clip"));
             Assert.Equal("clip_{0:yyyyMMdd_HHmmss}.mp4", RecorderSettings.Load().FileTemplate);
-            form.Invoke(new Action(() => name.ValueInput.Input.Text = "record"));
+            form.Invoke(new Action(() => name.ValueInput.InputBox.Text = "record"));
         }
         finally
         {

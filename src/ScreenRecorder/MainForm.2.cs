@@ -275,7 +275,7 @@ namespace ScreenRecorder
             dimOutsideToggle.AddCheckedChanged(OnDimToggled);
             dimOpacityControl.AddValueChanged(OnDimStrengthChanged);
             excludeSwitch.AddCheckedChanged(OnExcludeChanged);
-            fileTemplateBox.ValueInput.Input.TextChanged += OnQualityChanged;
+            fileTemplateBox.ValueInput.InputBox.TextChanged += OnQualityChanged;
             smoothingInput.AddSelectionChanged(OnThemeChangedByIndex);
             fpsSwitchBox.AddSelectionChanged(OnLanguageChanged);
             TitleBar.LanguageToggle.AddSelectionChanged(OnLanguageChangedByIndex);
@@ -289,7 +289,7 @@ namespace ScreenRecorder
             helpBlock.IconButton.Click += OnBrowseFolder;
             upgradeButton.Click += OnOpenFolder;
             licenseButton.ActivateButton.Click += OnSupportClicked;
-            licenseButton.KeyInput.Input.KeyDown += OnKeyDown;
+            licenseButton.KeyInput.InputBox.KeyDown += OnKeyDown;
             renewButton.Click += OnLaunchClicked;
             activateButton.Click += OnSaveClicked;
             buyButton.Click += OnStopClicked;
@@ -608,7 +608,7 @@ namespace ScreenRecorder
                 Logger.Enabled = recorderSettings.LoggingEnabled;
                 smoothingInput.SelectedIndex = (int)ThemeManager.Preference();
                 outputFolder = string.IsNullOrWhiteSpace(recorderSettings.OutputFolder) ? AppPaths.VideosDirectory : recorderSettings.OutputFolder;
-                fileTemplateBox.ValueInput.Input.Text = StripSuffix(recorderSettings.FileTemplate);
+                fileTemplateBox.ValueInput.InputBox.Text = StripSuffix(recorderSettings.FileTemplate);
                 startHotkeyLabel.Text = KeyName(recorderSettings.HotkeyStart);
                 pauseHotkeyLabel.Text = KeyName(recorderSettings.HotkeyPause);
                 freezeHotkeyLabel.Text = KeyName(followSettings.FreezeHotkeyVk);
@@ -671,7 +671,7 @@ namespace ScreenRecorder
         /// </summary>
         private string OutputFileName()
         {
-            string text = new string(fileTemplateBox.ValueInput.Input.Text.Trim().Where(char.IsLetterOrDigit).ToArray());
+            string text = new string(fileTemplateBox.ValueInput.InputBox.Text.Trim().Where(char.IsLetterOrDigit).ToArray());
             return (text.Length == 0 ? "record" : text) + OutputFileSuffix;
         }
 

@@ -303,7 +303,7 @@ namespace ScreenRecorder {
 		}
 
 		private async void InitializeAsync() {
-			string? ba = global::ScreenRecorder.LicenseService.NormalizeKey(licenseButton.OE.nm.Text);
+			string? ba = global::ScreenRecorder.LicenseService.NormalizeKey(licenseButton.KeyInput.InputBox.Text);
 			// A key that fails normalization is rejected locally, with no server call.
 			if (ba == null) {
 				Logger.Info("Licence key rejected: not an FG2 key");
@@ -313,13 +313,13 @@ namespace ScreenRecorder {
 			ShowBanner(global::App.Widgets.Translations.Translate("lic.checking"), false);
 			// The activate button is disabled during the server call and re-enabled in finally,
 			// even if the call throws.
-			licenseButton.Oe.Enabled = false;
+			licenseButton.ActivateButton.Enabled = false;
 			ServerResponse bb;
 			try {
 				bb = await AppInfo.a(ba);
 			}
 			finally {
-				licenseButton.Oe.Enabled = true;
+				licenseButton.ActivateButton.Enabled = true;
 			}
 			if (!bb.GetOk()) {
 				Logger.Info("Activation refused: " + bb.GetError());
@@ -332,7 +332,7 @@ namespace ScreenRecorder {
 			// Reloads licence state after the server accepts, then clears the key text box.
 			licenseService = AppInfo.D();
 			licenseExpired = false;
-			licenseButton.OE.nm.Text = "";
+			licenseButton.KeyInput.InputBox.Text = "";
 			Logger.Info("Pro activated on this computer");
 			RefreshLicenseUi();
 			ShowBanner(global::App.Widgets.Translations.Translate("lic.activated"), false);

@@ -8,8 +8,6 @@ namespace App.Themes;
 internal sealed class LicenseKeyPanel : ThemedControl
 {
     public readonly TextInputRow KeyInput = new("FG2-XXXXXX-XXXXXX-…", new PasteFilterTextBox());
-    public TextInputRow OE => KeyInput;
-    public ActionButton Oe => ActivateButton;
     public readonly ActionButton ActivateButton = new("")
     {
         PreferredHeight3 = 40f,

@@ -574,8 +574,6 @@ internal sealed class KeyValueLabel : ThemedControl {
 /// <summary>Borderless text box inside a rounded frame whose border turns to the accent while the box has focus.</summary>
 internal sealed class TextInputRow : ThemedControl {
     public readonly TextBox InputBox;
-    public TextBox Input => InputBox;
-    public TextBox nm => InputBox;
     public float PreferredRowHeight = 40f;
 
     public TextInputRow(string placeholder = "", TextBox? box = null) {
