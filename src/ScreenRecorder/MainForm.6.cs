@@ -177,7 +177,7 @@ namespace ScreenRecorder {
 				LevelSource? ba = levelMeterLeft;
 				bb = ((ba != null) ? ba.a() : 0f);
 			}
-			SetLevelMeter(az, bb, leftMeterPanel.PercentControl.pY);
+			SetLevelMeter(az, bb, leftMeterPanel.PercentControl.Value);
 			global::App.Widgets.ProgressTrack bc = rightMeter;
 			float be;
 			if (!audioSectionSub.Checked) {
@@ -187,7 +187,7 @@ namespace ScreenRecorder {
 				LevelSource? bd = levelMeterRight;
 				be = ((bd != null) ? bd.a() : 0f);
 			}
-			SetLevelMeter(bc, be, microphoneVolume.PercentControl.pY);
+			SetLevelMeter(bc, be, microphoneVolume.PercentControl.Value);
 		}
 
 		private void OnResumeClicked(object s, EventArgs aq) {

@@ -170,8 +170,8 @@ namespace ScreenRecorder {
 			// slider volumes.
 			OverlayEffect?.Dispose();
 			var recorder=new ScreenRecorder2();
-			recorder.SetSystemVolume(leftMeterPanel.Slider.Value/100f);
-			recorder.SetMicrophoneVolume(microphoneVolume.Slider.Value/100f);
+			recorder.SetSystemVolume(leftMeterPanel.PercentControl.Value/100f);
+			recorder.SetMicrophoneVolume(microphoneVolume.PercentControl.Value/100f);
 			OverlayEffect=recorder;
 			lookup.frameRate=ReadFpsSetting();
 			lookup.bitRate=ReadCrfSetting();

@@ -408,7 +408,6 @@ internal sealed class LabeledRow : ThemedControl {
 /// <summary>Slider from 0 to 200 percent with the current percentage shown on the right.</summary>
 internal sealed class PercentageRow : ThemedControl {
     public readonly Slider PercentControl = new() { Maximum = 200, Step = 5, ResetValue = 100 };
-    public Slider Slider => PercentControl;
 
     public PercentageRow() {
         Controls.Add(PercentControl);

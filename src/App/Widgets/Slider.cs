@@ -66,8 +66,6 @@ internal sealed class Slider : ThemedControl
         }
     }
 
-    public int pY => Value;
-
     public override int PreferredHeight(int width) => ThemedControl.ToPixels(22f);
 
     private float TrackStart() => ThemedControl.ToPixels(8f);
