@@ -479,7 +479,7 @@ public sealed partial class MainForm : Form
 		// The first tab is shown only after all the panels exist.
 		ShowTab(0);
 		base.Icon = CreateTrayIcon();
-		ThemeManager.AddThemeChanged(ApplyTheme);
+		ThemeManager.ThemeChanged += ApplyTheme;
 		Application.AddMessageFilter(new MouseWheelFilter(this));
 	}
 

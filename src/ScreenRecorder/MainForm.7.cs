@@ -107,7 +107,7 @@ namespace ScreenRecorder {
 			clickTimer.Dispose();
 			countdownPanel.Dispose();
 			noticePanel.Dispose();
-			ThemeManager.RemoveThemeChanged(ApplyTheme);
+			ThemeManager.ThemeChanged -= ApplyTheme;
 			base.OnFormClosing(e);
 		}
 

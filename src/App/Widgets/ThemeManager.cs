@@ -23,10 +23,6 @@ public static class ThemeManager
 
     public static event Action? ThemeChanged;
 
-    public static void AddThemeChanged(Action handler) => ThemeChanged += handler;
-
-    public static void RemoveThemeChanged(Action handler) => ThemeChanged -= handler;
-
     static ThemeManager()
     {
         // Only in "system" mode does a change to the Windows General preferences re-read the

@@ -39,7 +39,7 @@ internal abstract class ThemedControl : Control
 
         // Subscribes to a static event, which keeps the control reachable. Dispose must
         // unsubscribe, or disposed controls stay alive and keep repainting.
-        ThemeManager.AddThemeChanged(OnThemeChanged);
+        ThemeManager.ThemeChanged += OnThemeChanged;
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ internal abstract class ThemedControl : Control
         {
             // Disposing with false means finalization. In that case the static event is left
             // alone, and only explicit disposal unsubscribes.
-            ThemeManager.RemoveThemeChanged(OnThemeChanged);
+            ThemeManager.ThemeChanged -= OnThemeChanged;
         }
         base.Dispose(Disposing);
     }
