@@ -77,11 +77,11 @@ public class CoreRulesTests
         var saved = Translations.CurrentLanguage;
         try
         {
-            Translations.CurrentLanguage = ScaleMode.Fit;
+            Translations.CurrentLanguage = Language.English;
             Assert.Equal("Record", Translations.Translate("tab.record"));
             Assert.Equal("no.such", Translations.Translate("no.such"));
             Assert.Equal("TAB.RECORD", Translations.Translate("TAB.RECORD"));
-            Translations.CurrentLanguage = ScaleMode.Fill;
+            Translations.CurrentLanguage = Language.Russian;
             Assert.Equal("Запись", Translations.Translate("tab.record"));
         }
         finally

@@ -153,7 +153,7 @@ namespace ScreenRecorder
         public MainForm()
         {
             Logger.Info("MainForm constructing");
-            Translations.CurrentLanguage = recorderSettings.Language == "en" ? ScaleMode.English : ScaleMode.Russian;
+            Translations.CurrentLanguage = recorderSettings.Language == "en" ? Language.English : Language.Russian;
             ThemeManager.ApplyPreference(ThemeManager.ParsePreference(recorderSettings.Theme));
             ConfigureWindow();
             BuildMicrophoneList();
@@ -201,7 +201,7 @@ namespace ScreenRecorder
                 crfSelector.SetItems(new[] { 23, 18, 2, 1 }.Select(LambdaCache.Instance.ToCrfOption), null);
                 cameraNote.SetItems(microphoneDevices.Select(LambdaCache.Instance.ToDeviceOption), null);
                 fpsSwitchBox.SetItems(new (string, object)[] { ("Русский", "ru"), ("English", "en") }, null);
-                fpsSwitchBox.SelectValue(Translations.CurrentLanguage == ScaleMode.English ? "en" : "ru");
+                fpsSwitchBox.SelectValue(Translations.CurrentLanguage == Language.English ? "en" : "ru");
                 string[] array = new string[4];
                 array[0] = "Alt";
                 array[1] = "Ctrl";
@@ -679,7 +679,7 @@ namespace ScreenRecorder
         /// Returns early for the current language to avoid rebuilding every label and rewriting
         /// settings.
         /// </summary>
-        private void SetLanguage(ScaleMode language)
+        private void SetLanguage(Language language)
         {
             if (Translations.CurrentLanguage == language)
             {
@@ -767,7 +767,7 @@ namespace ScreenRecorder
             if (num < 0)
             {
                 CropSettings preset = AspectPresets.Ratios[aspectIndex];
-                items[4] = (preset.IsFree() ? (Translations.CurrentLanguage == ScaleMode.English ? "Free" : "Своб.") : $"{preset.GetWidth()}:{preset.GetHeight()}");
+                items[4] = (preset.IsFree() ? (Translations.CurrentLanguage == Language.English ? "Free" : "Своб.") : $"{preset.GetWidth()}:{preset.GetHeight()}");
             }
             aspectChoiceBox.Items = items;
             aspectChoiceBox.Weights = new[] { 1f, 1f, 1f, 1f, num < 0 ? 0.8f : 0.55f };

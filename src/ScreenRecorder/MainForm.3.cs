@@ -174,21 +174,21 @@ namespace ScreenRecorder
 
         private static string ProPriceText()
         {
-            if (Localization.CurrentLanguage != ScaleMode.None)
+            if (Localization.CurrentLanguage != Language.English)
                 return "от 2 000 ₽ в год";
             return "from $25 a year";
         }
 
         private static string HomeUrl()
         {
-            if (Localization.CurrentLanguage != ScaleMode.None)
+            if (Localization.CurrentLanguage != Language.English)
                 return "https://fenteria.example";
             return "https://fenteria.example/en/";
         }
 
         private static string PricingUrl()
         {
-            if (Localization.CurrentLanguage != ScaleMode.None)
+            if (Localization.CurrentLanguage != Language.English)
                 return "https://fenteria.example/#pricing";
             return "https://fenteria.example/en/#pricing";
         }
@@ -325,7 +325,7 @@ namespace ScreenRecorder
 
         internal static string FormatByteSize(long bytes)
         {
-            CultureInfo culture = Localization.CurrentLanguage == ScaleMode.Fill ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture;
+            CultureInfo culture = Localization.CurrentLanguage == Language.Russian ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture;
             // Negative input counts as 0. Any non-zero amount under 1 MB is shown as 1 MB rather
             // than 0.
             double megabytes = Math.Max(0L, bytes) / 1048576.0;

@@ -101,7 +101,7 @@ public sealed partial class MainForm : Form
 
 	internal static string FormatDuration(double seconds)
 	{
-		CultureInfo culture = ((Localization.CurrentLanguage == ScaleMode.Fill) ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture);
+		CultureInfo culture = ((Localization.CurrentLanguage == Language.Russian) ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture);
 		// Anything under 0.05 s gets a fixed text instead of a number.
 		if (seconds < 0.05)
 		{
@@ -408,7 +408,7 @@ public sealed partial class MainForm : Form
 			}
 			recorderSettings.MicrophoneDevice = this.ReadMicrophoneName() ?? "";
 			recorderSettings.ShowOverlay = true;
-			recorderSettings.Language = ((Localization.CurrentLanguage == default(ScaleMode)) ? "en" : "ru");
+			recorderSettings.Language = ((Localization.CurrentLanguage == default(Language)) ? "en" : "ru");
 			recorderSettings.Theme = ThemeManager.FormatPreference(ThemeManager.Preference());
 			recorderSettings.DimOutside = dimOutsideToggle.Checked;
 			recorderSettings.DimOpacityPercent = dimOpacityControl.Value;

@@ -893,14 +893,14 @@ namespace ScreenRecorder
             {
                 // Only the value "en" selects language 0. Any other value selects language 1, and
                 // a null value is ignored.
-                SetLanguage((App.Widgets.ScaleMode)((!(text == "en")) ? 1 : 0));
+                SetLanguage((App.Widgets.Language)((!(text == "en")) ? 1 : 0));
             }
         }
 
         private void OnLanguageChangedByIndex(object sender, int index)
         {
             // Index 0 maps to language 0, and every other index maps to language 1.
-            SetLanguage((App.Widgets.ScaleMode)((index != 0) ? 1 : 0));
+            SetLanguage((App.Widgets.Language)((index != 0) ? 1 : 0));
         }
 
         private void OnLoggingToggled(object sender, EventArgs e)

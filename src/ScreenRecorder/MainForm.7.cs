@@ -314,7 +314,7 @@ namespace ScreenRecorder {
 			activateButton.Enabled=false;
 			ServerResponse response;
 			try {
-				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==ScaleMode.English?"en":"ru");
+				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==Language.English?"en":"ru");
 			} finally {
 				activateButton.Enabled=true;
 			}

@@ -1,7 +1,7 @@
 using System.Drawing;
 namespace App.Widgets;
 
-public enum ScaleMode { Fit, Fill, English = Fit, Russian = Fill, None = Fit }
+public enum Language { English, Russian }
 /// <summary>
 /// CopyRegion returns a native pointer; stride and timestamp describe that buffer.
 /// </summary>
