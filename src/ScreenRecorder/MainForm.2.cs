@@ -92,13 +92,13 @@ namespace ScreenRecorder
         private readonly ToggleSwitch cameraHost = new();
         private readonly ActionButton cameraPreview = new(string.Empty) { PreferredHeight3 = 30, FontSize = 13 };
         private readonly ActionRow helpBlock = new();
-        private readonly ActionButton indicatorOverlay = new(string.Empty) { Style = QualityLevel.Low, PreferredHeight3 = 50, FontSize = 16, IsBold = true, Icon = FrameFormat.Mjpeg, Subtitle = "F5" };
+        private readonly ActionButton indicatorOverlay = new(string.Empty) { Style = QualityLevel.Low, PreferredHeight3 = 50, FontSize = 16, IsBold = true, Icon = Glyph.Record, Subtitle = "F5" };
         private readonly ColumnPanel browseRow = new();
-        private readonly ActionButton hotkeyStartButton = new(string.Empty) { Icon = FrameFormat.Yuv420, Subtitle = "F9", Enabled = false };
-        private readonly ActionButton openLastButton = new(string.Empty) { Icon = FrameFormat.Yuy2, Enabled = false };
-        private readonly ActionButton openFolderButton = new(string.Empty) { Icon = FrameFormat.Bayer };
-        private readonly ActionButton finishButton = new(string.Empty) { Icon = FrameFormat.Nv12, Subtitle = "F5", Visible = false };
-        private readonly ActionButton cancelButton = new(string.Empty) { Icon = FrameFormat.H264, Visible = false };
+        private readonly ActionButton hotkeyStartButton = new(string.Empty) { Icon = Glyph.Pause, Subtitle = "F9", Enabled = false };
+        private readonly ActionButton openLastButton = new(string.Empty) { Icon = Glyph.Play, Enabled = false };
+        private readonly ActionButton openFolderButton = new(string.Empty) { Icon = Glyph.Video };
+        private readonly ActionButton finishButton = new(string.Empty) { Icon = Glyph.Stop, Subtitle = "F5", Visible = false };
+        private readonly ActionButton cancelButton = new(string.Empty) { Icon = Glyph.Lock, Visible = false };
         private readonly System.Collections.Generic.List<(TextLabel captionLabel, string baseKey)> deviceNames = new();
         private readonly ToggleSwitch invertWheelSwitch = new();
         private readonly ToggleSwitch invertWheelFlag = new();
@@ -733,7 +733,7 @@ namespace ScreenRecorder
         {
             bool frozen = ZoomSettingsStore.IsFrozen();
             cancelButton.Text = Translations.Translate(frozen ? "ui.unfreeze" : "ui.freeze");
-            cancelButton.Icon = frozen ? FrameFormat.Nv12 : FrameFormat.Rgb24;
+            cancelButton.Icon = frozen ? Glyph.Stop : Glyph.None;
             cancelButton.IsHighlighted = frozen;
             cancelButton.Invalidate();
         }

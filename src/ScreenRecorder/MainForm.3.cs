@@ -673,21 +673,21 @@ namespace ScreenRecorder
             if (!recording)
             {
                 indicatorOverlay.Style = QualityLevel.Low;
-                indicatorOverlay.Icon = FrameFormat.Mjpeg;
+                indicatorOverlay.Icon = Glyph.Record;
                 indicatorOverlay.Text = Localization.Translate("ui.start");
                 indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyStart);
             }
             else if (isIdle)
             {
                 indicatorOverlay.Style = QualityLevel.Medium;
-                indicatorOverlay.Icon = FrameFormat.Yuy2;
+                indicatorOverlay.Icon = Glyph.Play;
                 indicatorOverlay.Text = Localization.Translate("ui.resume");
                 indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
             else
             {
                 indicatorOverlay.Style = QualityLevel.High;
-                indicatorOverlay.Icon = FrameFormat.Yuv420;
+                indicatorOverlay.Icon = Glyph.Pause;
                 indicatorOverlay.Text = Localization.Translate("ui.pause");
                 indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }

@@ -468,7 +468,7 @@ namespace ScreenRecorder
             using Bitmap bitmap = new Bitmap(64, 64);
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
-                Painter.DrawGlyph(graphics, FrameFormat.Rgb32, new RectangleF(2f, 2f, 60f, 60f), Color.White);
+                Painter.DrawGlyph(graphics, Glyph.Logo, new RectangleF(2f, 2f, 60f, 60f), Color.White);
             }
             // Icon.FromHandle does not own the HICON. The icon is cloned so the result owns its
             // own copy, and the temporary handle is then released with DestroyIcon to avoid a GDI

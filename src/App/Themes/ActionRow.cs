@@ -10,7 +10,7 @@ internal sealed class ActionRow : ThemedControl
 {
     public readonly ActionButton IconButton = new("")
     {
-        Icon = FrameFormat.Argb,
+        Icon = Glyph.Folder,
         PreferredHeight3 = 44f
     };
 

@@ -92,7 +92,7 @@ internal sealed class PlanCard : ThemedControl
         {
             Painter.DrawGlyph(
                 g,
-                FrameFormat.Yuv420,
+                Glyph.Pause,
                 new RectangleF(
                     dotLeft - ToPixels(2),
                     pill.Y + (pillHeight - dotSize - ToPixels(4)) / 2f,

@@ -168,13 +168,13 @@ internal sealed class ChoiceButton : ThemedControl {
         // which keeps it clear of the 14-pixel chevron drawn 10 pixels in from the edge.
         Painter.DrawText(g, Text, CreateFont(13f, true, FontStyle.Regular), textColor, new Rectangle(ToPixels(12f), 0, Width - ToPixels(36f), Height), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         float chevron = ToPixels(14f);
-        Painter.DrawGlyph(g, FrameFormat.Depth16, new RectangleF(Width - ToPixels(10f) - chevron, (Height - chevron) / 2f, chevron, chevron), Theme().GetTextMuted());
+        Painter.DrawGlyph(g, Glyph.ChevronDown, new RectangleF(Width - ToPixels(10f) - chevron, (Height - chevron) / 2f, chevron, chevron), Theme().GetTextMuted());
     }
 }
 
 /// <summary>Push button in one of several color styles, with an optional leading glyph and a trailing subtitle pill.</summary>
 internal sealed class ActionButton : ThemedControl {
-    public FrameFormat Icon;
+    public Glyph Icon;
     public string? Subtitle;
     public bool IsBold;
     public bool IsHighlighted;

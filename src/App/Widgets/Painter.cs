@@ -125,7 +125,7 @@ internal static class Painter
     /// <param name="Glyph">Glyph to draw</param>
     /// <param name="Shape">Glyph bounds; the width sets the glyph size</param>
     /// <param name="Color">Stroke and fill color</param>
-    public static void DrawGlyph(System.Drawing.Graphics Graphics, FrameFormat Glyph, RectangleF Shape, Color Color)
+    public static void DrawGlyph(System.Drawing.Graphics Graphics, Glyph Glyph, RectangleF Shape, Color Color)
     {
         Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         GlyphFrame frame;
@@ -151,7 +151,7 @@ internal static class Painter
             default:
                 return;
 
-            case FrameFormat.Rgb32:
+            case Glyph.Logo:
             {
                 // Fills the tile with the theme accent, not the given color. The white corner
                 // brackets are drawn over it.
@@ -195,7 +195,7 @@ internal static class Painter
                 return;
             }
 
-            case FrameFormat.Argb:
+            case Glyph.Folder:
                 Graphics.DrawLines(pen,
                 [
                     At(0.12f, 0.3f, ref frame),
@@ -209,7 +209,7 @@ internal static class Painter
                 ]);
                 return;
 
-            case FrameFormat.Yuv420:
+            case Glyph.Pause:
                 Graphics.FillRectangle(solidBrush,
                     new RectangleF(
                         frame.Left + frame.Size * 0.28f,
@@ -223,7 +223,7 @@ internal static class Painter
                         frame.Size * 0.56f));
                 return;
 
-            case FrameFormat.Nv12:
+            case Glyph.Stop:
                 FillRoundedRect(Graphics, Color,
                     new RectangleF(
                         frame.Left + frame.Size * 0.28f,
@@ -232,7 +232,7 @@ internal static class Painter
                         frame.Size * 0.44f), frame.Size * 0.06f);
                 return;
 
-            case FrameFormat.Yuy2:
+            case Glyph.Play:
             {
                 Graphics.FillPolygon(solidBrush,
                 [
@@ -243,7 +243,7 @@ internal static class Painter
                 return;
             }
 
-            case FrameFormat.Mjpeg:
+            case Glyph.Record:
                 Graphics.FillEllipse(solidBrush,
                     new RectangleF(
                         frame.Left + frame.Size * 0.2f,
@@ -252,8 +252,8 @@ internal static class Painter
                         frame.Size * 0.6f));
                 return;
 
-            case FrameFormat.H264:
-            case FrameFormat.Raw:
+            case Glyph.Lock:
+            case Glyph.Unlock:
             {
                 // Drawn with the glyph pen's width, so this outline matches the other strokes.
                 DrawRoundedRect(
@@ -267,9 +267,9 @@ internal static class Painter
                     frame.Size * 0.08f,
                     pen.Width);
 
-                // The two formats differ only in arc height and sweep (180 against 140 degrees)
+                // The two padlocks differ only in arc height and sweep (180 against 140 degrees)
                 // and in whether the right stem is drawn.
-                if (Glyph == FrameFormat.H264)
+                if (Glyph == Glyph.Lock)
                 {
                     Graphics.DrawArc(
                         pen,
@@ -292,7 +292,7 @@ internal static class Painter
                         140f);
                 }
 
-                if (Glyph == FrameFormat.H264)
+                if (Glyph == Glyph.Lock)
                 {
                     Graphics.DrawLine(
                         pen,
@@ -314,7 +314,7 @@ internal static class Painter
                 return;
             }
 
-            case FrameFormat.Depth16:
+            case Glyph.ChevronDown:
                 Graphics.DrawLines(pen,
                 [
                     At(0.28f, 0.4f, ref frame),
@@ -323,16 +323,16 @@ internal static class Painter
                 ]);
                 return;
 
-            case FrameFormat.Gray8:
+            case Glyph.Minimize:
                 Graphics.DrawLine(pen, At(0.25f, 0.5f, ref frame), At(0.75f, 0.5f, ref frame));
                 return;
 
-            case FrameFormat.Bgr:
+            case Glyph.Close:
                 Graphics.DrawLine(pen, At(0.27f, 0.27f, ref frame), At(0.73f, 0.73f, ref frame));
                 Graphics.DrawLine(pen, At(0.73f, 0.27f, ref frame), At(0.27f, 0.73f, ref frame));
                 return;
 
-            case FrameFormat.Bayer:
+            case Glyph.Video:
                 DrawRoundedRect(
                     Graphics,
                     Color,
@@ -351,7 +351,7 @@ internal static class Painter
                 ]);
                 return;
 
-            case FrameFormat.Other:
+            case Glyph.Check:
                 Graphics.DrawLines(pen,
                 [
                     At(0.22f, 0.52f, ref frame),

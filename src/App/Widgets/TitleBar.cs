@@ -119,7 +119,7 @@ internal sealed class TitleBar : ThemedControl
         float logoSize = ToPixels(22f);
         Painter.DrawGlyph(
             g,
-            FrameFormat.Rgb32,
+            Glyph.Logo,
             new RectangleF(
                 ToPixels(15f),
                 (Height - logoSize) / 2f,
@@ -159,7 +159,7 @@ internal sealed class TitleBar : ThemedControl
             float iconSize = ToPixels(16f);
             Painter.DrawGlyph(
                 g,
-                index == 0 ? FrameFormat.Gray8 : FrameFormat.Bgr,
+                index == 0 ? Glyph.Minimize : Glyph.Close,
                 new RectangleF(
                     button.X + (button.Width - iconSize) / 2f,
                     button.Y + (button.Height - iconSize) / 2f,
