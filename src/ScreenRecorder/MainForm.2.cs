@@ -92,7 +92,7 @@ namespace ScreenRecorder
         private readonly ToggleSwitch cameraHost = new();
         private readonly ActionButton cameraPreview = new(string.Empty) { PreferredHeight3 = 30, FontSize = 13 };
         private readonly ActionRow helpBlock = new();
-        private readonly ActionButton indicatorOverlay = new(string.Empty) { Style = QualityLevel.Low, PreferredHeight3 = 50, FontSize = 16, IsBold = true, Icon = Glyph.Record, Subtitle = "F5" };
+        private readonly ActionButton indicatorOverlay = new(string.Empty) { Style = ButtonStyle.Record, PreferredHeight3 = 50, FontSize = 16, IsBold = true, Icon = Glyph.Record, Subtitle = "F5" };
         private readonly ColumnPanel browseRow = new();
         private readonly ActionButton hotkeyStartButton = new(string.Empty) { Icon = Glyph.Pause, Subtitle = "F9", Enabled = false };
         private readonly ActionButton openLastButton = new(string.Empty) { Icon = Glyph.Play, Enabled = false };
@@ -131,13 +131,13 @@ namespace ScreenRecorder
         private readonly TextLabel proLabel = new(string.Empty) { Style = ExposureMode.Custom };
         private readonly LicenseRow aboutPanel = new();
         private readonly BrandHeader proFeatures = new();
-        private readonly ActionButton upgradeButton = new(string.Empty) { Style = QualityLevel.Ultra, PreferredHeight3 = 44, FontSize = 15, IsBold = true };
+        private readonly ActionButton upgradeButton = new(string.Empty) { Style = ButtonStyle.Accent, PreferredHeight3 = 44, FontSize = 15, IsBold = true };
         private readonly TextLabel aboutNote = new(string.Empty) { Style = ExposureMode.Manual };
         private readonly LicenseKeyPanel licenseButton = new();
         private readonly TextLabel bannerLabel = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true, Visible = false };
         private readonly ActionButton renewButton = new(string.Empty) { PreferredHeight3 = 36, FontSize = 13, Visible = false };
         private readonly TextLabel renewLabel = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true, Visible = false };
-        private readonly ActionButton activateButton = new(string.Empty) { Style = QualityLevel.Ultra, PreferredHeight3 = 40, FontSize = 14, IsBold = true, Visible = false };
+        private readonly ActionButton activateButton = new(string.Empty) { Style = ButtonStyle.Accent, PreferredHeight3 = 40, FontSize = 14, IsBold = true, Visible = false };
         private readonly ActionButton buyButton = new(string.Empty) { PreferredHeight3 = 30, FontSize = 12, Visible = false };
         private readonly KeyValueLabel websiteLink = new(string.Empty, "https://product.example".Replace("https://", "").Replace("http://", "").TrimEnd('/'));
         private readonly KeyValueLabel supportLink = new(string.Empty, "support@product.example");

@@ -672,21 +672,21 @@ namespace ScreenRecorder
             detailsLabel.Text = (quality != null ? ComboLabelText(quality) : "") + " · " + string.Format(Localization.Translate("ui.fps"), ReadFpsSetting());
             if (!recording)
             {
-                indicatorOverlay.Style = QualityLevel.Low;
+                indicatorOverlay.Style = ButtonStyle.Record;
                 indicatorOverlay.Icon = Glyph.Record;
                 indicatorOverlay.Text = Localization.Translate("ui.start");
                 indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyStart);
             }
             else if (isIdle)
             {
-                indicatorOverlay.Style = QualityLevel.Medium;
+                indicatorOverlay.Style = ButtonStyle.Pause;
                 indicatorOverlay.Icon = Glyph.Play;
                 indicatorOverlay.Text = Localization.Translate("ui.resume");
                 indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
             else
             {
-                indicatorOverlay.Style = QualityLevel.High;
+                indicatorOverlay.Style = ButtonStyle.Normal;
                 indicatorOverlay.Icon = Glyph.Pause;
                 indicatorOverlay.Text = Localization.Translate("ui.pause");
                 indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);

@@ -179,7 +179,7 @@ internal sealed class ActionButton : ThemedControl {
     public bool IsBold;
     public bool IsHighlighted;
     public float BlendAmount;
-    public QualityLevel Style = QualityLevel.High;
+    public ButtonStyle Style = ButtonStyle.Normal;
     public float PreferredHeight3 = 44f;
     public float FontSize = 14f;
 
@@ -212,24 +212,24 @@ internal sealed class ActionButton : ThemedControl {
         Color fill, textColor, pillColor;
         Color border = Color.Empty;
         switch (Style) {
-            case QualityLevel.Low:
+            case ButtonStyle.Record:
                 fill = Theme().GetRecord();
                 textColor = Theme().GetRecordText();
                 pillColor = Theme().GetRecordKey();
                 break;
-            case QualityLevel.Medium:
+            case ButtonStyle.Pause:
                 // BlendAmount is scaled by 0.25, so a value of 1 shifts the fill only a quarter of
                 // the way toward the pause timer color.
                 fill = Palette.Blend(Theme().GetPauseButton(), Theme().GetPauseTimer(), BlendAmount * 0.25);
                 textColor = Theme().GetPauseButtonText();
                 pillColor = Theme().GetPauseKey();
                 break;
-            case QualityLevel.Ultra:
+            case ButtonStyle.Accent:
                 fill = Theme().GetAccent();
                 textColor = Theme().GetAccentText();
                 pillColor = Palette.Blend(Theme().GetAccent(), Color.Black, 0.2);
                 break;
-            case QualityLevel.Native:
+            case ButtonStyle.Flat:
                 fill = EffectiveBackColor();
                 textColor = Theme().GetTextMuted();
                 pillColor = Theme().GetInput();
@@ -243,9 +243,9 @@ internal sealed class ActionButton : ThemedControl {
         }
 
         if (!Enabled) {
-            // High and Native styles ignore their own fill when disabled and fade from the input
+            // Normal and Flat styles ignore their own fill when disabled and fade from the input
             // color; the coloured styles keep their hue and blend 55% toward the background.
-            bool neutral = Style is QualityLevel.High or QualityLevel.Native;
+            bool neutral = Style is ButtonStyle.Normal or ButtonStyle.Flat;
             fill = neutral ? Palette.Blend(Theme().GetInput(), EffectiveBackColor(), 0.5) : Palette.Blend(fill, EffectiveBackColor(), 0.55);
             textColor = Theme().GetTextDisabled();
             // The pill is blended toward the already faded fill, so it keeps the same contrast

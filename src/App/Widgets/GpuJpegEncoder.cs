@@ -6,4 +6,4 @@ namespace App.Widgets;
 internal enum CaptureState { Idle, Starting, Running }
 internal enum Glyph { None, Logo, Folder, Pause, Stop, Play, Record, Lock, Unlock, ChevronDown, Minimize, Close, Video, Check }
 internal enum ExposureMode { Auto, Manual, Aperture, Shutter, Fixed, Custom }
-internal enum QualityLevel { Low, Medium, High, Ultra, Native }
+internal enum ButtonStyle { Record, Pause, Normal, Accent, Flat }
