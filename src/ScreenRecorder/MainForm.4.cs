@@ -491,7 +491,7 @@ public sealed partial class MainForm : Form
 		});
 		TextLabel title = panel.AddItem(new TextLabel("")
 		{
-			Style = ExposureMode.Aperture
+			Style = LabelStyle.Section
 		});
 		// The title starts empty. It is registered with its key so its text can be set from
 		// translations later.

@@ -81,7 +81,7 @@ namespace ScreenRecorder
             ColorModeControl cameraPanel = AddPanel(panel, "set.camera", 10f);
             cameraDeviceLabel = cameraPanel.AddItem(new TextLabel("")
             {
-                Style = ExposureMode.Manual
+                Style = LabelStyle.Muted
             }, 8);
             cameraPanel.AddItem(zoomSlider, 6);
             cameraModeLabel = cameraPanel.AddItem(new LabeledRow("", cursorSlider)
@@ -90,7 +90,7 @@ namespace ScreenRecorder
             }, 10);
             cameraShapeLabel = cameraPanel.AddItem(new TextLabel("")
             {
-                Style = ExposureMode.Manual
+                Style = LabelStyle.Muted
             }, 10);
             cameraPanel.AddItem(smoothingSlider, 6);
             cameraMirrorLabel = cameraPanel.AddItem(new LabeledRow("", followSwitch), 10);

@@ -5,5 +5,5 @@ namespace App.Widgets;
 /// </summary>
 internal enum CaptureState { Idle, Starting, Running }
 internal enum Glyph { None, Logo, Folder, Pause, Stop, Play, Record, Lock, Unlock, ChevronDown, Minimize, Close, Video, Check }
-internal enum ExposureMode { Auto, Manual, Aperture, Shutter, Fixed, Custom }
+internal enum LabelStyle { Normal, Muted, Section, Title, Hint, Link }
 internal enum ButtonStyle { Record, Pause, Normal, Accent, Flat }

@@ -11,7 +11,7 @@ namespace App.Widgets;
 /// </summary>
 internal sealed class TextLabel : ThemedControl
 {
-    public ExposureMode Style;
+    public LabelStyle Style;
 
     public bool Bold;
 
@@ -42,17 +42,17 @@ internal sealed class TextLabel : ThemedControl
         {
             switch (Style)
             {
-                case ExposureMode.Aperture:
+                case LabelStyle.Section:
                     // This style ignores FontSize and Bold and always uses 11pt bold.
                     return CreateFont(11f, true, FontStyle.Regular);
-                case ExposureMode.Shutter:
+                case LabelStyle.Title:
                     return CreateFont(FontSize, true, FontStyle.Regular);
-                case ExposureMode.Fixed:
+                case LabelStyle.Hint:
                     return CreateFont(12f, false, FontStyle.Regular);
                 default:
-                    // Only the Custom style gets an underline. Bold applies just in this default
+                    // Only the Link style gets an underline. Bold applies just in this default
                     // branch.
-                    return CreateFont(FontSize, Bold, Style == ExposureMode.Custom ? FontStyle.Underline : FontStyle.Regular);
+                    return CreateFont(FontSize, Bold, Style == LabelStyle.Link ? FontStyle.Underline : FontStyle.Regular);
             }
         }
     }
@@ -61,7 +61,7 @@ internal sealed class TextLabel : ThemedControl
     {
         get
         {
-            if (Style != ExposureMode.Aperture)
+            if (Style != LabelStyle.Section)
             {
                 return Text;
             }
@@ -98,12 +98,12 @@ internal sealed class TextLabel : ThemedControl
             }
             switch (Style)
             {
-                case ExposureMode.Manual:
-                case ExposureMode.Fixed:
-                case ExposureMode.Aperture:
+                case LabelStyle.Muted:
+                case LabelStyle.Hint:
+                case LabelStyle.Section:
                     return Theme().GetTextMuted();
-                case ExposureMode.Custom:
-                    // Hovered Custom labels use the main text color. IsHovered is kept by the base
+                case LabelStyle.Link:
+                    // Hovered Link labels use the main text color. IsHovered is kept by the base
                     // class, which repaints on enter and leave.
                     return IsHovered ? Theme().GetText() : Theme().GetTextMuted();
                 default:
@@ -115,8 +115,8 @@ internal sealed class TextLabel : ThemedControl
     public override int PreferredHeight(int AvailableWidth)
     {
         // Clamps the width to 1 so an unlaid-out label with zero or negative width still measures.
-        // The Aperture style adds 1 logical pixel of height.
-        return Painter.MeasureText(DisplayText, LabelFont, Math.Max(1, AvailableWidth), Wrap).Height + ToPixels(Style == ExposureMode.Aperture ? 1 : 0);
+        // The Section style adds 1 logical pixel of height.
+        return Painter.MeasureText(DisplayText, LabelFont, Math.Max(1, AvailableWidth), Wrap).Height + ToPixels(Style == LabelStyle.Section ? 1 : 0);
     }
 
     /// <summary>
@@ -145,8 +145,8 @@ internal sealed class TextLabel : ThemedControl
 
     protected override void OnClick(EventArgs e)
     {
-        // Clicks reach subscribers only for the Custom style.
-        if (Style == ExposureMode.Custom)
+        // Clicks reach subscribers only for the Link style.
+        if (Style == LabelStyle.Link)
         {
             base.OnClick(e);
         }
@@ -154,7 +154,7 @@ internal sealed class TextLabel : ThemedControl
 
     protected override void OnMouseEnter(EventArgs e)
     {
-        if (Style == ExposureMode.Custom)
+        if (Style == LabelStyle.Link)
         {
             // The cursor is never reset. If Style changes later, the hand cursor stays.
             Cursor = Cursors.Hand;
