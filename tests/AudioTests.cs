@@ -113,8 +113,8 @@ public class AudioTests
     {
         using var level = LevelSource.Create(true, "wasapi:default");
         level.SetEnabled(true);
-        Assert.True(level.a() > 0f);
+        Assert.True(level.GetPeak() > 0f);
         level.SetEnabled(false);
-        Assert.Equal(0f, level.a());
+        Assert.Equal(0f, level.GetPeak());
     }
 }

@@ -64,7 +64,7 @@ public class CameraJobTests
         {
             // 9:16 at 720p is 1280 high: of the stand-in camera's sizes, 1280x720 has the 640 lines asked for, 640x480 not.
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
-            form.Invoke(new Action(() => { quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 720)); size.SelectedIndex = 0; }));
+            form.Invoke(new Action(() => { quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 720)); size.SelectedIndex = 0; }));
             Click(form, "audioSectionTag");
             Call(form, "BeginCameraPick");    // As a recording's start does
             Until(() => Get<CameraSource>(form, "Controller") != null, 10);
@@ -73,7 +73,7 @@ public class CameraJobTests
         finally
         {
             Call(form, "CancelCameraPick");
-            form.Invoke(new Action(() => quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 1080))));
+            form.Invoke(new Action(() => quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 1080))));
             if (Get<ToggleSwitch>(form, "audioSectionTag").Checked)
                 Click(form, "audioSectionTag");
             Close(form);

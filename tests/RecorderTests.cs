@@ -144,7 +144,7 @@ public class RecorderTests
             Assert.True(recorder.IsVideoOnly());
             Assert.Equal(new[] { "video," + recorder.GetFramesWritten() }, Probe(recorder.GetOutputPath()).Streams);
             Assert.True(File.Exists(Path.Combine(segments, ScreenRecorder2.RecoveryMarkerFileName)));
-            Assert.Equal(DiskSpace.GetDriveName(segments), recorder.GetDiskSpaceReport().GetDrive());
+            Assert.Equal(DiskSpaceHelper.GetDriveName(segments), recorder.GetDiskSpaceReport().GetDrive());
         }
         finally
         {
@@ -155,38 +155,38 @@ public class RecorderTests
     [Fact]
     public void DiskFullIsRecognisedInMessagesAndExceptionChains()
     {
-        Assert.True(DiskSpace.IsDiskFullMessage("av_interleaved_write_frame(): No space left on device"));
-        Assert.True(DiskSpace.IsDiskFullMessage("There is not enough space on the disk."));
-        Assert.False(DiskSpace.IsDiskFullMessage("Invalid data found when processing input"));
-        Assert.False(DiskSpace.IsDiskFullMessage(null));
+        Assert.True(DiskSpaceHelper.IsDiskFullMessage("av_interleaved_write_frame(): No space left on device"));
+        Assert.True(DiskSpaceHelper.IsDiskFullMessage("There is not enough space on the disk."));
+        Assert.False(DiskSpaceHelper.IsDiskFullMessage("Invalid data found when processing input"));
+        Assert.False(DiskSpaceHelper.IsDiskFullMessage(null));
 
-        Assert.True(DiskSpace.IsDiskFull(new InvalidOperationException("merge", new DiskSpaceException("/tmp", "short", null))));
-        Assert.True(DiskSpace.IsDiskFull(new IOException("write failed", unchecked((int)0x80070070))));
-        Assert.False(DiskSpace.IsDiskFull(new IOException("Sharing violation", unchecked((int)0x80070020))));
-        Assert.False(DiskSpace.IsDiskFull(null));
+        Assert.True(DiskSpaceHelper.IsDiskFull(new InvalidOperationException("merge", new DiskSpaceException("/tmp", "short", null))));
+        Assert.True(DiskSpaceHelper.IsDiskFull(new IOException("write failed", unchecked((int)0x80070070))));
+        Assert.False(DiskSpaceHelper.IsDiskFull(new IOException("Sharing violation", unchecked((int)0x80070020))));
+        Assert.False(DiskSpaceHelper.IsDiskFull(null));
     }
 
     [Fact]
     public void DriveCheckWarnsWhenMinutesRunLowAndRefusesAStartWithoutAMinute()
     {
         string temp = Path.GetTempPath();
-        long free = DiskSpace.GetFreeSpace(temp).Value, reserve = 200L << 20;
-        Assert.Equal(DiskSpace.GetDriveName(temp), DiskSpace.GetDriveName(Path.Combine(temp, "not-made-yet")));
+        long free = DiskSpaceHelper.GetFreeSpace(temp).Value, reserve = 200L << 20;
+        Assert.Equal(DiskSpaceHelper.GetDriveName(temp), DiskSpaceHelper.GetDriveName(Path.Combine(temp, "not-made-yet")));
 
-        Assert.Empty(DiskSpace.CheckDrives(temp, temp, (1000, 0), (0, 0), true));
+        Assert.Empty(DiskSpaceHelper.CheckDrives(temp, temp, (1000, 0), (0, 0), true));
 
         // About five minutes until only the reserve is left.
         long rate = (free - reserve) / 300;
-        DiskInfo low = Assert.Single(DiskSpace.CheckDrives(temp, temp, (rate / 2, 0), (0, 0), false));
+        DiskInfo low = Assert.Single(DiskSpaceHelper.CheckDrives(temp, temp, (rate / 2, 0), (0, 0), false));
         Assert.Equal(LogLevel.Warning, low.GetLevel());
         Assert.InRange(low.GetMinutesLeft(), 4.9, 5.1);
 
         // The fourth and fifth arguments are the microphone and system sound switches.
         Assert.Equal(new[] { (345600L, 0L), (345600L, 192000L), (345600L, 384000L) },
-            new[] { DiskSpace.Estimate(1280, 720, 30, false, false), DiskSpace.Estimate(1280, 720, 30, false, true), DiskSpace.Estimate(1280, 720, 30, true, true) });
+            new[] { DiskSpaceHelper.Estimate(1280, 720, 30, false, false), DiskSpaceHelper.Estimate(1280, 720, 30, false, true), DiskSpaceHelper.Estimate(1280, 720, 30, true, true) });
 
-        DiskInfo full = Assert.Single(DiskSpace.CheckDrives(temp, temp, (free / 60, 0), (0, 0), true));
+        DiskInfo full = Assert.Single(DiskSpaceHelper.CheckDrives(temp, temp, (free / 60, 0), (0, 0), true));
         Assert.Equal(LogLevel.Error, full.GetLevel());
-        Assert.Equal(LogLevel.Error, Assert.Single(DiskSpace.CheckDrives(temp, temp, (0, 0), (free, 0), false)).GetLevel());
+        Assert.Equal(LogLevel.Error, Assert.Single(DiskSpaceHelper.CheckDrives(temp, temp, (0, 0), (free, 0), false)).GetLevel());
     }
 }

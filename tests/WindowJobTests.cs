@@ -73,7 +73,7 @@ public class WindowJobTests
             StartRecording(form);
             Assert.False(Get<bool>(form, "lowDiskWarned"));
             // A write rate at which the free space lasts under a minute: the 2 s check warns.
-            long free = DiskSpace.GetFreeSpace(AppPaths.TempDirectory).Value;
+            long free = DiskSpaceHelper.GetFreeSpace(AppPaths.TempDirectory).Value;
             Set(form, "diskRequirement", (free / 60, 0L));
             var notice = Get<InfoPanel>(form, "noticePanel");
             Until(() => Get<bool>(form, "lowDiskWarned"), 5);
@@ -155,7 +155,7 @@ public class WindowJobTests
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
             form.Invoke(new Action(() =>
             {
-                quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 720));
+                quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 720));
                 fps.SelectValue(60);
                 crf.SelectValue(18);
             }));
@@ -164,7 +164,7 @@ public class WindowJobTests
             Assert.Equal((720, 60, 18), (saved.QualityShortSide, saved.Fps, saved.Crf));
             form.Invoke(new Action(() =>
             {
-                quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 1080));
+                quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 1080));
                 fps.SelectValue(30);
                 crf.SelectValue(23);
             }));

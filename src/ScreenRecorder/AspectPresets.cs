@@ -20,10 +20,6 @@ internal static class AspectPresets
         new(21, 9),
     };
 
-    public static CropSettings[] Aspects => Ratios;
-
-    public static CropSettings[] cn => Ratios;
-
     public static readonly QualityOption[] Qualities =
     {
         new(2160, "2160p (4K)"),
@@ -46,8 +42,6 @@ internal static class AspectPresets
         int shortSide = quality.GetShortSide();
         return ratio >= 1 ? (Even(shortSide * ratio), shortSide) : (shortSide, Even(shortSide / ratio));
     }
-
-    public static (int, int) OutputSize(CropSettings aspect, QualityOption quality, Size region) => ComputeOutputSize(aspect, quality, region);
 
     private static int Even(double value) => System.Math.Max(2, (int)System.Math.Round(value / 2) * 2);
 }

@@ -1,7 +1,3 @@
-// The callers' names for the camera classes.
-global using CameraDevice = ScreenRecorder.CameraSource;
-global using CameraModes = ScreenRecorder.CameraSource;
-global using TargetResolution = ScreenRecorder.FrameSizeMismatchException;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Fenteria;
@@ -128,18 +124,6 @@ public sealed class CameraSource : IDisposable
 
     /// <summary>The newest frame, or null before the first.</summary>
     public Camera LatestFrame { get { lock (Latch) return Latest; } }
-
-    // The names MainForm uses (as CameraDevice and CameraModes).
-    public Camera CurrentFrame => LatestFrame;
-    public Camera LastFrame => LatestFrame;
-    public Camera pc => LatestFrame;
-    public void Open() { Start(); }
-    public IEnumerable<CameraSize> GetModes() { return GetFormats(); }
-    public void SetFrameHandler(Action handler) { Drawn += handler; }
-    public void a(Action handler) { Drawn -= handler; }
-    public void SetStatusHandler(Action<string> handler) { CameraLost += handler; }
-    public static CameraSize? ChooseCaptureMode(IReadOnlyList<CameraSize> formats, int shortSide) { return PickFormat(formats, shortSide); }
-    public static List<CameraSize> A(CaptureJob device) { return ListFormats(device); }
 
     /// <summary>Start the camera's thread and wait (up to 10 s) until the camera has started.</summary>
     public void Start()

@@ -21,12 +21,4 @@ internal sealed class CropSettings
     public bool IsFree() => width <= 0 || height <= 0;
 
     public string Describe() => IsFree() ? (Translations.CurrentLanguage == ScaleMode.English ? "Free" : "Свободное") : $"{width}:{height}";
-
-    public double b() => GetWidth();
-
-    public double C() => GetHeight();
-
-    public bool c() => IsFree();
-
-    public string D() => Describe();
 }

@@ -1,6 +1,6 @@
 namespace ScreenRecorder;
 
-/// <summary>A drive that is short of space for the recording, from <see cref="DiskSpace.CheckDrives"/>.</summary>
+/// <summary>A drive that is short of space for the recording, from <see cref="DiskSpaceHelper.CheckDrives"/>.</summary>
 public sealed class DiskInfo
 {
     private readonly string drive;

@@ -5,22 +5,18 @@ public sealed class DiskSpaceReport
 {
     private readonly string drive;
     private readonly long freeBytes;
-    private readonly long neededBytes;
+    private readonly long requiredBytes;
 
-    public DiskSpaceReport(string drive, long freeBytes, long neededBytes)
+    public DiskSpaceReport(string drive, long freeBytes, long requiredBytes)
     {
         this.drive = drive;
         this.freeBytes = freeBytes;
-        this.neededBytes = neededBytes;
+        this.requiredBytes = requiredBytes;
     }
 
     public string GetDrive() => drive;
 
-    public string a() => drive;
-
     public long GetFreeBytes() => freeBytes;
 
-    public long GetNeededBytes() => neededBytes;
-
-    public long GetRequiredBytes() => neededBytes;
+    public long GetRequiredBytes() => requiredBytes;
 }

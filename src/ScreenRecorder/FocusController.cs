@@ -91,10 +91,6 @@ public sealed class FocusController {
 		lock (Lock) VisibleAnimation = animated ? VisibleAnimation.RetargetTo(value ? 1 : 0, timestamp, ZoomDuration) : new Transition(value ? 1 : 0, value ? 1 : 0, timestamp, ZoomDuration);
 	}
 
-	public void Stop(bool value, bool animated) => SetZoomed(value, animated);
-	public void ShowPlaceholder(bool value, bool animated) => SetZoomed(value, animated);
-	public void A(bool value, bool animated) => SetZoomed(value, animated);
-
 	public void SetFull(bool value, bool animated = true) {
 		long timestamp = GetTimestamp();
 		lock (Lock) FullAnimation = animated ? FullAnimation.RetargetTo(value ? 1 : 0, timestamp, FullDuration) : new Transition(value ? 1 : 0, value ? 1 : 0, timestamp, FullDuration);

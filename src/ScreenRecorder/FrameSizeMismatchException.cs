@@ -9,8 +9,6 @@ public sealed class FrameSizeMismatchException : Exception
     private readonly CameraSize Expected;
 
     public CameraSize GetExpectedFormat() { return Expected; }
-    public CameraSize GetSize() { return Expected; }
-    public CameraSize A() { return Expected; }
 
     public FrameSizeMismatchException(CameraSize expected, CameraSize actual)
         : base("The camera delivers " + actual.Width + "x" + actual.Height + " instead of "

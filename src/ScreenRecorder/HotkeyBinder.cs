@@ -3,7 +3,7 @@ using Fenteria;
 namespace ScreenRecorder;
 
 /// <summary>
-/// Registers the program's global hotkeys for a window, with the ids of <see cref="W"/>. A key bound to two jobs
+/// Registers the program's global hotkeys for a window, with the ids of <see cref="HotkeyId"/>. A key bound to two jobs
 /// goes to the first in the order start, pause, stop (by default F9 pauses; F5 starts and stops).
 /// </summary>
 internal sealed class HotkeyBinder
@@ -18,15 +18,13 @@ internal sealed class HotkeyBinder
 
     public void Register(RecorderSettings settings, int freezeVk)
     {
-        Bind(W.De, settings.HotkeyStart);
-        Bind(W.Df, settings.HotkeyPause);
-        Bind(W.DF, settings.HotkeyStop);
-        Bind(W.DG, freezeVk);
-        Bind(W.Dg, settings.HotkeyCameraFull);
-        Bind(W.DH, settings.HotkeyCameraShow);
+        Bind(HotkeyId.Start, settings.HotkeyStart);
+        Bind(HotkeyId.Pause, settings.HotkeyPause);
+        Bind(HotkeyId.Stop, settings.HotkeyStop);
+        Bind(HotkeyId.Freeze, freezeVk);
+        Bind(HotkeyId.CameraFull, settings.HotkeyCameraFull);
+        Bind(HotkeyId.CameraShow, settings.HotkeyCameraShow);
     }
-
-    public void A(RecorderSettings settings, int freezeVk) => Register(settings, freezeVk);
 
     private void Bind(int id, int vk)
     {
@@ -45,8 +43,4 @@ internal sealed class HotkeyBinder
             NativeMethods.UnregisterHotKey(hwnd, id);
         registered.Clear();
     }
-
-    public void UnregisterAll() => Unregister();
-
-    public void A() => Unregister();
 }

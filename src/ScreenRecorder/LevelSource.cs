@@ -49,7 +49,7 @@ public sealed class LevelSource : IDisposable
     }
 
     /// <summary>The current peak, 0 to 1.</summary>
-    public float a()
+    public float GetPeak()
     {
         try
         {
@@ -89,8 +89,6 @@ public sealed class LevelSource : IDisposable
             stream = null;
         }
     }
-
-    public void SetActive(bool active) { SetEnabled(active); }
 
     public void Dispose()
     {

@@ -22,7 +22,7 @@ namespace ScreenRecorder {
 			public bool PreFilterMessage(ref Message aq) {
 				// 522 is WM_MOUSEWHEEL. Other messages, or any message while the form is disposed
 				// or hidden, pass through untouched.
-				if (aq.Msg != 522 || owner.IsDisposed || !owner.Visible)
+				if (aq.Msg != NativeMethods.WmMouseWheel || owner.IsDisposed || !owner.Visible)
 					return false;
 				Control az;
 				// Walks from the window under the cursor up through its parents, so a wheel over a
@@ -119,7 +119,7 @@ namespace ScreenRecorder {
 		}
 
 		private bool MatchesQualityShortSide(QualityOption aq) {
-			return aq.b() == recorderSettings.QualityShortSide;
+			return aq.GetShortSide() == recorderSettings.QualityShortSide;
 		}
 
 		private void DetectEncoderVendor() {
@@ -175,7 +175,7 @@ namespace ScreenRecorder {
 			}
 			else {
 				LevelSource? ba = levelMeterLeft;
-				bb = ((ba != null) ? ba.a() : 0f);
+				bb = ((ba != null) ? ba.GetPeak() : 0f);
 			}
 			SetLevelMeter(az, bb, leftMeterPanel.PercentControl.pY);
 			global::App.Widgets.ProgressTrack bc = rightMeter;
@@ -185,7 +185,7 @@ namespace ScreenRecorder {
 			}
 			else {
 				LevelSource? bd = levelMeterRight;
-				be = ((bd != null) ? bd.a() : 0f);
+				be = ((bd != null) ? bd.GetPeak() : 0f);
 			}
 			SetLevelMeter(bc, be, microphoneVolume.PercentControl.pY);
 		}
@@ -403,15 +403,15 @@ namespace ScreenRecorder {
 
 			public static Func<FileInfo, DateTime>? LastWriteSelector;
 
-			public static Func<SampleItem, bool>? PositiveValuePredicate;
+			public static Func<SoundDeviceEvent, bool>? PositiveValuePredicate;
 
 			public static Func<ValueTuple<double, string>, double>? ItemValueSelector;
 
 			public static Func<ValueTuple<double, string>, string>? BulletLabelSelector;
 
-			public static Func<AudioSource, double>? SourceLevelSelector;
+			public static Func<AudioLoss, double>? SourceLevelSelector;
 
-			public static Func<AudioSource, string>? AudioGapTextSelector;
+			public static Func<AudioLoss, string>? AudioGapTextSelector;
 
 			public static Func<Screen, bool>? SecondaryScreenPredicate;
 
@@ -427,18 +427,18 @@ namespace ScreenRecorder {
 			}
 
 			internal ValueTuple<string, object> ToModeOption(CaptureJob aq) {
-				return new ValueTuple<string, object>(aq.a(), aq.B());
+				return new ValueTuple<string, object>(aq.Name, aq.Id);
 			}
 
 			/// <summary>
 			/// Keeps camera modes no taller than 1080 pixels.
 			/// </summary>
 			internal bool IsAtMost1080p(CameraSize aq) {
-				return aq.a() <= 1080;
+				return aq.Height <= 1080;
 			}
 
 			internal ValueTuple<string, object> ToResolutionOption(CameraSize aq) {
-				return new ValueTuple<string, object>($"{aq.A()}×{aq.a()}", aq);
+				return new ValueTuple<string, object>($"{aq.Width}×{aq.Height}", aq);
 			}
 
 			internal string? GetItemText(ValueTuple<int, string> aq) {
@@ -475,7 +475,7 @@ namespace ScreenRecorder {
 			}
 
 			internal string? GetPresetName(int aq) {
-				return AspectPresets.cn[aq].D();
+				return AspectPresets.Ratios[aq].Describe();
 			}
 
 			internal void OpenOutputFolder(object? s, EventArgs aq) {
@@ -517,8 +517,8 @@ namespace ScreenRecorder {
 				return aq.LastWriteTimeUtc;
 			}
 
-			internal bool HasPositiveValue(SampleItem aq) {
-				return aq.c() > 0.0;
+			internal bool HasPositiveValue(SoundDeviceEvent aq) {
+				return aq.SilenceSeconds > 0.0;
 			}
 
 			internal double GetDoubleItem(ValueTuple<double, string> i) {
@@ -529,24 +529,24 @@ namespace ScreenRecorder {
 				return "• " + i.Item2;
 			}
 
-			internal double GetSourceLevel(AudioSource aq) {
-				return aq.B();
+			internal double GetSourceLevel(AudioLoss aq) {
+				return aq.StartSeconds;
 			}
 
-			internal string? FormatAudioGapMessage(AudioSource aq) {
+			internal string? FormatAudioGapMessage(AudioLoss aq) {
 				// The source is labelled microphone or system. A failed source wraps that label in
 				// the failure text.
-				string az = global::App.Widgets.Translations.Translate(aq.a() ? "msg.audioSourceMic" : "msg.audioSourceSystem");
-				if (aq.C())
+				string az = global::App.Widgets.Translations.Translate(aq.Microphone ? "msg.audioSourceMic" : "msg.audioSourceSystem");
+				if (aq.SourceFailed)
 					az = string.Format(global::App.Widgets.Translations.Translate("msg.audioSourceFailed"), az);
 				string bc = global::App.Widgets.Translations.Translate("msg.audioGapLine");
 				// The gap start is floored and its end ceiled to whole seconds, so a gap at 12.4 s
 				// lasting 1.3 s shows "0:12" to "0:14".
 				return string.Format(bc,
-					MainForm.FormatDuration2(Math.Floor(aq.B())),
-					MainForm.FormatDuration2(Math.Ceiling(aq.B() + aq.b())),
+					MainForm.FormatDuration2(Math.Floor(aq.StartSeconds)),
+					MainForm.FormatDuration2(Math.Ceiling(aq.StartSeconds + aq.DurationSeconds)),
 					az,
-					MainForm.FormatDuration(aq.b()));
+					MainForm.FormatDuration(aq.DurationSeconds));
 			}
 
 			internal bool IsSecondaryScreen(Screen aq) {
@@ -767,7 +767,7 @@ namespace ScreenRecorder {
 			}
 
 			internal List<CameraSize>? GetModes() {
-				return CameraModes.A(source);
+				return CameraSource.ListFormats(source);
 			}
 		}
 
@@ -775,7 +775,7 @@ namespace ScreenRecorder {
 		private sealed class CameraOpenState {
 			public MainForm owner;
 
-			public CameraDevice camera;
+			public CameraSource camera;
 
 			public int openStarted;
 
@@ -798,7 +798,7 @@ namespace ScreenRecorder {
 				// Interlocked.Exchange lets only the first caller open the camera, even though the
 				// same method is handed to the camera as its callback.
 				if (Interlocked.Exchange(ref openStarted, 1) == 0) {
-					camera.a(OpenCameraOnce);
+					camera.Drawn -= OpenCameraOnce;
 					if (!owner.IsDisposed)
 						owner.BeginInvoke(OnCameraReady);
 				}
@@ -809,7 +809,7 @@ namespace ScreenRecorder {
 				// controller.
 				if ((object)owner.Controller == camera) {
 					Logger.Info($"Camera ready: first picture {openClock.ElapsedMilliseconds} ms after it was asked to open (opened in {openMs} ms)");
-					owner.Recorder.A(true, true);
+					owner.Recorder.SetZoomed(true, true);
 					owner.RefreshOverlayLayout();
 				}
 			}
@@ -817,15 +817,15 @@ namespace ScreenRecorder {
 
 		[Serializable]
 		private sealed class ResolutionMatchClosure {
-			public TargetResolution target;
+			public FrameSizeMismatchException target;
 
 			public ResolutionMatchClosure() {
 			}
 
 			internal bool MatchesTargetResolution(CameraSize aq) {
 				// A mode matches only if both its width and its height equal the target's.
-				if (aq.A() == target.A().A())
-					return aq.a() == target.A().a();
+				if (aq.Width == target.GetExpectedFormat().Width)
+					return aq.Height == target.GetExpectedFormat().Height;
 				return false;
 			}
 		}

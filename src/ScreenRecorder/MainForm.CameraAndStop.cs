@@ -24,34 +24,34 @@ public sealed partial class MainForm : Form
             var w = PreferredCamera; if (w == null) { UpdateCameraControls(); return; }
             previewPending = true;
             open.openClock = Stopwatch.StartNew();
-            this.Recorder.ShowPlaceholder(false, false);
+            this.Recorder.SetZoomed(false, false);
             var prev = cursorSlider.GetSelectedValue() as CameraSize?;
             // The default request height is half the capture height, capped at 1080. For example,
             // a capture 1440 high asks for 720.
-            open.camera = DeviceOpenerOverride?.Invoke(w) ?? new CameraDevice(w, prev, Math.Min(1080, (int)Math.Ceiling(ComputeCaptureHeight() * 0.5f)));
-            try { await Task.Run(open.camera.Open); }
+            open.camera = DeviceOpenerOverride?.Invoke(w) ?? new CameraSource(w, prev, Math.Min(1080, (int)Math.Ceiling(ComputeCaptureHeight() * 0.5f)));
+            try { await Task.Run(open.camera.Start); }
             catch (Exception e)
             {
                 var match = new ResolutionMatchClosure();
                 previewPending = false; open.camera.Dispose();
-                match.target = e as TargetResolution;
-                // A TargetResolution failure removes that size from the camera's saved mode list
+                match.target = e as FrameSizeMismatchException;
+                // A FrameSizeMismatchException failure removes that size from the camera's saved mode list
                 // and resets the selection to the first entry, so the same mode is not tried
                 // again.
-                if (match.target != null) { if (hotkeyHandlers.TryGetValue(w.GetId(), out var rm)) rm.RemoveAll(match.MatchesTargetResolution); Logger.Info($"Camera size {match.target.GetSize()} removed from the list: {e.Message}"); RefreshCameraCandidates(); cursorSlider.SelectedIndex = 0; SaveSettings2(); }
-                var s = e is TargetResolution ja ? string.Format(Translations.Translate("cam.modeUnsupported"), ja.GetSize()) : Translations.Translate(MediaFoundationCamera.DescribeCameraError(e));
-                Logger.Error($"Camera could not start: {w.GetName()}: {s}", e);
-                this.Recorder.ShowPlaceholder(true, false); audioSectionTag.SetChecked(false); SaveSettings2();
-                if (cameraRequested) cameraStartWarning = string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s); else LogAction(string.Format(Translations.Translate("cam.startFailed"), w.GetName(), s));
+                if (match.target != null) { if (hotkeyHandlers.TryGetValue(w.Id, out var rm)) rm.RemoveAll(match.MatchesTargetResolution); Logger.Info($"Camera size {match.target.GetExpectedFormat()} removed from the list: {e.Message}"); RefreshCameraCandidates(); cursorSlider.SelectedIndex = 0; SaveSettings2(); }
+                var s = e is FrameSizeMismatchException ja ? string.Format(Translations.Translate("cam.modeUnsupported"), ja.GetExpectedFormat()) : Translations.Translate(MediaFoundationCamera.DescribeCameraError(e));
+                Logger.Error($"Camera could not start: {w.Name}: {s}", e);
+                this.Recorder.SetZoomed(true, false); audioSectionTag.SetChecked(false); SaveSettings2();
+                if (cameraRequested) cameraStartWarning = string.Format(Translations.Translate("cam.startFailed"), w.Name, s); else LogAction(string.Format(Translations.Translate("cam.startFailed"), w.Name, s));
                 return;
             }
             previewPending = false; open.openMs = open.openClock.ElapsedMilliseconds;
             // The overlay may have been turned off or the form closed during the await. In that
             // case the camera that just opened is released instead of being kept.
-            if (!audioSectionTag.Checked || IsDisposed || !cameraRequested) { open.camera.Dispose(); this.Recorder.ShowPlaceholder(true, false); return; }
+            if (!audioSectionTag.Checked || IsDisposed || !cameraRequested) { open.camera.Dispose(); this.Recorder.SetZoomed(true, false); return; }
             // Fills the mode list from the device only when none has been saved yet.
-            if (!(hotkeyHandlers.TryGetValue(w.GetId(), out var ck) && ck.Count > 0)) { hotkeyHandlers[w.GetId()] = open.camera.GetModes().ToList(); RefreshCameraCandidates(); }
-            open.camera.SetStatusHandler(open.ReportStatus); Controller = open.camera; open.openStarted = 0; open.camera.SetFrameHandler(open.OpenCameraOnce); if (open.camera.LastFrame != null) open.OpenCameraOnce();
+            if (!(hotkeyHandlers.TryGetValue(w.Id, out var ck) && ck.Count > 0)) { hotkeyHandlers[w.Id] = open.camera.GetFormats().ToList(); RefreshCameraCandidates(); }
+            open.camera.CameraLost += open.ReportStatus; Controller = open.camera; open.openStarted = 0; open.camera.Drawn += open.OpenCameraOnce; if (open.camera.LatestFrame != null) open.OpenCameraOnce();
             RefreshOverlayLayout();
         }
         /// <summary>

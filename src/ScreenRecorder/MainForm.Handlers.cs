@@ -481,7 +481,7 @@ namespace ScreenRecorder
 
         private Camera GetPresenter()
         {
-            return Controller?.pc;
+            return Controller?.LatestFrame;
         }
 
         private void SaveAndClose()
@@ -622,28 +622,28 @@ namespace ScreenRecorder
 
         private bool MatchesClipboardText(CaptureJob job)
         {
-            // A job matches when its B() value equals the selected value of the zoom slider,
-            // compared as a string. A null selection matches only a null B().
-            return job.B() == zoomSlider.GetSelectedValue() as string;
+            // A job matches when its Id equals the selected value of the zoom slider,
+            // compared as a string. A null selection matches only a null Id.
+            return job.Id == zoomSlider.GetSelectedValue() as string;
         }
 
         private bool MatchesCameraSize(CameraSize size)
         {
             // Both width and height must match the stored camera size.
-            if (size.A() == recorderSettings.CameraWidth)
+            if (size.Width == recorderSettings.CameraWidth)
             {
-                return size.a() == recorderSettings.CameraHeight;
+                return size.Height == recorderSettings.CameraHeight;
             }
             return false;
         }
 
         private void OnRegisterHotkeys(object sender, EventArgs e)
         {
-            // Any previous registrar gets A() before it is replaced, and the new one is bound to
+            // Any previous registrar is unregistered before it is replaced, and the new one is bound to
             // this window's handle.
-            HotkeyRegistrar?.A();
+            HotkeyRegistrar?.Unregister();
             HotkeyRegistrar = new HotkeyBinder(base.Handle);
-            HotkeyRegistrar.A(recorderSettings, followSettings.FreezeHotkeyVk);
+            HotkeyRegistrar.Register(recorderSettings, followSettings.FreezeHotkeyVk);
             Logger.Info("Global hotkeys registered");
         }
 
@@ -658,7 +658,7 @@ namespace ScreenRecorder
             }
             ListItemClosure closure = new ListItemClosure();
             closure.owner = this;
-            closure.itemIndexes = Enumerable.ToList(Enumerable.Where(Enumerable.Range(0, AspectPresets.cn.Length), LambdaCache.Instance.IsNotReservedKey));
+            closure.itemIndexes = Enumerable.ToList(Enumerable.Where(Enumerable.Range(0, AspectPresets.Ratios.Length), LambdaCache.Instance.IsNotReservedKey));
             // If the current aspect index is not in the filtered list, IndexOf returns -1 and the
             // menu opens with nothing preselected.
             PopupMenu.ShowMenu(aspectChoiceBox, Enumerable.ToList(Enumerable.Select(closure.itemIndexes, LambdaCache.Instance.GetPresetName)), closure.itemIndexes.IndexOf(aspectIndex), closure.ApplyItem, aspectChoiceBox.Width / 2);

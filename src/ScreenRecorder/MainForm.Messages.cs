@@ -28,41 +28,41 @@ public sealed partial class MainForm : Form
 			(double, string) lost = cameraLost.GetValueOrDefault();
 			notes.Add((lost.Item1, string.Format(Localization.Translate("note.camera"), FormatClock(lost.Item1), lost.Item2)));
 		}
-		foreach (SampleItem span in recorder.AudioSpans)
+		foreach (SoundDeviceEvent span in recorder.AudioSpans)
 		{
-			string source = Localization.Translate(span.a() ? "note.mic" : "note.system");
-			string device = ((span.b().Length > 0) ? ("«" + span.b() + "»") : "");
-			SoundDeviceChange change = span.B();
-			double time = ((change == SoundDeviceChange.Lost) ? span.C() : (span.C() - span.c()));
-			string reason = AudioDeviceErrors.GetProblemReason(span.d(), span.a(), span.E());
-			string fix = AudioDeviceErrors.GetProblemFix(span.d(), span.a());
+			string source = Localization.Translate(span.Microphone ? "note.mic" : "note.system");
+			string device = ((span.Device.Length > 0) ? ("«" + span.Device + "»") : "");
+			SoundDeviceChange change = span.Kind;
+			double time = ((change == SoundDeviceChange.Lost) ? span.AtSeconds : (span.AtSeconds - span.SilenceSeconds));
+			string reason = AudioDeviceErrors.GetProblemReason(span.Problem, span.Microphone, span.Code);
+			string fix = AudioDeviceErrors.GetProblemFix(span.Problem, span.Microphone);
 			string note;
 			if (change == SoundDeviceChange.Lost)
 			{
-				if (span.e())
+				if (span.AtStart)
 				{
-					note = string.Format(Localization.Translate(span.D() ? "snd.note.startToEnd" : "snd.note.startToPause"), FormatClock(time), source, device, reason, FormatDuration(span.c()), fix);
+					note = string.Format(Localization.Translate(span.UntilEnd ? "snd.note.startToEnd" : "snd.note.startToPause"), FormatClock(time), source, device, reason, FormatDuration(span.SilenceSeconds), fix);
 				}
 				else
 				{
-					note = string.Format(Localization.Translate(span.D() ? "note.lostToEnd" : "note.lostToPause"), FormatClock(time), source, device, FormatDuration(span.c()));
+					note = string.Format(Localization.Translate(span.UntilEnd ? "note.lostToEnd" : "note.lostToPause"), FormatClock(time), source, device, FormatDuration(span.SilenceSeconds));
 				}
 			}
-			else if (span.e() && (change == SoundDeviceChange.Returned || change == SoundDeviceChange.Switched))
+			else if (span.AtStart && (change == SoundDeviceChange.Returned || change == SoundDeviceChange.Switched))
 			{
-				note = string.Format(Localization.Translate("snd.note.startReturned"), FormatClock(time), source, device, reason, FormatClock(span.C()), FormatDuration(span.c()), fix);
+				note = string.Format(Localization.Translate("snd.note.startReturned"), FormatClock(time), source, device, reason, FormatClock(span.AtSeconds), FormatDuration(span.SilenceSeconds), fix);
 			}
 			else if (change == SoundDeviceChange.Switched)
 			{
-				note = ((span.c() > 0.0) ? string.Format(Localization.Translate("note.switched"), FormatClock(time), source, device, FormatClock(span.C()), FormatDuration(span.c())) : string.Format(Localization.Translate("note.switchedNoGap"), FormatClock(span.C()), source, device));
+				note = ((span.SilenceSeconds > 0.0) ? string.Format(Localization.Translate("note.switched"), FormatClock(time), source, device, FormatClock(span.AtSeconds), FormatDuration(span.SilenceSeconds)) : string.Format(Localization.Translate("note.switchedNoGap"), FormatClock(span.AtSeconds), source, device));
 			}
 			else
 			{
-				note = string.Format(Localization.Translate("note.returned"), FormatClock(time), source, device, FormatClock(span.C()), FormatDuration(span.c()));
+				note = string.Format(Localization.Translate("note.returned"), FormatClock(time), source, device, FormatClock(span.AtSeconds), FormatDuration(span.SilenceSeconds));
 			}
-			// The reason and fix are appended only when the e() branches above did not already
+			// The reason and fix are appended only when the AtStart branches above did not already
 			// include them, and only for a known problem.
-			if (!span.e() && span.d() != SoundOpenProblem.None && span.d() != SoundOpenProblem.Unknown)
+			if (!span.AtStart && span.Problem != SoundOpenProblem.None && span.Problem != SoundOpenProblem.Unknown)
 			{
 				note = note + " " + string.Format(Localization.Translate("snd.note.why"), reason, fix);
 			}
@@ -70,11 +70,11 @@ public sealed partial class MainForm : Form
 			// here.
 			notes.Add((time, note.Replace("  ", " ")));
 		}
-		foreach (AudioSource gap in recorder.SilenceIntervals)
+		foreach (AudioLoss gap in recorder.SilenceIntervals)
 		{
 			// Floor on the start and ceiling on the end keep the shown range around the whole gap.
 			// For example, a gap at 12.4 s lasting 1.3 s shows 0:12 to 0:14.
-			notes.Add((gap.B(), string.Format(Localization.Translate("note.dropped"), FormatClock(Math.Floor(gap.B())), FormatClock(Math.Ceiling(gap.B() + gap.b())), Localization.Translate(gap.a() ? "note.mic" : "note.system"), FormatDuration(gap.b()))));
+			notes.Add((gap.StartSeconds, string.Format(Localization.Translate("note.dropped"), FormatClock(Math.Floor(gap.StartSeconds)), FormatClock(Math.Ceiling(gap.StartSeconds + gap.DurationSeconds)), Localization.Translate(gap.Microphone ? "note.mic" : "note.system"), FormatDuration(gap.DurationSeconds))));
 		}
 		VoiceLevel voice = recorder.GetVoiceReport();
 		if (voice != null && voice.IsQuiet())
@@ -138,7 +138,7 @@ public sealed partial class MainForm : Form
 		string format = Localization.Translate("msg.stopFailed");
 		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
 		// When a disk-space report exists, it replaces the exception text as the reason.
-		return string.Format(format, ((disk != null) ? (DiskFullMessage(disk) + "\n" + string.Format(Localization.Translate("disk.freeUp"), disk.a())) : TrimToLimit(error.Message)), recorder.GetSegmentDirectory());
+		return string.Format(format, ((disk != null) ? (DiskFullMessage(disk) + "\n" + string.Format(Localization.Translate("disk.freeUp"), disk.GetDrive())) : TrimToLimit(error.Message)), recorder.GetSegmentDirectory());
 	}
 
 	internal static string BuildSavedMessage(ScreenRecorder2 recorder)
@@ -159,16 +159,16 @@ public sealed partial class MainForm : Form
 		DiskSpaceReport diskAfter = recorder.GetDiskSpaceReport();
 		if (diskAfter != null)
 		{
-			message = message + "\n\n" + string.Format(Localization.Translate("disk.freeUp"), diskAfter.a());
+			message = message + "\n\n" + string.Format(Localization.Translate("disk.freeUp"), diskAfter.GetDrive());
 		}
 		return message;
 	}
 
-	internal static string BuildAudioGapNotes(IReadOnlyList<AudioSource> gaps)
+	internal static string BuildAudioGapNotes(IReadOnlyList<AudioLoss> gaps)
 	{
 		// Gaps are sorted by start and at most 8 are listed. With 11 gaps, 8 lines are shown plus
 		// one line for the other 3.
-		List<string> lines = gaps.OrderBy((AudioSource gap) => gap.A()).Take(8).Select((AudioSource gap) => string.Format((gap.a() ? Localization.Translate("snd.lost.mic") : Localization.Translate("snd.lost.system")) + " " + FormatDuration(gap.b()), FormatClock(gap.A()))).ToList();
+		List<string> lines = gaps.OrderBy((AudioLoss gap) => gap.StartSeconds).Take(8).Select((AudioLoss gap) => string.Format((gap.Microphone ? Localization.Translate("snd.lost.mic") : Localization.Translate("snd.lost.system")) + " " + FormatDuration(gap.DurationSeconds), FormatClock(gap.StartSeconds))).ToList();
 		if (gaps.Count > 8)
 		{
 			lines.Add(string.Format(Localization.Translate("msg.audioGapMore"), gaps.Count - 8));
@@ -300,7 +300,7 @@ public sealed partial class MainForm : Form
 		return -1;
 	}
 
-	private CropSettings CurrentAspect => AspectPresets.cn[this.aspectIndex];
+	private CropSettings CurrentAspect => AspectPresets.Ratios[this.aspectIndex];
 
 	private QualityOption? CurrentQuality => aspectSource.GetSelectedValue() as QualityOption;
 
@@ -309,8 +309,8 @@ public sealed partial class MainForm : Form
 		CropSettings aspect = this.CurrentAspect;
 		if (!(aspect == null))
 		{
-			ZoomSettingsStore.SetAspectRatio(aspect.b(), aspect.C());
-			if (!aspect.c())
+			ZoomSettingsStore.SetAspectRatio(aspect.GetWidth(), aspect.GetHeight());
+			if (!aspect.IsFree())
 			{
 				ZoomSettingsStore.ResetToAspect();
 			}
@@ -343,30 +343,30 @@ public sealed partial class MainForm : Form
 			Show();
 			Activate();
 		}
-		else if (m.Msg == 786)
+		else if (m.Msg == NativeMethods.WmHotkey)
 		{
 			int hotkeyId = m.WParam.ToInt32();
-			if (hotkeyId == W.De)
+			if (hotkeyId == HotkeyId.Start)
 			{
 				this.OnPrimaryButtonClicked(this, EventArgs.Empty);
 			}
-			else if (hotkeyId == W.DF)
+			else if (hotkeyId == HotkeyId.Stop)
 			{
 				this.OnTertiaryButtonClicked(this, EventArgs.Empty);
 			}
-			else if (hotkeyId == W.Df)
+			else if (hotkeyId == HotkeyId.Pause)
 			{
 				this.OnSecondaryButtonClicked(this, EventArgs.Empty);
 			}
-			else if (hotkeyId == W.DG)
+			else if (hotkeyId == HotkeyId.Freeze)
 			{
 				this.ToggleFreezeHotkey();
 			}
-			else if (hotkeyId == W.Dg)
+			else if (hotkeyId == HotkeyId.CameraFull)
 			{
 				this.ToggleFill();
 			}
-			else if (hotkeyId == W.DH)
+			else if (hotkeyId == HotkeyId.CameraShow)
 			{
 				this.ToggleVisibility();
 			}
@@ -389,13 +389,13 @@ public sealed partial class MainForm : Form
 			CropSettings aspect = this.CurrentAspect;
 			if (aspect != null)
 			{
-				recorderSettings.AspectWidth = aspect.b();
-				recorderSettings.AspectHeight = aspect.C();
+				recorderSettings.AspectWidth = aspect.GetWidth();
+				recorderSettings.AspectHeight = aspect.GetHeight();
 			}
 			QualityOption? quality = this.CurrentQuality;
 			if (quality != null)
 			{
-				recorderSettings.QualityShortSide = quality.b();
+				recorderSettings.QualityShortSide = quality.GetShortSide();
 			}
 			recorderSettings.Fps = this.ReadFpsSetting();
 			recorderSettings.Crf = this.ReadCrfSetting();

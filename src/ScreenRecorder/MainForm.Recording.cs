@@ -16,28 +16,28 @@ namespace ScreenRecorder {
 			var context=new CameraSizeContext();
 			if(IsBusy() || Controller!=null) return;
 			context.source=PreferredCamera;
-			if(context.source==null || hotkeyHandlers.ContainsKey(context.source.GetId())) return;
-			hotkeyHandlers[context.source.GetId()]=new List<CameraSize>();
+			if(context.source==null || hotkeyHandlers.ContainsKey(context.source.Id)) return;
+			hotkeyHandlers[context.source.Id]=new List<CameraSize>();
 			Stopwatch stopwatch=Stopwatch.StartNew();
 			// The mode list is read on a worker thread; the empty placeholder written above stops
 			// a second concurrent read for the same camera while this one runs.
 			List<CameraSize> sizes=await Task.Run(() => context.GetModes());
-			Logger.Info($"Camera sizes read without starting it: {context.source.GetName()}, {sizes.Count} sizes in {stopwatch.ElapsedMilliseconds} ms");
+			Logger.Info($"Camera sizes read without starting it: {context.source.Name}, {sizes.Count} sizes in {stopwatch.ElapsedMilliseconds} ms");
 			// The form may have closed during the await; touching state after disposal would fail.
 			if(IsDisposed) return;
-			hotkeyHandlers[context.source.GetId()]=sizes;
+			hotkeyHandlers[context.source.Id]=sizes;
 			// Candidates are refreshed only if the user has not switched cameras during the read,
 			// so a stale list never replaces the current one.
 			if(PreferredCamera==context.source) RefreshCameraCandidates();
 		}
 
-		private async void SaveClipAsync(CameraDevice session,string reason) {
+		private async void SaveClipAsync(CameraSource session,string reason) {
 			if(Controller!=session) return;
 			// Captured before stopping, because after the stop the elapsed time may no longer
 			// reflect the lost recording.
 			double lostSeconds=IsBusy()?ElapsedRecordingTime().TotalSeconds:0d;
 			Logger.Info("Camera lost "+(IsBusy()?"during the recording":"")+": "+reason);
-			Recorder.Stop(false,true);
+			Recorder.SetZoomed(false,true);
 			// Short pause so the stop settles before the overlay and camera list are touched.
 			await Task.Delay(TimeSpan.FromSeconds(0.35));
 			// Re-checked because another session may have taken over during the delay.
@@ -88,7 +88,7 @@ namespace ScreenRecorder {
 				Close();
 				return;
 			}
-			HotkeyRegistrar?.UnregisterAll();
+			HotkeyRegistrar?.Unregister();
 			SaveSettings2();
 			mouseHook?.Dispose();
 			uiRefreshTimer.Dispose();
@@ -199,15 +199,15 @@ namespace ScreenRecorder {
 			}
 			// Falls back to the third quality preset and the first aspect when none is selected.
 			QualityOption quality=CurrentQuality ?? AspectPresets.Qualities[2];
-			(int width,int height)=AspectPresets.OutputSize(aspect ?? AspectPresets.Aspects[0],quality,region.Size);
+			(int width,int height)=AspectPresets.ComputeOutputSize(aspect ?? AspectPresets.Ratios[0],quality,region.Size);
 			lookup.widthPixels=width;
 			lookup.heightPixels=height;
 			(int left,int top)=PairFactory.MakePair(lookup.widthPixels,lookup.heightPixels);
 			lookup.cropLeft=left;
 			lookup.cropTop=top;
-			diskRequirement=DiskSpace.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,cameraOption.Checked);
+			diskRequirement=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,cameraOption.Checked);
 			recordingDrive=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
-			DiskInfo diskInfo=DiskSpace.CheckDrives(AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile,diskRequirement,(0L,0L),true).FirstOrDefault();
+			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile,diskRequirement,(0L,0L),true).FirstOrDefault();
 			if(diskInfo!=null && diskInfo.GetLevel()==LogLevel.Error) {
 				// 209715200 bytes is a 200 MB reserve; for example, at 1 MB/s one minute needs
 				// (200+60) = 260 MB.
@@ -239,7 +239,7 @@ namespace ScreenRecorder {
 					OverlayEffect.AddErrorListener(ReportFfmpegError);
 					start.captureCursor=cameraOption.Checked;
 					Logger.Info($"Capture pipeline: input={start.settings.cropLeft}x{start.settings.cropTop}, output={start.settings.widthPixels}x{start.settings.heightPixels}, systemAudio={start.captureCursor}");
-					levelMeterRight?.SetActive(false);
+					levelMeterRight?.SetEnabled(false);
 					await Task.Run(start.StartRecording);
 					Logger.Info("ffmpeg process started");
 					recordingStartedUtc=DateTime.UtcNow;

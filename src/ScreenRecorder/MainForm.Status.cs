@@ -276,7 +276,7 @@ namespace ScreenRecorder
             clickStopwatch.Restart();
             // The check looks at the recording drive if known, otherwise the temp folder, and only
             // the first result is used.
-            DiskInfo disk = DiskSpace.Check(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRequirement, recorder.GetDiskUsage(), false).FirstOrDefault();
+            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRequirement, recorder.GetDiskUsage(), false).FirstOrDefault();
             if (disk == null)
                 return;
             if (disk.GetLevel() == LogLevel.Error)
@@ -313,7 +313,7 @@ namespace ScreenRecorder
             string message = string.Format(Localization.Translate("disk.startBody"), disk.GetDrive(), FormatByteSize(disk.GetFreeBytes()), FormatByteSize(209715200L + disk.GetBytesPerSecond() * 60L));
             // The extra hint is added only when a non-default folder sits on the same drive as the
             // default one.
-            if (!DiskSpace.IsSamePath(folder, defaultFolder) && disk.GetDrive() == DiskSpace.GetDriveName(defaultFolder))
+            if (!DiskSpaceHelper.IsSamePath(folder, defaultFolder) && disk.GetDrive() == DiskSpaceHelper.GetDriveName(defaultFolder))
                 message = message + " " + Localization.Translate("disk.otherFolder");
             return message;
         }
@@ -632,7 +632,7 @@ namespace ScreenRecorder
             CropSettings aspect = CurrentAspect;
             // With no aspect chosen, preset 1 is used. With no quality chosen, preset 2 is used.
             if (aspect == null)
-                aspect = AspectPresets.Aspects[1];
+                aspect = AspectPresets.Ratios[1];
             QualityOption quality = CurrentQuality ?? AspectPresets.Qualities[2];
             (int width, int height) = AspectPresets.ComputeOutputSize(aspect, quality, ZoomSettingsStore.GetBounds().Size);
             List<string> parts = new List<string> { $"{width}×{height}" };

@@ -13,13 +13,13 @@ namespace ScreenRecorder;
 public sealed partial class MainForm : Form
 {
     // ---- camera overlay state ----
-    private CameraDevice Controller;
+    private CameraSource Controller;
     private CameraPreviewForm overlay;
     private bool previewPending;
     private (double, string)? pendingSaveProgress;
     private int pendingWheelDelta;
     internal static Func<List<CaptureJob>> DeviceListOverride;
-    internal static Func<CaptureJob, CameraDevice> DeviceOpenerOverride;
+    internal static Func<CaptureJob, CameraSource> DeviceOpenerOverride;
     internal static Point OverlayOffset;
     private bool cameraRequested;
     private string cameraStartWarning;
@@ -156,7 +156,7 @@ public sealed partial class MainForm : Form
 
     private void RefreshCameraList()
     {
-        List<CaptureJob> devices = DeviceListOverride?.Invoke() ?? CameraDevice.ListDevices();
+        List<CaptureJob> devices = DeviceListOverride?.Invoke() ?? CameraSource.ListDevices();
         // The list counts as changed when its length differs or any device Id differs at the same
         // position. A reorder alone therefore also rebuilds the list.
         bool changed = devices.Count != cameraDevices.Count
@@ -256,7 +256,7 @@ public sealed partial class MainForm : Form
         overlayTimer.Stop();
         // The field is cleared before Dispose, so frame rendering that reads Controller sees null
         // rather than a device being torn down.
-        CameraDevice controller = Controller;
+        CameraSource controller = Controller;
         Controller = null;
         controller?.Dispose();
         overlay?.Hide();
@@ -544,10 +544,10 @@ public sealed partial class MainForm : Form
     {
         // The field is copied once so that a HideOverlay running between the null check and the
         // frame read cannot clear it underneath this call.
-        CameraDevice controller = Controller;
+        CameraSource controller = Controller;
         if (controller == null)
             return;
-        Camera camera = controller.CurrentFrame;
+        Camera camera = controller.LatestFrame;
         var state = Recorder.GetStateAt(timestamp);
         // Nothing is drawn while the overlay is effectively invisible at this timestamp, for
         // example during a fade-out.

@@ -187,7 +187,7 @@ internal static class MediaFoundationCamera
         // Per size, keeps the mode nearest 30 fps, then orders by pixel count so modes[0] is the
         // largest.
         return modes.GroupBy(m => (m.Width, m.Height))
-            .Select(g => g.OrderBy(m => Math.Abs(m.Fps - 30)).First())
+            .Select(g => g.OrderBy(m => Math.Abs(m.FramesPerSecond - 30)).First())
             .OrderByDescending(m => m.Width * m.Height)
             .ToList();
     }
@@ -206,9 +206,9 @@ internal static class MediaFoundationCamera
             // A default CameraSize has width 0, so a positive width means a real match was found.
             if (match.Width > 0) return match;
         }
-        // The largest mode is the final fallback when ChooseCaptureMode finds nothing under the
+        // The largest mode is the final fallback when PickFormat finds nothing under the
         // ceiling.
-        return CameraDevice.ChooseCaptureMode(modes, ceiling) ?? modes[0];
+        return CameraSource.PickFormat(modes, ceiling) ?? modes[0];
     }
 
     /// <summary>
@@ -263,7 +263,7 @@ internal static class MediaFoundationCamera
             negotiated.GetUINT64(FrameSizeAttribute, out var size);
             // The size reported is the negotiated one, which may differ from the request; the rate
             // is passed through as wanted.
-            return new CameraSize((int)(size >> 32), (int)size, wanted.Fps);
+            return new CameraSize((int)(size >> 32), (int)size, wanted.FramesPerSecond);
         }
         finally
         {
@@ -283,7 +283,7 @@ internal static class MediaFoundationCamera
             type.SetUINT64(FrameSizeAttribute, (long)wanted.Width << 32 | (uint)wanted.Height);
             // Rates are stored with denominator 1000, so 29.97 fps becomes 29970/1000; anything
             // above 30 is capped at 30000/1000.
-            var rate = (int)Math.Round(Math.Min(30, wanted.Fps) * 1000);
+            var rate = (int)Math.Round(Math.Min(30, wanted.FramesPerSecond) * 1000);
             type.SetUINT64(FrameRateAttribute, (long)rate << 32 | 1000L);
             Marshal.ThrowExceptionForHR(reader.SetCurrentMediaType(FirstVideoStream, nint.Zero, type));
         }

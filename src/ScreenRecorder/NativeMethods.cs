@@ -6,7 +6,7 @@ namespace ScreenRecorder;
 internal static class NativeMethods
     {
         public const int SrcCopy = 13369376;
-        public const int Value66 = 66;
+        public const int Blackness = 66;
         public const int Halftone = 4;
         public const uint WdaNone = 0u;
         /// <summary>
@@ -43,7 +43,7 @@ internal static class NativeMethods
         public const int SmCxVirtualScreen = 78;
         public const int SmCyVirtualScreen = 79;
         public const int SmCxCursor = 13;
-        public const int Value14 = 14;
+        public const int SmCyCursor = 14;
 
         [DllImport("user32.dll", EntryPoint = "GetDC")]
         public static extern nint GetDC(nint hwnd);

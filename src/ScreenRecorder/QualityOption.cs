@@ -17,6 +17,4 @@ internal sealed class QualityOption
     public int GetShortSide() => shortSide;
 
     public string GetLabel() => shortSide > 0 ? label : (Translations.CurrentLanguage == ScaleMode.English ? "As on screen" : "Как на экране");
-
-    public int b() => GetShortSide();
 }

@@ -59,7 +59,7 @@ public sealed class ScreenRecorder2 : IDisposable
     private bool failed;
     private string encoderArgs = "";
     private double elapsedSeconds;
-    private readonly List<AudioSource> silenceIntervals = [];
+    private readonly List<AudioLoss> silenceIntervals = [];
     private byte[]? microphoneSnapshot;
     private byte[]? systemSnapshot;
     private string? microphoneSavedPath;
@@ -84,7 +84,7 @@ public sealed class ScreenRecorder2 : IDisposable
     private bool videoOnly;
     private DiskSpaceReport? diskSpaceReport;
     private bool diskFull;
-    private readonly List<SampleItem> audioSpans = [];
+    private readonly List<SoundDeviceEvent> audioSpans = [];
     private readonly List<string> segments = [];
     private readonly Dictionary<string, (long Frames, string? AudioPath)> segmentInfo = [];
     private readonly List<SoundStartProblem> audioFailures = [];
@@ -135,7 +135,7 @@ public sealed class ScreenRecorder2 : IDisposable
 
     public string? GetMicrophoneSource() => microphoneSource;
 
-    public IReadOnlyList<SampleItem> AudioSpans => audioSpans;
+    public IReadOnlyList<SoundDeviceEvent> AudioSpans => audioSpans;
 
     public IReadOnlyList<SoundStartProblem> AudioFailures => audioFailures;
 
@@ -157,7 +157,7 @@ public sealed class ScreenRecorder2 : IDisposable
 
     public int GetSegmentCount() => segments.Count;
 
-    public IReadOnlyList<AudioSource> SilenceIntervals => silenceIntervals;
+    public IReadOnlyList<AudioLoss> SilenceIntervals => silenceIntervals;
 
     public bool IsRecoveryAttempted() => recoveryAttempted;
 
@@ -935,8 +935,8 @@ public sealed class ScreenRecorder2 : IDisposable
         var isMicrophone = capture.IsMicrophone();
         var segmentStart = (double)segmentStartQpc / (double)Stopwatch.Frequency;
         IReadOnlyList<AudioCapture.AudioEvent> events = capture.Events;
-        var lastIndex = audioSpans.FindLastIndex(span => span.IsMicrophone() == isMicrophone);
-        SampleItem? openSpan = null;
+        var lastIndex = audioSpans.FindLastIndex(span => span.Microphone == isMicrophone);
+        SoundDeviceEvent? openSpan = null;
         if (lastIndex >= 0)
         {
             var candidate = audioSpans[lastIndex];
@@ -944,7 +944,7 @@ public sealed class ScreenRecorder2 : IDisposable
             // last segment ended. It is continued only if this segment's first event is a loss
             // within 0.5 s of its start. Otherwise it is closed, and the stored item is replaced
             // by a clone rather than changed in place.
-            if (candidate != null && candidate.GetChange() == SoundDeviceChange.Lost && candidate.IsExtending())
+            if (candidate != null && candidate.Kind == SoundDeviceChange.Lost && candidate.UntilEnd)
             {
                 openSpan = candidate;
             }
@@ -961,9 +961,9 @@ public sealed class ScreenRecorder2 : IDisposable
             {
                 audioSpans.RemoveAt(lastIndex);
                 silenceStart = startSeconds;
-                device = openSpan.GetDevice();
-                carried = openSpan.GetDuration();
-                problem = (openSpan.GetProblem(), openSpan.GetHResult(), openSpan.IsAtStart());
+                device = openSpan.Device;
+                carried = openSpan.SilenceSeconds;
+                problem = (openSpan.Problem, openSpan.Code, openSpan.AtStart);
                 if (problem.Problem == default)
                 {
                     problem = (events[0].GetProblem(), events[0].GetHResult(), false);
@@ -1000,7 +1000,7 @@ public sealed class ScreenRecorder2 : IDisposable
                 // The silence length includes time carried over from the earlier segments of the
                 // same outage.
                 var silent = silenceStart.HasValue ? at - silenceStart.Value + carried : 0.0;
-                audioSpans.Add(new SampleItem(isMicrophone, audioEvent.GetChange(), audioEvent.GetDevice(), at, silent,
+                audioSpans.Add(new SoundDeviceEvent(isMicrophone, audioEvent.GetChange(), audioEvent.GetDevice(), at, silent,
                     false, problem.Problem, problem.HResult, problem.AtStart));
                 if (silenceStart.HasValue)
                 {
@@ -1019,8 +1019,8 @@ public sealed class ScreenRecorder2 : IDisposable
             var end = startSeconds + durationSeconds;
             // A continued outage keeps the start time of the span it replaced, so one loss
             // spanning several segments reports a single start.
-            var spanStart = (openSpan != null && start == startSeconds) ? openSpan.GetStart() : start;
-            audioSpans.Add(new SampleItem(isMicrophone, SoundDeviceChange.Lost, device, spanStart, end - start + carried,
+            var spanStart = (openSpan != null && start == startSeconds) ? openSpan.AtSeconds : start;
+            audioSpans.Add(new SoundDeviceEvent(isMicrophone, SoundDeviceChange.Lost, device, spanStart, end - start + carried,
                 true, problem.Problem, problem.HResult, problem.AtStart));
             Logger.Info(
                 $"{(isMicrophone ? "Microphone" : "System sound")} {device}: silent from {spanStart:0.000} s to {end:0.000} s " +
@@ -1043,15 +1043,15 @@ public sealed class ScreenRecorder2 : IDisposable
     /// </summary>
     private void AddStartFailure(bool isMicrophone, SoundOpenProblem error, int hResult, double startSeconds, double durationSeconds)
     {
-        var lastIndex = audioSpans.FindLastIndex(span => span.IsMicrophone() == isMicrophone);
+        var lastIndex = audioSpans.FindLastIndex(span => span.Microphone == isMicrophone);
         var extended = false;
         if (lastIndex >= 0)
         {
             var last = audioSpans[lastIndex];
-            if (last != null && last.GetChange() == SoundDeviceChange.Lost && last.IsExtending())
+            if (last != null && last.Kind == SoundDeviceChange.Lost && last.UntilEnd)
             {
                 var copy = last.Clone();
-                copy.SetDuration(last.GetDuration() + durationSeconds);
+                copy.SetDuration(last.SilenceSeconds + durationSeconds);
                 audioSpans[lastIndex] = copy;
                 extended = true;
             }
@@ -1059,7 +1059,7 @@ public sealed class ScreenRecorder2 : IDisposable
 
         if (!extended)
         {
-            audioSpans.Add(new SampleItem(isMicrophone, SoundDeviceChange.Lost, "", startSeconds, durationSeconds,
+            audioSpans.Add(new SoundDeviceEvent(isMicrophone, SoundDeviceChange.Lost, "", startSeconds, durationSeconds,
                 true, error, hResult, startSeconds == 0.0));
         }
 
@@ -1112,7 +1112,7 @@ public sealed class ScreenRecorder2 : IDisposable
                 return;
             }
 
-            silenceIntervals.Add(new AudioSource(capture.IsMicrophone(), startSeconds + from, to - from, extends));
+            silenceIntervals.Add(new AudioLoss(capture.IsMicrophone(), startSeconds + from, to - from, extends));
         }
     }
 
@@ -1489,7 +1489,7 @@ public sealed class ScreenRecorder2 : IDisposable
             (IsVideoOnly() ? " without sound" : "") +
             (pieceOutputPaths.Count > 0 ? $" as {pieceOutputPaths.Count} piece(s)" : "") +
             (report != null
-                ? $"; disk {report.GetDrive()}: {report.GetFreeBytes() / 1048576L:N0} MB free, about {report.GetNeededBytes() / 1048576L:N0} MB needed"
+                ? $"; disk {report.GetDrive()}: {report.GetFreeBytes() / 1048576L:N0} MB free, about {report.GetRequiredBytes() / 1048576L:N0} MB needed"
                 : "") +
             "; sources kept at " + segmentDirectory, null);
     }
@@ -1504,7 +1504,7 @@ public sealed class ScreenRecorder2 : IDisposable
         var report = GetDiskSpaceReport();
         var reason = report == null
             ? errorMessage ?? ""
-            : $"not enough space on {report.GetDrive()}: {report.GetFreeBytes() / 1048576L:N0} MB free, about {report.GetNeededBytes() / 1048576L:N0} MB needed";
+            : $"not enough space on {report.GetDrive()}: {report.GetFreeBytes() / 1048576L:N0} MB free, about {report.GetRequiredBytes() / 1048576L:N0} MB needed";
         return new InvalidOperationException(
             "Recording finalization failed; source segments preserved at " + segmentDirectory + ". " + reason);
     }

@@ -1,5 +1,3 @@
-global using DiskSpaceHelper = ScreenRecorder.DiskSpace;
-
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
@@ -9,7 +7,7 @@ namespace ScreenRecorder;
 /// Free space of the drives a recording writes to. A drive is the volume root on Windows and the
 /// mount point that holds the path elsewhere (from /proc/mounts).
 /// </summary>
-internal static class DiskSpace
+internal static class DiskSpaceHelper
 {
     /// <summary>Kept free on every drive: 200 MB.</summary>
     private const long ReserveBytes = 209715200L;
@@ -43,10 +41,6 @@ internal static class DiskSpace
         var video = (long)width * height * fps / 80L;
         return (video, ((microphone ? 1 : 0) + (systemSound ? 1 : 0)) * AudioBytesPerSecond);
     }
-
-    public static IEnumerable<DiskInfo> Check(string tempDirectory, string targetDirectory,
-        (long VideoBytesPerSecond, long AudioBytesPerSecond) need, (long, long) usage, bool starting)
-        => CheckDrives(tempDirectory, targetDirectory, need, usage, starting);
 
     /// <summary>
     /// The drives that are short of space, the worst first. The segments and sound are written to

@@ -1,23 +1,23 @@
 namespace ScreenRecorder;
 
 /// <summary>Ids of the global hotkeys; WM_HOTKEY carries one in wParam.</summary>
-internal static class W
+internal static class HotkeyId
 {
     /// <summary>Start (and stop) recording.</summary>
-    public const int De = 1;
+    public const int Start = 1;
 
     /// <summary>Stop and save.</summary>
-    public const int DF = 2;
+    public const int Stop = 2;
 
     /// <summary>Pause / resume.</summary>
-    public const int Df = 3;
+    public const int Pause = 3;
 
     /// <summary>Freeze the frame.</summary>
-    public const int DG = 4;
+    public const int Freeze = 4;
 
     /// <summary>Camera fills the frame or goes back to its window.</summary>
-    public const int Dg = 5;
+    public const int CameraFull = 5;
 
     /// <summary>Show / hide the camera.</summary>
-    public const int DH = 6;
+    public const int CameraShow = 6;
 }
