@@ -27,8 +27,8 @@ public class CameraJobTests
         MainForm form = Open();
         try
         {
-            Click(form, "audioSectionTag");
-            Click(form, "indicatorOverlay");
+            Click(form, "cameraSwitch");
+            Click(form, "recordButton");
             Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
             var preview = Get<CameraPreviewForm>(form, "overlay");
             var (shown, bounds, place) = ((bool, Rectangle, RectangleF))form.Invoke(new Func<object>(() => (preview.Visible, preview.Bounds, preview.GetOverlayBounds())));
@@ -48,8 +48,8 @@ public class CameraJobTests
         }
         finally
         {
-            if (Get<ToggleSwitch>(form, "audioSectionTag").Checked)
-                Click(form, "audioSectionTag");
+            if (Get<ToggleSwitch>(form, "cameraSwitch").Checked)
+                Click(form, "cameraSwitch");
             Close(form);
         }
     }
@@ -58,14 +58,14 @@ public class CameraJobTests
     public void WithNoSizeChosenTheCameraIsAskedForHalfTheCaptureHeight()
     {
         MainForm form = Open();
-        var quality = Get<DropdownSelector>(form, "aspectSource");
-        var size = Get<DropdownSelector>(form, "cursorSlider");
+        var quality = Get<DropdownSelector>(form, "qualityBox");
+        var size = Get<DropdownSelector>(form, "cameraSizeBox");
         try
         {
             // 9:16 at 720p is 1280 high: of the stand-in camera's sizes, 1280x720 has the 640 lines asked for, 640x480 not.
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
             form.Invoke(new Action(() => { quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 720)); size.SelectedIndex = 0; }));
-            Click(form, "audioSectionTag");
+            Click(form, "cameraSwitch");
             Call(form, "BeginCameraPick");    // As a recording's start does
             Until(() => Get<CameraSource>(form, "Controller") != null, 10);
             Assert.Equal(new CameraSize(1280, 720, 30), Get<CameraSource>(form, "Controller").GetCurrentFormat());
@@ -74,8 +74,8 @@ public class CameraJobTests
         {
             Call(form, "CancelCameraPick");
             form.Invoke(new Action(() => quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 1080))));
-            if (Get<ToggleSwitch>(form, "audioSectionTag").Checked)
-                Click(form, "audioSectionTag");
+            if (Get<ToggleSwitch>(form, "cameraSwitch").Checked)
+                Click(form, "cameraSwitch");
             Close(form);
         }
     }
@@ -87,7 +87,7 @@ public class CameraJobTests
         var camera = Get<FocusController>(form, "Recorder");
         try
         {
-            Click(form, "audioSectionTag");
+            Click(form, "cameraSwitch");
             Xdotool("key F6");
             Until(() => camera.IsFullShown, 5);
             Xdotool("key F6");
@@ -107,8 +107,8 @@ public class CameraJobTests
         finally
         {
             Call(form, "OnRecordEnabledChanged", null, 3);    // F6 again
-            if (Get<ToggleSwitch>(form, "audioSectionTag").Checked)
-                Click(form, "audioSectionTag");
+            if (Get<ToggleSwitch>(form, "cameraSwitch").Checked)
+                Click(form, "cameraSwitch");
             Close(form);
         }
     }

@@ -18,7 +18,7 @@ public class FrameJobTests
 
     private static void Recording(MainForm form, bool on)
     {
-        Click(form, on ? "indicatorOverlay" : "finishButton");
+        Click(form, on ? "recordButton" : "finishButton");
         Until(() => Get<bool>(form, "IsRecordingMode") == on && !Get<bool>(form, "finalizing"));
     }
 
@@ -48,7 +48,7 @@ public class FrameJobTests
         try
         {
             var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
-            SetSwitch(form, "cameraHost", false);
+            SetSwitch(form, "followSwitch", false);
             SetSwitch(form, "invertWheelFlag", true);
             form.Invoke(new Action(() => { Get<NumericSpinner>(form, "zoomSpeedBox").Value = 20; Get<NumericSpinner>(form, "maxZoomBox").Value = 50; }));
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
@@ -67,7 +67,7 @@ public class FrameJobTests
             // Saved once the frame has stood still for a second.
             Until(() => RecorderSettings.Load() is var s && (s.FrameX, s.FrameY, s.FrameHeight) == (zoomed.X - 100, zoomed.Y + 50, 640), 10);
 
-            Click(form, "cameraPreview");
+            Click(form, "centerButton");
             Rectangle centred = viewport.GetBounds();
             Assert.Equal((640, 400), (centred.X + centred.Width / 2, centred.Y + centred.Height / 2));
             Assert.Equal(centred.X, RecorderSettings.Load().FrameX);
@@ -85,7 +85,7 @@ public class FrameJobTests
         try
         {
             var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
-            SetSwitch(form, "cameraHost", true);
+            SetSwitch(form, "followSwitch", true);
             form.Invoke(new Action(() => Get<Slider>(form, "zoneSlider").Value = 20));
             Call(form, "OnSmoothingIndexChanged", Get<SegmentedBar>(form, "smoothingControl"), 0);
             Assert.Equal((true, 0.2, 0.0), (viewport.IsFollowEnabled(), viewport.GetEdgeMargin(), viewport.GetSpringStiffness()));
@@ -100,7 +100,7 @@ public class FrameJobTests
             Until(() => viewport.GetBounds().Contains(1220, 740), 10);
             Recording(form, false);
 
-            SetSwitch(form, "cameraHost", false);
+            SetSwitch(form, "followSwitch", false);
             Assert.False(FollowSettings.Load(null).Enabled);
             Assert.True(Get<RegionOverlay>(form, "Overlay").GetShown());
         }
@@ -118,9 +118,9 @@ public class FrameJobTests
         {
             var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
             var status = Get<TabStatusBar>(form, "statusBar");
-            SetSwitch(form, "cameraHost", true);
+            SetSwitch(form, "followSwitch", true);
             Recording(form, true);
-            Click(form, "cancelButton");
+            Click(form, "freezeButton");
             Assert.True(viewport.IsFrozen());
             Assert.Contains(Translations.Translate("ui.frozen"), status.Tabs);
             Rectangle held = viewport.GetBounds();
@@ -128,7 +128,7 @@ public class FrameJobTests
             Thread.Sleep(1000);
             Assert.Equal(held, viewport.GetBounds());
 
-            Click(form, "cancelButton");
+            Click(form, "freezeButton");
             Assert.False(viewport.IsFrozen());
             Until(() => viewport.GetBounds().Contains(1250, 780), 10);
             Recording(form, false);
@@ -147,7 +147,7 @@ public class FrameJobTests
         {
             var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
             var overlay = Get<RegionOverlay>(form, "Overlay");
-            SetSwitch(form, "cameraHost", false);
+            SetSwitch(form, "followSwitch", false);
             SetSwitch(form, "dimOutsideToggle", true);
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
             // The frame to the left, so the main window's right part lies outside it.
@@ -186,10 +186,10 @@ public class FrameJobTests
         MainForm form = Open();
         try
         {
-            var volume = Get<PercentageRow>(form, "leftMeterPanel").PercentControl;
-            var meter = Get<ProgressTrack>(form, "groupHeader");
-            SetSwitch(form, "cameraOption", true);
-            SetSwitch(form, "audioSectionSub", false);
+            var volume = Get<PercentageRow>(form, "systemVolume").PercentControl;
+            var meter = Get<ProgressTrack>(form, "systemLevelMeter");
+            SetSwitch(form, "systemSoundSwitch", true);
+            SetSwitch(form, "microphoneSwitch", false);
             form.Invoke(new Action(() => volume.Value = 100));
             Call(form, "ShowTab", 1);
             // The stand-in output plays 1 kHz at half scale: -6 dB peak.
@@ -221,9 +221,9 @@ public class FrameJobTests
         MainForm form = Open();
         try
         {
-            var devices = Get<DropdownSelector>(form, "cameraNote");
-            SetSwitch(form, "cameraOption", false);
-            SetSwitch(form, "audioSectionSub", true);
+            var devices = Get<DropdownSelector>(form, "microphoneBox");
+            SetSwitch(form, "systemSoundSwitch", false);
+            SetSwitch(form, "microphoneSwitch", true);
             string id = (string)form.Invoke(new Func<string>(() =>
                 (string)Enumerable.Range(0, devices.Theme()).Select(devices.GetItemValue).Single(v => ((string)v).StartsWith("wasapi:{"))));
             form.Invoke(new Action(() => devices.SelectValue(id)));
@@ -233,7 +233,7 @@ public class FrameJobTests
             form.Invoke(new Action(() => Get<PercentageRow>(form, "microphoneVolume").PercentControl.Value = 50));
             Call(form, "ShowTab", 1);
             // 440 Hz at a quarter of full scale, at half volume: -18 dB peak.
-            Until(() => Get<ProgressTrack>(form, "rightMeter").Progress is > 0.55f and < 0.7f, 10);
+            Until(() => Get<ProgressTrack>(form, "microphoneLevelMeter").Progress is > 0.55f and < 0.7f, 10);
             Call(form, "ShowTab", 0);
 
             Recording(form, true);

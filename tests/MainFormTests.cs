@@ -83,7 +83,7 @@ public class MainFormTests
         MainForm form = Open();
         try
         {
-            Click(form, "indicatorOverlay");
+            Click(form, "recordButton");
             Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
             Thread.Sleep(3000);
             Click(form, "finishButton");
@@ -174,12 +174,12 @@ public class MainFormTests
         {
             var stop = Get<ActionButton>(form, "finishButton");
             // The pickers read below show what earlier tests saved; they are set here.
-            form.Invoke(new Action(() => { Get<DropdownSelector>(form, "fpsSource").SelectValue(30); Get<DropdownSelector>(form, "crfSelector").SelectValue(23); Get<DropdownSelector>(form, "cameraNote").SelectValue("wasapi:default"); }));
+            form.Invoke(new Action(() => { Get<DropdownSelector>(form, "fpsSource").SelectValue(30); Get<DropdownSelector>(form, "crfSelector").SelectValue(23); Get<DropdownSelector>(form, "microphoneBox").SelectValue("wasapi:default"); }));
             Call(form, "OnLanguageChangedByIndex", null, 0);
             Assert.Equal("Stop and save", stop.Text);
             Call(form, "OnLanguageChangedByIndex", null, 1);
             Assert.Equal("Стоп и сохранить", stop.Text);
-            string[] Pickers() => new[] { "fpsSource", "crfSelector", "cameraNote" }.Select(name => Get<DropdownSelector>(form, name).SelectedText).ToArray();
+            string[] Pickers() => new[] { "fpsSource", "crfSelector", "microphoneBox" }.Select(name => Get<DropdownSelector>(form, name).SelectedText).ToArray();
             Assert.Equal(new[] { "30 кадров/с", "Высокое (CRF 23)", "Микрофон по умолчанию" }, Pickers());
             Call(form, "OnLanguageChangedByIndex", null, 0);
             Assert.Equal(new[] { "30 fps", "High (CRF 23)", "Default microphone" }, Pickers());

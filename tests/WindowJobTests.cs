@@ -31,7 +31,7 @@ public class WindowJobTests
 
     private static void StartRecording(MainForm form)
     {
-        Click(form, "indicatorOverlay");
+        Click(form, "recordButton");
         Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
     }
 
@@ -149,7 +149,7 @@ public class WindowJobTests
         MainForm form = Open();
         try
         {
-            var quality = Get<DropdownSelector>(form, "aspectSource");
+            var quality = Get<DropdownSelector>(form, "qualityBox");
             var fps = Get<DropdownSelector>(form, "fpsSource");
             var crf = Get<DropdownSelector>(form, "crfSelector");
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
@@ -225,7 +225,7 @@ public class WindowJobTests
         try
         {
             Task<string> shown = Answer(form, dialog => dialog.Close());
-            Click(form, "licenseStatus");
+            Click(form, "noticesLink");
             Assert.Contains(string.Format(Translations.Translate("about.noticesMissing"), Path.Combine(AppContext.BaseDirectory, "THIRD-PARTY-NOTICES.txt")), shown.Result);
         }
         finally
@@ -249,11 +249,11 @@ public class WindowJobTests
         try
         {
             Call(form, "ShowTab", 1);
-            ClickSegment(form, "smoothingInput", 1);
+            ClickSegment(form, "themeBar", 1);
             Assert.Equal((false, "light"), (ThemeManager.IsDark(), RecorderSettings.Load().Theme));
-            ClickSegment(form, "smoothingInput", 2);
+            ClickSegment(form, "themeBar", 2);
             Assert.Equal("system", RecorderSettings.Load().Theme);
-            ClickSegment(form, "smoothingInput", 0);
+            ClickSegment(form, "themeBar", 0);
             Assert.Equal((true, "dark"), (ThemeManager.IsDark(), RecorderSettings.Load().Theme));
         }
         finally

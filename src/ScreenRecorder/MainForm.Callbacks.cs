@@ -71,7 +71,7 @@ namespace ScreenRecorder {
 		}
 
 		private void OnSourceChanged(object s, EventArgs aq) {
-			ShowTab(global::App.Widgets.aD.b(cameraNote.GetSelectedValue() as string));
+			ShowTab(global::App.Widgets.aD.b(microphoneBox.GetSelectedValue() as string));
 		}
 
 		private bool HitTestPoint(Point aq) {
@@ -151,9 +151,9 @@ namespace ScreenRecorder {
 			// s gives 0.5 and t = 0.5 s gives 1.
 			float az = (float)(1.0 - Math.Cos(Math.PI * 2.0 * blinkClock.Elapsed.TotalSeconds)) / 2f;
 			headerSection.Glow = az;
-			indicatorOverlay.BlendAmount = az;
+			recordButton.BlendAmount = az;
 			headerSection.Invalidate();
-			indicatorOverlay.Invalidate();
+			recordButton.Invalidate();
 		}
 
 		private void OnRecordTick(object s, EventArgs aq) {
@@ -167,20 +167,20 @@ namespace ScreenRecorder {
 		}
 
 		private void OnMeterTick(object s, EventArgs aq) {
-			global::App.Widgets.ProgressTrack az = groupHeader;
+			global::App.Widgets.ProgressTrack az = systemLevelMeter;
 			float bb;
 			// An unchecked source, or one with no level source yet, shows a meter level of 0.
-			if (!cameraOption.Checked) {
+			if (!systemSoundSwitch.Checked) {
 				bb = 0f;
 			}
 			else {
 				LevelSource? ba = levelMeterLeft;
 				bb = ((ba != null) ? ba.GetPeak() : 0f);
 			}
-			SetLevelMeter(az, bb, leftMeterPanel.PercentControl.pY);
-			global::App.Widgets.ProgressTrack bc = rightMeter;
+			SetLevelMeter(az, bb, systemVolume.PercentControl.pY);
+			global::App.Widgets.ProgressTrack bc = microphoneLevelMeter;
 			float be;
-			if (!audioSectionSub.Checked) {
+			if (!microphoneSwitch.Checked) {
 				be = 0f;
 			}
 			else {
@@ -200,7 +200,7 @@ namespace ScreenRecorder {
 
 		private void HideCountdownOverlay(object s, EventArgs aq) {
 			licenseTimer.Stop();
-			countdownOverlay.Visible = false;
+			savedPanel.Visible = false;
 		}
 
 		private void RefreshAllState(object s, EventArgs aq) {

@@ -25,7 +25,7 @@ public sealed partial class MainForm : Form
             previewPending = true;
             open.openClock = Stopwatch.StartNew();
             this.Recorder.SetZoomed(false, false);
-            var prev = cursorSlider.GetSelectedValue() as CameraSize?;
+            var prev = cameraSizeBox.GetSelectedValue() as CameraSize?;
             // The default request height is half the capture height, capped at 1080. For example,
             // a capture 1440 high asks for 720.
             open.camera = DeviceOpenerOverride?.Invoke(w) ?? new CameraSource(w, prev, Math.Min(1080, (int)Math.Ceiling(ComputeCaptureHeight() * 0.5f)));
@@ -38,17 +38,17 @@ public sealed partial class MainForm : Form
                 // A FrameSizeMismatchException failure removes that size from the camera's saved mode list
                 // and resets the selection to the first entry, so the same mode is not tried
                 // again.
-                if (match.target != null) { if (hotkeyHandlers.TryGetValue(w.Id, out var rm)) rm.RemoveAll(match.MatchesTargetResolution); Logger.Info($"Camera size {match.target.GetExpectedFormat()} removed from the list: {e.Message}"); RefreshCameraCandidates(); cursorSlider.SelectedIndex = 0; SaveSettings2(); }
+                if (match.target != null) { if (hotkeyHandlers.TryGetValue(w.Id, out var rm)) rm.RemoveAll(match.MatchesTargetResolution); Logger.Info($"Camera size {match.target.GetExpectedFormat()} removed from the list: {e.Message}"); RefreshCameraCandidates(); cameraSizeBox.SelectedIndex = 0; SaveSettings2(); }
                 var s = e is FrameSizeMismatchException ja ? string.Format(Translations.Translate("cam.modeUnsupported"), ja.GetExpectedFormat()) : Translations.Translate(MediaFoundationCamera.DescribeCameraError(e));
                 Logger.Error($"Camera could not start: {w.Name}: {s}", e);
-                this.Recorder.SetZoomed(true, false); audioSectionTag.SetChecked(false); SaveSettings2();
+                this.Recorder.SetZoomed(true, false); cameraSwitch.SetChecked(false); SaveSettings2();
                 if (cameraRequested) cameraStartWarning = string.Format(Translations.Translate("cam.startFailed"), w.Name, s); else LogAction(string.Format(Translations.Translate("cam.startFailed"), w.Name, s));
                 return;
             }
             previewPending = false; open.openMs = open.openClock.ElapsedMilliseconds;
             // The overlay may have been turned off or the form closed during the await. In that
             // case the camera that just opened is released instead of being kept.
-            if (!audioSectionTag.Checked || IsDisposed || !cameraRequested) { open.camera.Dispose(); this.Recorder.SetZoomed(true, false); return; }
+            if (!cameraSwitch.Checked || IsDisposed || !cameraRequested) { open.camera.Dispose(); this.Recorder.SetZoomed(true, false); return; }
             // Fills the mode list from the device only when none has been saved yet.
             if (!(hotkeyHandlers.TryGetValue(w.Id, out var ck) && ck.Count > 0)) { hotkeyHandlers[w.Id] = open.camera.GetFormats().ToList(); RefreshCameraCandidates(); }
             open.camera.CameraLost += open.ReportStatus; Controller = open.camera; open.openStarted = 0; open.camera.Drawn += open.OpenCameraOnce; if (open.camera.LatestFrame != null) open.OpenCameraOnce();

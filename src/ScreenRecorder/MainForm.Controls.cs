@@ -49,28 +49,28 @@ namespace ScreenRecorder
         private readonly ScrollablePanel bottomRow = new();
         private readonly PlanCard headerSection = new() { Visible = false };
         private readonly SettingRow footerSection = new() { Visible = false };
-        private readonly SettingRow countdownOverlay = new() { Visible = false };
+        private readonly SettingRow savedPanel = new() { Visible = false };
         private readonly ColorModeControl mainSection = new();
         private readonly TextLabel formatLabel = new(string.Empty) { Style = ExposureMode.Aperture };
         private readonly SegmentedBar aspectChoiceBox = new() { Weights = new[] { 1f, 1f, 1f, 1f, 0.55f } };
-        private readonly DropdownSelector aspectSource = new();
+        private readonly DropdownSelector qualityBox = new();
         private readonly DropdownSelector fpsSource = new();
         private LicenseManager licenseService = AppInfo.CreateLicenseManager();
         private readonly TextLabel detailsLabel = new(string.Empty) { Style = ExposureMode.Manual, Visible = false };
-        private readonly ColorModeControl advancedPanel = new();
-        private readonly TextLabel advancedLabel = new(string.Empty) { Style = ExposureMode.Aperture };
-        private readonly ToggleSwitch cameraOption = new();
-        private readonly ToggleSwitch audioSectionSub = new();
-        private readonly ToggleSwitch audioSectionTag = new();
-        private readonly TextLabel advancedSpacer = new(string.Empty) { Style = ExposureMode.Fixed, Visible = false };
-        private readonly DropdownSelector zoomSlider = new() { ItemHeight = 32f };
-        private readonly DropdownSelector cursorSlider = new() { ItemHeight = 32f, AllowOpen = false };
-        private readonly SegmentedBar smoothingSlider = new() { BarHeight = 34f };
-        private readonly ToggleSwitch followSwitch = new();
-        private readonly ToggleSwitch dimSwitch = new();
+        private readonly ColorModeControl sourcesPanel = new();
+        private readonly TextLabel sourcesLabel = new(string.Empty) { Style = ExposureMode.Aperture };
+        private readonly ToggleSwitch systemSoundSwitch = new();
+        private readonly ToggleSwitch microphoneSwitch = new();
+        private readonly ToggleSwitch cameraSwitch = new();
+        private readonly TextLabel noCameraLabel = new(string.Empty) { Style = ExposureMode.Fixed, Visible = false };
+        private readonly DropdownSelector cameraBox = new() { ItemHeight = 32f };
+        private readonly DropdownSelector cameraSizeBox = new() { ItemHeight = 32f, AllowOpen = false };
+        private readonly SegmentedBar cameraShapeBar = new() { BarHeight = 34f };
+        private readonly ToggleSwitch cameraMirrorSwitch = new();
+        private readonly ToggleSwitch cameraBorderSwitch = new();
         private readonly ChoiceButton fullHotkeyPicker = new(string.Empty);
-        private readonly ChoiceButton freezeLabel = new(string.Empty);
-        private readonly ActionButton titleLabel = new(string.Empty) { PreferredHeight3 = 34, FontSize = 13 };
+        private readonly ChoiceButton showHotkeyPicker = new(string.Empty);
+        private readonly ActionButton resetCameraButton = new(string.Empty) { PreferredHeight3 = 34, FontSize = 13 };
         private readonly TextLabel modifierTipLabel = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true };
         private readonly InfoPanel countdownPanel = new();
         private readonly InfoPanel noticePanel = new();
@@ -78,46 +78,46 @@ namespace ScreenRecorder
         private readonly System.Diagnostics.Stopwatch clickStopwatch = new();
         private readonly List<AliasPair> microphoneDevices = new();
         private string outputFolder = "";
-        private readonly ProgressTrack groupHeader = new();
-        private readonly ProgressTrack rightMeter = new();
-        private readonly PercentageRow leftMeterPanel = new();
+        private readonly ProgressTrack systemLevelMeter = new();
+        private readonly ProgressTrack microphoneLevelMeter = new();
+        private readonly PercentageRow systemVolume = new();
         private readonly PercentageRow microphoneVolume = new();
-        private readonly DropdownSelector cameraNote = new() { ItemHeight = 32f };
-        private readonly TextLabel helpButton = new(string.Empty) { Style = ExposureMode.Custom };
-        private readonly TextLabel settingsPanel = new(string.Empty) { Style = ExposureMode.Manual, Wrap = true, Visible = false };
+        private readonly DropdownSelector microphoneBox = new() { ItemHeight = 32f };
+        private readonly TextLabel quietLink = new(string.Empty) { Style = ExposureMode.Custom };
+        private readonly TextLabel lockedNotice = new(string.Empty) { Style = ExposureMode.Manual, Wrap = true, Visible = false };
         private readonly List<ColorModeControl> settingsControls = new();
         private readonly ColorModeControl overlayPanel = new() { Gap = 2, TopPadding = 10, BottomPadding = 10 };
-        private readonly ToggleSwitch loggingSwitch = new();
+        private readonly ToggleSwitch biggerSideSwitch = new();
         private readonly ToggleSwitch cursorSwitch = new();
-        private readonly ToggleSwitch cameraHost = new();
-        private readonly ActionButton cameraPreview = new(string.Empty) { PreferredHeight3 = 30, FontSize = 13 };
-        private readonly ActionRow helpBlock = new();
-        private readonly ActionButton indicatorOverlay = new(string.Empty) { Style = QualityLevel.Low, PreferredHeight3 = 50, FontSize = 16, IsBold = true, Icon = FrameFormat.Mjpeg, Subtitle = "F5" };
+        private readonly ToggleSwitch followSwitch = new();
+        private readonly ActionButton centerButton = new(string.Empty) { PreferredHeight3 = 30, FontSize = 13 };
+        private readonly ActionRow saveToRow = new();
+        private readonly ActionButton recordButton = new(string.Empty) { Style = QualityLevel.Low, PreferredHeight3 = 50, FontSize = 16, IsBold = true, Icon = FrameFormat.Mjpeg, Subtitle = "F5" };
         private readonly ColumnPanel browseRow = new();
-        private readonly ActionButton hotkeyStartButton = new(string.Empty) { Icon = FrameFormat.Yuv420, Subtitle = "F9", Enabled = false };
+        private readonly ActionButton pauseButton = new(string.Empty) { Icon = FrameFormat.Yuv420, Subtitle = "F9", Enabled = false };
         private readonly ActionButton openLastButton = new(string.Empty) { Icon = FrameFormat.Yuy2, Enabled = false };
         private readonly ActionButton openFolderButton = new(string.Empty) { Icon = FrameFormat.Bayer };
         private readonly ActionButton finishButton = new(string.Empty) { Icon = FrameFormat.Nv12, Subtitle = "F5", Visible = false };
-        private readonly ActionButton cancelButton = new(string.Empty) { Icon = FrameFormat.H264, Visible = false };
+        private readonly ActionButton freezeButton = new(string.Empty) { Icon = FrameFormat.H264, Visible = false };
         private readonly System.Collections.Generic.List<(TextLabel captionLabel, string baseKey)> deviceNames = new();
-        private readonly ToggleSwitch invertWheelSwitch = new();
+        private readonly ToggleSwitch followSettingSwitch = new();
         private readonly ToggleSwitch invertWheelFlag = new();
         private readonly Slider zoneSlider = new() { Maximum = 40 };
-        private readonly TextLabel zoneLabelCaption = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true };
-        private readonly TextLabel zoneHint = new(string.Empty);
+        private readonly TextLabel zoneHint = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true };
+        private readonly TextLabel smoothingLabel = new(string.Empty);
         private readonly SegmentedBar smoothingControl = new() { BarHeight = 34f };
         private readonly ChoiceButton freezeHotkeyLabel = new(string.Empty);
         private readonly ChoiceButton zoomKeyBox = new(string.Empty);
         private readonly ChoiceButton startHotkeyLabel = new(string.Empty);
         private readonly ChoiceButton pauseHotkeyLabel = new(string.Empty);
-        private readonly ChoiceButton pauseHotkeyBox = new(string.Empty);
-        private readonly TextLabel cursorHint = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true, Visible = false };
-        private readonly TextLabel cameraBusyHint = new(string.Empty) { Style = ExposureMode.Custom, Visible = false };
-        private readonly TextLabel followCaption = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true, Visible = false };
-        private readonly TextLabel followHint = new(string.Empty) { Style = ExposureMode.Custom, Visible = false };
+        private readonly ChoiceButton cameraKeyBox = new(string.Empty);
+        private readonly TextLabel zoomKeyBusyHint = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true, Visible = false };
+        private readonly TextLabel zoomKeySwapLink = new(string.Empty) { Style = ExposureMode.Custom, Visible = false };
+        private readonly TextLabel cameraKeyBusyHint = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true, Visible = false };
+        private readonly TextLabel cameraKeySwapLink = new(string.Empty) { Style = ExposureMode.Custom, Visible = false };
         private readonly NumericSpinner zoomSpeedBox = new() { Minimum = 1, Maximum = 50, Suffix = "%" };
         private readonly NumericSpinner maxZoomBox = new() { Minimum = 10, Maximum = 100, Step = 5, Suffix = "%" };
-        private readonly TextLabel loggingCaption = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true };
+        private readonly TextLabel maxZoomHint = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true };
         private readonly NumericSpinner frameThicknessBox = new() { Minimum = 1, Maximum = 10, Suffix = " px" };
         private readonly ToggleSwitch dimOutsideToggle = new();
         private readonly ToggleSwitch excludeSwitch = new();
@@ -125,12 +125,12 @@ namespace ScreenRecorder
         private readonly Slider dimOpacityControl = new() { Maximum = 100, Step = 5 };
         private readonly DropdownSelector crfSelector = new() { AllowOpen = false };
         private readonly ValueRow fileTemplateBox = new();
-        private readonly SegmentedBar smoothingInput = new() { BarHeight = 34f };
-        private readonly TextLabel templateHint = new(string.Empty);
-        private readonly DropdownSelector fpsSwitchBox = new() { AllowOpen = false };
-        private readonly TextLabel proLabel = new(string.Empty) { Style = ExposureMode.Custom };
+        private readonly SegmentedBar themeBar = new() { BarHeight = 34f };
+        private readonly TextLabel themeLabel = new(string.Empty);
+        private readonly DropdownSelector languageBox = new() { AllowOpen = false };
+        private readonly TextLabel resetSettingsLink = new(string.Empty) { Style = ExposureMode.Custom };
         private readonly LicenseRow aboutPanel = new();
-        private readonly BrandHeader proFeatures = new();
+        private readonly BrandHeader brandHeader = new();
         private readonly ActionButton upgradeButton = new(string.Empty) { Style = QualityLevel.Ultra, PreferredHeight3 = 44, FontSize = 15, IsBold = true };
         private readonly TextLabel aboutNote = new(string.Empty) { Style = ExposureMode.Manual };
         private readonly LicenseKeyPanel licenseButton = new();
@@ -142,9 +142,9 @@ namespace ScreenRecorder
         private readonly KeyValueLabel websiteLink = new(string.Empty, "https://product.example".Replace("https://", "").Replace("http://", "").TrimEnd('/'));
         private readonly KeyValueLabel supportLink = new(string.Empty, "support@product.example");
         private readonly KeyValueLabel emailLink = new(string.Empty, string.Empty);
-        private readonly KeyValueLabel noticesLink = new(string.Empty, string.Empty) { ShowDivider = false };
-        private readonly TextLabel licenseHint = new(string.Empty) { Style = ExposureMode.Manual };
-        private readonly TextLabel licenseStatus = new(string.Empty) { Style = ExposureMode.Custom };
+        private readonly KeyValueLabel logsLink = new(string.Empty, string.Empty) { ShowDivider = false };
+        private readonly TextLabel copyrightLabel = new(string.Empty) { Style = ExposureMode.Manual };
+        private readonly TextLabel noticesLink = new(string.Empty) { Style = ExposureMode.Custom };
 
         /// <summary>
         /// Language and theme are applied before any control is built so the first layout already
@@ -174,15 +174,15 @@ namespace ScreenRecorder
             RefreshEncoderLabels();
             UpdateRecordButton();
             UpdateStatusText();
-            statusTips.SetToolTip(startPanelLabel, Translations.Translate("tip.systemAudio"));
-            statusTips.SetToolTip(leftMeterPanel.PercentControl, Translations.Translate("ui.volumeTip"));
+            statusTips.SetToolTip(systemSoundRow, Translations.Translate("tip.systemAudio"));
+            statusTips.SetToolTip(systemVolume.PercentControl, Translations.Translate("ui.volumeTip"));
             statusTips.SetToolTip(microphoneVolume.PercentControl, Translations.Translate("ui.volumeTip"));
-            statusTips.SetToolTip(helpBlock.IconButton, Translations.Translate("btn.browse"));
+            statusTips.SetToolTip(saveToRow.IconButton, Translations.Translate("btn.browse"));
             statusTips.SetToolTip(openFolderButton, Translations.Translate("btn.openFolder"));
             statusTips.SetToolTip(openLastButton, Translations.Translate("ui.playLastTip"));
             statusTips.SetToolTip(invertWheelTip, Translations.Translate("set.invertWheelTip"));
             statusTips.SetToolTip(maxZoomTip, Translations.Translate("set.maxZoomTip"));
-            statusTips.SetToolTip(cameraPreview, string.Format(Translations.Translate("ui.centerTip"), zoomKeyBox.Text));
+            statusTips.SetToolTip(centerButton, string.Format(Translations.Translate("ui.centerTip"), zoomKeyBox.Text));
             statusTips.SetToolTip(TitleBar.LanguageToggle, $"{Translations.Translate("lang.en")} / {Translations.Translate("lang.ru")}");
         }
 
@@ -196,12 +196,12 @@ namespace ScreenRecorder
             IsLoading = true;
             try
             {
-                aspectSource.SetItems(AspectPresets.Qualities.Select(LambdaCache.Instance.ToQualityOption), null);
+                qualityBox.SetItems(AspectPresets.Qualities.Select(LambdaCache.Instance.ToQualityOption), null);
                 fpsSource.SetItems(new[] { 24, 30, 60 }.Select(LambdaCache.Instance.ToFpsOption), null);
                 crfSelector.SetItems(new[] { 23, 18, 2, 1 }.Select(LambdaCache.Instance.ToCrfOption), null);
-                cameraNote.SetItems(microphoneDevices.Select(LambdaCache.Instance.ToDeviceOption), null);
-                fpsSwitchBox.SetItems(new (string, object)[] { ("Русский", "ru"), ("English", "en") }, null);
-                fpsSwitchBox.SelectValue(Translations.CurrentLanguage == ScaleMode.English ? "en" : "ru");
+                microphoneBox.SetItems(microphoneDevices.Select(LambdaCache.Instance.ToDeviceOption), null);
+                languageBox.SetItems(new (string, object)[] { ("Русский", "ru"), ("English", "en") }, null);
+                languageBox.SelectValue(Translations.CurrentLanguage == ScaleMode.English ? "en" : "ru");
                 string[] array = new string[4];
                 array[0] = "Alt";
                 array[1] = "Ctrl";
@@ -253,18 +253,18 @@ namespace ScreenRecorder
                 "⋯"
             };
             aspectChoiceBox.AddSelectionChanged(OnAspectIndexChanged);
-            aspectSource.AddSelectionChanged(HandleClose);
+            qualityBox.AddSelectionChanged(HandleClose);
             fpsSource.AddSelectionChanged(OnCameraChanged);
             crfSelector.AddSelectionChanged(OnCrfChanged);
-            cameraOption.AddCheckedChanged(OnShapeChanged);
-            audioSectionSub.AddCheckedChanged(HandleStateChanged);
-            cameraNote.AddSelectionChanged(OnBorderChanged);
-            leftMeterPanel.PercentControl.AddValueChanged(OnCameraScaleChanged);
+            systemSoundSwitch.AddCheckedChanged(OnShapeChanged);
+            microphoneSwitch.AddCheckedChanged(HandleStateChanged);
+            microphoneBox.AddSelectionChanged(OnBorderChanged);
+            systemVolume.PercentControl.AddValueChanged(OnCameraScaleChanged);
             microphoneVolume.PercentControl.AddValueChanged(OnCameraOpacityChanged);
-            loggingSwitch.AddCheckedChanged(OnResetCamera);
+            biggerSideSwitch.AddCheckedChanged(OnResetCamera);
             cursorSwitch.AddCheckedChanged(OnFollowChanged);
-            cameraHost.AddCheckedChanged(OnZoneChanged);
-            invertWheelSwitch.AddCheckedChanged(OnFreezeChanged);
+            followSwitch.AddCheckedChanged(OnZoneChanged);
+            followSettingSwitch.AddCheckedChanged(OnFreezeChanged);
             zoneSlider.AddValueChanged(OnZonePercentChanged);
             smoothingControl.AddSelectionChanged(OnSmoothingIndexChanged);
             zoomKeyBox.AddSelectionChanged(OnLanguageIndexChanged);
@@ -276,17 +276,17 @@ namespace ScreenRecorder
             dimOpacityControl.AddValueChanged(OnDimStrengthChanged);
             excludeSwitch.AddCheckedChanged(OnExcludeChanged);
             fileTemplateBox.ValueInput.Input.TextChanged += OnQualityChanged;
-            smoothingInput.AddSelectionChanged(OnThemeChangedByIndex);
-            fpsSwitchBox.AddSelectionChanged(OnLanguageChanged);
+            themeBar.AddSelectionChanged(OnThemeChangedByIndex);
+            languageBox.AddSelectionChanged(OnLanguageChanged);
             TitleBar.LanguageToggle.AddSelectionChanged(OnLanguageChangedByIndex);
             loggingSwitchBox.AddCheckedChanged(OnLoggingToggled);
-            proLabel.Click += OnOpenOutput;
-            indicatorOverlay.Click += OnRecordButtonClicked;
+            resetSettingsLink.Click += OnOpenOutput;
+            recordButton.Click += OnRecordButtonClicked;
             finishButton.Click += OnTertiaryButtonClicked;
-            cancelButton.Click += OnPauseClicked;
+            freezeButton.Click += OnPauseClicked;
             openFolderButton.Click += OnLicenseClicked;
             openLastButton.Click += OnRenewClicked;
-            helpBlock.IconButton.Click += OnBrowseFolder;
+            saveToRow.IconButton.Click += OnBrowseFolder;
             upgradeButton.Click += OnOpenFolder;
             licenseButton.ActivateButton.Click += OnSupportClicked;
             licenseButton.KeyInput.Input.KeyDown += OnKeyDown;
@@ -295,9 +295,9 @@ namespace ScreenRecorder
             buyButton.Click += OnStopClicked;
             websiteLink.Click += (_, _) => Process.Start(new ProcessStartInfo(AppPaths.WebsiteUrl) { UseShellExecute = true });
             supportLink.Click += OnHideOverlay;
-            noticesLink.Click += (_, _) => Process.Start(new ProcessStartInfo(AppPaths.LogsDirectory) { UseShellExecute = true });
-            licenseStatus.Click += OnPreviewClicked;
-            helpButton.Click += OnSourceChanged;
+            logsLink.Click += (_, _) => Process.Start(new ProcessStartInfo(AppPaths.LogsDirectory) { UseShellExecute = true });
+            noticesLink.Click += OnPreviewClicked;
+            quietLink.Click += OnSourceChanged;
             BindEvents();
             LoadSettings2();
             mouseHook = new MouseHook();
@@ -306,7 +306,7 @@ namespace ScreenRecorder
             mouseHook.AddButtonListener(BeginZoom);
             mouseHook.AddWheelListener(AccumulateWheelDelta);
             uiRefreshTimer.Tick += OnPointerTick;
-            cameraPreview.Click += OnRefreshClicked;
+            centerButton.Click += OnRefreshClicked;
             Shown += OnCloseRequested2;
             AppInfo.AddLicenseChanged(IndicatorOverlay);
         }
@@ -511,8 +511,8 @@ namespace ScreenRecorder
                 mouseHook?.Stop();
             }
             RefreshOverlayLayout();
-            cameraPreview.Visible = IsFollowOff();
-            borderSlider.PerformLayout();
+            centerButton.Visible = IsFollowOff();
+            followRow.PerformLayout();
         }
 
         internal void CenterOnScreen()
@@ -557,13 +557,13 @@ namespace ScreenRecorder
                 }
                 int qualityIndex = Array.FindIndex(AspectPresets.Qualities, MatchesQualityShortSide);
                 // An unknown saved quality falls back to index 2 of the presets.
-                aspectSource.SelectedIndex = qualityIndex >= 0 ? qualityIndex : 2;
+                qualityBox.SelectedIndex = qualityIndex >= 0 ? qualityIndex : 2;
                 // Only 24, 30 and 60 fps are offered, so any other saved value is replaced by 30;
                 // the CRF list likewise falls back to 23.
                 fpsSource.SelectValue(new[] { 24, 30, 60 }.Contains(recorderSettings.Fps) ? recorderSettings.Fps : 30);
                 crfSelector.SelectValue(new[] { 1, 2, 18, 23 }.Contains(recorderSettings.Crf) ? recorderSettings.Crf : 23);
-                cameraOption.SetChecked(recorderSettings.CaptureSystemAudio);
-                leftMeterPanel.PercentControl.Value = Math.Clamp(recorderSettings.SystemVolumePercent, 0, 200);
+                systemSoundSwitch.SetChecked(recorderSettings.CaptureSystemAudio);
+                systemVolume.PercentControl.Value = Math.Clamp(recorderSettings.SystemVolumePercent, 0, 200);
                 microphoneVolume.PercentControl.Value = Math.Clamp(recorderSettings.MicrophoneVolumePercent, 0, 200);
                 // An empty saved microphone means recording without one; a saved device that is no
                 // longer present is logged and also leaves the microphone switch off.
@@ -572,16 +572,16 @@ namespace ScreenRecorder
                 {
                     Logger.Error("Saved microphone '" + recorderSettings.MicrophoneDevice + "' not found; recording without microphone", null);
                 }
-                audioSectionSub.SetChecked(micSelection != null);
+                microphoneSwitch.SetChecked(micSelection != null);
                 // The selector still shows a device even when the microphone is off, preferring
                 // the saved one, then the last used one, then the default WASAPI endpoint.
-                cameraNote.SelectValue(micSelection ?? FindMicrophoneDevice(recorderSettings.LastMicrophoneDevice) ?? "wasapi:default");
+                microphoneBox.SelectValue(micSelection ?? FindMicrophoneDevice(recorderSettings.LastMicrophoneDevice) ?? "wasapi:default");
                 UpdateSourceLabels();
-                loggingSwitch.SetChecked(recorderSettings.ZoomToBiggerSide);
+                biggerSideSwitch.SetChecked(recorderSettings.ZoomToBiggerSide);
                 ZoomSettingsStore.SetFitInside(recorderSettings.ZoomToBiggerSide);
                 cursorSwitch.SetChecked(recorderSettings.CaptureCursor);
-                invertWheelSwitch.SetChecked(followSettings.Enabled);
-                cameraHost.SetChecked(followSettings.Enabled);
+                followSettingSwitch.SetChecked(followSettings.Enabled);
+                followSwitch.SetChecked(followSettings.Enabled);
                 zoneSlider.Value = followSettings.ZonePercent;
                 smoothingControl.SelectedIndex = (int)followSettings.Smoothing;
                 ApplyZoomSettings();
@@ -599,20 +599,20 @@ namespace ScreenRecorder
                 Overlay.SetThickness(frameThicknessBox.Value);
                 dimOutsideToggle.SetChecked(recorderSettings.DimOutside);
                 dimOpacityControl.Value = Math.Clamp(recorderSettings.DimOpacityPercent, 0, 100);
-                settingsRow8.SetTrailingText($"{dimOpacityControl.Value}%");
-                dimOpacityControl.Enabled = settingsRow8.Enabled = recorderSettings.DimOutside;
+                dimStrengthRow.SetTrailingText($"{dimOpacityControl.Value}%");
+                dimOpacityControl.Enabled = dimStrengthRow.Enabled = recorderSettings.DimOutside;
                 Overlay.SetActive(recorderSettings.DimOutside);
                 Overlay.SetOpacity(recorderSettings.DimOpacityPercent);
                 excludeSwitch.SetChecked(recorderSettings.ExcludeFromCapture);
                 loggingSwitchBox.SetChecked(recorderSettings.LoggingEnabled);
                 Logger.Enabled = recorderSettings.LoggingEnabled;
-                smoothingInput.SelectedIndex = (int)ThemeManager.Preference();
+                themeBar.SelectedIndex = (int)ThemeManager.Preference();
                 outputFolder = string.IsNullOrWhiteSpace(recorderSettings.OutputFolder) ? AppPaths.VideosDirectory : recorderSettings.OutputFolder;
                 fileTemplateBox.ValueInput.Input.Text = StripSuffix(recorderSettings.FileTemplate);
                 startHotkeyLabel.Text = KeyName(recorderSettings.HotkeyStart);
                 pauseHotkeyLabel.Text = KeyName(recorderSettings.HotkeyPause);
                 freezeHotkeyLabel.Text = KeyName(followSettings.FreezeHotkeyVk);
-                cancelButton.Subtitle = freezeHotkeyLabel.Text;
+                freezeButton.Subtitle = freezeHotkeyLabel.Text;
             }
             finally
             {
@@ -630,7 +630,7 @@ namespace ScreenRecorder
             // settle-and-save check does not fire right after loading.
             clientBounds = currentRegion = ZoomSettingsStore.GetBounds();
             OnFrameAvailable();
-            cameraPreview.Visible = IsFollowOff();
+            centerButton.Visible = IsFollowOff();
             RefreshAspectChoices();
             UpdateSaveToText();
             UpdatePreviewState();
@@ -696,13 +696,13 @@ namespace ScreenRecorder
         /// </summary>
         private void SetFollowEnabled(bool enabled)
         {
-            if (IsLoading || (followSettings.Enabled == enabled && invertWheelSwitch.Checked == enabled && cameraHost.Checked == enabled))
+            if (IsLoading || (followSettings.Enabled == enabled && followSettingSwitch.Checked == enabled && followSwitch.Checked == enabled))
             {
                 return;
             }
             followSettings.Enabled = enabled;
-            invertWheelSwitch.Checked = enabled;
-            cameraHost.Checked = enabled;
+            followSettingSwitch.Checked = enabled;
+            followSwitch.Checked = enabled;
             ApplyZoomSettings();
             followSettings.Save(null);
             RefreshRecordingState();
@@ -713,7 +713,7 @@ namespace ScreenRecorder
             ZoomSettingsStore.SetFollowEnabled(followSettings.Enabled);
             ZoomSettingsStore.SetEdgeMargin(followSettings.ZonePercent / 100.0);
             ZoomSettingsStore.SetSpringStiffness(followSettings.SmoothingFrequency);
-            zoneSlider.Enabled = zoneHint.Enabled = smoothingControl.Enabled = (zoneLabel.Enabled = zoneLabelCaption.Enabled = followSettings.Enabled);
+            zoneSlider.Enabled = smoothingLabel.Enabled = smoothingControl.Enabled = (zoneLabel.Enabled = zoneHint.Enabled = followSettings.Enabled);
         }
 
         private void UpdateZoneLabel()
@@ -732,10 +732,10 @@ namespace ScreenRecorder
         private void UpdateFreezeButton()
         {
             bool frozen = ZoomSettingsStore.IsFrozen();
-            cancelButton.Text = Translations.Translate(frozen ? "ui.unfreeze" : "ui.freeze");
-            cancelButton.Icon = frozen ? FrameFormat.Nv12 : FrameFormat.Rgb24;
-            cancelButton.IsHighlighted = frozen;
-            cancelButton.Invalidate();
+            freezeButton.Text = Translations.Translate(frozen ? "ui.unfreeze" : "ui.freeze");
+            freezeButton.Icon = frozen ? FrameFormat.Nv12 : FrameFormat.Rgb24;
+            freezeButton.IsHighlighted = frozen;
+            freezeButton.Invalidate();
         }
 
         private void SetAspectIndex(int index)
@@ -777,7 +777,7 @@ namespace ScreenRecorder
 
         private void UpdateSaveToText()
         {
-            helpBlock.SetText(Translations.Translate("ui.saveTo"), outputFolder);
+            saveToRow.SetText(Translations.Translate("ui.saveTo"), outputFolder);
         }
 
         /// <summary>

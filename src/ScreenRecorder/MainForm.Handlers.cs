@@ -58,21 +58,21 @@ namespace ScreenRecorder
         {
             // Items are added in display order. The second argument is the spacing before the next
             // item.
-            panel.AddItem<TextLabel>(settingsPanel, 0f);
+            panel.AddItem<TextLabel>(lockedNotice, 0f);
             soundTab = AddPanel(panel, "set.sound", 10f);
-            cameraSourceLabel = soundTab.AddItem(new LabeledRow("", null)
+            systemSourceLabel = soundTab.AddItem(new LabeledRow("", null)
             {
                 PreferredHeight2 = 24f
             }, 8);
-            soundTab.AddItem(groupHeader, 7);
-            soundTab.AddItem(leftMeterPanel, 4);
+            soundTab.AddItem(systemLevelMeter, 7);
+            soundTab.AddItem(systemVolume, 4);
             micSourceLabel = soundTab.AddItem(new LabeledRow("", null)
             {
                 PreferredHeight2 = 24f
             }, 12);
-            soundTab.AddItem(cameraNote, 8);
-            soundTab.AddItem(helpButton, 6);
-            soundTab.AddItem(rightMeter, 8);
+            soundTab.AddItem(microphoneBox, 8);
+            soundTab.AddItem(quietLink, 6);
+            soundTab.AddItem(microphoneLevelMeter, 8);
             soundTab.AddItem(microphoneVolume, 4);
             outputLabel = soundTab.AddItem(new LabeledRow("", null)
             {
@@ -83,8 +83,8 @@ namespace ScreenRecorder
             {
                 Style = ExposureMode.Manual
             }, 8);
-            cameraPanel.AddItem(zoomSlider, 6);
-            cameraModeLabel = cameraPanel.AddItem(new LabeledRow("", cursorSlider)
+            cameraPanel.AddItem(cameraBox, 6);
+            cameraModeLabel = cameraPanel.AddItem(new LabeledRow("", cameraSizeBox)
             {
                 PreferredHeight2 = 34f
             }, 10);
@@ -92,45 +92,45 @@ namespace ScreenRecorder
             {
                 Style = ExposureMode.Manual
             }, 10);
-            cameraPanel.AddItem(smoothingSlider, 6);
-            cameraMirrorLabel = cameraPanel.AddItem(new LabeledRow("", followSwitch), 10);
-            cameraBorderLabel = cameraPanel.AddItem(new LabeledRow("", dimSwitch));
+            cameraPanel.AddItem(cameraShapeBar, 6);
+            cameraMirrorLabel = cameraPanel.AddItem(new LabeledRow("", cameraMirrorSwitch), 10);
+            cameraBorderLabel = cameraPanel.AddItem(new LabeledRow("", cameraBorderSwitch));
             cameraKeyFullLabel = cameraPanel.AddItem(new LabeledRow("", fullHotkeyPicker), 6);
-            cameraKeyShowLabel = cameraPanel.AddItem(new LabeledRow("", freezeLabel));
+            cameraKeyShowLabel = cameraPanel.AddItem(new LabeledRow("", showHotkeyPicker));
             cameraPanel.AddItem(modifierTipLabel, 6);
-            cameraPanel.AddItem(titleLabel, 10);
+            cameraPanel.AddItem(resetCameraButton, 10);
             ColorModeControl framePanel = AddPanel(panel, "set.frame", 10f);
-            settingsRow1 = framePanel.AddItem(new LabeledRow("", invertWheelSwitch), 8);
+            followSettingRow = framePanel.AddItem(new LabeledRow("", followSettingSwitch), 8);
             zoneLabel = framePanel.AddItem(new LabeledRow("", null)
             {
                 PreferredHeight2 = 24f
             }, 6);
             framePanel.AddItem(zoneSlider, 4);
-            framePanel.AddItem(zoneLabelCaption, 4);
-            framePanel.AddItem(zoneHint, 12);
+            framePanel.AddItem(zoneHint, 4);
+            framePanel.AddItem(smoothingLabel, 12);
             framePanel.AddItem(smoothingControl, 8);
-            settingsRow2 = framePanel.AddItem(new LabeledRow("", freezeHotkeyLabel), 12);
-            settingsRow3 = framePanel.AddItem(new LabeledRow("", zoomKeyBox));
-            framePanel.AddItem(cursorHint, 2);
-            framePanel.AddItem(cameraBusyHint, 2);
-            settingsRow4 = framePanel.AddItem(new LabeledRow("", pauseHotkeyBox));
-            framePanel.AddItem(followCaption, 2);
-            framePanel.AddItem(followHint, 2);
+            freezeKeyRow = framePanel.AddItem(new LabeledRow("", freezeHotkeyLabel), 12);
+            zoomKeyRow = framePanel.AddItem(new LabeledRow("", zoomKeyBox));
+            framePanel.AddItem(zoomKeyBusyHint, 2);
+            framePanel.AddItem(zoomKeySwapLink, 2);
+            cameraKeyRow = framePanel.AddItem(new LabeledRow("", cameraKeyBox));
+            framePanel.AddItem(cameraKeyBusyHint, 2);
+            framePanel.AddItem(cameraKeySwapLink, 2);
             invertWheelTip = framePanel.AddItem(new LabeledRow("", invertWheelFlag));
-            settingsRow5 = framePanel.AddItem(new LabeledRow("", zoomSpeedBox));
+            zoomStepRow = framePanel.AddItem(new LabeledRow("", zoomSpeedBox));
             maxZoomTip = framePanel.AddItem(new LabeledRow("", maxZoomBox));
-            framePanel.AddItem(loggingCaption, 2);
+            framePanel.AddItem(maxZoomHint, 2);
             ColorModeControl lookPanel = AddPanel(panel, "set.look", 10f);
-            settingsRow6 = lookPanel.AddItem(new LabeledRow("", frameThicknessBox), 8);
-            settingsRow7 = lookPanel.AddItem(new LabeledRow("", dimOutsideToggle));
-            settingsRow8 = lookPanel.AddItem(new LabeledRow("", null)
+            thicknessRow = lookPanel.AddItem(new LabeledRow("", frameThicknessBox), 8);
+            dimRow = lookPanel.AddItem(new LabeledRow("", dimOutsideToggle));
+            dimStrengthRow = lookPanel.AddItem(new LabeledRow("", null)
             {
                 Compact = true
             }, 6);
             lookPanel.AddItem(dimOpacityControl, 4);
-            settingsRow9 = lookPanel.AddItem(new LabeledRow("", excludeSwitch), 8);
+            excludeRow = lookPanel.AddItem(new LabeledRow("", excludeSwitch), 8);
             ColorModeControl videoPanel = AddPanel(panel, "set.video", 10f);
-            settingsRow10 = videoPanel.AddItem(new LabeledRow("", crfSelector)
+            crfRow = videoPanel.AddItem(new LabeledRow("", crfSelector)
             {
                 PreferredHeight2 = 34f
             }, 8);
@@ -139,18 +139,18 @@ namespace ScreenRecorder
                 PreferredHeight2 = 34f
             });
             ColorModeControl filesPanel = AddPanel(panel, "set.files", 10f);
-            settingsRow11 = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
-            settingsRow12 = filesPanel.AddItem(new LabeledRow("", startHotkeyLabel));
-            settingsRow13 = filesPanel.AddItem(new LabeledRow("", pauseHotkeyLabel));
+            fileNameRow = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
+            startKeyRow = filesPanel.AddItem(new LabeledRow("", startHotkeyLabel));
+            pauseKeyRow = filesPanel.AddItem(new LabeledRow("", pauseHotkeyLabel));
             ColorModeControl generalPanel = AddPanel(panel, "set.general", 10f);
-            generalPanel.AddItem(templateHint, 8);
-            generalPanel.AddItem(smoothingInput, 8);
-            settingsRow14 = generalPanel.AddItem(new LabeledRow("", fpsSwitchBox)
+            generalPanel.AddItem(themeLabel, 8);
+            generalPanel.AddItem(themeBar, 8);
+            languageRow = generalPanel.AddItem(new LabeledRow("", languageBox)
             {
                 PreferredHeight2 = 34f
             }, 12);
-            settingsRow15 = generalPanel.AddItem(new LabeledRow("", loggingSwitchBox));
-            panel.AddItem(proLabel, 16);
+            loggingRow = generalPanel.AddItem(new LabeledRow("", loggingSwitchBox));
+            panel.AddItem(resetSettingsLink, 16);
             // Only these six sections are kept in settingsControls. The sound section is not
             // included.
             settingsControls.AddRange(new ColorModeControl[6] { cameraPanel, framePanel, lookPanel, videoPanel, filesPanel, generalPanel });
@@ -158,7 +158,7 @@ namespace ScreenRecorder
 
         private void BuildAboutPanel(StackPanel panel)
         {
-            panel.AddItem<BrandHeader>(proFeatures, 4);
+            panel.AddItem<BrandHeader>(brandHeader, 4);
             ColorModeControl licensePanel = AddPanel(panel, "about.license", 10f);
             licensePanel.AddItem<LicenseRow>(aboutPanel, 10);
             licensePanel.AddItem<ActionButton>(upgradeButton, 14);
@@ -184,9 +184,9 @@ namespace ScreenRecorder
             {
                 linksPanel.AddItem(supportLink);
             }
-            linksPanel.AddItem(noticesLink);
-            panel.AddItem(licenseHint, 40);
-            panel.AddItem(licenseStatus, 4);
+            linksPanel.AddItem(logsLink);
+            panel.AddItem(copyrightLabel, 40);
+            panel.AddItem(noticesLink, 4);
         }
 
         private void ApplyLocalizedText()
@@ -206,15 +206,15 @@ namespace ScreenRecorder
                 string key = entry.Item2;
                 label.Text = App.Widgets.Translations.Translate(key);
             }
-            advancedLabel.Text = App.Widgets.Translations.Translate("ui.sound");
-            startPanelLabel.Text = App.Widgets.Translations.Translate("ui.systemSound");
-            microphoneLabel.Text = App.Widgets.Translations.Translate("ui.microphone");
-            audioSectionNote.Text = App.Widgets.Translations.Translate("ui.camera");
-            advancedSpacer.Text = App.Widgets.Translations.Translate("cam.none");
+            sourcesLabel.Text = App.Widgets.Translations.Translate("ui.sound");
+            systemSoundRow.Text = App.Widgets.Translations.Translate("ui.systemSound");
+            microphoneRow.Text = App.Widgets.Translations.Translate("ui.microphone");
+            cameraRow.Text = App.Widgets.Translations.Translate("ui.camera");
+            noCameraLabel.Text = App.Widgets.Translations.Translate("cam.none");
             cameraDeviceLabel.Text = App.Widgets.Translations.Translate("cam.device");
             cameraModeLabel.Text = App.Widgets.Translations.Translate("cam.mode");
             cameraShapeLabel.Text = App.Widgets.Translations.Translate("cam.shape");
-            smoothingSlider.Items = new string[2]
+            cameraShapeBar.Items = new string[2]
             {
                 App.Widgets.Translations.Translate("cam.circle"),
                 App.Widgets.Translations.Translate("cam.rounded")
@@ -223,68 +223,68 @@ namespace ScreenRecorder
             cameraBorderLabel.Text = App.Widgets.Translations.Translate("cam.border");
             cameraKeyFullLabel.Text = App.Widgets.Translations.Translate("cam.keyFull");
             cameraKeyShowLabel.Text = App.Widgets.Translations.Translate("cam.keyShow");
-            settingsRow4.Text = App.Widgets.Translations.Translate("set.cameraKey");
+            cameraKeyRow.Text = App.Widgets.Translations.Translate("set.cameraKey");
             UpdateModifierTip();
-            titleLabel.Text = App.Widgets.Translations.Translate("cam.reset");
+            resetCameraButton.Text = App.Widgets.Translations.Translate("cam.reset");
             // The hotkey pickers are refreshed only after their item lists exist. Before that, the
             // refresh is skipped.
             if (fullHotkeyPicker.Items != null)
             {
                 RefreshHotkeyPickers();
             }
-            cameraSourceLabel.Text = App.Widgets.Translations.Translate("ui.systemSound");
+            systemSourceLabel.Text = App.Widgets.Translations.Translate("ui.systemSound");
             micSourceLabel.Text = App.Widgets.Translations.Translate("ui.microphone");
-            helpButton.Text = App.Widgets.Translations.Translate("quiet.link");
-            settingsPanel.Text = App.Widgets.Translations.Translate("set.lockedWhileRecording");
+            quietLink.Text = App.Widgets.Translations.Translate("quiet.link");
+            lockedNotice.Text = App.Widgets.Translations.Translate("set.lockedWhileRecording");
             UpdateSourceLabels();
-            zoomSpeedSlider.Text = App.Widgets.Translations.Translate("ui.bigger");
-            dimOpacitySlider.Text = App.Widgets.Translations.Translate("ui.cursor");
-            borderSlider.Text = App.Widgets.Translations.Translate("ui.follow");
-            cameraPreview.Text = App.Widgets.Translations.Translate("ui.center");
-            hotkeyStartButton.Text = App.Widgets.Translations.Translate("ui.pause");
+            biggerSideRow.Text = App.Widgets.Translations.Translate("ui.bigger");
+            cursorRow.Text = App.Widgets.Translations.Translate("ui.cursor");
+            followRow.Text = App.Widgets.Translations.Translate("ui.follow");
+            centerButton.Text = App.Widgets.Translations.Translate("ui.center");
+            pauseButton.Text = App.Widgets.Translations.Translate("ui.pause");
             openLastButton.Text = App.Widgets.Translations.Translate("ui.playLast");
             openFolderButton.Text = App.Widgets.Translations.Translate("ui.recordings");
             finishButton.Text = App.Widgets.Translations.Translate("ui.stopSave");
-            settingsRow1.Text = App.Widgets.Translations.Translate("set.follow");
+            followSettingRow.Text = App.Widgets.Translations.Translate("set.follow");
             zoneLabel.Text = App.Widgets.Translations.Translate("set.zone");
-            zoneLabelCaption.Text = App.Widgets.Translations.Translate("set.zoneHint");
-            zoneHint.Text = App.Widgets.Translations.Translate("set.smooth");
+            zoneHint.Text = App.Widgets.Translations.Translate("set.zoneHint");
+            smoothingLabel.Text = App.Widgets.Translations.Translate("set.smooth");
             // Five smoothing captions are produced, indexes 0 to 4. OnSmoothingIndexChanged casts
             // the selected index to FollowSmoothing, so this count must match that enum.
             smoothingControl.Items = Enumerable.Range(0, 5).Select(LambdaCache.Instance.GetSmartMessageText).ToArray();
-            settingsRow2.Text = App.Widgets.Translations.Translate("set.freeze");
-            settingsRow3.Text = App.Widgets.Translations.Translate("set.zoomKey");
-            settingsRow5.Text = App.Widgets.Translations.Translate("set.zoomStep");
+            freezeKeyRow.Text = App.Widgets.Translations.Translate("set.freeze");
+            zoomKeyRow.Text = App.Widgets.Translations.Translate("set.zoomKey");
+            zoomStepRow.Text = App.Widgets.Translations.Translate("set.zoomStep");
             invertWheelTip.Text = App.Widgets.Translations.Translate("set.invertWheel");
             maxZoomTip.Text = App.Widgets.Translations.Translate("set.maxZoom");
             // The hint embeds the current maximum zoom. OnMaxZoomChanged rebuilds it with the same
             // key whenever the value changes.
-            loggingCaption.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
-            settingsRow6.Text = App.Widgets.Translations.Translate("set.thickness");
-            settingsRow7.Text = App.Widgets.Translations.Translate("set.dim");
-            settingsRow8.Text = App.Widgets.Translations.Translate("set.dimStrength");
-            settingsRow9.Text = App.Widgets.Translations.Translate("set.exclude");
-            settingsRow10.Text = App.Widgets.Translations.Translate("set.quality");
+            maxZoomHint.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
+            thicknessRow.Text = App.Widgets.Translations.Translate("set.thickness");
+            dimRow.Text = App.Widgets.Translations.Translate("set.dim");
+            dimStrengthRow.Text = App.Widgets.Translations.Translate("set.dimStrength");
+            excludeRow.Text = App.Widgets.Translations.Translate("set.exclude");
+            crfRow.Text = App.Widgets.Translations.Translate("set.quality");
             encoderLabel.Text = App.Widgets.Translations.Translate("set.encoder");
             outputLabel.Text = App.Widgets.Translations.Translate("set.output");
-            settingsRow11.Text = App.Widgets.Translations.Translate("set.fileName");
+            fileNameRow.Text = App.Widgets.Translations.Translate("set.fileName");
             fileTemplateBox.Value = App.Widgets.Translations.Translate("set.fileSuffix");
-            settingsRow12.Text = App.Widgets.Translations.Translate("set.startStop");
-            settingsRow13.Text = App.Widgets.Translations.Translate("set.pause");
-            templateHint.Text = App.Widgets.Translations.Translate("set.theme");
-            smoothingInput.Items = new string[3]
+            startKeyRow.Text = App.Widgets.Translations.Translate("set.startStop");
+            pauseKeyRow.Text = App.Widgets.Translations.Translate("set.pause");
+            themeLabel.Text = App.Widgets.Translations.Translate("set.theme");
+            themeBar.Items = new string[3]
             {
                 App.Widgets.Translations.Translate("theme.dark"),
                 App.Widgets.Translations.Translate("theme.light"),
                 App.Widgets.Translations.Translate("theme.system")
             };
-            settingsRow14.Text = App.Widgets.Translations.Translate("set.language");
-            settingsRow15.Text = App.Widgets.Translations.Translate("set.logging");
-            proLabel.Text = App.Widgets.Translations.Translate("set.reset");
-            proFeatures.Subtitle = App.Widgets.Translations.Translate("about.tagline");
+            languageRow.Text = App.Widgets.Translations.Translate("set.language");
+            loggingRow.Text = App.Widgets.Translations.Translate("set.logging");
+            resetSettingsLink.Text = App.Widgets.Translations.Translate("set.reset");
+            brandHeader.Subtitle = App.Widgets.Translations.Translate("about.tagline");
             // The version string comes from GetInformationalVersion, including its fallback when
             // the attribute is absent.
-            proFeatures.Description = string.Format(App.Widgets.Translations.Translate("about.version"), GetInformationalVersion());
+            brandHeader.Description = string.Format(App.Widgets.Translations.Translate("about.version"), GetInformationalVersion());
             renewButton.Text = App.Widgets.Translations.Translate("lic.deactivate");
             activateButton.Text = App.Widgets.Translations.Translate("lic.renew");
             buyButton.Text = App.Widgets.Translations.Translate("lic.renewLater");
@@ -297,10 +297,10 @@ namespace ScreenRecorder
             supportLink.Text = App.Widgets.Translations.Translate("about.support");
             emailLink.Text = App.Widgets.Translations.Translate("about.updates");
             emailLink.Detail = App.Widgets.Translations.Translate("about.updatesNote");
-            noticesLink.Text = App.Widgets.Translations.Translate("about.logs");
-            noticesLink.Detail = App.Widgets.Translations.Translate("about.logsNote");
-            licenseHint.Text = App.Widgets.Translations.Translate("about.copyright");
-            licenseStatus.Text = App.Widgets.Translations.Translate("about.thirdParty");
+            logsLink.Text = App.Widgets.Translations.Translate("about.logs");
+            logsLink.Detail = App.Widgets.Translations.Translate("about.logsNote");
+            copyrightLabel.Text = App.Widgets.Translations.Translate("about.copyright");
+            noticesLink.Text = App.Widgets.Translations.Translate("about.thirdParty");
             // Translated texts change in length, so every page panel and the form are laid out and
             // repainted again at the end.
             ScrollablePanel[] panels = GetPanels();
@@ -575,7 +575,7 @@ namespace ScreenRecorder
         {
             // The mirror setting reaches the recorder even during loading. Only the save is
             // skipped.
-            Recorder.Mirror = followSwitch.Checked;
+            Recorder.Mirror = cameraMirrorSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -585,7 +585,7 @@ namespace ScreenRecorder
 
         private void OnMicSettingChanged(object sender, EventArgs e)
         {
-            Recorder.Border = dimSwitch.Checked;
+            Recorder.Border = cameraBorderSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -622,9 +622,9 @@ namespace ScreenRecorder
 
         private bool MatchesClipboardText(CaptureJob job)
         {
-            // A job matches when its Id equals the selected value of the zoom slider,
+            // A job matches when its Id equals the selected value of the camera box,
             // compared as a string. A null selection matches only a null Id.
-            return job.Id == zoomSlider.GetSelectedValue() as string;
+            return job.Id == cameraBox.GetSelectedValue() as string;
         }
 
         private bool MatchesCameraSize(CameraSize size)
@@ -723,7 +723,7 @@ namespace ScreenRecorder
             if (OverlayEffect != null)
             {
                 // The percent value becomes a 0 to 1 gain. For example, 75 gives 0.75.
-                OverlayEffect.SetSystemVolume((float)leftMeterPanel.PercentControl.Value / 100f);
+                OverlayEffect.SetSystemVolume((float)systemVolume.PercentControl.Value / 100f);
             }
             if (!IsLoading)
             {
@@ -745,7 +745,7 @@ namespace ScreenRecorder
 
         private void OnResetCamera(object sender, EventArgs e)
         {
-            ZoomSettingsStore.SetFitInside(loggingSwitch.Checked);
+            ZoomSettingsStore.SetFitInside(biggerSideSwitch.Checked);
             OnFrameAvailable();
             if (!IsLoading)
             {
@@ -763,12 +763,12 @@ namespace ScreenRecorder
 
         private void OnZoneChanged(object sender, EventArgs e)
         {
-            SetFollowEnabled(cameraHost.Checked);
+            SetFollowEnabled(followSwitch.Checked);
         }
 
         private void OnFreezeChanged(object sender, EventArgs e)
         {
-            SetFollowEnabled(invertWheelSwitch.Checked);
+            SetFollowEnabled(followSettingSwitch.Checked);
         }
 
         private void OnZonePercentChanged(object sender, EventArgs e)
@@ -810,7 +810,7 @@ namespace ScreenRecorder
         {
             recorderSettings.MaxZoomInPercent = maxZoomBox.Value;
             ZoomSettingsStore.SetZoomPercent(maxZoomBox.Value);
-            loggingCaption.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
+            maxZoomHint.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -839,7 +839,7 @@ namespace ScreenRecorder
         {
             Overlay.SetActive(dimOutsideToggle.Checked);
             // The dim-strength row and slider are usable only while dimming is turned on.
-            dimOpacityControl.Enabled = (settingsRow8.Enabled = dimOutsideToggle.Checked);
+            dimOpacityControl.Enabled = (dimStrengthRow.Enabled = dimOutsideToggle.Checked);
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -850,7 +850,7 @@ namespace ScreenRecorder
         {
             Overlay.SetOpacity(dimOpacityControl.Value);
             // The trailing text shows the raw value, for example "40%".
-            settingsRow8.SetTrailingText($"{dimOpacityControl.Value}%");
+            dimStrengthRow.SetTrailingText($"{dimOpacityControl.Value}%");
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -876,7 +876,7 @@ namespace ScreenRecorder
 
         private void OnThemeChangedByIndex(object sender, int index)
         {
-            smoothingInput.SelectedIndex = index;
+            themeBar.SelectedIndex = index;
             ThemeManager.ApplyPreference((App.Widgets.Orientation)index);
             // The theme choice is applied and saved at once, without checking IsLoading.
             SaveSettings2();
@@ -888,7 +888,7 @@ namespace ScreenRecorder
             {
                 return;
             }
-            string text = fpsSwitchBox.GetSelectedValue() as string;
+            string text = languageBox.GetSelectedValue() as string;
             if (text != null)
             {
                 // Only the value "en" selects language 0. Any other value selects language 1, and

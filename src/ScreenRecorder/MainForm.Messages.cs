@@ -222,9 +222,9 @@ public sealed partial class MainForm : Form
 	{
 		// A microphone name is returned only while the microphone switch is on and a non-empty
 		// name is selected.
-		if (audioSectionSub.Checked)
+		if (microphoneSwitch.Checked)
 		{
-			if (cameraNote.GetSelectedValue() is string { Length: >0 } result)
+			if (microphoneBox.GetSelectedValue() is string { Length: >0 } result)
 			{
 				return result;
 			}
@@ -302,7 +302,7 @@ public sealed partial class MainForm : Form
 
 	private CropSettings CurrentAspect => AspectPresets.Ratios[this.aspectIndex];
 
-	private QualityOption? CurrentQuality => aspectSource.GetSelectedValue() as QualityOption;
+	private QualityOption? CurrentQuality => qualityBox.GetSelectedValue() as QualityOption;
 
 	private void ApplyAspect()
 	{
@@ -402,7 +402,7 @@ public sealed partial class MainForm : Form
 			recorderSettings.OutputFolder = this.outputFolder;
 			// The last chosen device is kept even when the microphone is switched off, while
 			// MicrophoneDevice becomes empty.
-			if (cameraNote.GetSelectedValue() is string last)
+			if (microphoneBox.GetSelectedValue() is string last)
 			{
 				recorderSettings.LastMicrophoneDevice = last;
 			}
@@ -414,8 +414,8 @@ public sealed partial class MainForm : Form
 			recorderSettings.DimOpacityPercent = dimOpacityControl.Value;
 			recorderSettings.ExcludeFromCapture = excludeSwitch.Checked;
 			recorderSettings.CaptureCursor = cursorSwitch.Checked;
-			recorderSettings.CaptureSystemAudio = cameraOption.Checked;
-			recorderSettings.SystemVolumePercent = leftMeterPanel.PercentControl.Value;
+			recorderSettings.CaptureSystemAudio = systemSoundSwitch.Checked;
+			recorderSettings.SystemVolumePercent = systemVolume.PercentControl.Value;
 			recorderSettings.MicrophoneVolumePercent = microphoneVolume.PercentControl.Value;
 			recorderSettings.LoggingEnabled = loggingSwitchBox.Checked;
 			recorderSettings.FrameThickness = frameThicknessBox.Value;
@@ -423,7 +423,7 @@ public sealed partial class MainForm : Form
 			recorderSettings.InvertZoomWheel = invertWheelFlag.Checked;
 			this.SaveSettings();
 			recorderSettings.MaxZoomInPercent = maxZoomBox.Value;
-			recorderSettings.ZoomToBiggerSide = loggingSwitch.Checked;
+			recorderSettings.ZoomToBiggerSide = biggerSideSwitch.Checked;
 			// The clamp maps a selection of -1 to the first key, and keeps any index in range.
 			recorderSettings.ZoomModifierVk = FreezeKeys[Math.Clamp(zoomKeyBox.SelectedIndex, 0, FreezeKeys.Length - 1)];
 			recorderSettings.FileTemplate = this.OutputFileName();
@@ -503,45 +503,45 @@ public sealed partial class MainForm : Form
 	{
 		root.AddItem(headerSection);
 		root.AddItem(footerSection);
-		leftPanel.Content = countdownOverlay;
+		leftPanel.Content = savedPanel;
 		root.AddItem(mainSection);
 		mainSection.AddItem(formatLabel);
 		mainSection.AddItem(aspectChoiceBox, 12f);
-		cameraSlider = mainSection.AddItem(new SplitPanel(aspectSource, fpsSource));
+		qualityFpsRow = mainSection.AddItem(new SplitPanel(qualityBox, fpsSource));
 		mainSection.AddItem(detailsLabel);
-		root.AddItem(advancedPanel);
-		advancedPanel.AddItem(advancedLabel);
-		startPanelLabel = advancedPanel.AddItem(new LabeledRow("", cameraOption)
+		root.AddItem(sourcesPanel);
+		sourcesPanel.AddItem(sourcesLabel);
+		systemSoundRow = sourcesPanel.AddItem(new LabeledRow("", systemSoundSwitch)
 		{
 			PreferredHeight2 = 30f
 		}, 8f);
-		microphoneLabel = advancedPanel.AddItem(new LabeledRow("", audioSectionSub)
+		microphoneRow = sourcesPanel.AddItem(new LabeledRow("", microphoneSwitch)
 		{
 			PreferredHeight2 = 30f
 		});
-		audioSectionNote = advancedPanel.AddItem(new LabeledRow("", audioSectionTag)
+		cameraRow = sourcesPanel.AddItem(new LabeledRow("", cameraSwitch)
 		{
 			PreferredHeight2 = 30f
 		});
-		advancedPanel.AddItem(advancedSpacer, 0f);
+		sourcesPanel.AddItem(noCameraLabel, 0f);
 		root.AddItem(overlayPanel);
-		zoomSpeedSlider = overlayPanel.AddItem(new LabeledRow("", loggingSwitch)
+		biggerSideRow = overlayPanel.AddItem(new LabeledRow("", biggerSideSwitch)
 		{
 			PreferredHeight2 = 30f
 		});
-		dimOpacitySlider = overlayPanel.AddItem(new LabeledRow("", cursorSwitch)
+		cursorRow = overlayPanel.AddItem(new LabeledRow("", cursorSwitch)
 		{
 			PreferredHeight2 = 30f
 		});
-		borderSlider = overlayPanel.AddItem(new LabeledRow("", new HorizontalStack(new Control[2] { cameraPreview, cameraHost }))
+		followRow = overlayPanel.AddItem(new LabeledRow("", new HorizontalStack(new Control[2] { centerButton, followSwitch }))
 		{
 			PreferredHeight2 = 30f
 		});
-		root.AddItem(helpBlock, 12f);
-		root.AddItem(indicatorOverlay, 14f);
+		root.AddItem(saveToRow, 12f);
+		root.AddItem(recordButton, 14f);
 		root.AddItem(browseRow, 9f);
 		// The buttons are added to browseRow in this order, which is the order they are shown.
-		ActionButton[] buttons = new ActionButton[5] { hotkeyStartButton, openLastButton, openFolderButton, finishButton, cancelButton };
+		ActionButton[] buttons = new ActionButton[5] { pauseButton, openLastButton, openFolderButton, finishButton, freezeButton };
 		foreach (ActionButton button in buttons)
 		{
 			browseRow.Controls.Add(button);

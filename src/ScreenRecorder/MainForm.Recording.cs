@@ -42,7 +42,7 @@ namespace ScreenRecorder {
 			await Task.Delay(TimeSpan.FromSeconds(0.35));
 			// Re-checked because another session may have taken over during the delay.
 			if(Controller==session) HideOverlay();
-			audioSectionTag.SetChecked(false);
+			cameraSwitch.SetChecked(false);
 			RefreshCameraList();
 			if(IsBusy()) {
 				// While busy, the notice is deferred and carries the recorded seconds; otherwise
@@ -165,12 +165,12 @@ namespace ScreenRecorder {
 				return;
 			}
 			licenseTimer.Stop();
-			countdownOverlay.Visible=false;
+			savedPanel.Visible=false;
 			// Any previous recorder is released before a fresh one is built with the current
 			// slider volumes.
 			OverlayEffect?.Dispose();
 			var recorder=new ScreenRecorder2();
-			recorder.SetSystemVolume(leftMeterPanel.Slider.Value/100f);
+			recorder.SetSystemVolume(systemVolume.Slider.Value/100f);
 			recorder.SetMicrophoneVolume(microphoneVolume.Slider.Value/100f);
 			OverlayEffect=recorder;
 			lookup.frameRate=ReadFpsSetting();
@@ -195,7 +195,7 @@ namespace ScreenRecorder {
 				Logger.Info("Mic '"+lookup.deviceName+"' unavailable; recording without microphone");
 				// A null device name means the recording runs without a microphone from here on.
 				lookup.deviceName=null;
-				audioSectionSub.Checked=false;
+				microphoneSwitch.Checked=false;
 			}
 			// Falls back to the third quality preset and the first aspect when none is selected.
 			QualityOption quality=CurrentQuality ?? AspectPresets.Qualities[2];
@@ -205,7 +205,7 @@ namespace ScreenRecorder {
 			(int left,int top)=PairFactory.MakePair(lookup.widthPixels,lookup.heightPixels);
 			lookup.cropLeft=left;
 			lookup.cropTop=top;
-			diskRequirement=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,cameraOption.Checked);
+			diskRequirement=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,systemSoundSwitch.Checked);
 			recordingDrive=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
 			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile,diskRequirement,(0L,0L),true).FirstOrDefault();
 			if(diskInfo!=null && diskInfo.GetLevel()==LogLevel.Error) {
@@ -237,7 +237,7 @@ namespace ScreenRecorder {
 						}
 					}
 					OverlayEffect.AddErrorListener(ReportFfmpegError);
-					start.captureCursor=cameraOption.Checked;
+					start.captureCursor=systemSoundSwitch.Checked;
 					Logger.Info($"Capture pipeline: input={start.settings.cropLeft}x{start.settings.cropTop}, output={start.settings.widthPixels}x{start.settings.heightPixels}, systemAudio={start.captureCursor}");
 					levelMeterRight?.SetEnabled(false);
 					await Task.Run(start.StartRecording);

@@ -503,9 +503,9 @@ namespace ScreenRecorder
 
         private void UpdateSourceLabels()
         {
-            cameraSourceLabel.SetTrailingText(cameraOption.Checked ? null : Localization.Translate("set.sourceOff"));
-            micSourceLabel.SetTrailingText(audioSectionSub.Checked ? null : Localization.Translate("set.sourceOff"));
-            cameraNote.Enabled = audioSectionSub.Checked && !IsBusy();
+            systemSourceLabel.SetTrailingText(systemSoundSwitch.Checked ? null : Localization.Translate("set.sourceOff"));
+            micSourceLabel.SetTrailingText(microphoneSwitch.Checked ? null : Localization.Translate("set.sourceOff"));
+            microphoneBox.Enabled = microphoneSwitch.Checked && !IsBusy();
         }
 
         private void UpdatePreviewState()
@@ -516,7 +516,7 @@ namespace ScreenRecorder
                 levelMeterLeft = LevelSource.Create(false, null);
                 RefreshEncoderLabels();
             }
-            string deviceId = audioSectionSub.Checked ? cameraNote.GetSelectedValue() as string : null;
+            string deviceId = microphoneSwitch.Checked ? microphoneBox.GetSelectedValue() as string : null;
             // The preview meter is rebuilt when the selected device changes, and released whenever
             // the tab is hidden or the window is minimised.
             if (deviceId != previewDeviceId || !visible)
@@ -539,8 +539,8 @@ namespace ScreenRecorder
             }
             dimTimer.Stop();
             // The meters are reset so that a stale level isn't shown when the tab comes back.
-            groupHeader.Progress = 0f;
-            rightMeter.Progress = 0f;
+            systemLevelMeter.Progress = 0f;
+            microphoneLevelMeter.Progress = 0f;
         }
 
         private void BindEvents2()
@@ -553,8 +553,8 @@ namespace ScreenRecorder
             saveProgressTimer.Tick += OnAbortClicked;
             licenseTimer.Tick += HideCountdownOverlay;
             clickTimer.Tick += RefreshAllState;
-            countdownOverlay.CancelButton.Click += OnPlayOutputClicked;
-            countdownOverlay.ConfirmButton.Click += OnRevealOutputClicked;
+            savedPanel.CancelButton.Click += OnPlayOutputClicked;
+            savedPanel.ConfirmButton.Click += OnRevealOutputClicked;
         }
 
         internal static void SetLevelMeter(ProgressTrack meter, float level, int gainPercent)
@@ -587,7 +587,7 @@ namespace ScreenRecorder
             {
                 cursorTimer.Stop();
                 headerSection.Glow = 0f;
-                indicatorOverlay.BlendAmount = 0f;
+                recordButton.BlendAmount = 0f;
                 Overlay.SetColor(originalIndicatorColor);
             }
             UpdateRecordButton();
@@ -672,26 +672,26 @@ namespace ScreenRecorder
             detailsLabel.Text = (quality != null ? ComboLabelText(quality) : "") + " · " + string.Format(Localization.Translate("ui.fps"), ReadFpsSetting());
             if (!recording)
             {
-                indicatorOverlay.Style = QualityLevel.Low;
-                indicatorOverlay.Icon = FrameFormat.Mjpeg;
-                indicatorOverlay.Text = Localization.Translate("ui.start");
-                indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyStart);
+                recordButton.Style = QualityLevel.Low;
+                recordButton.Icon = FrameFormat.Mjpeg;
+                recordButton.Text = Localization.Translate("ui.start");
+                recordButton.Subtitle = KeyName(recorderSettings.HotkeyStart);
             }
             else if (isIdle)
             {
-                indicatorOverlay.Style = QualityLevel.Medium;
-                indicatorOverlay.Icon = FrameFormat.Yuy2;
-                indicatorOverlay.Text = Localization.Translate("ui.resume");
-                indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);
+                recordButton.Style = QualityLevel.Medium;
+                recordButton.Icon = FrameFormat.Yuy2;
+                recordButton.Text = Localization.Translate("ui.resume");
+                recordButton.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
             else
             {
-                indicatorOverlay.Style = QualityLevel.High;
-                indicatorOverlay.Icon = FrameFormat.Yuv420;
-                indicatorOverlay.Text = Localization.Translate("ui.pause");
-                indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);
+                recordButton.Style = QualityLevel.High;
+                recordButton.Icon = FrameFormat.Yuv420;
+                recordButton.Text = Localization.Translate("ui.pause");
+                recordButton.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
-            indicatorOverlay.Invalidate();
+            recordButton.Invalidate();
         }
 
         private void ApplyRecordingLayout()
@@ -701,25 +701,25 @@ namespace ScreenRecorder
                 control.Enabled = !busy;
             // The settings panel is visible only while busy. Its controls are disabled in the same
             // state.
-            settingsPanel.Visible = busy;
+            lockedNotice.Visible = busy;
             centerHintRow.PerformLayout();
             if (!busy && TabBar.SelectedIndex == 1)
                 StartEncoderDetection();
             aspectChoiceBox.Enabled = !busy;
-            cameraSlider.Visible = !busy;
+            qualityFpsRow.Visible = !busy;
             detailsLabel.Visible = busy;
-            cameraOption.ReadOnly = audioSectionSub.ReadOnly = audioSectionTag.ReadOnly = busy;
-            startPanelLabel.Cursor = microphoneLabel.Cursor = audioSectionNote.Cursor = busy ? Cursors.Default : Cursors.Hand;
+            systemSoundSwitch.ReadOnly = microphoneSwitch.ReadOnly = cameraSwitch.ReadOnly = busy;
+            systemSoundRow.Cursor = microphoneRow.Cursor = cameraRow.Cursor = busy ? Cursors.Default : Cursors.Hand;
             UpdateSourceLabels();
             overlayPanel.Visible = !busy;
-            helpBlock.Visible = !busy;
+            saveToRow.Visible = !busy;
             TitleBar.LanguageToggle.Visible = !busy;
-            proLabel.Enabled = !busy;
-            indicatorOverlay.Enabled = !finalizing;
+            resetSettingsLink.Enabled = !busy;
+            recordButton.Enabled = !finalizing;
             bool recording = IsRecordingMode && !saving;
-            hotkeyStartButton.Visible = openLastButton.Visible = openFolderButton.Visible = !recording;
+            pauseButton.Visible = openLastButton.Visible = openFolderButton.Visible = !recording;
             openLastButton.Enabled = !busy && FindLastRecordingPath() != null;
-            finishButton.Visible = cancelButton.Visible = recording;
+            finishButton.Visible = freezeButton.Visible = recording;
             finishButton.Enabled = !finalizing;
             openFolderButton.Enabled = !busy;
             browseRow.PerformLayout();
@@ -729,8 +729,8 @@ namespace ScreenRecorder
             leftPanel.PerformLayout();
             // Focus moves to the record button so the keyboard keeps working while the other
             // controls are disabled.
-            if (busy && TabBar.SelectedIndex == 0 && indicatorOverlay.CanSelect)
-                ActiveControl = indicatorOverlay;
+            if (busy && TabBar.SelectedIndex == 0 && recordButton.CanSelect)
+                ActiveControl = recordButton;
         }
 
         private void BeginSaving()
@@ -742,7 +742,7 @@ namespace ScreenRecorder
             saveTimeOffset = TimeSpan.Zero;
             saveClock.Restart();
             licenseTimer.Stop();
-            countdownOverlay.Visible = false;
+            savedPanel.Visible = false;
             if (OverlayEffect != null)
                 OverlayEffect.AddErrorListener(UpdateElapsedTime);
             footerSection.Visible = true;
@@ -795,11 +795,11 @@ namespace ScreenRecorder
             // known.
             if (succeeded && lastSavedPath != null)
             {
-                countdownOverlay.CancelButton.Text = Localization.Translate("save.open");
-                countdownOverlay.ConfirmButton.Text = Localization.Translate("save.reveal");
-                countdownOverlay.ShowButtons(Localization.Translate("save.done"), lastSavedPath);
-                statusTips.SetToolTip(countdownOverlay, lastSavedPath);
-                countdownOverlay.Visible = true;
+                savedPanel.CancelButton.Text = Localization.Translate("save.open");
+                savedPanel.ConfirmButton.Text = Localization.Translate("save.reveal");
+                savedPanel.ShowButtons(Localization.Translate("save.done"), lastSavedPath);
+                statusTips.SetToolTip(savedPanel, lastSavedPath);
+                savedPanel.Visible = true;
                 leftPanel.PerformLayout();
                 licenseTimer.Start();
             }

@@ -81,10 +81,10 @@ public sealed partial class MainForm : Form
     private const int QuestionIcon = 32;
 
     // ---- layout controls ----
-    private SplitPanel cameraSlider;
-    private LabeledRow startPanelLabel;
-    private LabeledRow microphoneLabel;
-    private LabeledRow audioSectionNote;
+    private SplitPanel qualityFpsRow;
+    private LabeledRow systemSoundRow;
+    private LabeledRow microphoneRow;
+    private LabeledRow cameraRow;
     private TextLabel cameraDeviceLabel;
     private TextLabel cameraShapeLabel;
     private LabeledRow cameraModeLabel;
@@ -93,31 +93,31 @@ public sealed partial class MainForm : Form
     private LabeledRow cameraKeyFullLabel;
     private LabeledRow cameraKeyShowLabel;
     private ColorModeControl soundTab;
-    private LabeledRow cameraSourceLabel;
+    private LabeledRow systemSourceLabel;
     private LabeledRow micSourceLabel;
-    private LabeledRow zoomSpeedSlider;
-    private LabeledRow dimOpacitySlider;
-    private LabeledRow borderSlider;
-    private LabeledRow settingsRow1;
+    private LabeledRow biggerSideRow;
+    private LabeledRow cursorRow;
+    private LabeledRow followRow;
+    private LabeledRow followSettingRow;
     private LabeledRow zoneLabel;
-    private LabeledRow settingsRow2;
-    private LabeledRow settingsRow3;
-    private LabeledRow settingsRow4;
+    private LabeledRow freezeKeyRow;
+    private LabeledRow zoomKeyRow;
+    private LabeledRow cameraKeyRow;
     private LabeledRow invertWheelTip;
     private LabeledRow maxZoomTip;
-    private LabeledRow settingsRow5;
-    private LabeledRow settingsRow6;
-    private LabeledRow settingsRow7;
-    private LabeledRow settingsRow8;
-    private LabeledRow settingsRow9;
-    private LabeledRow settingsRow10;
+    private LabeledRow zoomStepRow;
+    private LabeledRow thicknessRow;
+    private LabeledRow dimRow;
+    private LabeledRow dimStrengthRow;
+    private LabeledRow excludeRow;
+    private LabeledRow crfRow;
     private LabeledRow encoderLabel;
     private LabeledRow outputLabel;
-    private LabeledRow settingsRow11;
-    private LabeledRow settingsRow12;
-    private LabeledRow settingsRow13;
-    private LabeledRow settingsRow14;
-    private LabeledRow settingsRow15;
+    private LabeledRow fileNameRow;
+    private LabeledRow startKeyRow;
+    private LabeledRow pauseKeyRow;
+    private LabeledRow languageRow;
+    private LabeledRow loggingRow;
 
     /// <summary>Width-to-height ratio of the captured area; 9:16 as a fallback while it has no height.</summary>
     private float CaptureAspect()
@@ -139,18 +139,18 @@ public sealed partial class MainForm : Form
         overlay.AddMenuItemPicked(new Action(UpdateAltState));
         overlayTimer.Tick += OnTabChanged;
         followTimer.Tick += OnCloseRequested;
-        pauseHotkeyBox.AddSelectionChanged(OnTabIndexChanged);
-        cameraBusyHint.Click += OnInvokeClose;
-        followHint.Click += OnInvokeCloseAlt;
-        audioSectionTag.AddCheckedChanged(OnSoundToggled);
-        zoomSlider.AddSelectionChanged(OnRecordToggled);
-        cursorSlider.AddSelectionChanged(OnMicToggled);
-        smoothingSlider.AddSelectionChanged(OnThemeIndexChanged);
-        followSwitch.AddCheckedChanged(OnSystemSoundToggled);
-        dimSwitch.AddCheckedChanged(OnMicSettingChanged);
+        cameraKeyBox.AddSelectionChanged(OnTabIndexChanged);
+        zoomKeySwapLink.Click += OnInvokeClose;
+        cameraKeySwapLink.Click += OnInvokeCloseAlt;
+        cameraSwitch.AddCheckedChanged(OnSoundToggled);
+        cameraBox.AddSelectionChanged(OnRecordToggled);
+        cameraSizeBox.AddSelectionChanged(OnMicToggled);
+        cameraShapeBar.AddSelectionChanged(OnThemeIndexChanged);
+        cameraMirrorSwitch.AddCheckedChanged(OnSystemSoundToggled);
+        cameraBorderSwitch.AddCheckedChanged(OnMicSettingChanged);
         fullHotkeyPicker.AddSelectionChanged(OnRecordEnabledChanged);
-        freezeLabel.AddSelectionChanged(OnRecordDisabledChanged);
-        titleLabel.Click += OnResetRequested;
+        showHotkeyPicker.AddSelectionChanged(OnRecordDisabledChanged);
+        resetCameraButton.Click += OnResetRequested;
         Activated += OnGeneralTabShown;
     }
 
@@ -172,12 +172,12 @@ public sealed partial class MainForm : Form
             {
                 // The on-screen selection is kept if there is one. Otherwise the saved device is
                 // used.
-                object selected = zoomSlider.GetSelectedValue() ?? recorderSettings.CameraDevice;
-                zoomSlider.SetItems(cameraDevices.Select(d => (d.Name, (object)d.Id)), selected);
+                object selected = cameraBox.GetSelectedValue() ?? recorderSettings.CameraDevice;
+                cameraBox.SetItems(cameraDevices.Select(d => (d.Name, (object)d.Id)), selected);
                 // If neither is in the new list, the first device is selected. An empty list
                 // leaves nothing selected.
-                if (zoomSlider.SelectedIndex < 0 && cameraDevices.Count > 0)
-                    zoomSlider.SelectedIndex = 0;
+                if (cameraBox.SelectedIndex < 0 && cameraDevices.Count > 0)
+                    cameraBox.SelectedIndex = 0;
                 RefreshCameraCandidates();
             }
             finally
@@ -210,9 +210,9 @@ public sealed partial class MainForm : Form
             items.AddRange(sizes.Where(s => s.Height <= 1080).Select(s => ($"{s.Width} × {s.Height}", (object)s)));
 
             CameraSize? saved = recorderSettings.CameraWidth > 0 ? sizes.FirstOrDefault(MatchesCameraSize) : null;
-            cursorSlider.SetItems(items, saved is { Width: > 0 } size ? size : null);
-            if (cursorSlider.SelectedIndex < 0)
-                cursorSlider.SelectedIndex = 0;
+            cameraSizeBox.SetItems(items, saved is { Width: > 0 } size ? size : null);
+            if (cameraSizeBox.SelectedIndex < 0)
+                cameraSizeBox.SelectedIndex = 0;
         }
         finally
         {
@@ -223,17 +223,17 @@ public sealed partial class MainForm : Form
     private void UpdateCameraControls()
     {
         bool hasCamera = cameraDevices.Count > 0;
-        audioSectionTag.Enabled = hasCamera;
-        audioSectionNote.Enabled = hasCamera;
-        advancedSpacer.Visible = !hasCamera;
+        cameraSwitch.Enabled = hasCamera;
+        cameraRow.Enabled = hasCamera;
+        noCameraLabel.Visible = !hasCamera;
         // When the last camera disappears, the camera switch is turned off and the overlay closed,
         // so it never stays on without a device.
-        if (!hasCamera && audioSectionTag.Checked)
+        if (!hasCamera && cameraSwitch.Checked)
         {
-            audioSectionTag.SetChecked(false);
+            cameraSwitch.SetChecked(false);
             HideOverlay();
         }
-        statusTips.SetToolTip(audioSectionNote, hasCamera ? null : Translations.Translate("cam.none"));
+        statusTips.SetToolTip(cameraRow, hasCamera ? null : Translations.Translate("cam.none"));
         leftPanel.PerformLayout();
     }
 
@@ -241,7 +241,7 @@ public sealed partial class MainForm : Form
     {
         cameraRequested = true;
         cameraStartWarning = null;
-        if (audioSectionTag.Checked)
+        if (cameraSwitch.Checked)
             PickCameraAsync();
     }
 
@@ -271,7 +271,7 @@ public sealed partial class MainForm : Form
         var (centerX, centerY, size) = Recorder.CenterAndSize;
         Recorder.Shape = shape;
         Recorder.SetTarget(centerX, centerY, size, CaptureAspect());
-        smoothingSlider.SelectedIndex = (int)shape;
+        cameraShapeBar.SelectedIndex = (int)shape;
         if (!IsLoading)
             SaveSettings2();
         RefreshOverlayLayout();
@@ -279,7 +279,7 @@ public sealed partial class MainForm : Form
 
     private void ToggleFill()
     {
-        if (!audioSectionTag.Checked)
+        if (!cameraSwitch.Checked)
             return;
         Recorder.SetFull(!Recorder.IsFullShown, true);
         // Toggling fill also makes sure the camera is visible. Otherwise filling a hidden camera
@@ -292,7 +292,7 @@ public sealed partial class MainForm : Form
 
     private void ToggleVisibility()
     {
-        if (!audioSectionTag.Checked)
+        if (!cameraSwitch.Checked)
             return;
         Recorder.SetZoomed(!Recorder.IsZoomed, true);
         Logger.Info("Camera " + (Recorder.IsZoomed ? "shown" : "hidden"));
@@ -372,11 +372,11 @@ public sealed partial class MainForm : Form
         string keys = DescribeModifiers(recorderSettings.CameraModifier);
         modifierTipLabel.Text = string.Format(Translations.Translate("cam.tip"), keys);
         string[] names = ChoiceOrder.Select(DescribeModifiers).ToArray();
-        pauseHotkeyBox.Items = names;
+        cameraKeyBox.Items = names;
         // An unlisted camera modifier falls back to the first entry, which keeps the following
         // lookup in range.
-        pauseHotkeyBox.SelectedIndex = Math.Max(0, Array.IndexOf(ChoiceOrder, recorderSettings.CameraModifier));
-        pauseHotkeyBox.Text = names[pauseHotkeyBox.SelectedIndex];
+        cameraKeyBox.SelectedIndex = Math.Max(0, Array.IndexOf(ChoiceOrder, recorderSettings.CameraModifier));
+        cameraKeyBox.Text = names[cameraKeyBox.SelectedIndex];
         if (overlay != null)
             RefreshOverlayLayout();
     }
@@ -384,7 +384,7 @@ public sealed partial class MainForm : Form
     private void ShowHintPair(TextLabel hint, TextLabel swapLink, string text, string swap)
     {
         // All four hints are hidden first, so at most one hint and link pair is on screen.
-        foreach (Control label in new Control[] { cursorHint, cameraBusyHint, followCaption, followHint })
+        foreach (Control label in new Control[] { zoomKeyBusyHint, zoomKeySwapLink, cameraKeyBusyHint, cameraKeySwapLink })
             label.Visible = false;
         hint.Text = text;
         // An empty text hides the hint, and a null swap text hides the link. ResetModifierBindings
@@ -419,7 +419,7 @@ public sealed partial class MainForm : Form
             // The camera setting is unchanged at this point, so this puts the picker back on the
             // stored modifier while the swap offer shows.
             UpdateModifierTip();
-            ShowHintPair(followCaption, followHint,
+            ShowHintPair(cameraKeyBusyHint, cameraKeySwapLink,
                 string.Format(Translations.Translate("key.busyZoom"), DescribeModifiers(cameraModifier)),
                 string.Format(Translations.Translate("key.swapZoom"), DescribeModifiers(newZoomFlag)));
             return;
@@ -451,7 +451,7 @@ public sealed partial class MainForm : Form
             // The zoom setting is not changed yet, so the picker is resynced to the stored key
             // while the offer is pending.
             SyncZoomPicker();
-            ShowHintPair(cursorHint, cameraBusyHint,
+            ShowHintPair(zoomKeyBusyHint, zoomKeySwapLink,
                 string.Format(Translations.Translate("key.busyCamera"), DescribeModifiers(zoomFlag)),
                 string.Format(Translations.Translate("key.swapCamera"), DescribeModifiers(newCameraModifier)));
             return;
@@ -473,10 +473,10 @@ public sealed partial class MainForm : Form
     {
         // Any pending swap offer is dropped once a binding is applied directly.
         CloseAction = null;
-        ShowHintPair(cursorHint, cameraBusyHint, "", null);
+        ShowHintPair(zoomKeyBusyHint, zoomKeySwapLink, "", null);
         SyncZoomPicker();
         UpdateModifierTip();
-        statusTips.SetToolTip(cameraPreview, string.Format(Translations.Translate("ui.centerTip"), zoomKeyBox.Text));
+        statusTips.SetToolTip(centerButton, string.Format(Translations.Translate("ui.centerTip"), zoomKeyBox.Text));
         if (!IsLoading)
             SaveSettings2();
     }
@@ -508,7 +508,7 @@ public sealed partial class MainForm : Form
         bool shown = Overlay.GetShown();
         // The placeholder is a frameless hint shown when the camera is switched on but no device
         // has been requested yet.
-        bool placeholder = Controller == null && audioSectionTag.Checked && !cameraRequested;
+        bool placeholder = Controller == null && cameraSwitch.Checked && !cameraRequested;
         if (Controller == null && !placeholder || !shown)
         {
             if (overlay.Visible)
@@ -560,7 +560,7 @@ public sealed partial class MainForm : Form
     private int ComputeCaptureHeight()
     {
         Rectangle bounds = ZoomSettingsStore.GetBounds();
-        int shortSide = aspectSource.GetSelectedValue() is int selected ? selected : recorderSettings.QualityShortSide;
+        int shortSide = qualityBox.GetSelectedValue() is int selected ? selected : recorderSettings.QualityShortSide;
         if (bounds.Height > bounds.Width)
             return (int)((double)shortSide * bounds.Height / Math.Max(1, bounds.Width));
         return shortSide;
@@ -570,12 +570,12 @@ public sealed partial class MainForm : Form
     {
         string[] labels = ShortcutKeys.Select(KeyName).ToArray();
         fullHotkeyPicker.Items = labels;
-        freezeLabel.Items = labels;
+        showHotkeyPicker.Items = labels;
         // Keys not in the list show as the first entry.
         fullHotkeyPicker.SelectedIndex = Math.Max(0, Array.IndexOf(ShortcutKeys, recorderSettings.HotkeyCameraFull));
-        freezeLabel.SelectedIndex = Math.Max(0, Array.IndexOf(ShortcutKeys, recorderSettings.HotkeyCameraShow));
+        showHotkeyPicker.SelectedIndex = Math.Max(0, Array.IndexOf(ShortcutKeys, recorderSettings.HotkeyCameraShow));
         fullHotkeyPicker.Text = labels[fullHotkeyPicker.SelectedIndex];
-        freezeLabel.Text = labels[freezeLabel.SelectedIndex];
+        showHotkeyPicker.Text = labels[showHotkeyPicker.SelectedIndex];
     }
 
     private void SetHotkeySlot(bool full, int index)
@@ -612,31 +612,31 @@ public sealed partial class MainForm : Form
     {
         RefreshCameraList();
         if (recorderSettings.CameraDevice.Length > 0)
-            zoomSlider.SelectValue(recorderSettings.CameraDevice);
+            cameraBox.SelectValue(recorderSettings.CameraDevice);
         RefreshCameraCandidates();
         // Only shapes 0 and 1 are accepted, so a bad stored value cannot select an undefined
         // shape.
         Recorder.Shape = (Verbosity)Math.Clamp(recorderSettings.CameraShape, 0, 1);
-        smoothingSlider.SelectedIndex = (int)Recorder.Shape;
+        cameraShapeBar.SelectedIndex = (int)Recorder.Shape;
         Recorder.Mirror = recorderSettings.CameraMirror;
         Recorder.Border = recorderSettings.CameraBorder;
-        followSwitch.SetChecked(recorderSettings.CameraMirror);
-        dimSwitch.SetChecked(recorderSettings.CameraBorder);
+        cameraMirrorSwitch.SetChecked(recorderSettings.CameraMirror);
+        cameraBorderSwitch.SetChecked(recorderSettings.CameraBorder);
         RefreshHotkeyPickers();
         // This runs before UpdateModifierTip, so stored settings where the camera and zoom keys
         // collide are repaired on load before the picker shows them.
         recorderSettings.CameraModifier = ResolveHotkey(recorderSettings.CameraModifier, recorderSettings.ZoomModifierVk);
         UpdateModifierTip();
         // The camera starts switched on only if it was enabled and at least one device exists.
-        audioSectionTag.SetChecked(recorderSettings.CameraEnabled && cameraDevices.Count > 0);
+        cameraSwitch.SetChecked(recorderSettings.CameraEnabled && cameraDevices.Count > 0);
     }
 
     private void SaveSettings()
     {
-        recorderSettings.CameraEnabled = audioSectionTag.Checked;
-        if (zoomSlider.GetSelectedValue() is string device)
+        recorderSettings.CameraEnabled = cameraSwitch.Checked;
+        if (cameraBox.GetSelectedValue() is string device)
             recorderSettings.CameraDevice = device;
-        CameraSize? selectedSize = cursorSlider.GetSelectedValue() as CameraSize?;
+        CameraSize? selectedSize = cameraSizeBox.GetSelectedValue() as CameraSize?;
         // 0×0 is stored for the automatic size.
         recorderSettings.CameraWidth = selectedSize.HasValue ? selectedSize.Value.Width : 0;
         recorderSettings.CameraHeight = selectedSize.HasValue ? selectedSize.Value.Height : 0;
