@@ -31,7 +31,7 @@ public class WindowJobTests
 
     private static void StartRecording(MainForm form)
     {
-        Click(form, "indicatorOverlay");
+        Click(form, "recordButton");
         Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
     }
 
@@ -73,7 +73,7 @@ public class WindowJobTests
             StartRecording(form);
             Assert.False(Get<bool>(form, "lowDiskWarned"));
             // A write rate at which the free space lasts under a minute: the 2 s check warns.
-            long free = DiskSpace.GetFreeSpace(AppPaths.TempDirectory).Value;
+            long free = DiskSpaceHelper.GetFreeSpace(AppPaths.TempDirectory).Value;
             Set(form, "diskRequirement", (free / 60, 0L));
             var notice = Get<InfoPanel>(form, "noticePanel");
             Until(() => Get<bool>(form, "lowDiskWarned"), 5);
@@ -149,13 +149,13 @@ public class WindowJobTests
         MainForm form = Open();
         try
         {
-            var quality = Get<DropdownSelector>(form, "aspectSource");
+            var quality = Get<DropdownSelector>(form, "qualityBox");
             var fps = Get<DropdownSelector>(form, "fpsSource");
             var crf = Get<DropdownSelector>(form, "crfSelector");
             Call(form, "OnAspectIndexChanged", Get<SegmentedBar>(form, "aspectChoiceBox"), 0);
             form.Invoke(new Action(() =>
             {
-                quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 720));
+                quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 720));
                 fps.SelectValue(60);
                 crf.SelectValue(18);
             }));
@@ -164,7 +164,7 @@ public class WindowJobTests
             Assert.Equal((720, 60, 18), (saved.QualityShortSide, saved.Fps, saved.Crf));
             form.Invoke(new Action(() =>
             {
-                quality.SelectValue(AspectPresets.Qualities.First(q => q.b() == 1080));
+                quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 1080));
                 fps.SelectValue(30);
                 crf.SelectValue(23);
             }));
@@ -225,7 +225,7 @@ public class WindowJobTests
         try
         {
             Task<string> shown = Answer(form, dialog => dialog.Close());
-            Click(form, "licenseStatus");
+            Click(form, "noticesLink");
             Assert.Contains(string.Format(Translations.Translate("about.noticesMissing"), Path.Combine(AppContext.BaseDirectory, "THIRD-PARTY-NOTICES.txt")), shown.Result);
         }
         finally
@@ -249,11 +249,11 @@ public class WindowJobTests
         try
         {
             Call(form, "ShowTab", 1);
-            ClickSegment(form, "smoothingInput", 1);
+            ClickSegment(form, "themeBar", 1);
             Assert.Equal((false, "light"), (ThemeManager.IsDark(), RecorderSettings.Load().Theme));
-            ClickSegment(form, "smoothingInput", 2);
+            ClickSegment(form, "themeBar", 2);
             Assert.Equal("system", RecorderSettings.Load().Theme);
-            ClickSegment(form, "smoothingInput", 0);
+            ClickSegment(form, "themeBar", 0);
             Assert.Equal((true, "dark"), (ThemeManager.IsDark(), RecorderSettings.Load().Theme));
         }
         finally
