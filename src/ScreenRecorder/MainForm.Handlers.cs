@@ -877,7 +877,7 @@ namespace ScreenRecorder
         private void OnThemeChangedByIndex(object sender, int index)
         {
             themeBar.SelectedIndex = index;
-            ThemeManager.ApplyPreference((App.Widgets.Orientation)index);
+            ThemeManager.ApplyPreference((App.Widgets.ThemePreference)index);
             // The theme choice is applied and saved at once, without checking IsLoading.
             SaveSettings2();
         }

@@ -7,17 +7,17 @@ namespace App.Widgets;
 public static class ThemeManager
 {
     /// <summary>
-    /// Stores the theme choice as Orientation values: Normal means dark, Rotated90 light and
-    /// Rotated180 system. ParsePreference and FormatPreference use the same mapping.
+    /// Stores the theme choice: dark, light or system. ParsePreference and FormatPreference map it
+    /// to and from the saved text.
     /// </summary>
-    private static Orientation currentPreference = Orientation.Normal;
+    private static ThemePreference currentPreference = ThemePreference.Dark;
 
     // The palette controls read their colours from. ApplyPreference() switches it.
     private static Palette appliedTheme = Palette.DarkTheme;
 
     public static Palette AppliedTheme() => appliedTheme;
 
-    public static Orientation Preference() => currentPreference;
+    public static ThemePreference Preference() => currentPreference;
 
     public static bool IsDark() => appliedTheme == Palette.DarkTheme;
 
@@ -29,23 +29,23 @@ public static class ThemeManager
         // registry and re-apply the theme. A fixed dark or light choice ignores these events.
         SystemEvents.UserPreferenceChanged += delegate(object? _, UserPreferenceChangedEventArgs e)
         {
-            if (currentPreference == Orientation.Rotated180 && e.Category == UserPreferenceCategory.General)
+            if (currentPreference == ThemePreference.System && e.Category == UserPreferenceCategory.General)
             {
-                ApplyPreference(Orientation.Rotated180);
+                ApplyPreference(ThemePreference.System);
             }
         };
     }
 
     // Switches to the given theme and notifies the subscribers (open windows repaint themselves).
-    public static void ApplyPreference(Orientation value)
+    public static void ApplyPreference(ThemePreference value)
     {
         currentPreference = value;
         // Anything other than light or system gives the dark palette, so unknown values fall back
         // to dark.
         appliedTheme = value switch
         {
-            Orientation.Rotated90 => Palette.LightTheme,
-            Orientation.Rotated180 => (SystemUsesLightTheme() ? Palette.LightTheme : Palette.DarkTheme),
+            ThemePreference.Light => Palette.LightTheme,
+            ThemePreference.System => (SystemUsesLightTheme() ? Palette.LightTheme : Palette.DarkTheme),
             _ => Palette.DarkTheme,
         };
         ThemeChanged?.Invoke();
@@ -54,22 +54,22 @@ public static class ThemeManager
     /// <summary>
     /// Null, empty or unrecognised text parses as dark. Matching ignores case.
     /// </summary>
-    public static Orientation ParsePreference(string? text)
+    public static ThemePreference ParsePreference(string? text)
     {
         return text?.ToLowerInvariant() switch
         {
-            "light" => Orientation.Rotated90,
-            "system" => Orientation.Rotated180,
-            _ => Orientation.Normal,
+            "light" => ThemePreference.Light,
+            "system" => ThemePreference.System,
+            _ => ThemePreference.Dark,
         };
     }
 
-    public static string FormatPreference(Orientation value)
+    public static string FormatPreference(ThemePreference value)
     {
         return value switch
         {
-            Orientation.Rotated90 => "light",
-            Orientation.Rotated180 => "system",
+            ThemePreference.Light => "light",
+            ThemePreference.System => "system",
             _ => "dark",
         };
     }

@@ -1,0 +1,6 @@
+namespace App.Widgets;
+
+/// <summary>
+/// The theme the user picked; System follows the Windows light/dark setting.
+/// </summary>
+public enum ThemePreference { Dark, Light, System }
