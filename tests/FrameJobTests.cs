@@ -225,7 +225,7 @@ public class FrameJobTests
             SetSwitch(form, "systemSoundSwitch", false);
             SetSwitch(form, "microphoneSwitch", true);
             string id = (string)form.Invoke(new Func<string>(() =>
-                (string)Enumerable.Range(0, devices.Theme()).Select(devices.GetItemValue).Single(v => ((string)v).StartsWith("wasapi:{"))));
+                (string)Enumerable.Range(0, devices.ItemCount()).Select(devices.GetItemValue).Single(v => ((string)v).StartsWith("wasapi:{"))));
             form.Invoke(new Action(() => devices.SelectValue(id)));
             Assert.Equal("Microphone (Stand-in Audio)", (string)form.Invoke(new Func<string>(() => devices.SelectedText)));
             Assert.Equal((id, id), (RecorderSettings.Load().MicrophoneDevice, RecorderSettings.Load().LastMicrophoneDevice));

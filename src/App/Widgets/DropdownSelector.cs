@@ -60,7 +60,7 @@ internal sealed class DropdownSelector : ThemedControl
     /// <summary>
     /// Returns the number of entries.
     /// </summary>
-    public int Theme()
+    public int ItemCount()
     {
         return entries.Count;
     }

@@ -48,10 +48,9 @@ internal sealed class OptionPicker : ThemedControl
     }
 
     /// <summary>
-    /// Despite the name, this toggles whether an item is enabled: false disables it. Repeating a
-    /// call is harmless because the set ignores duplicates.
+    /// False disables the item. Repeating a call is harmless because the set ignores duplicates.
     /// </summary>
-    public void SetItemSelected(int index, bool enabled)
+    public void SetItemEnabled(int index, bool enabled)
     {
         if (enabled)
         {
