@@ -57,20 +57,20 @@ internal sealed class ScrollablePanel : ThemedControl
 
     public override Color? BackColorOverride => Theme().GetBackground();
 
-    protected override void OnPaintBackground(PaintEventArgs d)
+    protected override void OnPaintBackground(PaintEventArgs e)
     {
-        d.Graphics.Clear(Theme().GetBackground());
+        e.Graphics.Clear(Theme().GetBackground());
     }
 
-    public new int EffectiveBackColor()
+    public int ContentHeight()
     {
-        return ((ThemedControl)Viewport).PreferredHeight(base.Width);
+        return Viewport.PreferredHeight(base.Width);
     }
 
     public int GetMaxScroll()
     {
         // Zero when the content fits, so ScrollOffset then stays at 0.
-        return Math.Max(0, EffectiveBackColor() - base.Height);
+        return Math.Max(0, ContentHeight() - base.Height);
     }
 
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -82,56 +82,56 @@ internal sealed class ScrollablePanel : ThemedControl
         }
         set
         {
-            int num = Math.Clamp(value, 0, GetMaxScroll());
-            if (num != _scrollOffset)
+            int offset = Math.Clamp(value, 0, GetMaxScroll());
+            if (offset != _scrollOffset)
             {
-                _scrollOffset = num;
+                _scrollOffset = offset;
                 PerformLayout();
             }
         }
     }
 
-    protected override void OnLayout(LayoutEventArgs d)
+    protected override void OnLayout(LayoutEventArgs e)
     {
         // Layout can fire from the base constructor and from Controls.Add before the thumb exists.
         if (_thumb is null)
         {
             return;
         }
-        int a = EffectiveBackColor();
+        int contentHeight = ContentHeight();
         // Re-clamps directly because a resize or a content change can shrink the maximum below the
         // stored offset; the setter would not run here.
-        _scrollOffset = Math.Clamp(_scrollOffset, 0, Math.Max(0, a - base.Height));
+        _scrollOffset = Math.Clamp(_scrollOffset, 0, Math.Max(0, contentHeight - base.Height));
         // The viewport is as tall as its content and is shifted up by the offset instead of being
         // clipped.
-        Viewport.SetBounds(0, -_scrollOffset, base.Width, a);
+        Viewport.SetBounds(0, -_scrollOffset, base.Width, contentHeight);
         Viewport.PerformLayout();
         if (_content is not null)
         {
-            int num = ThemedControl.ToPixels(Viewport.SidePadding);
-            int width = base.Width - 2 * num;
-            _content.SetBounds(num, ThemedControl.ToPixels(8f), width, _content.PreferredHeight(width));
+            int padding = ThemedControl.ToPixels(Viewport.SidePadding);
+            int width = base.Width - 2 * padding;
+            _content.SetBounds(padding, ThemedControl.ToPixels(8f), width, _content.PreferredHeight(width));
             _content.BringToFront();
         }
-        _thumb.Visible = a > base.Height;
+        _thumb.Visible = contentHeight > base.Height;
         if (_thumb.Visible)
         {
-            int height = base.Height - ThemedControl.ToPixels(8f);
+            int track = base.Height - ThemedControl.ToPixels(8f);
             // Thumb length is the visible fraction of the track, at least 30px. Example: track
             // 392, height 400, content 1600 gives 98.
-            int num2 = Math.Max(ThemedControl.ToPixels(30f), height * base.Height / a);
+            int thumbLength = Math.Max(ThemedControl.ToPixels(30f), track * base.Height / contentHeight);
             // Thumb top runs from 4px (offset 0) to 4px + (track - thumb) at max offset;
             // Math.Max(1, ...) guards the divide when content barely overflows.
-            int y = ThemedControl.ToPixels(4f) + (height - num2) * _scrollOffset / Math.Max(1, a - base.Height);
-            _thumb.SetBounds(base.Width - ThemedControl.ToPixels(7f), y, ThemedControl.ToPixels(5f), num2);
+            int y = ThemedControl.ToPixels(4f) + (track - thumbLength) * _scrollOffset / Math.Max(1, contentHeight - base.Height);
+            _thumb.SetBounds(base.Width - ThemedControl.ToPixels(7f), y, ThemedControl.ToPixels(5f), thumbLength);
         }
     }
 
-    public void HandleWheel(int P)
+    public void HandleWheel(int delta)
     {
         // Integer division drops partial notches, so high-resolution wheel deltas under 120 do not
         // scroll; one notch moves 48px.
-        ScrollOffset -= P / 120 * ThemedControl.ToPixels(48f);
+        ScrollOffset -= delta / 120 * ThemedControl.ToPixels(48f);
     }
 
     private sealed class ScrollThumb : ThemedControl
@@ -144,48 +144,48 @@ internal sealed class ScrollablePanel : ThemedControl
 
         private bool _dragging;
 
-        public ScrollThumb(ScrollablePanel d)
+        public ScrollThumb(ScrollablePanel owner)
         {
-            _owner = d;
+            _owner = owner;
         }
 
-        protected override void OnPaintBackground(PaintEventArgs d)
+        protected override void OnPaintBackground(PaintEventArgs e)
         {
-            d.Graphics.Clear(Theme().GetBackground());
+            e.Graphics.Clear(Theme().GetBackground());
         }
 
-        protected override void OnPaint(PaintEventArgs d)
+        protected override void OnPaint(PaintEventArgs e)
         {
-            Painter.FillRoundedRect(d.Graphics, base.IsHovered || _dragging ? Theme().GetTextDisabled() : Theme().GetSeparator(), new RectangleF(0f, 0f, base.Width, base.Height), base.Width / 2f);
+            Painter.FillRoundedRect(e.Graphics, base.IsHovered || _dragging ? Theme().GetTextDisabled() : Theme().GetSeparator(), new RectangleF(0f, 0f, base.Width, base.Height), base.Width / 2f);
         }
 
-        protected override void OnMouseDown(MouseEventArgs d)
+        protected override void OnMouseDown(MouseEventArgs e)
         {
             _dragging = true;
             // Screen coordinates are used because the thumb itself moves while dragging, which
             // would shift any client-relative Y.
             _dragStartY = Cursor.Position.Y;
             _dragStartOffset = _owner.ScrollOffset;
-            base.OnMouseDown(d);
+            base.OnMouseDown(e);
         }
 
-        protected override void OnMouseUp(MouseEventArgs d)
+        protected override void OnMouseUp(MouseEventArgs e)
         {
             _dragging = false;
-            base.OnMouseUp(d);
+            base.OnMouseUp(e);
         }
 
-        protected override void OnMouseMove(MouseEventArgs d)
+        protected override void OnMouseMove(MouseEventArgs e)
         {
             if (_dragging)
             {
-                int num = _owner.Height - ThemedControl.ToPixels(8f) - base.Height;
+                int freeTrack = _owner.Height - ThemedControl.ToPixels(8f) - base.Height;
                 // Maps pointer travel across the free track to the full scroll range, so dragging
                 // the thumb end to end covers every offset; the ScrollOffset setter clamps the
                 // result.
-                _owner.ScrollOffset = _dragStartOffset + (Cursor.Position.Y - _dragStartY) * _owner.GetMaxScroll() / Math.Max(1, num);
+                _owner.ScrollOffset = _dragStartOffset + (Cursor.Position.Y - _dragStartY) * _owner.GetMaxScroll() / Math.Max(1, freeTrack);
             }
-            base.OnMouseMove(d);
+            base.OnMouseMove(e);
         }
     }
 }
