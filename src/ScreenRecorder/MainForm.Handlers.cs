@@ -62,13 +62,13 @@ namespace ScreenRecorder
             soundTab = AddPanel(panel, "set.sound", 10f);
             systemSourceLabel = soundTab.AddItem(new LabeledRow("", null)
             {
-                PreferredHeight2 = 24f
+                RowHeight = 24f
             }, 8);
             soundTab.AddItem(systemLevelMeter, 7);
             soundTab.AddItem(systemVolume, 4);
             micSourceLabel = soundTab.AddItem(new LabeledRow("", null)
             {
-                PreferredHeight2 = 24f
+                RowHeight = 24f
             }, 12);
             soundTab.AddItem(microphoneBox, 8);
             soundTab.AddItem(quietLink, 6);
@@ -76,7 +76,7 @@ namespace ScreenRecorder
             soundTab.AddItem(microphoneVolume, 4);
             outputLabel = soundTab.AddItem(new LabeledRow("", null)
             {
-                PreferredHeight2 = 34f
+                RowHeight = 34f
             }, 10);
             ColorModeControl cameraPanel = AddPanel(panel, "set.camera", 10f);
             cameraDeviceLabel = cameraPanel.AddItem(new TextLabel("")
@@ -86,7 +86,7 @@ namespace ScreenRecorder
             cameraPanel.AddItem(cameraBox, 6);
             cameraModeLabel = cameraPanel.AddItem(new LabeledRow("", cameraSizeBox)
             {
-                PreferredHeight2 = 34f
+                RowHeight = 34f
             }, 10);
             cameraShapeLabel = cameraPanel.AddItem(new TextLabel("")
             {
@@ -103,7 +103,7 @@ namespace ScreenRecorder
             followSettingRow = framePanel.AddItem(new LabeledRow("", followSettingSwitch), 8);
             zoneLabel = framePanel.AddItem(new LabeledRow("", null)
             {
-                PreferredHeight2 = 24f
+                RowHeight = 24f
             }, 6);
             framePanel.AddItem(zoneSlider, 4);
             framePanel.AddItem(zoneHint, 4);
@@ -132,11 +132,11 @@ namespace ScreenRecorder
             ColorModeControl videoPanel = AddPanel(panel, "set.video", 10f);
             crfRow = videoPanel.AddItem(new LabeledRow("", crfSelector)
             {
-                PreferredHeight2 = 34f
+                RowHeight = 34f
             }, 8);
             encoderLabel = videoPanel.AddItem(new LabeledRow("", null)
             {
-                PreferredHeight2 = 34f
+                RowHeight = 34f
             });
             ColorModeControl filesPanel = AddPanel(panel, "set.files", 10f);
             fileNameRow = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
@@ -147,7 +147,7 @@ namespace ScreenRecorder
             generalPanel.AddItem(themeBar, 8);
             languageRow = generalPanel.AddItem(new LabeledRow("", languageBox)
             {
-                PreferredHeight2 = 34f
+                RowHeight = 34f
             }, 12);
             loggingRow = generalPanel.AddItem(new LabeledRow("", loggingSwitchBox));
             panel.AddItem(resetSettingsLink, 16);

@@ -513,29 +513,29 @@ public sealed partial class MainForm : Form
 		sourcesPanel.AddItem(sourcesLabel);
 		systemSoundRow = sourcesPanel.AddItem(new LabeledRow("", systemSoundSwitch)
 		{
-			PreferredHeight2 = 30f
+			RowHeight = 30f
 		}, 8f);
 		microphoneRow = sourcesPanel.AddItem(new LabeledRow("", microphoneSwitch)
 		{
-			PreferredHeight2 = 30f
+			RowHeight = 30f
 		});
 		cameraRow = sourcesPanel.AddItem(new LabeledRow("", cameraSwitch)
 		{
-			PreferredHeight2 = 30f
+			RowHeight = 30f
 		});
 		sourcesPanel.AddItem(noCameraLabel, 0f);
 		root.AddItem(overlayPanel);
 		biggerSideRow = overlayPanel.AddItem(new LabeledRow("", biggerSideSwitch)
 		{
-			PreferredHeight2 = 30f
+			RowHeight = 30f
 		});
 		cursorRow = overlayPanel.AddItem(new LabeledRow("", cursorSwitch)
 		{
-			PreferredHeight2 = 30f
+			RowHeight = 30f
 		});
 		followRow = overlayPanel.AddItem(new LabeledRow("", new HorizontalStack(new Control[2] { centerButton, followSwitch }))
 		{
-			PreferredHeight2 = 30f
+			RowHeight = 30f
 		});
 		root.AddItem(saveToRow, 12f);
 		root.AddItem(recordButton, 14f);

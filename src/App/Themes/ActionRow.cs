@@ -11,7 +11,7 @@ internal sealed class ActionRow : ThemedControl
     public readonly ActionButton IconButton = new("")
     {
         Icon = Glyph.Folder,
-        PreferredHeight3 = 44f
+        ButtonHeight = 44f
     };
 
     public string Title = "";

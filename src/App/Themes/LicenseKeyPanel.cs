@@ -10,7 +10,7 @@ internal sealed class LicenseKeyPanel : ThemedControl
     public readonly TextInputRow KeyInput = new("FG2-XXXXXX-XXXXXX-…", new PasteFilterTextBox());
     public readonly ActionButton ActivateButton = new("")
     {
-        PreferredHeight3 = 40f,
+        ButtonHeight = 40f,
         FontSize = 14f
     };
 

@@ -16,13 +16,13 @@ internal sealed class SettingRow : ThemedControl
 
     public readonly ActionButton CancelButton = new("")
     {
-        PreferredHeight3 = 32f,
+        ButtonHeight = 32f,
         FontSize = 13f
     };
 
     public readonly ActionButton ConfirmButton = new("")
     {
-        PreferredHeight3 = 32f,
+        ButtonHeight = 32f,
         FontSize = 13f
     };
 

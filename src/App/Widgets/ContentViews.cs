@@ -180,7 +180,7 @@ internal sealed class ActionButton : ThemedControl {
     public bool IsHighlighted;
     public float BlendAmount;
     public ButtonStyle Style = ButtonStyle.Normal;
-    public float PreferredHeight3 = 44f;
+    public float ButtonHeight = 44f;
     public float FontSize = 14f;
 
     public ActionButton(string text = "") {
@@ -190,7 +190,7 @@ internal sealed class ActionButton : ThemedControl {
         Cursor = Cursors.Hand;
     }
 
-    public override int PreferredHeight(int width) => ToPixels(PreferredHeight3);
+    public override int PreferredHeight(int width) => ToPixels(ButtonHeight);
 
     public override int PreferredWidth() => Painter.MeasureText(Text, CreateFont(FontSize, IsBold, FontStyle.Regular), int.MaxValue, false).Width + ToPixels(Icon != default ? 52 : 32);
 
@@ -259,7 +259,7 @@ internal sealed class ActionButton : ThemedControl {
         }
 
         // Taller buttons get a larger corner radius: 48 or more uses 12, anything below uses 10.
-        float radius = ToPixels(PreferredHeight3 >= 48f ? 12 : 10);
+        float radius = ToPixels(ButtonHeight >= 48f ? 12 : 10);
         Painter.FillRoundedRect(g, fill, r, radius);
         if (border != Color.Empty) Painter.DrawRoundedRect(g, border, r, radius, Math.Max(1, ToPixels(1f)));
 
@@ -345,7 +345,7 @@ internal sealed class LabeledRow : ThemedControl {
     public readonly Control? Editor;
     public string? TrailingText;
     public bool Compact;
-    public float PreferredHeight2 = 32;
+    public float RowHeight = 32;
 
     public LabeledRow(string text, Control? editor = null) {
         Text = text;
@@ -361,7 +361,7 @@ internal sealed class LabeledRow : ThemedControl {
     private Font LabelFont => Compact ? CreateFont(12f, false, FontStyle.Regular) : CreateFont(14f, false, FontStyle.Regular);
 
     public override int PreferredHeight(int width) {
-        int own = ToPixels(Compact ? 18f : PreferredHeight2);
+        int own = ToPixels(Compact ? 18f : RowHeight);
         // The row is at least as tall as its editor, so a tall editor is never clipped.
         return Math.Max(own, Editor is ThemedControl control ? control.PreferredHeight(width) : Editor?.Height ?? 0);
     }
