@@ -109,10 +109,10 @@ namespace App.Widgets
         }
 
         /// <summary>
-        /// Stop is empty because the pixels are already in the DIB, which stays owned until
+        /// ReleaseFrame is empty because the pixels are already in the DIB, which stays owned until
         /// Dispose.
         /// </summary>
-        public void Stop()
+        public void ReleaseFrame()
         {
             // The screen is in the DIB itself: no action needed.
         }

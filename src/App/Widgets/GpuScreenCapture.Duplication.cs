@@ -6,7 +6,7 @@ namespace App.Widgets;
 /// The duplication half: every display of the adapter that drives the desktop is duplicated on
 /// one device. New desktop images are copied into a CPU-readable texture the size of the whole
 /// desktop; each frame scales the region from it into a second texture of the output size,
-/// which stays mapped until <see cref="Stop"/>.
+/// which stays mapped until <see cref="ReleaseFrame"/>.
 /// </summary>
 internal sealed partial class GpuScreenCapture
 {
@@ -165,7 +165,7 @@ internal sealed partial class GpuScreenCapture
     public unsafe nint CopyRegion(System.Drawing.Rectangle region, bool includeCursor, out int stride, out long timestamp)
     {
         var start = System.Diagnostics.Stopwatch.GetTimestamp();
-        this.Stop();
+        this.ReleaseFrame();
 
         foreach (var monitor in monitors)
         {
@@ -228,7 +228,7 @@ internal sealed partial class GpuScreenCapture
     }
 
     /// <summary>Releases the frame handed out by CopyRegion: the output texture is unmapped.</summary>
-    public unsafe void Stop()
+    public unsafe void ReleaseFrame()
     {
         if (!started)
         {

@@ -254,7 +254,7 @@ internal sealed partial class GpuScreenCapture : ICaptureSource, System.IDisposa
     /// <summary>Releases every COM reference held (safe to call more than once).</summary>
     public void Dispose()
     {
-        this.Stop();
+        this.ReleaseFrame();
 
         foreach (var monitor in monitors)
         {

@@ -293,7 +293,7 @@ namespace App.Widgets
                             {
                                 // Releases the source's frame after the subscribers return, even
                                 // if one of them throws.
-                                capture.Stop();
+                                capture.ReleaseFrame();
                             }
 
                             framesCounted++;
