@@ -86,10 +86,10 @@ namespace App.Widgets
             {
                 // The tiles are blacked out before StretchBlt because off-screen areas may not be
                 // overwritten by the copy and would otherwise keep the previous frame.
-                NativeMethods.PatBlt(_memDC, tile.X, tile.Y, tile.Width, tile.Height, 0x00000042); // BLACKNESS
+                NativeMethods.PatBlt(_memDC, tile.X, tile.Y, tile.Width, tile.Height, NativeMethods.Blackness);
             }
 
-            if (!NativeMethods.StretchBlt(_memDC, 0, 0, _width, _height, _screenDC, region.X, region.Y, region.Width, region.Height, 0x00CC0020))
+            if (!NativeMethods.StretchBlt(_memDC, 0, 0, _width, _height, _screenDC, region.X, region.Y, region.Width, region.Height, NativeMethods.SrcCopy))
             {
                 Logger.Error($"StretchBlt failed for region {region}", null);
                 return IntPtr.Zero;
@@ -121,9 +121,9 @@ namespace App.Widgets
         {
             if (!ScreenCapture.TryGetCursorOverlay(region, _width, _height, out var cursorHandle, out var iconInfo, out var onOutput)) { return; }
 
-            // The flag 3 draws both the mask and the image; the icon bitmaps are freed even if
+            // DiNormal draws both the mask and the image; the icon bitmaps are freed even if
             // drawing throws.
-            try { NativeMethods.DrawIconEx(_memDC, onOutput.X, onOutput.Y, cursorHandle, onOutput.Width, onOutput.Height, 0, IntPtr.Zero, 3); }
+            try { NativeMethods.DrawIconEx(_memDC, onOutput.X, onOutput.Y, cursorHandle, onOutput.Width, onOutput.Height, 0, IntPtr.Zero, NativeMethods.DiNormal); }
             finally { ScreenCapture.ReleaseIconInfo(iconInfo); }
         }
 

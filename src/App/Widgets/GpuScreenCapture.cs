@@ -173,7 +173,7 @@ internal sealed partial class GpuScreenCapture : ICaptureSource, System.IDisposa
                 System.Buffer.MemoryCopy(frame + (((long)row * stride) + (visible.Left * 4)), buffer + (((long)(row - cursorRect.Top) * bufferStride) + ((visible.Left - cursorRect.Left) * 4)), rowBytes, rowBytes);
             }
 
-            ScreenRecorder.NativeMethods.DrawIconEx(cursorDc, 0, 0, icon, cursorRect.Width, cursorRect.Height, 0, System.IntPtr.Zero, 3);
+            ScreenRecorder.NativeMethods.DrawIconEx(cursorDc, 0, 0, icon, cursorRect.Width, cursorRect.Height, 0, System.IntPtr.Zero, ScreenRecorder.NativeMethods.DiNormal);
             // GDI may batch drawing; flushing makes sure the icon is in the DIB bits before they
             // are copied back.
             ScreenRecorder.NativeMethods.GdiFlush();

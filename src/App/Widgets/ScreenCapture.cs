@@ -413,7 +413,7 @@ namespace App.Widgets
             if (!NativeMethods.GetCursorInfo(ref info)) { return false; }
 
             // CURSOR_SHOWING
-            if ((info.Flags & 1) == 0) { return false; }
+            if ((info.Flags & NativeMethods.CursorShowing) == 0) { return false; }
             if (!NativeMethods.GetIconInfo(info.Cursor, out iconInfo)) { return false; }
 
             // Assumes the region has a non-zero size; the capture loop skips empty regions before
@@ -421,8 +421,8 @@ namespace App.Widgets
             double sx = (double)outWidth / region.Width, sy = (double)outHeight / region.Height;
 
             // SM_CXCURSOR, SM_CYCURSOR
-            int width = Math.Max(1, (int)Math.Round(NativeMethods.GetSystemMetrics(13) * sx)),
-                height = Math.Max(1, (int)Math.Round(NativeMethods.GetSystemMetrics(14) * sy));
+            int width = Math.Max(1, (int)Math.Round(NativeMethods.GetSystemMetrics(NativeMethods.SmCxCursor) * sx)),
+                height = Math.Max(1, (int)Math.Round(NativeMethods.GetSystemMetrics(NativeMethods.SmCyCursor) * sy));
 
             // The hotspot is subtracted so the cursor's tip lands on the pointer's screen
             // position.
