@@ -13,13 +13,13 @@ internal sealed class Rf64Writer : IDisposable
 {
     // Timestamp jitter, in seconds, tolerated before the write position follows the capture clock.
     private const double DriftToleranceSeconds = 0.005;
-    private const long PartialFrameCatchUpTicks = 8;
+    private const long CatchUpFrames = 8;
 
     private readonly FileStream _stream;
     private readonly BinaryWriter _writer;
     private readonly long _payloadOffset;
-    private readonly double _ticksPerSecond;
-    private readonly long _toleranceTicks;
+    private readonly double _startTicks;
+    private readonly long _toleranceFrames;
     private long _framesWritten;
     private long _previousFrame = -1;
 
@@ -33,8 +33,8 @@ internal sealed class Rf64Writer : IDisposable
         SampleRate = BitConverter.ToInt32(formatChunk, 4);
         BlockAlign = BitConverter.ToUInt16(formatChunk, 12);
         // This is the jitter tolerance in frames: at 48000 Hz, 0.005 s gives 240 frames.
-        _toleranceTicks = (long)(DriftToleranceSeconds * SampleRate);
-        _ticksPerSecond = speakerStartTicks * (TimeSpan.TicksPerSecond / (double)System.Diagnostics.Stopwatch.Frequency);
+        _toleranceFrames = (long)(DriftToleranceSeconds * SampleRate);
+        _startTicks = speakerStartTicks * (TimeSpan.TicksPerSecond / (double)System.Diagnostics.Stopwatch.Frequency);
 
         _stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
         _writer = new BinaryWriter(_stream, Encoding.ASCII, leaveOpen: true);
@@ -43,23 +43,23 @@ internal sealed class Rf64Writer : IDisposable
     }
 
     /// <summary>Add new frames at the position given by their capture time.</summary>
-    public int WriteSamples(byte[] data, int byteOffset, long captureTick)
+    public int WriteSamples(byte[] data, int byteCount, long captureTick)
     {
-        var frames = byteOffset / BlockAlign;
+        var frames = byteCount / BlockAlign;
         var skip = 0;
         var duplicate = false;
         // This turns the capture tick into a frame index after the start. For example, one second
         // after the start at 48000 Hz gives frame 48000.
-        var capturedFrame = (long)Math.Round((captureTick - _ticksPerSecond) * SampleRate / TimeSpan.TicksPerSecond);
+        var capturedFrame = (long)Math.Round((captureTick - _startTicks) * SampleRate / TimeSpan.TicksPerSecond);
         var delta = capturedFrame - _previousFrame;
-        if (_previousFrame >= 0 && Math.Abs(delta) <= _toleranceTicks)
+        if (_previousFrame >= 0 && Math.Abs(delta) <= _toleranceFrames)
         {
             // Avoid ordinary timestamp jitter: keep the file evenly spaced.
             capturedFrame = _previousFrame;
             // Once the drift reaches the threshold, one frame is moved: a repeat of the first
             // frame fills a forward gap, and dropping the first frame absorbs a backward overlap.
-            if (delta >= PartialFrameCatchUpTicks) duplicate = true;
-            else if (delta <= -PartialFrameCatchUpTicks) skip = 1;
+            if (delta >= CatchUpFrames) duplicate = true;
+            else if (delta <= -CatchUpFrames) skip = 1;
         }
         else if (capturedFrame < 0)
         {
