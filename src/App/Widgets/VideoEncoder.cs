@@ -21,19 +21,19 @@ internal static class VideoEncoder
     {
         // Quality 23 maps to 85, quality 1 maps to 129 and is clamped to 100, and quality 51 maps
         // to 29.
-        int num = Math.Clamp(85 + 2 * (23 - Math.Clamp(quality, 1, 51)), 1, 100);
-        return $"-c:v h264_mf -hw_encoding 0 -rate_control quality -quality {num} -g 250";
+        int mfQuality = Math.Clamp(85 + 2 * (23 - Math.Clamp(quality, 1, 51)), 1, 100);
+        return $"-c:v h264_mf -hw_encoding 0 -rate_control quality -quality {mfQuality} -g 250";
     }
 
     // 0 up to 2048 px on the longer side, 1 up to 4096 px, 2 above that.
     private static int SizeClass(int width, int height)
     {
-        int num = Math.Max(width, height);
-        if (num <= 2048)
+        int longSide = Math.Max(width, height);
+        if (longSide <= 2048)
         {
             return 0;
         }
-        return (num <= 4096) ? 1 : 2;
+        return (longSide <= 4096) ? 1 : 2;
     }
 
     // The best H.264 encoder this machine actually works with: the vendor GPU encoders in NVENC -> QSV -> AMF
@@ -42,62 +42,61 @@ internal static class VideoEncoder
     // `quality` is on FFmpeg's 1..51 scale, passed to the vendor rate control as -cq/global_quality/qp_i/qp_p.
     public static string SelectEncoder(int width, int height, int frameRate, int quality)
     {
-        int num = Math.Clamp(quality, 1, 51);
+        int level = Math.Clamp(quality, 1, 51);
         // The order of this array sets the preference order. Element [1] of each string, split on
         // spaces, is the encoder name used as the cache key and for the forced match.
-        string[] array = new string[4]
+        string[] candidates = new string[4]
         {
-            $"-c:v h264_nvenc -preset p1 -tune ll -rc vbr -cq {num} -b:v 0",
-            $"-c:v h264_qsv -preset veryfast -global_quality {num}",
-            $"-c:v h264_amf -quality speed -rc cqp -qp_i {num} -qp_p {num}",
+            $"-c:v h264_nvenc -preset p1 -tune ll -rc vbr -cq {level} -b:v 0",
+            $"-c:v h264_qsv -preset veryfast -global_quality {level}",
+            $"-c:v h264_amf -quality speed -rc cqp -qp_i {level} -qp_p {level}",
             SoftwareEncoderArgs(quality)
         };
-        string? text = Environment.GetEnvironmentVariable(EncoderEnvVar);
-        string? forced = (text != null && text.Length > 0) ? text : null;
+        string? setting = Environment.GetEnvironmentVariable(EncoderEnvVar);
+        string? forced = (setting != null && setting.Length > 0) ? setting : null;
         if (forced != null)
         {
             // Only an exact encoder-name match is kept. An unknown name leaves no candidates and
             // ends in the exception below.
-            array = array.Where((string a) => a.Split(' ')[1] == forced).ToArray();
+            candidates = candidates.Where((string candidate) => candidate.Split(' ')[1] == forced).ToArray();
             Logger.Info("Video encoder forced by " + EncoderEnvVar + "=" + forced);
         }
-        int num2 = SizeClass(width, height);
-        string[] array2 = array;
-        foreach (string text2 in array2)
+        int sizeClass = SizeClass(width, height);
+        foreach (string args in candidates)
         {
-            string text3 = text2.Split(' ')[1];
-            bool? flag;
+            string name = args.Split(' ')[1];
+            bool? known;
             lock (probeLock)
             {
-                flag = probeResults.TryGetValue((text3, num2), out bool value) ? (bool?)value : null;
+                known = probeResults.TryGetValue((name, sizeClass), out bool value) ? value : null;
             }
             // Skips encoders already known to fail for this size class, without probing them
             // again.
-            if (flag.GetValueOrDefault() == false && flag.HasValue)
+            if (known.GetValueOrDefault() == false && known.HasValue)
             {
                 continue;
             }
-            if (flag == true)
+            if (known == true)
             {
-                Logger.Info(((text3 == "h264_mf") ? "Software" : "Hardware") + " video encoder (checked earlier in this run): " + text2);
+                Logger.Info(((name == "h264_mf") ? "Software" : "Hardware") + " video encoder (checked earlier in this run): " + args);
                 // Both the cached and the fresh path append nv12, the same pixel format the probe
                 // tested with.
-                return text2 + " -pix_fmt nv12";
+                return args + " -pix_fmt nv12";
             }
-            bool? flag2 = ProbeEncoder(text3, text2, width, height, frameRate);
+            bool? works = ProbeEncoder(name, args, width, height, frameRate);
             // A null result (timeout or launch error) is not cached, so the encoder is probed
             // again next time.
-            if (flag2.HasValue)
+            if (works.HasValue)
             {
                 lock (probeLock)
                 {
-                    probeResults[(text3, num2)] = flag2.Value;
+                    probeResults[(name, sizeClass)] = works.Value;
                 }
             }
-            if (flag2 == true)
+            if (works == true)
             {
-                Logger.Info(((text3 == "h264_mf") ? "Software" : "Hardware") + " video encoder selected: " + text2);
-                return text2 + " -pix_fmt nv12";
+                Logger.Info(((name == "h264_mf") ? "Software" : "Hardware") + " video encoder selected: " + args);
+                return args + " -pix_fmt nv12";
             }
         }
         throw new InvalidOperationException((forced != null) ? $"The forced video encoder {forced} is not available ({EncoderEnvVar})." : "No H.264 encoder is available: neither NVIDIA, Intel, AMD nor the Windows software encoder (Media Foundation) works.");
@@ -109,12 +108,12 @@ internal static class VideoEncoder
     {
         // Only the encoder name after "-c:v" is taken, and only for the log. All cached verdicts
         // are dropped, not just this encoder's.
-        string? text = args.Split(' ', StringSplitOptions.RemoveEmptyEntries).SkipWhile((string a) => a != "-c:v").Skip(1).FirstOrDefault();
+        string? encoder = args.Split(' ', StringSplitOptions.RemoveEmptyEntries).SkipWhile((string a) => a != "-c:v").Skip(1).FirstOrDefault();
         lock (probeLock)
         {
             probeResults.Clear();
         }
-        Logger.Info("Video encoder " + (text ?? "?") + " did not open in the recording; the encoders will be checked again");
+        Logger.Info("Video encoder " + (encoder ?? "?") + " did not open in the recording; the encoders will be checked again");
     }
 
     /// <summary>
