@@ -100,32 +100,32 @@ public sealed class VoiceLevelAnalyzer
     {
         // Offset 0 holds the format tag, offset 2 the channel count, offset 4 the sample rate and
         // offset 14 the bits per sample.
-        int num = BitConverter.ToUInt16(format, 0);
-        int b2 = BitConverter.ToUInt16(format, 14);
-        if (num == 65534 && format.Length >= 26)
+        int formatTag = BitConverter.ToUInt16(format, 0);
+        int bitsPerSample = BitConverter.ToUInt16(format, 14);
+        if (formatTag == 65534 && format.Length >= 26)
         {
             // WAVE_FORMAT_EXTENSIBLE wraps the real sample format in SubFormat
-            num = BitConverter.ToUInt16(format, 24);
+            formatTag = BitConverter.ToUInt16(format, 24);
         }
         // The sample rate is floored at 8000, so frameSamples and decimation stay at least 160 and
         // 1.
-        int num2 = Math.Max(8000, BitConverter.ToInt32(format, 4));
+        int rate = Math.Max(8000, BitConverter.ToInt32(format, 4));
         lock (sync)
         {
-            sampleRate = num2;
+            sampleRate = rate;
             channels = Math.Max(1, (int)BitConverter.ToUInt16(format, 2));
-            isFloat = num == 3 && b2 == 32;
-            isPcm16 = num == 1 && b2 == 16;
-            frameSamples = (int)(num2 * FrameSeconds);
+            isFloat = formatTag == 3 && bitsPerSample == 32;
+            isPcm16 = formatTag == 1 && bitsPerSample == 16;
+            frameSamples = (int)(rate * FrameSeconds);
             // Decimating to about 8 kHz: 48000 gives 6 and 44100 gives 6. The pitch buffer then
             // holds two frames of decimated samples.
-            decimation = Math.Max(1, (int)Math.Round((double)num2 / 8000.0));
+            decimation = Math.Max(1, (int)Math.Round((double)rate / 8000.0));
             pitchBuffer = new float[2 * (frameSamples / decimation + 1)];
             pitchCount = 0;
             decimateCount = 0;
             // These are one-pole coefficients exp(-2*pi*f/fs), with f = 100 Hz and f = 1000 Hz.
-            highPassCoefficient = Math.Exp(-628.31853071795865 / (double)num2);
-            lowPassCoefficient = Math.Exp(-6283.1853071795862 / (double)num2);
+            highPassCoefficient = Math.Exp(-628.31853071795865 / (double)rate);
+            lowPassCoefficient = Math.Exp(-6283.1853071795862 / (double)rate);
             sumSquares = (lowSumSquares = 0.0);
             frameCount = 0;
         }
@@ -142,19 +142,19 @@ public sealed class VoiceLevelAnalyzer
             {
                 return;
             }
-            int num = (isFloat ? 4 : 2) * channels;
-            for (int i = 0; i + num <= length; i += num)
+            int blockAlign = (isFloat ? 4 : 2) * channels;
+            for (int i = 0; i + blockAlign <= length; i += blockAlign)
             {
-                double num2 = 0.0;
+                double mono = 0.0;
                 for (int j = 0; j < channels; j++)
                 {
                     // Channels are averaged to mono. 16-bit samples are scaled to about -1..1.
-                    num2 += isFloat ? (double)BitConverter.ToSingle(data, i + j * 4) : (BitConverter.ToInt16(data, i + j * 2) / 32768.0);
+                    mono += isFloat ? (double)BitConverter.ToSingle(data, i + j * 4) : (BitConverter.ToInt16(data, i + j * 2) / 32768.0);
                 }
-                num2 /= (double)channels;
+                mono /= (double)channels;
                 // 100 Hz high-pass, then two 1 kHz one-pole low-passes
-                highPassed = highPassCoefficient * (highPassed + num2 - lastInput);
-                lastInput = num2;
+                highPassed = highPassCoefficient * (highPassed + mono - lastInput);
+                lastInput = mono;
                 lowPass1 += (1.0 - lowPassCoefficient) * (highPassed - lowPass1);
                 lowPass2 += (1.0 - lowPassCoefficient) * (lowPass1 - lowPass2);
                 sumSquares += highPassed * highPassed;
@@ -172,9 +172,9 @@ public sealed class VoiceLevelAnalyzer
                     frames.Add(new Frame((float)ToDb(sumSquares / (double)frameCount), (float)ToDb(lowSumSquares / (double)frameCount), EstimatePitch()));
                     // Keeps the newest half of the pitch buffer, so each estimate overlaps the
                     // previous frame by one frame.
-                    int num3 = Math.Min(pitchBuffer.Length / 2, pitchCount);
-                    Array.Copy(pitchBuffer, pitchCount - num3, pitchBuffer, 0, num3);
-                    pitchCount = num3;
+                    int keep = Math.Min(pitchBuffer.Length / 2, pitchCount);
+                    Array.Copy(pitchBuffer, pitchCount - keep, pitchBuffer, 0, keep);
+                    pitchCount = keep;
                     sumSquares = (lowSumSquares = 0.0);
                     frameCount = 0;
                 }
@@ -191,41 +191,41 @@ public sealed class VoiceLevelAnalyzer
         {
             return 0f;
         }
-        double num = (double)sampleRate / (double)decimation;
+        double rate = (double)sampleRate / (double)decimation;
         // At an 8 kHz decimated rate, the lags run from 20 (400 Hz) to 114 (70 Hz), capped at half
         // the buffered samples.
-        int num2 = (int)(num / 400.0);
-        int num3 = Math.Min((int)(num / 70.0), pitchCount / 2);
-        int num4 = pitchCount - num3;
-        double num5 = 0.0;
-        int num6 = 0;
-        for (int i = num2; i <= num3; i++)
+        int minLag = (int)(rate / 400.0);
+        int maxLag = Math.Min((int)(rate / 70.0), pitchCount / 2);
+        int window = pitchCount - maxLag;
+        double bestCorrelation = 0.0;
+        int bestLag = 0;
+        for (int i = minLag; i <= maxLag; i++)
         {
-            double num7 = 0.0;
-            double num8 = 0.0;
-            double num9 = 0.0;
-            for (int j = 0; j < num4; j++)
+            double product = 0.0;
+            double energyX = 0.0;
+            double energyY = 0.0;
+            for (int j = 0; j < window; j++)
             {
-                float num10 = pitchBuffer[j];
-                float num11 = pitchBuffer[j + i];
-                num7 += (double)(num10 * num11);
-                num8 += (double)(num10 * num10);
-                num9 += (double)(num11 * num11);
+                float x = pitchBuffer[j];
+                float y = pitchBuffer[j + i];
+                product += (double)(x * y);
+                energyX += (double)(x * x);
+                energyY += (double)(y * y);
             }
-            double num12 = ((num8 > 0.0 && num9 > 0.0) ? (num7 / Math.Sqrt(num8 * num9)) : 0.0);
-            if (num12 > num5)
+            double correlation = ((energyX > 0.0 && energyY > 0.0) ? (product / Math.Sqrt(energyX * energyY)) : 0.0);
+            if (correlation > bestCorrelation)
             {
-                num5 = num12;
-                num6 = i;
+                bestCorrelation = correlation;
+                bestLag = i;
             }
         }
         // A best lag at the lower bound is rejected as well as a weak correlation, since the true
         // peak may lie above 400 Hz.
-        if (!(num5 >= MinPitchCorrelation) || num6 <= num2)
+        if (!(bestCorrelation >= MinPitchCorrelation) || bestLag <= minLag)
         {
             return 0f;
         }
-        return (float)(num / (double)num6);
+        return (float)(rate / (double)bestLag);
     }
 
     private static double ToDb(double power)
@@ -247,106 +247,106 @@ public sealed class VoiceLevelAnalyzer
         return BuildVoiceLevel(array);
     }
 
-    internal static VoiceLevel BuildVoiceLevel(Frame[] b)
+    internal static VoiceLevel BuildVoiceLevel(Frame[] frames)
     {
-        double wW = (double)b.Length * FrameSeconds;
+        double totalSeconds = (double)frames.Length * FrameSeconds;
         // Less than 1 s (50 frames) is reported as no speech, with levels at -100 dB.
-        if (b.Length < 50)
+        if (frames.Length < 50)
         {
-            return new VoiceLevel(0.0, -100.0, -100.0, 0.0, wW);
+            return new VoiceLevel(0.0, -100.0, -100.0, 0.0, totalSeconds);
         }
-        double[] array = b.Select((Frame c) => (double)c.Db).OrderBy((double c) => c).ToArray();
-        double num = array[(int)(0.1 * (double)(array.Length - 1))];
-        double threshold = Math.Max(num + SpeechMarginDb, MinThresholdDb);
-        bool[] loud = b.Select((Frame c) => c.Db >= threshold).ToArray();
-        bool[] array2 = b.Select((Frame c, int i) => loud[i] && c.Pitch > 0f && c.LowDb >= c.Db + MaxLowDropDb).ToArray();
-        RemoveShortRuns(array2, MinVoicedRun);
-        bool[] array3 = new bool[b.Length];
+        double[] levels = frames.Select((Frame c) => (double)c.Db).OrderBy((double c) => c).ToArray();
+        double noiseFloor = levels[(int)(0.1 * (double)(levels.Length - 1))];
+        double threshold = Math.Max(noiseFloor + SpeechMarginDb, MinThresholdDb);
+        bool[] loud = frames.Select((Frame c) => c.Db >= threshold).ToArray();
+        bool[] voiced = frames.Select((Frame c, int i) => loud[i] && c.Pitch > 0f && c.LowDb >= c.Db + MaxLowDropDb).ToArray();
+        RemoveShortRuns(voiced, MinVoicedRun);
+        bool[] steady = new bool[frames.Length];
         int start = 1;
-        while (start < b.Length)
+        while (start < frames.Length)
         {
-            int num2 = start;
+            int end = start;
             // Compares neighbours only when both frames are voiced. Pitch is nonzero on voiced
             // frames, so the division is defined.
-            while (num2 < b.Length && array2[num2] && array2[num2 - 1] && Math.Abs(b[num2].Pitch / b[num2 - 1].Pitch - 1f) < SteadyPitchTolerance)
+            while (end < frames.Length && voiced[end] && voiced[end - 1] && Math.Abs(frames[end].Pitch / frames[end - 1].Pitch - 1f) < SteadyPitchTolerance)
             {
-                num2++;
+                end++;
             }
-            if (num2 - start + 1 >= MinSteadyRun)
+            if (end - start + 1 >= MinSteadyRun)
             {
-                for (int j = start - 1; j < num2; j++)
+                for (int j = start - 1; j < end; j++)
                 {
-                    array3[j] = true;
+                    steady[j] = true;
                 }
             }
-            start = num2 + 1;
+            start = end + 1;
         }
-        bool[] array4 = new bool[b.Length];
-        for (int k = 0; k < b.Length; k += BlockFrames)
+        bool[] speech = new bool[frames.Length];
+        for (int k = 0; k < frames.Length; k += BlockFrames)
         {
-            int num3 = Math.Min(b.Length, k + BlockFrames);
-            int num4 = 0;
-            int num5 = 0;
-            for (int l = k; l < num3; l++)
+            int blockEnd = Math.Min(frames.Length, k + BlockFrames);
+            int voicedCount = 0;
+            int steadyCount = 0;
+            for (int l = k; l < blockEnd; l++)
             {
-                if (array2[l])
+                if (voiced[l])
                 {
-                    num4++;
+                    voicedCount++;
                 }
-                if (array3[l])
+                if (steady[l])
                 {
-                    num5++;
+                    steadyCount++;
                 }
             }
-            bool flag = num4 > 0 && (double)num5 > MaxSteadyShare * (double)num4;
-            for (int m = k; m < num3; m++)
+            bool toneBlock = voicedCount > 0 && (double)steadyCount > MaxSteadyShare * (double)voicedCount;
+            for (int m = k; m < blockEnd; m++)
             {
-                array4[m] = array2[m] && !flag && !array3[m];
+                speech[m] = voiced[m] && !toneBlock && !steady[m];
             }
         }
-        double num6 = 0.0;
-        int num7 = 0;
-        int num8 = 0;
-        for (int n = 0; n < b.Length; n++)
+        double powerSum = 0.0;
+        int speechFrames = 0;
+        int otherLoudFrames = 0;
+        for (int n = 0; n < frames.Length; n++)
         {
-            if (array4[n])
+            if (speech[n])
             {
                 // Averages in the power domain, not in dB, so loud frames dominate the speech
                 // level.
-                num6 += Math.Pow(10.0, (double)(b[n].Db / 10f));
-                num7++;
+                powerSum += Math.Pow(10.0, (double)(frames[n].Db / 10f));
+                speechFrames++;
             }
             else if (loud[n])
             {
-                num8++;
+                otherLoudFrames++;
             }
         }
-        double num9 = ((num7 > 0) ? (10.0 * Math.Log10(num6 / (double)num7)) : (-100.0));
-        return new VoiceLevel((double)num7 * FrameSeconds, num9, num, (double)num8 * FrameSeconds, wW);
+        double speechLevel = ((speechFrames > 0) ? (10.0 * Math.Log10(powerSum / (double)speechFrames)) : (-100.0));
+        return new VoiceLevel((double)speechFrames * FrameSeconds, speechLevel, noiseFloor, (double)otherLoudFrames * FrameSeconds, totalSeconds);
     }
 
     /// <summary>
-    /// Clears every run of true values shorter than c, in place.
+    /// Clears every run of true values shorter than minRun, in place.
     /// </summary>
-    private static void RemoveShortRuns(bool[] b, int c)
+    private static void RemoveShortRuns(bool[] flags, int minRun)
     {
         int i = 0;
-        while (i < b.Length)
+        while (i < flags.Length)
         {
-            if (!b[i])
+            if (!flags[i])
             {
                 i++;
                 continue;
             }
             int j;
-            for (j = i; j < b.Length && b[j]; j++)
+            for (j = i; j < flags.Length && flags[j]; j++)
             {
             }
-            if (j - i < c)
+            if (j - i < minRun)
             {
                 for (int k = i; k < j; k++)
                 {
-                    b[k] = false;
+                    flags[k] = false;
                 }
             }
             i = j;
