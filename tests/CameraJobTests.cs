@@ -34,7 +34,7 @@ public class CameraJobTests
             var (shown, bounds, place) = ((bool, Rectangle, RectangleF))form.Invoke(new Func<object>(() => (preview.Visible, preview.Bounds, preview.GetOverlayBounds())));
             Assert.True(shown, "the camera picture is not on screen");
             Assert.Equal(Rectangle.Round(place), bounds);
-            Rectangle region = Get<ViewportController>(form, "ZoomSettingsStore").GetBounds();
+            Rectangle region = Get<ViewportController>(form, "viewport").GetBounds();
             Thread.Sleep(2000);
             Click(form, "finishButton");
             Until(() => !Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
@@ -67,8 +67,8 @@ public class CameraJobTests
             form.Invoke(new Action(() => { quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 720)); size.SelectedIndex = 0; }));
             Click(form, "cameraSwitch");
             Call(form, "BeginCameraPick");    // As a recording's start does
-            Until(() => Get<CameraSource>(form, "Controller") != null, 10);
-            Assert.Equal(new CameraSize(1280, 720, 30), Get<CameraSource>(form, "Controller").GetCurrentFormat());
+            Until(() => Get<CameraSource>(form, "activeCamera") != null, 10);
+            Assert.Equal(new CameraSize(1280, 720, 30), Get<CameraSource>(form, "activeCamera").GetCurrentFormat());
         }
         finally
         {
@@ -84,7 +84,7 @@ public class CameraJobTests
     public void CameraHotkeysFillAndHideAndAPickedKeyIsSavedAndRegistered()
     {
         MainForm form = Open();
-        var camera = Get<FocusController>(form, "Recorder");
+        var camera = Get<FocusController>(form, "cameraFocus");
         try
         {
             Click(form, "cameraSwitch");

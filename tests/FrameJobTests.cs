@@ -47,7 +47,7 @@ public class FrameJobTests
         MainForm form = Open();
         try
         {
-            var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
+            var viewport = Get<ViewportController>(form, "viewport");
             SetSwitch(form, "followSwitch", false);
             SetSwitch(form, "invertWheelFlag", true);
             form.Invoke(new Action(() => { Get<NumericSpinner>(form, "zoomSpeedBox").Value = 20; Get<NumericSpinner>(form, "maxZoomBox").Value = 50; }));
@@ -84,7 +84,7 @@ public class FrameJobTests
         MainForm form = Open();
         try
         {
-            var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
+            var viewport = Get<ViewportController>(form, "viewport");
             SetSwitch(form, "followSwitch", true);
             form.Invoke(new Action(() => Get<Slider>(form, "zoneSlider").Value = 20));
             Call(form, "OnSmoothingIndexChanged", Get<SegmentedBar>(form, "smoothingControl"), 0);
@@ -116,7 +116,7 @@ public class FrameJobTests
         MainForm form = Open();
         try
         {
-            var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
+            var viewport = Get<ViewportController>(form, "viewport");
             var status = Get<TabStatusBar>(form, "statusBar");
             SetSwitch(form, "followSwitch", true);
             Recording(form, true);
@@ -145,7 +145,7 @@ public class FrameJobTests
         MainForm form = Open();
         try
         {
-            var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
+            var viewport = Get<ViewportController>(form, "viewport");
             var overlay = Get<RegionOverlay>(form, "Overlay");
             SetSwitch(form, "followSwitch", false);
             SetSwitch(form, "dimOutsideToggle", true);
@@ -242,7 +242,7 @@ public class FrameJobTests
             string saved = Get<string>(form, "lastSavedPath");
             Assert.InRange(MeanVolume(saved, 0.5, 1.5), -22.5, -19.5);
             // The quiet-microphone check ran on the saved recording; a steady tone is no speech, so it is not quiet.
-            VoiceLevel report = Get<ScreenRecorder2>(form, "OverlayEffect").GetVoiceReport();
+            VoiceLevel report = Get<ScreenRecorder2>(form, "activeRecorder").GetVoiceReport();
             Assert.NotNull(report);
             Assert.False(report.IsQuiet());
         }

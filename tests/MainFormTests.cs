@@ -104,7 +104,7 @@ public class MainFormTests
         MainForm form = Open();
         try
         {
-            var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
+            var viewport = Get<ViewportController>(form, "viewport");
             Xdotool("key F8");
             Until(() => viewport.IsFrozen());
             Xdotool("key F8");
@@ -114,7 +114,7 @@ public class MainFormTests
             Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
             Thread.Sleep(1000);
             Xdotool("key F9");
-            Until(() => Get<bool>(form, "isIdle") && !Get<bool>(form, "finalizing"));
+            Until(() => Get<bool>(form, "isPaused") && !Get<bool>(form, "finalizing"));
             Xdotool("key F5");
             Until(() => !Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
             Assert.True(File.Exists(Get<string>(form, "lastSavedPath")));

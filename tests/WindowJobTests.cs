@@ -74,7 +74,7 @@ public class WindowJobTests
             Assert.False(Get<bool>(form, "lowDiskWarned"));
             // A write rate at which the free space lasts under a minute: the 2 s check warns.
             long free = DiskSpaceHelper.GetFreeSpace(AppPaths.TempDirectory).Value;
-            Set(form, "diskRequirement", (free / 60, 0L));
+            Set(form, "diskRates", (free / 60, 0L));
             var notice = Get<InfoPanel>(form, "noticePanel");
             Until(() => Get<bool>(form, "lowDiskWarned"), 5);
             Assert.StartsWith(Translations.Translate("disk.low").Substring(0, 10), Text(notice.Controls[0]));

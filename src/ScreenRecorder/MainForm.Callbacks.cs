@@ -92,12 +92,12 @@ namespace ScreenRecorder {
 			// reset them as a consistent pair.
 			lock (syncRoot)
 				if (ba && ContainsPoint(aq)) {
-					pendingWheelDelta += az;
+					cameraWheelDelta += az;
 					return;
 				}
 				else {
 					accumulatedWheelDelta += az;
-					lastPoint = aq;
+					lastWheelPoint = aq;
 					return;
 				}
 		}
@@ -160,7 +160,7 @@ namespace ScreenRecorder {
 			// Leaves the UI alone while the recording is being finalized.
 			if (finalizing)
 				return;
-			if (IsRecordingMode && !isIdle)
+			if (IsRecordingMode && !isPaused)
 				headerSection.Glow = ((headerSection.Glow <= 0.5f) ? 1 : 0);
 			UpdateRecordButton();
 			UpdateStatusText();
@@ -199,7 +199,7 @@ namespace ScreenRecorder {
 		}
 
 		private void HideCountdownOverlay(object s, EventArgs aq) {
-			licenseTimer.Stop();
+			savedPanelTimer.Stop();
 			savedPanel.Visible = false;
 		}
 
@@ -238,7 +238,7 @@ namespace ScreenRecorder {
 			// whose recorder exists but whose encoder has stopped.
 			if (!IsRecordingMode || finalizing)
 				return;
-			ScreenRecorder2? ba = OverlayEffect;
+			ScreenRecorder2? ba = activeRecorder;
 			if (ba == null || ba.IsEncoderRunning())
 				return;
 			await AudioCapability();
@@ -247,22 +247,22 @@ namespace ScreenRecorder {
 		private void OnFrameArrived(nint aq, int az, int ba, int bb, int bc, long bd) {
 			// A frame is drawn and then passed to the encoder, but only while the encoder is
 			// running.
-			if (OverlayEffect != null && OverlayEffect.IsEncoderRunning()) {
+			if (activeRecorder != null && activeRecorder.IsEncoderRunning()) {
 				RenderFrame(aq, az, ba, bb, bd);
-				OverlayEffect.WriteFrame(aq, az, ba, bb, bc, bd);
+				activeRecorder.WriteFrame(aq, az, ba, bb, bc, bd);
 				return;
 			}
 			// Frames that arrive while the encoder is down are dropped. The warning is logged only
 			// once, through the warnedNotRunning latch, so a steady stream of frames cannot flood
 			// the log.
-			if (!isIdle && !warnedNotRunning) {
+			if (!isPaused && !warnedNotRunning) {
 				warnedNotRunning = true;
-				Logger.Error($"Frame arrived but recorder is not running. IsRunning={OverlayEffect?.IsEncoderRunning()}", null);
+				Logger.Error($"Frame arrived but recorder is not running. IsRunning={activeRecorder?.IsEncoderRunning()}", null);
 			}
 		}
 
 		private void StopRecorder() {
-			OverlayEffect?.FinishRecording();
+			activeRecorder?.FinishRecording();
 		}
 
 		private void UpdateElapsedTime(double aq) {
@@ -470,8 +470,8 @@ namespace ScreenRecorder {
 			}
 
 			internal bool IsNotReservedKey(int aq) {
-				// A key in ZoomLevels cannot be offered as a binding.
-				return !((ReadOnlySpan<int>)MainForm.ZoomLevels).Contains(aq);
+				// A key in AspectButtonPresets cannot be offered as a binding.
+				return !((ReadOnlySpan<int>)MainForm.AspectButtonPresets).Contains(aq);
 			}
 
 			internal string? GetPresetName(int aq) {
@@ -709,7 +709,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void StartRecording() {
-				settings.owner.OverlayEffect.Start(settings.outputFile, settings.widthPixels, settings.heightPixels, settings.frameRate, settings.bitRate, settings.deviceName, 44100, 1, captureCursor, settings.cropLeft, settings.cropTop);
+				settings.owner.activeRecorder.Start(settings.outputFile, settings.widthPixels, settings.heightPixels, settings.frameRate, settings.bitRate, settings.deviceName, 44100, 1, captureCursor, settings.cropLeft, settings.cropTop);
 			}
 		}
 
@@ -807,9 +807,9 @@ namespace ScreenRecorder {
 			internal void OnCameraReady() {
 				// Ignores a ready signal from a camera that has since been replaced as the active
 				// controller.
-				if ((object)owner.Controller == camera) {
+				if ((object)owner.activeCamera == camera) {
 					Logger.Info($"Camera ready: first picture {openClock.ElapsedMilliseconds} ms after it was asked to open (opened in {openMs} ms)");
-					owner.Recorder.SetZoomed(true, true);
+					owner.cameraFocus.SetZoomed(true, true);
 					owner.RefreshOverlayLayout();
 				}
 			}

@@ -17,22 +17,22 @@ namespace ScreenRecorder
     public sealed partial class MainForm : Form
     {
         private List<CaptureJob> cameraDevices = new();
-        private readonly FocusController Recorder = new();
+        private readonly FocusController cameraFocus = new();
         private readonly System.Windows.Forms.Timer overlayTimer = new() { Interval = 33 };
         private readonly System.Diagnostics.Stopwatch blinkClock = new();
-        private readonly System.Windows.Forms.Timer dimTimer = new() { Interval = 40 };
+        private readonly System.Windows.Forms.Timer meterTimer = new() { Interval = 40 };
         private readonly System.Windows.Forms.Timer uiRefreshTimer = new() { Interval = 16 };
         private readonly object syncRoot = new();
-        private readonly Dictionary<string, List<CameraSize>> hotkeyHandlers = new();
-        private readonly System.Windows.Forms.Timer followTimer = new() { Interval = 30 };
+        private readonly Dictionary<string, List<CameraSize>> cameraSizes = new();
+        private readonly System.Windows.Forms.Timer exclusionTimer = new() { Interval = 30 };
         private readonly ToolTip statusTips = new();
         private RegionOverlay Overlay = new();
-        private readonly ViewportController ZoomSettingsStore = new();
+        private readonly ViewportController viewport = new();
         private readonly object zoomLock = new();
         private string statusKey = "ui.stReady";
         private readonly System.Windows.Forms.Timer limitTimer = new() { Interval = 500 };
         private readonly System.Diagnostics.Stopwatch frameClock = new();
-        private readonly System.Windows.Forms.Timer cursorTimer = new() { Interval = 50 };
+        private readonly System.Windows.Forms.Timer blinkTimer = new() { Interval = 50 };
         private volatile object lastCaptureRect = RectangleF.Empty;
         private volatile object captureBounds = Rectangle.Empty;
         private RecorderSettings recorderSettings = RecorderSettings.Load();
@@ -40,7 +40,7 @@ namespace ScreenRecorder
         private int aspectIndex = 1;
         private readonly System.Diagnostics.Stopwatch saveClock = new();
         private readonly System.Windows.Forms.Timer saveProgressTimer = new() { Interval = 40 };
-        private readonly System.Windows.Forms.Timer licenseTimer = new() { Interval = 8000 };
+        private readonly System.Windows.Forms.Timer savedPanelTimer = new() { Interval = 8000 };
         private readonly TitleBar TitleBar = new();
         private readonly OptionPicker TabBar = new();
         private readonly TabStatusBar statusBar = new();
@@ -74,7 +74,7 @@ namespace ScreenRecorder
         private readonly TextLabel modifierTipLabel = new(string.Empty) { Style = ExposureMode.Fixed, Wrap = true };
         private readonly InfoPanel countdownPanel = new();
         private readonly InfoPanel noticePanel = new();
-        private readonly System.Windows.Forms.Timer clickTimer = new() { Interval = 50 };
+        private readonly System.Windows.Forms.Timer watchTimer = new() { Interval = 50 };
         private readonly System.Diagnostics.Stopwatch clickStopwatch = new();
         private readonly List<AliasPair> microphoneDevices = new();
         private string outputFolder = "";
@@ -99,7 +99,7 @@ namespace ScreenRecorder
         private readonly ActionButton openFolderButton = new(string.Empty) { Icon = FrameFormat.Bayer };
         private readonly ActionButton finishButton = new(string.Empty) { Icon = FrameFormat.Nv12, Subtitle = "F5", Visible = false };
         private readonly ActionButton freezeButton = new(string.Empty) { Icon = FrameFormat.H264, Visible = false };
-        private readonly System.Collections.Generic.List<(TextLabel captionLabel, string baseKey)> deviceNames = new();
+        private readonly System.Collections.Generic.List<(TextLabel captionLabel, string baseKey)> panelTitles = new();
         private readonly ToggleSwitch followSettingSwitch = new();
         private readonly ToggleSwitch invertWheelFlag = new();
         private readonly Slider zoneSlider = new() { Maximum = 40 };
@@ -383,7 +383,7 @@ namespace ScreenRecorder
         /// </summary>
         internal void HandleMouseMove(Point point, double deltaSeconds)
         {
-            ZoomSettingsStore.UpdatePointer(point);
+            viewport.UpdatePointer(point);
             bool lockTaken = false;
             bool active;
             Point anchor;
@@ -399,7 +399,7 @@ namespace ScreenRecorder
                 // cache stores the current bounds, and later moves offset from that same origin,
                 // so the frame moves by the total pointer travel since the anchor rather than
                 // accumulating per-tick deltas.
-                startRegion = zoomRegionCache ?? ZoomSettingsStore.GetBounds();
+                startRegion = zoomRegionCache ?? viewport.GetBounds();
                 zoomRegionCache = startRegion;
             }
             finally
@@ -413,7 +413,7 @@ namespace ScreenRecorder
             {
                 // New origin is start plus pointer offset from the anchor; with the region at
                 // (100,100), anchor (500,400) and pointer (520,390), the frame moves to (120,90).
-                ZoomSettingsStore.MoveTo(new Point(startRegion.X + point.X - anchor.X, startRegion.Y + point.Y - anchor.Y));
+                viewport.MoveTo(new Point(startRegion.X + point.X - anchor.X, startRegion.Y + point.Y - anchor.Y));
                 OnFrameAvailable();
             }
             int wheelSteps;
@@ -429,11 +429,11 @@ namespace ScreenRecorder
                 // -10.
                 wheelSteps = accumulatedWheelDelta / 120;
                 accumulatedWheelDelta %= 120;
-                wheelPoint = lastPoint;
+                wheelPoint = lastWheelPoint;
                 // The second wheel accumulator is drained the same way, into its own count that is
                 // passed to ZoomBy instead of ZoomAt.
-                zoomSteps = pendingWheelDelta / 120;
-                pendingWheelDelta %= 120;
+                zoomSteps = cameraWheelDelta / 120;
+                cameraWheelDelta %= 120;
             }
             finally
             {
@@ -452,13 +452,13 @@ namespace ScreenRecorder
             }
             if (wheelSteps != 0)
             {
-                ZoomSettingsStore.ZoomAt(wheelPoint, ApplyWheelSign(wheelSteps, recorderSettings.InvertZoomWheel), zoomSpeedBox.Value);
+                viewport.ZoomAt(wheelPoint, ApplyWheelSign(wheelSteps, recorderSettings.InvertZoomWheel), zoomSpeedBox.Value);
             }
-            if (ZoomSettingsStore.StepAnimation(deltaSeconds))
+            if (viewport.StepAnimation(deltaSeconds))
             {
                 OnFrameAvailable();
             }
-            Rectangle region = ZoomSettingsStore.GetBounds();
+            Rectangle region = viewport.GetBounds();
             // A changed region restarts the settle clock and returns without saving, so a moving
             // frame is never written on every tick.
             if (region != currentRegion)
@@ -469,7 +469,7 @@ namespace ScreenRecorder
             }
             // Saves only when no drag is active, the region differs from the last saved bounds and
             // has not changed for more than a second.
-            if (!active && region != clientBounds && DateTime.UtcNow - lastRegionChangeUtc > TimeSpan.FromSeconds(1))
+            if (!active && region != savedBounds && DateTime.UtcNow - lastRegionChangeUtc > TimeSpan.FromSeconds(1))
             {
                 SaveSettings2();
             }
@@ -489,7 +489,7 @@ namespace ScreenRecorder
             {
                 Overlay.SetExcludeFromCapture(excludeSwitch.Checked);
                 Overlay.SetThickness(frameThicknessBox.Value);
-                Overlay.UpdateRegion(ZoomSettingsStore.GetBounds());
+                Overlay.UpdateRegion(viewport.GetBounds());
                 if (!Overlay.GetShown())
                 {
                     Overlay.ShowOverlay();
@@ -518,7 +518,7 @@ namespace ScreenRecorder
         internal void CenterOnScreen()
         {
             Rectangle bounds = Screen.FromControl(this).Bounds;
-            ZoomSettingsStore.MoveCenterTo(new Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
+            viewport.MoveCenterTo(new Point(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
             OnFrameAvailable();
             SaveSettings2();
         }
@@ -578,14 +578,14 @@ namespace ScreenRecorder
                 microphoneBox.SelectValue(micSelection ?? FindMicrophoneDevice(recorderSettings.LastMicrophoneDevice) ?? "wasapi:default");
                 UpdateSourceLabels();
                 biggerSideSwitch.SetChecked(recorderSettings.ZoomToBiggerSide);
-                ZoomSettingsStore.SetFitInside(recorderSettings.ZoomToBiggerSide);
+                viewport.SetFitInside(recorderSettings.ZoomToBiggerSide);
                 cursorSwitch.SetChecked(recorderSettings.CaptureCursor);
                 followSettingSwitch.SetChecked(followSettings.Enabled);
                 followSwitch.SetChecked(followSettings.Enabled);
                 zoneSlider.Value = followSettings.ZonePercent;
                 smoothingControl.SelectedIndex = (int)followSettings.Smoothing;
                 ApplyZoomSettings();
-                int modifierIndex = Array.IndexOf(FreezeKeys, recorderSettings.ZoomModifierVk);
+                int modifierIndex = Array.IndexOf(ZoomKeys, recorderSettings.ZoomModifierVk);
                 zoomKeyBox.SelectedIndex = modifierIndex >= 0 ? modifierIndex : 1;
                 zoomKeyBox.Text = zoomKeyBox.Items[zoomKeyBox.SelectedIndex];
                 zoomSpeedBox.Value = (int)Math.Clamp(Math.Round(recorderSettings.ZoomSpeedPercent), 1.0, 50.0);
@@ -594,7 +594,7 @@ namespace ScreenRecorder
                 // Rounds to the spinner's step of 5 before clamping to 10..100; a saved 37 becomes
                 // 35, 3 becomes 10.
                 maxZoomBox.Value = Math.Clamp((int)Math.Round(recorderSettings.MaxZoomInPercent / 5.0) * 5, 10, 100);
-                ZoomSettingsStore.SetZoomPercent(maxZoomBox.Value);
+                viewport.SetZoomPercent(maxZoomBox.Value);
                 frameThicknessBox.Value = Math.Clamp(recorderSettings.FrameThickness, 1, 10);
                 Overlay.SetThickness(frameThicknessBox.Value);
                 dimOutsideToggle.SetChecked(recorderSettings.DimOutside);
@@ -623,12 +623,12 @@ namespace ScreenRecorder
             ApplyAspect();
             if (recorderSettings.FrameWidth > 0 && recorderSettings.FrameHeight > 0)
             {
-                ZoomSettingsStore.SetBoundsClamped(new Rectangle(recorderSettings.FrameX, recorderSettings.FrameY, recorderSettings.FrameWidth, recorderSettings.FrameHeight));
+                viewport.SetBoundsClamped(new Rectangle(recorderSettings.FrameX, recorderSettings.FrameY, recorderSettings.FrameWidth, recorderSettings.FrameHeight));
             }
             ApplyCameraRect();
             // Both the last saved bounds and the current region start at the loaded region, so the
             // settle-and-save check does not fire right after loading.
-            clientBounds = currentRegion = ZoomSettingsStore.GetBounds();
+            savedBounds = currentRegion = viewport.GetBounds();
             OnFrameAvailable();
             centerButton.Visible = IsFollowOff();
             RefreshAspectChoices();
@@ -710,9 +710,9 @@ namespace ScreenRecorder
 
         private void ApplyZoomSettings()
         {
-            ZoomSettingsStore.SetFollowEnabled(followSettings.Enabled);
-            ZoomSettingsStore.SetEdgeMargin(followSettings.ZonePercent / 100.0);
-            ZoomSettingsStore.SetSpringStiffness(followSettings.SmoothingFrequency);
+            viewport.SetFollowEnabled(followSettings.Enabled);
+            viewport.SetEdgeMargin(followSettings.ZonePercent / 100.0);
+            viewport.SetSpringStiffness(followSettings.SmoothingFrequency);
             zoneSlider.Enabled = smoothingLabel.Enabled = smoothingControl.Enabled = (zoneLabel.Enabled = zoneHint.Enabled = followSettings.Enabled);
         }
 
@@ -723,15 +723,15 @@ namespace ScreenRecorder
 
         private void ToggleFreezeHotkey()
         {
-            ZoomSettingsStore.SetFrozen(!ZoomSettingsStore.IsFrozen());
+            viewport.SetFrozen(!viewport.IsFrozen());
             UpdateFreezeButton();
             UpdateStatusText();
-            Logger.Info(ZoomSettingsStore.IsFrozen() ? "Frame frozen by hotkey" : "Frame released by hotkey");
+            Logger.Info(viewport.IsFrozen() ? "Frame frozen by hotkey" : "Frame released by hotkey");
         }
 
         private void UpdateFreezeButton()
         {
-            bool frozen = ZoomSettingsStore.IsFrozen();
+            bool frozen = viewport.IsFrozen();
             freezeButton.Text = Translations.Translate(frozen ? "ui.unfreeze" : "ui.freeze");
             freezeButton.Icon = frozen ? FrameFormat.Nv12 : FrameFormat.Rgb24;
             freezeButton.IsHighlighted = frozen;
@@ -756,7 +756,7 @@ namespace ScreenRecorder
         /// </summary>
         private void RefreshAspectChoices()
         {
-            int num = Array.IndexOf(ZoomLevels, aspectIndex);
+            int num = Array.IndexOf(AspectButtonPresets, aspectIndex);
             string[] items = new[] {
                 "9:16",
                 "4:5",

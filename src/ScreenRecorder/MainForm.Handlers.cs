@@ -18,7 +18,7 @@ namespace ScreenRecorder
 
         internal static readonly int[] ChoiceOrder = new int[5] { 2, 1, 4, 5, 3 };
 
-        internal static Func<int, bool> IsValidChoice = new Func<int, bool>(LambdaCache.Instance.IsKeyDown);
+        internal static Func<int, bool> IsKeyHeld = new Func<int, bool>(LambdaCache.Instance.IsKeyDown);
 
         internal static Action ResetAction = new Action(LambdaCache.Instance.ResetHotkeyState);
 
@@ -28,7 +28,7 @@ namespace ScreenRecorder
 
         private static readonly Color AccentColor = Color.FromArgb(255, 190, 0);
 
-        internal static TimeSpan ToastDuration = TimeSpan.FromSeconds(2);
+        internal static TimeSpan DiskCheckInterval = TimeSpan.FromSeconds(2);
 
         internal static Func<IWin32Window, string, string, FreeLimitChoice> ShowFreeLimitDialog = new Func<IWin32Window, string, string, FreeLimitChoice>(LambdaCache.Instance.ShowFreeLimitDialog);
 
@@ -36,9 +36,9 @@ namespace ScreenRecorder
 
         internal static Func<string, string, DialogResult> InfoDialog = new Func<string, string, DialogResult>(LambdaCache.Instance.AskContinueWarning);
 
-        private static readonly int[] ZoomLevels = new int[4] { 1, 2, 3, 4 };
+        private static readonly int[] AspectButtonPresets = new int[4] { 1, 2, 3, 4 };
 
-        private static readonly int[] FreezeKeys = new int[4] { 18, 17, 16, 0 };
+        private static readonly int[] ZoomKeys = new int[4] { 18, 17, 16, 0 };
 
         private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
@@ -46,13 +46,13 @@ namespace ScreenRecorder
 
         internal static TimeSpan StatusDuration = TimeSpan.FromSeconds(10);
 
-        internal static Func<string, string, bool, string, bool> ValidateLicense = new Func<string, string, bool, string, bool>(LambdaCache.Instance.ConfirmWithButton);
+        internal static Func<string, string, bool, string, bool> AskWithButton = new Func<string, string, bool, string, bool>(LambdaCache.Instance.ConfirmWithButton);
 
-        internal static Action<string> WarnAction = new Action<string>(LambdaCache.Instance.OpenUrl);
+        internal static Action<string> OpenLink = new Action<string>(LambdaCache.Instance.OpenUrl);
 
         internal static Action<string, string, bool> ShowMessageAction = new Action<string, string, bool>(LambdaCache.Instance.ShowMessage);
 
-        internal static readonly int ActivationMutexId = NativeMethods.RegisterWindowMessage("Fenteria.Activate");
+        internal static readonly int ActivateMessage = NativeMethods.RegisterWindowMessage("Fenteria.Activate");
 
         private void BuildSettingsPanels(StackPanel panel)
         {
@@ -200,7 +200,7 @@ namespace ScreenRecorder
             };
             // The toggle has two positions. Any language other than 0 maps to the second position.
             TitleBar.LanguageToggle.SelectedIndex = ((App.Widgets.Translations.CurrentLanguage != 0) ? 1 : 0);
-            foreach (var entry in deviceNames)
+            foreach (var entry in panelTitles)
             {
                 TextLabel label = entry.Item1;
                 string key = entry.Item2;
@@ -481,7 +481,7 @@ namespace ScreenRecorder
 
         private Camera GetPresenter()
         {
-            return Controller?.LatestFrame;
+            return activeCamera?.LatestFrame;
         }
 
         private void SaveAndClose()
@@ -491,7 +491,7 @@ namespace ScreenRecorder
 
         private void ApplyHotkeyChoice(int index)
         {
-            Recorder.MoveToCorner(index, CaptureAspect());
+            cameraFocus.MoveToCorner(index, CaptureAspect());
             SaveSettings2();
             RefreshOverlayLayout();
         }
@@ -523,17 +523,17 @@ namespace ScreenRecorder
 
         private void OnInvokeClose(object sender, EventArgs e)
         {
-            if (CloseAction != null)
+            if (swapAction != null)
             {
-                CloseAction();
+                swapAction();
             }
         }
 
         private void OnInvokeCloseAlt(object sender, EventArgs e)
         {
-            if (CloseAction != null)
+            if (swapAction != null)
             {
-                CloseAction();
+                swapAction();
             }
         }
 
@@ -575,7 +575,7 @@ namespace ScreenRecorder
         {
             // The mirror setting reaches the recorder even during loading. Only the save is
             // skipped.
-            Recorder.Mirror = cameraMirrorSwitch.Checked;
+            cameraFocus.Mirror = cameraMirrorSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -585,7 +585,7 @@ namespace ScreenRecorder
 
         private void OnMicSettingChanged(object sender, EventArgs e)
         {
-            Recorder.Border = cameraBorderSwitch.Checked;
+            cameraFocus.Border = cameraBorderSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -605,9 +605,9 @@ namespace ScreenRecorder
 
         private void OnResetRequested(object sender, EventArgs e)
         {
-            Recorder.ResetLayout(CaptureAspect());
-            Recorder.SetFull(false, false);
-            Recorder.SetZoomed(true, false);
+            cameraFocus.ResetLayout(CaptureAspect());
+            cameraFocus.SetFull(false, false);
+            cameraFocus.SetZoomed(true, false);
             SaveSettings2();
             RefreshOverlayLayout();
         }
@@ -651,9 +651,9 @@ namespace ScreenRecorder
         {
             // The first four choices map straight to a fixed zoom level. Any later index opens a
             // menu of the preset names instead.
-            if (index < ZoomLevels.Length)
+            if (index < AspectButtonPresets.Length)
             {
-                SetAspectIndex(ZoomLevels[index]);
+                SetAspectIndex(AspectButtonPresets[index]);
                 return;
             }
             ListItemClosure closure = new ListItemClosure();
@@ -720,10 +720,10 @@ namespace ScreenRecorder
 
         private void OnCameraScaleChanged(object sender, EventArgs e)
         {
-            if (OverlayEffect != null)
+            if (activeRecorder != null)
             {
                 // The percent value becomes a 0 to 1 gain. For example, 75 gives 0.75.
-                OverlayEffect.SetSystemVolume((float)systemVolume.PercentControl.Value / 100f);
+                activeRecorder.SetSystemVolume((float)systemVolume.PercentControl.Value / 100f);
             }
             if (!IsLoading)
             {
@@ -733,9 +733,9 @@ namespace ScreenRecorder
 
         private void OnCameraOpacityChanged(object sender, EventArgs e)
         {
-            if (OverlayEffect != null)
+            if (activeRecorder != null)
             {
-                OverlayEffect.SetMicrophoneVolume((float)microphoneVolume.PercentControl.Value / 100f);
+                activeRecorder.SetMicrophoneVolume((float)microphoneVolume.PercentControl.Value / 100f);
             }
             if (!IsLoading)
             {
@@ -745,7 +745,7 @@ namespace ScreenRecorder
 
         private void OnResetCamera(object sender, EventArgs e)
         {
-            ZoomSettingsStore.SetFitInside(biggerSideSwitch.Checked);
+            viewport.SetFitInside(biggerSideSwitch.Checked);
             OnFrameAvailable();
             if (!IsLoading)
             {
@@ -809,7 +809,7 @@ namespace ScreenRecorder
         private void OnMaxZoomChanged(object sender, EventArgs e)
         {
             recorderSettings.MaxZoomInPercent = maxZoomBox.Value;
-            ZoomSettingsStore.SetZoomPercent(maxZoomBox.Value);
+            viewport.SetZoomPercent(maxZoomBox.Value);
             maxZoomHint.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
             if (!IsLoading)
             {

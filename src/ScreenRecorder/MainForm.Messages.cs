@@ -309,13 +309,13 @@ public sealed partial class MainForm : Form
 		CropSettings aspect = this.CurrentAspect;
 		if (!(aspect == null))
 		{
-			ZoomSettingsStore.SetAspectRatio(aspect.GetWidth(), aspect.GetHeight());
+			viewport.SetAspectRatio(aspect.GetWidth(), aspect.GetHeight());
 			if (!aspect.IsFree())
 			{
-				ZoomSettingsStore.ResetToAspect();
+				viewport.ResetToAspect();
 			}
-			(float Min, float Max, float Value) target = Recorder.CenterAndSize;
-			Recorder.SetTarget(target.Min, target.Max, target.Value, this.CaptureAspect());
+			(float Min, float Max, float Value) target = cameraFocus.CenterAndSize;
+			cameraFocus.SetTarget(target.Min, target.Max, target.Value, this.CaptureAspect());
 			this.OnFrameAvailable();
 		}
 	}
@@ -328,13 +328,13 @@ public sealed partial class MainForm : Form
 		{
 			return true;
 		}
-		return IsValidChoice(zoomModifierVk);
+		return IsKeyHeld(zoomModifierVk);
 	}
 
 	protected override void WndProc(ref Message m)
 	{
 		// The zero check keeps a message id of 0 from being taken as the activation message.
-		if (m.Msg == ActivationMutexId && ActivationMutexId != 0)
+		if (m.Msg == ActivateMessage && ActivateMessage != 0)
 		{
 			if (base.WindowState == FormWindowState.Minimized)
 			{
@@ -425,15 +425,15 @@ public sealed partial class MainForm : Form
 			recorderSettings.MaxZoomInPercent = maxZoomBox.Value;
 			recorderSettings.ZoomToBiggerSide = biggerSideSwitch.Checked;
 			// The clamp maps a selection of -1 to the first key, and keeps any index in range.
-			recorderSettings.ZoomModifierVk = FreezeKeys[Math.Clamp(zoomKeyBox.SelectedIndex, 0, FreezeKeys.Length - 1)];
+			recorderSettings.ZoomModifierVk = ZoomKeys[Math.Clamp(zoomKeyBox.SelectedIndex, 0, ZoomKeys.Length - 1)];
 			recorderSettings.FileTemplate = this.OutputFileName();
 			// The frame bounds are read from the zoom store, and the field is refreshed before
 			// being saved.
-			clientBounds = ZoomSettingsStore.GetBounds();
-			recorderSettings.FrameX = clientBounds.X;
-			recorderSettings.FrameY = clientBounds.Y;
-			recorderSettings.FrameWidth = clientBounds.Width;
-			recorderSettings.FrameHeight = clientBounds.Height;
+			savedBounds = viewport.GetBounds();
+			recorderSettings.FrameX = savedBounds.X;
+			recorderSettings.FrameY = savedBounds.Y;
+			recorderSettings.FrameWidth = savedBounds.Width;
+			recorderSettings.FrameHeight = savedBounds.Height;
 			recorderSettings.Save();
 		}
 		catch (Exception ex)
@@ -495,7 +495,7 @@ public sealed partial class MainForm : Form
 		});
 		// The title starts empty. It is registered with its key so its text can be set from
 		// translations later.
-		deviceNames.Add((title, titleKey));
+		panelTitles.Add((title, titleKey));
 		return panel;
 	}
 

@@ -14,10 +14,10 @@ namespace ScreenRecorder {
 
 		private async void ShowOverlayAsync() {
 			var context=new CameraSizeContext();
-			if(IsBusy() || Controller!=null) return;
+			if(IsBusy() || activeCamera!=null) return;
 			context.source=PreferredCamera;
-			if(context.source==null || hotkeyHandlers.ContainsKey(context.source.Id)) return;
-			hotkeyHandlers[context.source.Id]=new List<CameraSize>();
+			if(context.source==null || cameraSizes.ContainsKey(context.source.Id)) return;
+			cameraSizes[context.source.Id]=new List<CameraSize>();
 			Stopwatch stopwatch=Stopwatch.StartNew();
 			// The mode list is read on a worker thread; the empty placeholder written above stops
 			// a second concurrent read for the same camera while this one runs.
@@ -25,29 +25,29 @@ namespace ScreenRecorder {
 			Logger.Info($"Camera sizes read without starting it: {context.source.Name}, {sizes.Count} sizes in {stopwatch.ElapsedMilliseconds} ms");
 			// The form may have closed during the await; touching state after disposal would fail.
 			if(IsDisposed) return;
-			hotkeyHandlers[context.source.Id]=sizes;
+			cameraSizes[context.source.Id]=sizes;
 			// Candidates are refreshed only if the user has not switched cameras during the read,
 			// so a stale list never replaces the current one.
 			if(PreferredCamera==context.source) RefreshCameraCandidates();
 		}
 
 		private async void SaveClipAsync(CameraSource session,string reason) {
-			if(Controller!=session) return;
+			if(activeCamera!=session) return;
 			// Captured before stopping, because after the stop the elapsed time may no longer
 			// reflect the lost recording.
 			double lostSeconds=IsBusy()?ElapsedRecordingTime().TotalSeconds:0d;
 			Logger.Info("Camera lost "+(IsBusy()?"during the recording":"")+": "+reason);
-			Recorder.SetZoomed(false,true);
+			cameraFocus.SetZoomed(false,true);
 			// Short pause so the stop settles before the overlay and camera list are touched.
 			await Task.Delay(TimeSpan.FromSeconds(0.35));
 			// Re-checked because another session may have taken over during the delay.
-			if(Controller==session) HideOverlay();
+			if(activeCamera==session) HideOverlay();
 			cameraSwitch.SetChecked(false);
 			RefreshCameraList();
 			if(IsBusy()) {
 				// While busy, the notice is deferred and carries the recorded seconds; otherwise
 				// it is shown at once.
-				pendingSaveProgress=(lostSeconds,App.Widgets.Translations.Translate(reason));
+				pendingCameraLoss=(lostSeconds,App.Widgets.Translations.Translate(reason));
 			} else {
 				LogAction(string.Format(App.Widgets.Translations.Translate("cam.lostBody"),App.Widgets.Translations.Translate(reason)));
 			}
@@ -55,16 +55,16 @@ namespace ScreenRecorder {
 
 		protected override async void OnFormClosing(FormClosingEventArgs e) {
 			// Closing is refused while recording or while a start, pause or stop is in progress,
-			// until stopRequested is set.
-			if(!stopRequested && (IsRecordingMode || finalizing)) {
+			// until closeAllowed is set.
+			if(!closeAllowed && (IsRecordingMode || finalizing)) {
 				e.Cancel=true;
 				base.OnFormClosing(e);
 				if(saving) {
 					// A second close request after the user already chose to wait is ignored
 					// silently.
-					if(savePending) return;
+					if(closeAfterSave) return;
 					if(InfoDialog(App.Widgets.Translations.Translate("save.closeBody"),App.Widgets.Translations.Translate("save.closeTitle"))==DialogResult.Yes) {
-						savePending=true;
+						closeAfterSave=true;
 						Logger.Info("Close requested while saving: the window closes after the save");
 						// Mono drops a Close made while this dialog was up (a disabled form), so a save
 						// that ended meanwhile closes the window now.
@@ -72,7 +72,7 @@ namespace ScreenRecorder {
 						return;
 					}
 					Logger.Error("Closed while the video was still being saved; it may be incomplete",null);
-					stopRequested=true;
+					closeAllowed=true;
 					// Close is posted rather than called directly so it runs after this handler
 					// returns and the cancelled close is unwound.
 					BeginInvoke(new Action(Close));
@@ -81,10 +81,10 @@ namespace ScreenRecorder {
 				// A transition already in progress will finish on its own; stopping here would
 				// overlap it.
 				if(finalizing) return;
-				// Stops the recording first, then closes again with stopRequested set so the
+				// Stops the recording first, then closes again with closeAllowed set so the
 				// cleanup branch runs.
 				await AudioCapability();
-				stopRequested=true;
+				closeAllowed=true;
 				Close();
 				return;
 			}
@@ -92,10 +92,10 @@ namespace ScreenRecorder {
 			SaveSettings2();
 			mouseHook?.Dispose();
 			uiRefreshTimer.Dispose();
-			cursorTimer.Dispose();
-			dimTimer.Dispose();
+			blinkTimer.Dispose();
+			meterTimer.Dispose();
 			saveProgressTimer.Dispose();
-			licenseTimer.Dispose();
+			savedPanelTimer.Dispose();
 			levelMeterLeft?.Dispose();
 			levelMeterRight?.Dispose();
 			Overlay?.Dispose();
@@ -104,7 +104,7 @@ namespace ScreenRecorder {
 			HideOverlay();
 			overlayTimer.Dispose();
 			overlay?.Dispose();
-			clickTimer.Dispose();
+			watchTimer.Dispose();
 			countdownPanel.Dispose();
 			noticePanel.Dispose();
 			ThemeManager.RemoveThemeChanged(ApplyTheme);
@@ -112,30 +112,30 @@ namespace ScreenRecorder {
 		}
 
 		private async void OnSecondaryButtonClicked(object sender,EventArgs e) {
-			if(!IsRecordingMode || finalizing || frameRateMeter==null || OverlayEffect==null) return;
+			if(!IsRecordingMode || finalizing || screenCapture==null || activeRecorder==null) return;
 			// Guards against re-entry: a second click during the awaits below returns early.
 			finalizing=true;
 			ApplyRecordingLayout();
 			try {
 				try {
-					if(isIdle) {
-						await Task.Run(OverlayEffect.RestartSegmentIfIdle);
+					if(isPaused) {
+						await Task.Run(activeRecorder.RestartSegmentIfIdle);
 						// Pause time is excluded from the elapsed recording time; only the span
 						// since pauseStartedUtc is added.
 						pausedTotal+=DateTime.UtcNow-pauseStartedUtc;
-						isIdle=false;
-						frameRateMeter.SetPaused(false);
+						isPaused=false;
+						screenCapture.SetPaused(false);
 						SetRecordingActive(false);
-						Logger.Info($"Recording resumed (segment #{OverlayEffect.GetSegmentCount()})");
+						Logger.Info($"Recording resumed (segment #{activeRecorder.GetSegmentCount()})");
 					} else {
 						pauseStartedUtc=DateTime.UtcNow;
-						isIdle=true;
+						isPaused=true;
 						SetRecordingActive(true);
 						// Frames are stopped before the segment is finalized so no frame arrives
 						// after its end.
-						OverlayEffect.MarkFirstFrameTime();
-						frameRateMeter.SetPaused(true);
-						await Task.Run(OverlayEffect.StopSegment);
+						activeRecorder.MarkFirstFrameTime();
+						screenCapture.SetPaused(true);
+						await Task.Run(activeRecorder.StopSegment);
 						Logger.Info("Recording paused — segment finalized (audio stopped too)");
 					}
 				} catch(Exception ex) {
@@ -164,26 +164,26 @@ namespace ScreenRecorder {
 				WindowDialogs.ShowMessageBox(App.Widgets.Translations.Translate("msg.filePath"),App.Widgets.Translations.Translate("msg.errorTitle"),MessageBoxButtons.OK,MessageBoxIcon.Error,MessageBoxDefaultButton.Button1);
 				return;
 			}
-			licenseTimer.Stop();
+			savedPanelTimer.Stop();
 			savedPanel.Visible=false;
 			// Any previous recorder is released before a fresh one is built with the current
 			// slider volumes.
-			OverlayEffect?.Dispose();
+			activeRecorder?.Dispose();
 			var recorder=new ScreenRecorder2();
 			recorder.SetSystemVolume(systemVolume.Slider.Value/100f);
 			recorder.SetMicrophoneVolume(microphoneVolume.Slider.Value/100f);
-			OverlayEffect=recorder;
+			activeRecorder=recorder;
 			lookup.frameRate=ReadFpsSetting();
 			lookup.bitRate=ReadCrfSetting();
 			lookup.deviceName=ReadMicrophoneName();
 			CropSettings aspect=CurrentAspect;
-			if(aspect!=null && !aspect.IsFree()) ZoomSettingsStore.SetAspectRatio(aspect.GetWidth(),aspect.GetHeight());
+			if(aspect!=null && !aspect.IsFree()) viewport.SetAspectRatio(aspect.GetWidth(),aspect.GetHeight());
 			lock(zoomLock) {
 				zoomActive=false;
 			}
-			if(!IsFollowOff()) ZoomSettingsStore.MoveCenterTo(CursorPosition());
+			if(!IsFollowOff()) viewport.MoveCenterTo(CursorPosition());
 			OnFrameAvailable();
-			Rectangle region=ZoomSettingsStore.GetBounds();
+			Rectangle region=viewport.GetBounds();
 			// Only warns when devices were enumerated; an empty list cannot tell whether the mic
 			// is really missing.
 			if(lookup.deviceName!=null && microphoneDevices.Count>0 && !microphoneDevices.Any(lookup.MatchesDeviceName)) {
@@ -205,14 +205,14 @@ namespace ScreenRecorder {
 			(int left,int top)=PairFactory.MakePair(lookup.widthPixels,lookup.heightPixels);
 			lookup.cropLeft=left;
 			lookup.cropTop=top;
-			diskRequirement=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,systemSoundSwitch.Checked);
-			recordingDrive=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
-			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile,diskRequirement,(0L,0L),true).FirstOrDefault();
+			diskRates=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,systemSoundSwitch.Checked);
+			recordingFolder=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
+			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingFolder ?? lookup.outputFile,diskRates,(0L,0L),true).FirstOrDefault();
 			if(diskInfo!=null && diskInfo.GetLevel()==LogLevel.Error) {
 				// 209715200 bytes is a 200 MB reserve; for example, at 1 MB/s one minute needs
 				// (200+60) = 260 MB.
 				Logger.Info($"Recording not started: drive {diskInfo.GetDrive()} has {diskInfo.GetFreeBytes()/1048576L:N0} MB free, "+$"a minute of recording needs about {(209715200L+diskInfo.GetBytesPerSecond()*60L)/1048576L:N0} MB with the reserve");
-				NotifyAction(App.Widgets.Translations.Translate("disk.startTitle"),StartDiskMessage(diskInfo,AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile));
+				NotifyAction(App.Widgets.Translations.Translate("disk.startTitle"),StartDiskMessage(diskInfo,AppPaths.TempDirectory,recordingFolder ?? lookup.outputFile));
 				return;
 			}
 			try {
@@ -236,7 +236,7 @@ namespace ScreenRecorder {
 							return;
 						}
 					}
-					OverlayEffect.AddErrorListener(ReportFfmpegError);
+					activeRecorder.AddErrorListener(ReportFfmpegError);
 					start.captureCursor=systemSoundSwitch.Checked;
 					Logger.Info($"Capture pipeline: input={start.settings.cropLeft}x{start.settings.cropTop}, output={start.settings.widthPixels}x{start.settings.heightPixels}, systemAudio={start.captureCursor}");
 					levelMeterRight?.SetEnabled(false);
@@ -244,32 +244,32 @@ namespace ScreenRecorder {
 					Logger.Info("ffmpeg process started");
 					recordingStartedUtc=DateTime.UtcNow;
 					pausedTotal=TimeSpan.Zero;
-					isIdle=false;
+					isPaused=false;
 					warnedNotRunning=false;
-					frameRateMeter?.Dispose();
+					screenCapture?.Dispose();
 					var capture=new ScreenCapture(region,start.settings.frameRate,start.settings.cropLeft,start.settings.cropTop);
 					capture.SetCaptureCursor(cursorSwitch.Checked);
-					frameRateMeter=capture;
-					frameRateMeter.AddFrameCaptured(OnFrameArrived);
-					frameRateMeter.Start();
+					screenCapture=capture;
+					screenCapture.AddFrameCaptured(OnFrameArrived);
+					screenCapture.Start();
 					// Reset again so elapsed time starts when capture starts, not when the encoder
 					// was launched.
 					recordingStartedUtc=DateTime.UtcNow;
 					// Gives the encoder half a second to fail fast; a process that has already
 					// exited is reported as a start failure.
 					await Task.Delay(500);
-					if(OverlayEffect!=null && !OverlayEffect.IsEncoderRunning()) {
-						string error=OverlayEffect.GetErrorMessage() ?? "Unknown error (ffmpeg exited immediately)";
+					if(activeRecorder!=null && !activeRecorder.IsEncoderRunning()) {
+						string error=activeRecorder.GetErrorMessage() ?? "Unknown error (ffmpeg exited immediately)";
 						Logger.Error("ffmpeg exited during startup: "+error,null);
 						throw new InvalidOperationException("FFmpeg process exited immediately:\n"+error);
 					}
-					Logger.Info($"Recorder ready: running={OverlayEffect?.IsEncoderRunning()}, frames={OverlayEffect?.GetFramesWritten()}");
+					Logger.Info($"Recorder ready: running={activeRecorder?.IsEncoderRunning()}, frames={activeRecorder?.GetFramesWritten()}");
 					Overlay.SetExcludeFromCapture(excludeSwitch.Checked);
 					Overlay.SetThickness(frameThicknessBox.Value);
 					Overlay.ShowOverlay();
 					Overlay.UpdateRegion(region);
 					RefreshOverlayLayout();
-					ZoomSettingsStore.ResetState();
+					viewport.ResetState();
 					lock(syncRoot) {
 						accumulatedWheelDelta=0;
 					}
@@ -279,10 +279,10 @@ namespace ScreenRecorder {
 					limitTimer.Start();
 					freeLimitStopped=false;
 					freeLimitReached=AppInfo.IsUnlimited();
-					clickTimer.Start();
+					watchTimer.Start();
 					IsRecordingMode=true;
 					statusKey="ui.stRecording";
-					BuildAudioGapNotes(OverlayEffect.AudioFailures);
+					BuildAudioGapNotes(activeRecorder.AudioFailures);
 					fullDrive=null;
 					lowDiskWarned=false;
 					clickStopwatch.Restart();

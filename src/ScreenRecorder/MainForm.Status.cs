@@ -217,7 +217,7 @@ namespace ScreenRecorder
             TimeSpan remaining = AppInfo.FreeRecordingLimit() - ElapsedRecordingTime();
             // When paused, the recording is left alone even past the limit; the check waits until
             // recording resumes.
-            if (remaining <= TimeSpan.Zero && !isIdle)
+            if (remaining <= TimeSpan.Zero && !isPaused)
             {
                 if (AppInfo.IsUnlimited())
                 {
@@ -268,15 +268,15 @@ namespace ScreenRecorder
         {
             if (!IsRecordingMode || finalizing || saving)
                 return;
-            ScreenRecorder2 recorder = OverlayEffect;
-            // The disk check is throttled: it runs at most once per ToastDuration, timed by
+            ScreenRecorder2 recorder = activeRecorder;
+            // The disk check is throttled: it runs at most once per DiskCheckInterval, timed by
             // clickStopwatch.
-            if (recorder == null || clickStopwatch.Elapsed < ToastDuration)
+            if (recorder == null || clickStopwatch.Elapsed < DiskCheckInterval)
                 return;
             clickStopwatch.Restart();
             // The check looks at the recording drive if known, otherwise the temp folder, and only
             // the first result is used.
-            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRequirement, recorder.GetDiskUsage(), false).FirstOrDefault();
+            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingFolder ?? AppPaths.TempDirectory, diskRates, recorder.GetDiskUsage(), false).FirstOrDefault();
             if (disk == null)
                 return;
             if (disk.GetLevel() == LogLevel.Error)
@@ -344,7 +344,7 @@ namespace ScreenRecorder
                 return;
             // A pending notice is dropped rather than kept hidden when the recording is paused,
             // saving or ended, when the countdown is showing, or when the deadline has passed.
-            if (!IsRecordingMode || saving || isIdle || countdownPanel.Visible || DateTime.UtcNow > noticeDeadlineUtc)
+            if (!IsRecordingMode || saving || isPaused || countdownPanel.Visible || DateTime.UtcNow > noticeDeadlineUtc)
             {
                 ClearNotice();
                 return;
@@ -469,7 +469,7 @@ namespace ScreenRecorder
             string language = recorderSettings.Language;
             recorderSettings = new Fenteria.RecorderSettings { Language = language };
             followSettings = new Fenteria.FollowSettings();
-            ZoomSettingsStore.SetFrozen(false);
+            viewport.SetFrozen(false);
             ThemeManager.ApplyPreference(ThemeManager.ParsePreference(recorderSettings.Theme));
             LoadSettings2();
             UpdateFreezeButton();
@@ -534,10 +534,10 @@ namespace ScreenRecorder
             levelMeterRight?.SetEnabled(visible && !IsRecordingMode && !finalizing);
             if (visible)
             {
-                dimTimer.Start();
+                meterTimer.Start();
                 return;
             }
-            dimTimer.Stop();
+            meterTimer.Stop();
             // The meters are reset so that a stale level isn't shown when the tab comes back.
             systemLevelMeter.Progress = 0f;
             microphoneLevelMeter.Progress = 0f;
@@ -545,14 +545,14 @@ namespace ScreenRecorder
 
         private void BindEvents2()
         {
-            originalIndicatorColor = Overlay.GetColor();
-            cursorTimer.Tick += OnBlinkTick;
+            normalFrameColor = Overlay.GetColor();
+            blinkTimer.Tick += OnBlinkTick;
             limitTimer.Tick += OnRecordTick;
-            dimTimer.Tick += OnMeterTick;
+            meterTimer.Tick += OnMeterTick;
             Resize += OnResumeClicked;
             saveProgressTimer.Tick += OnAbortClicked;
-            licenseTimer.Tick += HideCountdownOverlay;
-            clickTimer.Tick += RefreshAllState;
+            savedPanelTimer.Tick += HideCountdownOverlay;
+            watchTimer.Tick += RefreshAllState;
             savedPanel.CancelButton.Click += OnPlayOutputClicked;
             savedPanel.ConfirmButton.Click += OnRevealOutputClicked;
         }
@@ -580,15 +580,15 @@ namespace ScreenRecorder
             if (active)
             {
                 blinkClock.Restart();
-                cursorTimer.Start();
+                blinkTimer.Start();
                 Overlay.SetColor(AccentColor);
             }
             else
             {
-                cursorTimer.Stop();
+                blinkTimer.Stop();
                 headerSection.Glow = 0f;
                 recordButton.BlendAmount = 0f;
-                Overlay.SetColor(originalIndicatorColor);
+                Overlay.SetColor(normalFrameColor);
             }
             UpdateRecordButton();
             UpdateStatusText();
@@ -598,7 +598,7 @@ namespace ScreenRecorder
         {
             TimeSpan paused = pausedTotal;
             // A pause in progress is subtracted too, so the clock stands still while paused.
-            if (isIdle)
+            if (isPaused)
                 paused += DateTime.UtcNow - pauseStartedUtc;
             return DateTime.UtcNow - recordingStartedUtc - paused;
         }
@@ -614,12 +614,12 @@ namespace ScreenRecorder
 
         private void OnFrameAvailable()
         {
-            captureBounds = ZoomSettingsStore.GetBounds();
+            captureBounds = viewport.GetBounds();
             if (Overlay.GetShown())
-                Overlay.UpdateRegion(ZoomSettingsStore.GetBounds());
+                Overlay.UpdateRegion(viewport.GetBounds());
             RefreshOverlayLayout();
             RefreshStatusBar();
-            frameRateMeter?.SetRegion(ZoomSettingsStore.GetBounds());
+            screenCapture?.SetRegion(viewport.GetBounds());
         }
 
         private void RefreshStatusBar()
@@ -634,26 +634,26 @@ namespace ScreenRecorder
             if (aspect == null)
                 aspect = AspectPresets.Ratios[1];
             QualityOption quality = CurrentQuality ?? AspectPresets.Qualities[2];
-            (int width, int height) = AspectPresets.ComputeOutputSize(aspect, quality, ZoomSettingsStore.GetBounds().Size);
+            (int width, int height) = AspectPresets.ComputeOutputSize(aspect, quality, viewport.GetBounds().Size);
             List<string> parts = new List<string> { $"{width}×{height}" };
             if (IsRecordingMode)
-                parts.Add(string.Format(Localization.Translate("ui.segment"), Math.Max(1, OverlayEffect?.GetSegmentCount() ?? 1)));
+                parts.Add(string.Format(Localization.Translate("ui.segment"), Math.Max(1, activeRecorder?.GetSegmentCount() ?? 1)));
             else
-                parts.Add(string.Format(Localization.Translate("ui.frameSize"), ZoomSettingsStore.GetCurrentWidth(), ZoomSettingsStore.GetCurrentHeight()));
+                parts.Add(string.Format(Localization.Translate("ui.frameSize"), viewport.GetCurrentWidth(), viewport.GetCurrentHeight()));
             // The finalizing text is shown only while the status key still asks for it. Otherwise
             // the recording state takes priority.
-            string state = finalizing && statusKey == "ui.stFinalizing" ? Localization.Translate("ui.stFinalizing") : IsRecordingMode ? Localization.Translate(isIdle ? "ui.stPaused" : "ui.stRecording") : Localization.Translate(statusKey);
+            string state = finalizing && statusKey == "ui.stFinalizing" ? Localization.Translate("ui.stFinalizing") : IsRecordingMode ? Localization.Translate(isPaused ? "ui.stPaused" : "ui.stRecording") : Localization.Translate(statusKey);
             parts.Add(state);
-            if (IsRecordingMode && !isIdle)
+            if (IsRecordingMode && !isPaused)
             {
-                ScreenCapture capture = frameRateMeter;
+                ScreenCapture capture = screenCapture;
                 if (capture != null && capture.GetMeasuredFps() > 0)
                     parts.Add($"{capture.GetMeasuredFps()} fps");
             }
-            if (ZoomSettingsStore.IsFrozen())
+            if (viewport.IsFrozen())
                 parts.Add(Localization.Translate("ui.frozen"));
-            statusBar.SetTabs(parts.ToArray(), 2, FormatElapsed(), IsRecordingMode && isIdle);
-            statusTips.SetToolTip(statusBar, OverlayEffect != null ? string.Format(Localization.Translate("status.frames"), OverlayEffect.GetFramesWritten()) : "");
+            statusBar.SetTabs(parts.ToArray(), 2, FormatElapsed(), IsRecordingMode && isPaused);
+            statusTips.SetToolTip(statusBar, activeRecorder != null ? string.Format(Localization.Translate("status.frames"), activeRecorder.GetFramesWritten()) : "");
         }
 
         private bool IsBusy()
@@ -666,7 +666,7 @@ namespace ScreenRecorder
             bool recording = IsRecordingMode && !saving;
             headerSection.Visible = recording;
             if (recording)
-                headerSection.SetPlan(isIdle, Localization.Translate(isIdle ? "ui.sessionPaused" : "ui.sessionRec"), FormatElapsed(), Localization.Translate(isIdle ? "ui.hintPaused" : "ui.hintRec"));
+                headerSection.SetPlan(isPaused, Localization.Translate(isPaused ? "ui.sessionPaused" : "ui.sessionRec"), FormatElapsed(), Localization.Translate(isPaused ? "ui.hintPaused" : "ui.hintRec"));
             formatLabel.Text = Localization.Translate(recording ? "ui.formatLocked" : "ui.format");
             QualityOption quality = CurrentQuality;
             detailsLabel.Text = (quality != null ? ComboLabelText(quality) : "") + " · " + string.Format(Localization.Translate("ui.fps"), ReadFpsSetting());
@@ -677,7 +677,7 @@ namespace ScreenRecorder
                 recordButton.Text = Localization.Translate("ui.start");
                 recordButton.Subtitle = KeyName(recorderSettings.HotkeyStart);
             }
-            else if (isIdle)
+            else if (isPaused)
             {
                 recordButton.Style = QualityLevel.Medium;
                 recordButton.Icon = FrameFormat.Yuy2;
@@ -741,10 +741,10 @@ namespace ScreenRecorder
             saveProgress = null;
             saveTimeOffset = TimeSpan.Zero;
             saveClock.Restart();
-            licenseTimer.Stop();
+            savedPanelTimer.Stop();
             savedPanel.Visible = false;
-            if (OverlayEffect != null)
-                OverlayEffect.AddErrorListener(UpdateElapsedTime);
+            if (activeRecorder != null)
+                activeRecorder.AddErrorListener(UpdateElapsedTime);
             footerSection.Visible = true;
             UpdateSaveProgress();
             saveProgressTimer.Start();
@@ -801,7 +801,7 @@ namespace ScreenRecorder
                 statusTips.SetToolTip(savedPanel, lastSavedPath);
                 savedPanel.Visible = true;
                 leftPanel.PerformLayout();
-                licenseTimer.Start();
+                savedPanelTimer.Start();
             }
         }
 
@@ -837,14 +837,14 @@ namespace ScreenRecorder
             Logger.Info("Opening the microphone's Windows settings: " + uri);
             try
             {
-                WarnAction(uri);
+                OpenLink(uri);
             }
             catch (Exception ex)
             {
                 Logger.Error("Could not open " + uri + "; opening the Sound page", ex);
                 try
                 {
-                    WarnAction("ms-settings:sound");
+                    OpenLink("ms-settings:sound");
                 }
                 catch (Exception inner)
                 {
@@ -860,7 +860,7 @@ namespace ScreenRecorder
             // settings.
             if (report != null && report.IsQuiet())
             {
-                if (ValidateLicense(title, body, isError, Localization.Translate("quiet.open")))
+                if (AskWithButton(title, body, isError, Localization.Translate("quiet.open")))
                 {
                     AppDataPaths(recorder.GetMicrophoneSavedPath());
                     return;
@@ -876,8 +876,8 @@ namespace ScreenRecorder
         {
             // Pending values are taken and cleared before the null check, so they never carry over
             // to the next recording.
-            var progress = pendingSaveProgress;
-            pendingSaveProgress = null;
+            var progress = pendingCameraLoss;
+            pendingCameraLoss = null;
             DiskInfo stoppedDrive = fullDrive;
             fullDrive = null;
             if (recorder == null)

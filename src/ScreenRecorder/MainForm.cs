@@ -13,11 +13,11 @@ namespace ScreenRecorder;
 public sealed partial class MainForm : Form
 {
     // ---- camera overlay state ----
-    private CameraSource Controller;
+    private CameraSource activeCamera;
     private CameraPreviewForm overlay;
-    private bool previewPending;
-    private (double, string)? pendingSaveProgress;
-    private int pendingWheelDelta;
+    private bool cameraOpening;
+    private (double, string)? pendingCameraLoss;
+    private int cameraWheelDelta;
     internal static Func<List<CaptureJob>> DeviceListOverride;
     internal static Func<CaptureJob, CameraSource> DeviceOpenerOverride;
     internal static Point OverlayOffset;
@@ -27,17 +27,17 @@ public sealed partial class MainForm : Form
     internal const int ModifierAltFlag = 2;
     internal const int ModifierShiftFlag = 4;
     private bool altLatched;
-    private Action CloseAction;
+    private Action swapAction;
 
     // ---- recording state ----
-    private ScreenCapture frameRateMeter;
-    private ScreenRecorder2 OverlayEffect;
+    private ScreenCapture screenCapture;
+    private ScreenRecorder2 activeRecorder;
     private MouseHook mouseHook;
     private HotkeyBinder HotkeyRegistrar;
-    private bool isIdle;
+    private bool isPaused;
     private bool IsRecordingMode;
     private bool finalizing;
-    private bool stopRequested;
+    private bool closeAllowed;
     private DateTime recordingStartedUtc;
     private TimeSpan pausedTotal;
     private DateTime pauseStartedUtc;
@@ -46,19 +46,19 @@ public sealed partial class MainForm : Form
     private bool zoomActive;
     private Point zoomAnchor;
     private Rectangle? zoomRegionCache;
-    private Rectangle clientBounds;
+    private Rectangle savedBounds;
     private Rectangle currentRegion;
     private DateTime lastRegionChangeUtc;
-    private Color originalIndicatorColor;
+    private Color normalFrameColor;
     private LevelSource levelMeterLeft;
     private LevelSource levelMeterRight;
     private string previewDeviceId;
     private int accumulatedWheelDelta;
-    private Point lastPoint;
+    private Point lastWheelPoint;
     private bool IsLoading;
     private string encoderName;
     private bool saving;
-    private bool savePending;
+    private bool closeAfterSave;
     private TimeSpan savedElapsed;
     private double? saveProgress;
     private TimeSpan saveTimeOffset;
@@ -66,8 +66,8 @@ public sealed partial class MainForm : Form
     private string pendingNotice;
     private DateTime noticeDeadlineUtc;
     private bool freeLimitStopped;
-    private (long, long) diskRequirement;
-    private string recordingDrive;
+    private (long, long) diskRates;
+    private string recordingFolder;
     private bool lowDiskWarned;
     private DiskInfo fullDrive;
     private bool freeLimitReached;
@@ -122,7 +122,7 @@ public sealed partial class MainForm : Form
     /// <summary>Width-to-height ratio of the captured area; 9:16 as a fallback while it has no height.</summary>
     private float CaptureAspect()
     {
-        var bounds = ZoomSettingsStore.GetBounds();
+        var bounds = viewport.GetBounds();
         if (bounds.Height <= 0)
             return 0.5625f;
         // For example, a 1920×1080 area gives about 1.778.
@@ -131,14 +131,14 @@ public sealed partial class MainForm : Form
 
     private void BindEvents()
     {
-        overlay = new CameraPreviewForm(Recorder) { FrameSource = GetPresenter, Localizer = Translations.Translate };
+        overlay = new CameraPreviewForm(cameraFocus) { FrameSource = GetPresenter, Localizer = Translations.Translate };
         overlay.AddReleased(SaveAndClose);
         overlay.AddMenuItemPicked(new Action<int>(ApplyHotkeyChoice));
         overlay.AddMenuItemPicked(new Action<Verbosity>(ApplyCameraShape));
         overlay.AddResetRequested(RefreshCameraList2);
         overlay.AddMenuItemPicked(new Action(UpdateAltState));
         overlayTimer.Tick += OnTabChanged;
-        followTimer.Tick += OnCloseRequested;
+        exclusionTimer.Tick += OnCloseRequested;
         cameraKeyBox.AddSelectionChanged(OnTabIndexChanged);
         zoomKeySwapLink.Click += OnInvokeClose;
         cameraKeySwapLink.Click += OnInvokeCloseAlt;
@@ -197,7 +197,7 @@ public sealed partial class MainForm : Form
         try
         {
             CaptureJob camera = PreferredCamera;
-            List<CameraSize> sizes = camera != null && hotkeyHandlers.TryGetValue(camera.Id, out var known) ? known : new List<CameraSize>();
+            List<CameraSize> sizes = camera != null && cameraSizes.TryGetValue(camera.Id, out var known) ? known : new List<CameraSize>();
             // With no known sizes for the camera, the saved size is offered alone so it stays
             // selectable.
             if (sizes.Count == 0 && recorderSettings.CameraWidth > 0)
@@ -254,10 +254,10 @@ public sealed partial class MainForm : Form
     private void HideOverlay()
     {
         overlayTimer.Stop();
-        // The field is cleared before Dispose, so frame rendering that reads Controller sees null
+        // The field is cleared before Dispose, so frame rendering that reads activeCamera sees null
         // rather than a device being torn down.
-        CameraSource controller = Controller;
-        Controller = null;
+        CameraSource controller = activeCamera;
+        activeCamera = null;
         controller?.Dispose();
         overlay?.Hide();
         lastCaptureRect = RectangleF.Empty;
@@ -268,9 +268,9 @@ public sealed partial class MainForm : Form
     {
         // Centre and size are read before the shape changes, then reapplied so the new shape keeps
         // the same place and scale for the current aspect.
-        var (centerX, centerY, size) = Recorder.CenterAndSize;
-        Recorder.Shape = shape;
-        Recorder.SetTarget(centerX, centerY, size, CaptureAspect());
+        var (centerX, centerY, size) = cameraFocus.CenterAndSize;
+        cameraFocus.Shape = shape;
+        cameraFocus.SetTarget(centerX, centerY, size, CaptureAspect());
         cameraShapeBar.SelectedIndex = (int)shape;
         if (!IsLoading)
             SaveSettings2();
@@ -281,12 +281,12 @@ public sealed partial class MainForm : Form
     {
         if (!cameraSwitch.Checked)
             return;
-        Recorder.SetFull(!Recorder.IsFullShown, true);
+        cameraFocus.SetFull(!cameraFocus.IsFullShown, true);
         // Toggling fill also makes sure the camera is visible. Otherwise filling a hidden camera
         // would show nothing.
-        if (!Recorder.IsZoomed)
-            Recorder.SetZoomed(true, true);
-        Logger.Info("Camera " + (Recorder.IsFullShown ? "fills the frame" : "back in its window"));
+        if (!cameraFocus.IsZoomed)
+            cameraFocus.SetZoomed(true, true);
+        Logger.Info("Camera " + (cameraFocus.IsFullShown ? "fills the frame" : "back in its window"));
         RefreshOverlayLayout();
     }
 
@@ -294,8 +294,8 @@ public sealed partial class MainForm : Form
     {
         if (!cameraSwitch.Checked)
             return;
-        Recorder.SetZoomed(!Recorder.IsZoomed, true);
-        Logger.Info("Camera " + (Recorder.IsZoomed ? "shown" : "hidden"));
+        cameraFocus.SetZoomed(!cameraFocus.IsZoomed, true);
+        Logger.Info("Camera " + (cameraFocus.IsZoomed ? "shown" : "hidden"));
         RefreshOverlayLayout();
     }
 
@@ -321,9 +321,9 @@ public sealed partial class MainForm : Form
             return false;
         // Every flag in the mask must be held. Flags not in the mask are ignored, and a mask of 0
         // never counts as held.
-        return ((flags & 1) == 0 || IsValidChoice(17))
-            && ((flags & 2) == 0 || IsValidChoice(18))
-            && ((flags & 4) == 0 || IsValidChoice(16));
+        return ((flags & 1) == 0 || IsKeyHeld(17))
+            && ((flags & 2) == 0 || IsKeyHeld(18))
+            && ((flags & 4) == 0 || IsKeyHeld(16));
     }
 
     private bool IsCameraModifierHeld() => IsModifierHeld(recorderSettings.CameraModifier);
@@ -341,7 +341,7 @@ public sealed partial class MainForm : Form
 
     private void UpdateAltState()
     {
-        if (!IsValidChoice(18))
+        if (!IsKeyHeld(18))
         {
             altLatched = false;
             return;
@@ -358,11 +358,11 @@ public sealed partial class MainForm : Form
     {
         if (overlay == null)
             return;
-        if (!IsValidChoice(18))
+        if (!IsKeyHeld(18))
             altLatched = false;
         // The overlay is excluded from capture only while it is on screen, not filling the frame,
         // and the camera modifier is held.
-        bool exclude = overlay.Visible && !Recorder.IsFullShown && IsCameraModifierHeld();
+        bool exclude = overlay.Visible && !cameraFocus.IsFullShown && IsCameraModifierHeld();
         if (overlay.ApplyCaptureExclusion(exclude))
             RefreshOverlayLayout();
     }
@@ -410,7 +410,7 @@ public sealed partial class MainForm : Form
             int newZoomFlag = current is 1 or 2 or 4 ? current : new[] { 1, 2, 4 }.First(m => m != cameraModifier);
             // The swap is only stored here, not applied. Settings change only if this action is
             // invoked later, and ResetModifierBindings clears it either way.
-            CloseAction = () =>
+            swapAction = () =>
             {
                 recorderSettings.ZoomModifierVk = ModifierFlagToVk(newZoomFlag);
                 recorderSettings.CameraModifier = cameraModifier;
@@ -430,7 +430,7 @@ public sealed partial class MainForm : Form
 
     internal void OnZoomModifierChanged(int index)
     {
-        int zoomVk = FreezeKeys[Math.Clamp(index, 0, FreezeKeys.Length - 1)];
+        int zoomVk = ZoomKeys[Math.Clamp(index, 0, ZoomKeys.Length - 1)];
         int zoomFlag = ModifierToVk(zoomVk);
         // Only a zoom key that maps to a modifier flag can clash. Any other key gives 0 and is
         // stored directly.
@@ -442,7 +442,7 @@ public sealed partial class MainForm : Form
             // flag, or the first choice that differs from the new zoom flag when the current zoom
             // key is not a modifier.
             int newCameraModifier = current != 0 ? current : ChoiceOrder.First(m => m != zoomFlag);
-            CloseAction = () =>
+            swapAction = () =>
             {
                 recorderSettings.CameraModifier = newCameraModifier;
                 recorderSettings.ZoomModifierVk = zoomVk;
@@ -472,7 +472,7 @@ public sealed partial class MainForm : Form
     private void ResetModifierBindings()
     {
         // Any pending swap offer is dropped once a binding is applied directly.
-        CloseAction = null;
+        swapAction = null;
         ShowHintPair(zoomKeyBusyHint, zoomKeySwapLink, "", null);
         SyncZoomPicker();
         UpdateModifierTip();
@@ -483,7 +483,7 @@ public sealed partial class MainForm : Form
 
     private void SyncZoomPicker()
     {
-        int index = Array.IndexOf(FreezeKeys, recorderSettings.ZoomModifierVk);
+        int index = Array.IndexOf(ZoomKeys, recorderSettings.ZoomModifierVk);
         // An unlisted stored zoom key falls back to the second entry.
         zoomKeyBox.SelectedIndex = index >= 0 ? index : 1;
         zoomKeyBox.Text = zoomKeyBox.Items[zoomKeyBox.SelectedIndex];
@@ -492,10 +492,10 @@ public sealed partial class MainForm : Form
 
     private void ZoomBy(int steps)
     {
-        var (centerX, centerY, size) = Recorder.CenterAndSize;
+        var (centerX, centerY, size) = cameraFocus.CenterAndSize;
         // Each step scales the size by 1.1, so 2 steps give ×1.21 and -1 gives about ×0.909. Steps
         // of 0 leave the size unchanged.
-        Recorder.SetTarget(centerX, centerY, size * (float)Math.Pow(1.1, steps), CaptureAspect());
+        cameraFocus.SetTarget(centerX, centerY, size * (float)Math.Pow(1.1, steps), CaptureAspect());
         RefreshOverlayLayout();
         if (!IsLoading)
             SaveSettings2();
@@ -508,14 +508,14 @@ public sealed partial class MainForm : Form
         bool shown = Overlay.GetShown();
         // The placeholder is a frameless hint shown when the camera is switched on but no device
         // has been requested yet.
-        bool placeholder = Controller == null && cameraSwitch.Checked && !cameraRequested;
-        if (Controller == null && !placeholder || !shown)
+        bool placeholder = activeCamera == null && cameraSwitch.Checked && !cameraRequested;
+        if (activeCamera == null && !placeholder || !shown)
         {
             if (overlay.Visible)
                 overlay.Hide();
             lastCaptureRect = RectangleF.Empty;
             overlayTimer.Stop();
-            followTimer.Stop();
+            exclusionTimer.Stop();
             overlay.ApplyCaptureExclusion(false);
             return;
         }
@@ -523,16 +523,16 @@ public sealed partial class MainForm : Form
         overlay.Label = placeholder
             ? string.Format(Translations.Translate("cam.keyHint"), DescribeModifiers(recorderSettings.CameraModifier))
             : "";
-        followTimer.Start();
-        Rectangle bounds = ZoomSettingsStore.GetBounds();
+        exclusionTimer.Start();
+        Rectangle bounds = viewport.GetBounds();
         overlay.UpdateLayout(OverlayOffset.IsEmpty
             ? bounds
             : new Rectangle(bounds.X + OverlayOffset.X, bounds.Y + OverlayOffset.Y, bounds.Width, bounds.Height));
-        RectangleF captureRect = Recorder.IsFullShown ? RectangleF.Empty : overlay.GetOverlayBounds();
+        RectangleF captureRect = cameraFocus.IsFullShown ? RectangleF.Empty : overlay.GetOverlayBounds();
         lastCaptureRect = captureRect;
         // The timer runs at about 66 fps while the overlay animates and about 30 fps otherwise.
-        overlayTimer.Interval = Recorder.IsAnimating ? 15 : 33;
-        if (Controller != null || Recorder.IsAnimating)
+        overlayTimer.Interval = cameraFocus.IsAnimating ? 15 : 33;
+        if (activeCamera != null || cameraFocus.IsAnimating)
         {
             overlayTimer.Start();
             return;
@@ -544,22 +544,22 @@ public sealed partial class MainForm : Form
     {
         // The field is copied once so that a HideOverlay running between the null check and the
         // frame read cannot clear it underneath this call.
-        CameraSource controller = Controller;
+        CameraSource controller = activeCamera;
         if (controller == null)
             return;
         Camera camera = controller.LatestFrame;
-        var state = Recorder.GetStateAt(timestamp);
+        var state = cameraFocus.GetStateAt(timestamp);
         // Nothing is drawn while the overlay is effectively invisible at this timestamp, for
         // example during a fade-out.
         if (camera == null || state.Visible <= 0.001f)
             return;
         OverlayRenderer.RenderOverlay((byte*)buffer, width, height, stride, 0f, 0f, width, height, camera, state);
-        OverlayEffect?.AddTimingSample(timestamp, camera.Timestamp);
+        activeRecorder?.AddTimingSample(timestamp, camera.Timestamp);
     }
 
     private int ComputeCaptureHeight()
     {
-        Rectangle bounds = ZoomSettingsStore.GetBounds();
+        Rectangle bounds = viewport.GetBounds();
         int shortSide = qualityBox.GetSelectedValue() is int selected ? selected : recorderSettings.QualityShortSide;
         if (bounds.Height > bounds.Width)
             return (int)((double)shortSide * bounds.Height / Math.Max(1, bounds.Width));
@@ -605,7 +605,7 @@ public sealed partial class MainForm : Form
 
     private void ApplyCameraRect()
     {
-        Recorder.SetTarget((float)recorderSettings.CameraX, (float)recorderSettings.CameraY, (float)recorderSettings.CameraSize, CaptureAspect());
+        cameraFocus.SetTarget((float)recorderSettings.CameraX, (float)recorderSettings.CameraY, (float)recorderSettings.CameraSize, CaptureAspect());
     }
 
     private void LoadSettings()
@@ -616,10 +616,10 @@ public sealed partial class MainForm : Form
         RefreshCameraCandidates();
         // Only shapes 0 and 1 are accepted, so a bad stored value cannot select an undefined
         // shape.
-        Recorder.Shape = (Verbosity)Math.Clamp(recorderSettings.CameraShape, 0, 1);
-        cameraShapeBar.SelectedIndex = (int)Recorder.Shape;
-        Recorder.Mirror = recorderSettings.CameraMirror;
-        Recorder.Border = recorderSettings.CameraBorder;
+        cameraFocus.Shape = (Verbosity)Math.Clamp(recorderSettings.CameraShape, 0, 1);
+        cameraShapeBar.SelectedIndex = (int)cameraFocus.Shape;
+        cameraFocus.Mirror = recorderSettings.CameraMirror;
+        cameraFocus.Border = recorderSettings.CameraBorder;
         cameraMirrorSwitch.SetChecked(recorderSettings.CameraMirror);
         cameraBorderSwitch.SetChecked(recorderSettings.CameraBorder);
         RefreshHotkeyPickers();
@@ -640,10 +640,10 @@ public sealed partial class MainForm : Form
         // 0×0 is stored for the automatic size.
         recorderSettings.CameraWidth = selectedSize.HasValue ? selectedSize.Value.Width : 0;
         recorderSettings.CameraHeight = selectedSize.HasValue ? selectedSize.Value.Height : 0;
-        recorderSettings.CameraShape = (int)Recorder.Shape;
-        recorderSettings.CameraMirror = Recorder.Mirror;
-        recorderSettings.CameraBorder = Recorder.Border;
-        var (centerX, centerY, scale) = Recorder.CenterAndSize;
+        recorderSettings.CameraShape = (int)cameraFocus.Shape;
+        recorderSettings.CameraMirror = cameraFocus.Mirror;
+        recorderSettings.CameraBorder = cameraFocus.Border;
+        var (centerX, centerY, scale) = cameraFocus.CenterAndSize;
         // Position and size are rounded to 4 decimals before being stored.
         recorderSettings.CameraX = Math.Round((double)centerX, 4);
         recorderSettings.CameraY = Math.Round((double)centerY, 4);
