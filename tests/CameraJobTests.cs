@@ -97,7 +97,7 @@ public class CameraJobTests
             Xdotool("key F7");
             Until(() => camera.IsZoomed, 5);
 
-            Call(form, "OnRecordEnabledChanged", null, 0);    // F2 for fill ↔ window
+            Call(form, "OnFullKeyPicked", null, 0);    // F2 for fill ↔ window
             Assert.Equal(113, RecorderSettings.Load().HotkeyCameraFull);
             Xdotool("key F2");
             Until(() => camera.IsFullShown, 5);
@@ -106,7 +106,7 @@ public class CameraJobTests
         }
         finally
         {
-            Call(form, "OnRecordEnabledChanged", null, 3);    // F6 again
+            Call(form, "OnFullKeyPicked", null, 3);    // F6 again
             if (Get<ToggleSwitch>(form, "cameraSwitch").Checked)
                 Click(form, "cameraSwitch");
             Close(form);

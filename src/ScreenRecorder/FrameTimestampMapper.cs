@@ -27,7 +27,7 @@ internal sealed class FrameTimestampMapper
     public long StartQpc() => startQpc;
 
     /// <summary>Frames recorded so far, which is also the next slot to fill.</summary>
-    public long LastTimestamp() => framesRecorded;
+    public long FramesRecorded() => framesRecorded;
 
     public long DuplicatedFrames() => duplicatedFrames;
 
@@ -59,7 +59,7 @@ internal sealed class FrameTimestampMapper
     /// The frame count that makes the video reach this time: at 30 fps, 1.0 s after the first
     /// frame gives 30. Never less than the frames already recorded.
     /// </summary>
-    public long NextTimestamp(long qpc) => Math.Max(framesRecorded, SlotAt(qpc));
+    public long FramesUntil(long qpc) => Math.Max(framesRecorded, SlotAt(qpc));
 
     public void RecordFrame(bool duplicate)
     {

@@ -62,15 +62,15 @@ namespace ScreenRecorder {
 			SaveRenewLaterState();
 		}
 
-		private void OnHideOverlay(object s, EventArgs aq) {
+		private void OnSupportLinkClicked(object s, EventArgs aq) {
 			EmailSupport();
 		}
 
-		private void OnPreviewClicked(object s, EventArgs aq) {
+		private void OnNoticesClicked(object s, EventArgs aq) {
 			OpenThirdPartyNotices();
 		}
 
-		private void OnSourceChanged(object s, EventArgs aq) {
+		private void OnQuietLinkClicked(object s, EventArgs aq) {
 			ShowTab(global::App.Widgets.aD.b(microphoneBox.GetSelectedValue() as string));
 		}
 
@@ -110,11 +110,11 @@ namespace ScreenRecorder {
 			HandleMouseMove(CursorPosition(), az);
 		}
 
-		private void OnRefreshClicked(object s, EventArgs aq) {
+		private void OnCenterClicked(object s, EventArgs aq) {
 			CenterOnScreen();
 		}
 
-		private void OnCloseRequested2(object s, EventArgs aq) {
+		private void OnFormShown(object s, EventArgs aq) {
 			RefreshRecordingState();
 		}
 
@@ -190,20 +190,20 @@ namespace ScreenRecorder {
 			SetLevelMeter(bc, be, microphoneVolume.PercentControl.pY);
 		}
 
-		private void OnResumeClicked(object s, EventArgs aq) {
+		private void OnFormResized(object s, EventArgs aq) {
 			UpdatePreviewState();
 		}
 
-		private void OnAbortClicked(object s, EventArgs aq) {
+		private void OnSaveProgressTick(object s, EventArgs aq) {
 			UpdateSaveProgress();
 		}
 
-		private void HideCountdownOverlay(object s, EventArgs aq) {
+		private void HideSavedPanel(object s, EventArgs aq) {
 			savedPanelTimer.Stop();
 			savedPanel.Visible = false;
 		}
 
-		private void RefreshAllState(object s, EventArgs aq) {
+		private void OnWatchTick(object s, EventArgs aq) {
 			FrameRateMeter();
 			CheckDiskSpace();
 			FlushNotice();
@@ -238,10 +238,10 @@ namespace ScreenRecorder {
 			// whose recorder exists but whose encoder has stopped.
 			if (!IsRecordingMode || finalizing)
 				return;
-			ScreenRecorder2? ba = activeRecorder;
+			SegmentRecorder? ba = activeRecorder;
 			if (ba == null || ba.IsEncoderRunning())
 				return;
-			await AudioCapability();
+			await StopRecordingAsync();
 		}
 
 		private void OnFrameArrived(nint aq, int az, int ba, int bb, int bc, long bd) {
@@ -298,7 +298,7 @@ namespace ScreenRecorder {
 			Close();
 		}
 
-		private void ApplyCameraIndex(object aq, int az) {
+		private void OnTabClicked(object aq, int az) {
 			ShowTab(az);
 		}
 
@@ -479,7 +479,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void OpenOutputFolder(object? s, EventArgs aq) {
-				MainForm.MessageDialog(MainForm.HomeUrl());
+				MainForm.OpenUrlOrLog(MainForm.HomeUrl());
 			}
 
 			internal void OpenLogsFolder(object? s, EventArgs aq) {
@@ -683,11 +683,11 @@ namespace ScreenRecorder {
 
 			public int frameRate;
 
-			public int bitRate;
+			public int crf;
 
-			public int cropLeft;
+			public int inputWidth;
 
-			public int cropTop;
+			public int inputHeight;
 
 			public MainForm owner;
 
@@ -701,7 +701,7 @@ namespace ScreenRecorder {
 
 		[Serializable]
 		private sealed class StartRecordingClosure {
-			public bool captureCursor;
+			public bool systemAudio;
 
 			public DeviceLookupClosure? settings;
 
@@ -709,7 +709,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void StartRecording() {
-				settings.owner.activeRecorder.Start(settings.outputFile, settings.widthPixels, settings.heightPixels, settings.frameRate, settings.bitRate, settings.deviceName, 44100, 1, captureCursor, settings.cropLeft, settings.cropTop);
+				settings.owner.activeRecorder.Start(settings.outputFile, settings.widthPixels, settings.heightPixels, settings.frameRate, settings.crf, settings.deviceName, 44100, 1, systemAudio, settings.inputWidth, settings.inputHeight);
 			}
 		}
 
@@ -840,7 +840,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void ApplyStatus() {
-				opener.owner.SaveClipAsync(opener.camera, statusText);
+				opener.owner.OnCameraLost(opener.camera, statusText);
 			}
 		}
 

@@ -58,7 +58,7 @@ public sealed partial class MainForm : Form
         /// Stops capture and saves. The finally block always resets the recording state and reports
         /// the result, even if stopping throws.
         /// </summary>
-        async Task AudioCapability()
+        async Task StopRecordingAsync()
         {
             finalizing = true;
             statusKey = "ui.stFinalizing";

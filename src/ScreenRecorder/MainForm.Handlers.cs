@@ -337,7 +337,7 @@ namespace ScreenRecorder
             if (index == 1 && !IsBusy())
             {
                 StartEncoderDetection();
-                ShowOverlayAsync();
+                ReadCameraSizesAsync();
             }
             UpdatePreviewState();
         }
@@ -479,17 +479,17 @@ namespace ScreenRecorder
             return result;
         }
 
-        private Camera GetPresenter()
+        private Camera GetCameraFrame()
         {
             return activeCamera?.LatestFrame;
         }
 
-        private void SaveAndClose()
+        private void OnCameraReleased()
         {
             SaveSettings2();
         }
 
-        private void ApplyHotkeyChoice(int index)
+        private void MoveCameraToCorner(int index)
         {
             cameraFocus.MoveToCorner(index, CaptureAspect());
             SaveSettings2();
@@ -501,27 +501,27 @@ namespace ScreenRecorder
             ApplyOverlayShape(shape);
         }
 
-        private void RefreshCameraList2()
+        private void OnCameraHideRequested()
         {
             ToggleVisibility();
         }
 
-        private void OnTabChanged(object sender, EventArgs e)
+        private void OnOverlayTick(object sender, EventArgs e)
         {
             RefreshOverlayLayout();
         }
 
-        private void OnCloseRequested(object sender, EventArgs e)
+        private void OnExclusionTick(object sender, EventArgs e)
         {
             RefreshOverlayVisibility();
         }
 
-        private void OnTabIndexChanged(object sender, int index)
+        private void OnCameraKeyPicked(object sender, int index)
         {
             OnCameraModifierChanged(index);
         }
 
-        private void OnInvokeClose(object sender, EventArgs e)
+        private void OnZoomKeySwapClicked(object sender, EventArgs e)
         {
             if (swapAction != null)
             {
@@ -529,7 +529,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnInvokeCloseAlt(object sender, EventArgs e)
+        private void OnCameraKeySwapClicked(object sender, EventArgs e)
         {
             if (swapAction != null)
             {
@@ -537,7 +537,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnSoundToggled(object sender, EventArgs e)
+        private void OnCameraToggled(object sender, EventArgs e)
         {
             // Changes made while IsLoading is set come from restoring saved values, so they are
             // not written back. The same guard is used by the handlers below.
@@ -548,17 +548,17 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnRecordToggled(object sender, EventArgs e)
+        private void OnCameraPicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
                 RefreshCameraCandidates();
                 SaveSettings2();
-                ShowOverlayAsync();
+                ReadCameraSizesAsync();
             }
         }
 
-        private void OnMicToggled(object sender, EventArgs e)
+        private void OnCameraSizePicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -566,12 +566,12 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnThemeIndexChanged(object sender, int index)
+        private void OnCameraShapePicked(object sender, int index)
         {
             ApplyOverlayShape((Verbosity)index);
         }
 
-        private void OnSystemSoundToggled(object sender, EventArgs e)
+        private void OnMirrorToggled(object sender, EventArgs e)
         {
             // The mirror setting reaches the recorder even during loading. Only the save is
             // skipped.
@@ -583,7 +583,7 @@ namespace ScreenRecorder
             RefreshOverlayLayout();
         }
 
-        private void OnMicSettingChanged(object sender, EventArgs e)
+        private void OnBorderToggled(object sender, EventArgs e)
         {
             cameraFocus.Border = cameraBorderSwitch.Checked;
             if (!IsLoading)
@@ -593,12 +593,12 @@ namespace ScreenRecorder
             RefreshOverlayLayout();
         }
 
-        private void OnRecordEnabledChanged(object sender, int index)
+        private void OnFullKeyPicked(object sender, int index)
         {
             SetHotkeySlot(true, index);
         }
 
-        private void OnRecordDisabledChanged(object sender, int index)
+        private void OnShowKeyPicked(object sender, int index)
         {
             SetHotkeySlot(false, index);
         }
@@ -612,7 +612,7 @@ namespace ScreenRecorder
             RefreshOverlayLayout();
         }
 
-        private void OnGeneralTabShown(object sender, EventArgs e)
+        private void OnFormActivated(object sender, EventArgs e)
         {
             if (!IsBusy())
             {
@@ -620,7 +620,7 @@ namespace ScreenRecorder
             }
         }
 
-        private bool MatchesClipboardText(CaptureJob job)
+        private bool MatchesSelectedCamera(CaptureJob job)
         {
             // A job matches when its Id equals the selected value of the camera box,
             // compared as a string. A null selection matches only a null Id.
@@ -664,7 +664,7 @@ namespace ScreenRecorder
             PopupMenu.ShowMenu(aspectChoiceBox, Enumerable.ToList(Enumerable.Select(closure.itemIndexes, LambdaCache.Instance.GetPresetName)), closure.itemIndexes.IndexOf(aspectIndex), closure.ApplyItem, aspectChoiceBox.Width / 2);
         }
 
-        private void HandleClose(object sender, EventArgs e)
+        private void OnQualityPicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -673,7 +673,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnCameraChanged(object sender, EventArgs e)
+        private void OnFpsPicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -689,7 +689,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnShapeChanged(object sender, EventArgs e)
+        private void OnSystemSoundToggled(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -699,7 +699,7 @@ namespace ScreenRecorder
             UpdatePreviewState();
         }
 
-        private void HandleStateChanged(object sender, EventArgs e)
+        private void OnMicrophoneToggled(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -709,7 +709,7 @@ namespace ScreenRecorder
             UpdatePreviewState();
         }
 
-        private void OnBorderChanged(object sender, EventArgs e)
+        private void OnMicrophonePicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -718,7 +718,7 @@ namespace ScreenRecorder
             UpdatePreviewState();
         }
 
-        private void OnCameraScaleChanged(object sender, EventArgs e)
+        private void OnSystemVolumeChanged(object sender, EventArgs e)
         {
             if (activeRecorder != null)
             {
@@ -731,7 +731,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnCameraOpacityChanged(object sender, EventArgs e)
+        private void OnMicrophoneVolumeChanged(object sender, EventArgs e)
         {
             if (activeRecorder != null)
             {
@@ -743,7 +743,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnResetCamera(object sender, EventArgs e)
+        private void OnBiggerSideToggled(object sender, EventArgs e)
         {
             viewport.SetFitInside(biggerSideSwitch.Checked);
             OnFrameAvailable();
@@ -753,7 +753,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnFollowChanged(object sender, EventArgs e)
+        private void OnCursorToggled(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -761,12 +761,12 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnZoneChanged(object sender, EventArgs e)
+        private void OnFollowToggled(object sender, EventArgs e)
         {
             SetFollowEnabled(followSwitch.Checked);
         }
 
-        private void OnFreezeChanged(object sender, EventArgs e)
+        private void OnFollowSettingToggled(object sender, EventArgs e)
         {
             SetFollowEnabled(followSettingSwitch.Checked);
         }
@@ -793,12 +793,12 @@ namespace ScreenRecorder
             followSettings.Save();
         }
 
-        private void OnLanguageIndexChanged(object sender, int index)
+        private void OnZoomKeyPicked(object sender, int index)
         {
             OnZoomModifierChanged(index);
         }
 
-        private void OnSmoothingChanged(object sender, EventArgs e)
+        private void OnZoomStepChanged(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -826,7 +826,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnZoomKeyChanged(object sender, EventArgs e)
+        private void OnThicknessChanged(object sender, EventArgs e)
         {
             Overlay.SetThickness(frameThicknessBox.Value);
             if (!IsLoading)
@@ -866,7 +866,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnQualityChanged(object sender, EventArgs e)
+        private void OnFileNameChanged(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -915,7 +915,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnOpenOutput(object sender, EventArgs e)
+        private void OnResetSettingsClicked(object sender, EventArgs e)
         {
             ResetSettingsToDefaults();
         }
@@ -932,19 +932,19 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnPauseClicked(object sender, EventArgs e)
+        private void OnFreezeClicked(object sender, EventArgs e)
         {
             ToggleFreezeHotkey();
         }
 
-        private void OnLicenseClicked(object sender, EventArgs e)
+        private void OnRecordingsClicked(object sender, EventArgs e)
         {
             OpenRecordingsFolder();
         }
 
-        private void OnRenewClicked(object sender, EventArgs e)
+        private void OnPlayLastClicked(object sender, EventArgs e)
         {
-            LocalizedText();
+            OpenLastRecording();
         }
 
         private void OnBrowseFolder(object sender, EventArgs e)

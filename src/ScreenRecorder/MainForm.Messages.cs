@@ -20,7 +20,7 @@ public sealed partial class MainForm : Form
 	/// Builds the timeline notes for a finished recording. Each note is paired with a time in
 	/// seconds for sorting, and only the texts are returned.
 	/// </summary>
-	internal static List<string> BuildSoundNotes(ScreenRecorder2 recorder, (double Time, string Text)? cameraLost)
+	internal static List<string> BuildSoundNotes(SegmentRecorder recorder, (double Time, string Text)? cameraLost)
 	{
 		List<(double, string)> notes = new List<(double, string)>();
 		if (cameraLost.HasValue)
@@ -133,7 +133,7 @@ public sealed partial class MainForm : Form
 		return message.Trim();
 	}
 
-	internal static string BuildStopFailedMessage(ScreenRecorder2 recorder, Exception error)
+	internal static string BuildStopFailedMessage(SegmentRecorder recorder, Exception error)
 	{
 		string format = Localization.Translate("msg.stopFailed");
 		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form
 		return string.Format(format, ((disk != null) ? (DiskFullMessage(disk) + "\n" + string.Format(Localization.Translate("disk.freeUp"), disk.GetDrive())) : TrimToLimit(error.Message)), recorder.GetSegmentDirectory());
 	}
 
-	internal static string BuildSavedMessage(ScreenRecorder2 recorder)
+	internal static string BuildSavedMessage(SegmentRecorder recorder)
 	{
 		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
 		string reason = ((disk != null) ? DiskFullMessage(disk) : TrimToLimit(recorder.GetErrorMessage() ?? ""));
@@ -470,7 +470,7 @@ public sealed partial class MainForm : Form
 		Dpi.BaseDpi = 96;
 		TitleBar.MinimizeClicked += OnMinimizeClicked;
 		TitleBar.CloseClicked += OnExitClicked;
-		TabBar.ItemClicked += ApplyCameraIndex;
+		TabBar.ItemClicked += OnTabClicked;
 		// Each builder fills the viewport of the panel that is added to Controls below.
 		BuildLayout(leftPanel.Viewport);
 		BuildSettingsPanels(centerHintRow.Viewport);

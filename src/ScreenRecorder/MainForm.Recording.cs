@@ -12,7 +12,7 @@ namespace ScreenRecorder {
 
 	public sealed partial class MainForm: Form {
 
-		private async void ShowOverlayAsync() {
+		private async void ReadCameraSizesAsync() {
 			var context=new CameraSizeContext();
 			if(IsBusy() || activeCamera!=null) return;
 			context.source=PreferredCamera;
@@ -31,7 +31,7 @@ namespace ScreenRecorder {
 			if(PreferredCamera==context.source) RefreshCameraCandidates();
 		}
 
-		private async void SaveClipAsync(CameraSource session,string reason) {
+		private async void OnCameraLost(CameraSource session,string reason) {
 			if(activeCamera!=session) return;
 			// Captured before stopping, because after the stop the elapsed time may no longer
 			// reflect the lost recording.
@@ -83,7 +83,7 @@ namespace ScreenRecorder {
 				if(finalizing) return;
 				// Stops the recording first, then closes again with closeAllowed set so the
 				// cleanup branch runs.
-				await AudioCapability();
+				await StopRecordingAsync();
 				closeAllowed=true;
 				Close();
 				return;
@@ -142,7 +142,7 @@ namespace ScreenRecorder {
 					Logger.Error("Recording pause/resume failed",ex);
 					// A failed pause or resume stops the whole recording rather than leaving it
 					// half-paused.
-					await AudioCapability();
+					await StopRecordingAsync();
 				}
 			} finally {
 				finalizing=false;
@@ -156,7 +156,7 @@ namespace ScreenRecorder {
 			if(finalizing) return;
 			if(IsRecordingMode) {
 				// The record button doubles as stop while recording.
-				await AudioCapability();
+				await StopRecordingAsync();
 				return;
 			}
 			lookup.outputFile=BuildOutputPath();
@@ -169,12 +169,12 @@ namespace ScreenRecorder {
 			// Any previous recorder is released before a fresh one is built with the current
 			// slider volumes.
 			activeRecorder?.Dispose();
-			var recorder=new ScreenRecorder2();
+			var recorder=new SegmentRecorder();
 			recorder.SetSystemVolume(systemVolume.Slider.Value/100f);
 			recorder.SetMicrophoneVolume(microphoneVolume.Slider.Value/100f);
 			activeRecorder=recorder;
 			lookup.frameRate=ReadFpsSetting();
-			lookup.bitRate=ReadCrfSetting();
+			lookup.crf=ReadCrfSetting();
 			lookup.deviceName=ReadMicrophoneName();
 			CropSettings aspect=CurrentAspect;
 			if(aspect!=null && !aspect.IsFree()) viewport.SetAspectRatio(aspect.GetWidth(),aspect.GetHeight());
@@ -202,9 +202,9 @@ namespace ScreenRecorder {
 			(int width,int height)=AspectPresets.ComputeOutputSize(aspect ?? AspectPresets.Ratios[0],quality,region.Size);
 			lookup.widthPixels=width;
 			lookup.heightPixels=height;
-			(int left,int top)=PairFactory.MakePair(lookup.widthPixels,lookup.heightPixels);
-			lookup.cropLeft=left;
-			lookup.cropTop=top;
+			(int inputWidth,int inputHeight)=CaptureSize.FromOutputSize(lookup.widthPixels,lookup.heightPixels);
+			lookup.inputWidth=inputWidth;
+			lookup.inputHeight=inputHeight;
 			diskRates=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,systemSoundSwitch.Checked);
 			recordingFolder=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
 			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingFolder ?? lookup.outputFile,diskRates,(0L,0L),true).FirstOrDefault();
@@ -224,7 +224,7 @@ namespace ScreenRecorder {
 					finalizing=true;
 					BeginCameraPick();
 					ApplyRecordingLayout();
-					Logger.Info($"Starting recording: path={start.settings.outputFile}, region={region}, fps={start.settings.frameRate}, crf={start.settings.bitRate}, mic={start.settings.deviceName ?? "none"}");
+					Logger.Info($"Starting recording: path={start.settings.outputFile}, region={region}, fps={start.settings.frameRate}, crf={start.settings.crf}, mic={start.settings.deviceName ?? "none"}");
 					string directory=Path.GetDirectoryName(start.settings.outputFile);
 					if(directory!=null && !Directory.Exists(directory)) {
 						try {
@@ -237,8 +237,8 @@ namespace ScreenRecorder {
 						}
 					}
 					activeRecorder.AddErrorListener(ReportFfmpegError);
-					start.captureCursor=systemSoundSwitch.Checked;
-					Logger.Info($"Capture pipeline: input={start.settings.cropLeft}x{start.settings.cropTop}, output={start.settings.widthPixels}x{start.settings.heightPixels}, systemAudio={start.captureCursor}");
+					start.systemAudio=systemSoundSwitch.Checked;
+					Logger.Info($"Capture pipeline: input={start.settings.inputWidth}x{start.settings.inputHeight}, output={start.settings.widthPixels}x{start.settings.heightPixels}, systemAudio={start.systemAudio}");
 					levelMeterRight?.SetEnabled(false);
 					await Task.Run(start.StartRecording);
 					Logger.Info("ffmpeg process started");
@@ -247,7 +247,7 @@ namespace ScreenRecorder {
 					isPaused=false;
 					warnedNotRunning=false;
 					screenCapture?.Dispose();
-					var capture=new ScreenCapture(region,start.settings.frameRate,start.settings.cropLeft,start.settings.cropTop);
+					var capture=new ScreenCapture(region,start.settings.frameRate,start.settings.inputWidth,start.settings.inputHeight);
 					capture.SetCaptureCursor(cursorSwitch.Checked);
 					screenCapture=capture;
 					screenCapture.AddFrameCaptured(OnFrameArrived);
@@ -291,7 +291,7 @@ namespace ScreenRecorder {
 					if(diskInfo!=null && diskInfo.GetLevel()==LogLevel.Warning) HandleLowDisk(diskInfo);
 				} catch(Exception ex) {
 					Logger.Error("Recording start failed",ex);
-					await AudioCapability();
+					await StopRecordingAsync();
 					WindowDialogs.ShowMessageBox(string.Format(App.Widgets.Translations.Translate("msg.startFailed"),ex.Message),App.Widgets.Translations.Translate("msg.errorTitle"),MessageBoxButtons.OK,MessageBoxIcon.Error,MessageBoxDefaultButton.Button1);
 				}
 			} finally {
@@ -301,7 +301,7 @@ namespace ScreenRecorder {
 		}
 
 		private async void OnTertiaryButtonClicked(object sender,EventArgs e) {
-			if(!finalizing) await AudioCapability();
+			if(!finalizing) await StopRecordingAsync();
 		}
 
 		private async void HotkeyListener() {
@@ -322,7 +322,7 @@ namespace ScreenRecorder {
 				ShowBanner(LicenseErrorText(response.GetError()),true);
 				return;
 			}
-			MessageDialog(response.GetUrl());
+			OpenUrlOrLog(response.GetUrl());
 		}
 	}
 

@@ -232,7 +232,7 @@ namespace ScreenRecorder
                 // the recording, so the stop can be told apart from a user stop.
                 freeLimitStopped = true;
                 Logger.Info($"Free limit of {AppInfo.FreeRecordingLimit().TotalSeconds:0} s reached: stopping the recording");
-                AudioCapability();
+                StopRecordingAsync();
                 return;
             }
             if (remaining <= TimeSpan.FromSeconds(10))
@@ -268,7 +268,7 @@ namespace ScreenRecorder
         {
             if (!IsRecordingMode || finalizing || saving)
                 return;
-            ScreenRecorder2 recorder = activeRecorder;
+            SegmentRecorder recorder = activeRecorder;
             // The disk check is throttled: it runs at most once per DiskCheckInterval, timed by
             // clickStopwatch.
             if (recorder == null || clickStopwatch.Elapsed < DiskCheckInterval)
@@ -285,7 +285,7 @@ namespace ScreenRecorder
                 // stopped.
                 fullDrive = disk;
                 Logger.Info($"Drive {disk.GetDrive()} is almost full: {disk.GetFreeBytes() / 1048576L:N0} MB free, saving the recording needs about {disk.GetRequiredBytes() / 1048576L:N0} MB plus the 200 MB reserve: stopping the recording");
-                AudioCapability();
+                StopRecordingAsync();
                 return;
             }
             // The low-space notice is shown once per recording. lowDiskWarned stays set after it.
@@ -374,7 +374,7 @@ namespace ScreenRecorder
                 OpenProPage();
         }
 
-        private static void MessageDialog(string url)
+        private static void OpenUrlOrLog(string url)
         {
             try
             {
@@ -416,7 +416,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void LocalizedText()
+        private void OpenLastRecording()
         {
             if (IsBusy())
                 return;
@@ -549,10 +549,10 @@ namespace ScreenRecorder
             blinkTimer.Tick += OnBlinkTick;
             limitTimer.Tick += OnRecordTick;
             meterTimer.Tick += OnMeterTick;
-            Resize += OnResumeClicked;
-            saveProgressTimer.Tick += OnAbortClicked;
-            savedPanelTimer.Tick += HideCountdownOverlay;
-            watchTimer.Tick += RefreshAllState;
+            Resize += OnFormResized;
+            saveProgressTimer.Tick += OnSaveProgressTick;
+            savedPanelTimer.Tick += HideSavedPanel;
+            watchTimer.Tick += OnWatchTick;
             savedPanel.CancelButton.Click += OnPlayOutputClicked;
             savedPanel.ConfirmButton.Click += OnRevealOutputClicked;
         }
@@ -822,18 +822,18 @@ namespace ScreenRecorder
             }
         }
 
-        internal static string AppLog(string endpointId)
+        internal static string SoundSettingsUri(string endpointId)
         {
             if (!string.IsNullOrEmpty(endpointId))
                 return "ms-settings:sound-properties?endpointId=" + endpointId;
             return "ms-settings:sound";
         }
 
-        internal static void AppDataPaths(string endpointId)
+        internal static void OpenSoundSettings(string endpointId)
         {
             // A known endpoint opens that device's page, and the general Sound page is used as the
             // fallback.
-            string uri = AppLog(endpointId);
+            string uri = SoundSettingsUri(endpointId);
             Logger.Info("Opening the microphone's Windows settings: " + uri);
             try
             {
@@ -853,7 +853,7 @@ namespace ScreenRecorder
             }
         }
 
-        private static void ShowQuietPrompt(ScreenRecorder2 recorder, string title, string body, bool isError)
+        private static void ShowQuietPrompt(SegmentRecorder recorder, string title, string body, bool isError)
         {
             VoiceLevel report = recorder.GetVoiceReport();
             // A quiet microphone swaps the normal message for one with a button that opens its
@@ -862,7 +862,7 @@ namespace ScreenRecorder
             {
                 if (AskWithButton(title, body, isError, Localization.Translate("quiet.open")))
                 {
-                    AppDataPaths(recorder.GetMicrophoneSavedPath());
+                    OpenSoundSettings(recorder.GetMicrophoneSavedPath());
                     return;
                 }
             }
@@ -872,7 +872,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void ShowRecordingOutcome(ScreenRecorder2 recorder, Exception error)
+        private void ShowRecordingOutcome(SegmentRecorder recorder, Exception error)
         {
             // Pending values are taken and cleared before the null check, so they never carry over
             // to the next recording.

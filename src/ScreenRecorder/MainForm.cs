@@ -31,7 +31,7 @@ public sealed partial class MainForm : Form
 
     // ---- recording state ----
     private ScreenCapture screenCapture;
-    private ScreenRecorder2 activeRecorder;
+    private SegmentRecorder activeRecorder;
     private MouseHook mouseHook;
     private HotkeyBinder HotkeyRegistrar;
     private bool isPaused;
@@ -131,27 +131,27 @@ public sealed partial class MainForm : Form
 
     private void BindEvents()
     {
-        overlay = new CameraPreviewForm(cameraFocus) { FrameSource = GetPresenter, Localizer = Translations.Translate };
-        overlay.AddReleased(SaveAndClose);
-        overlay.AddMenuItemPicked(new Action<int>(ApplyHotkeyChoice));
+        overlay = new CameraPreviewForm(cameraFocus) { FrameSource = GetCameraFrame, Localizer = Translations.Translate };
+        overlay.AddReleased(OnCameraReleased);
+        overlay.AddMenuItemPicked(new Action<int>(MoveCameraToCorner));
         overlay.AddMenuItemPicked(new Action<Verbosity>(ApplyCameraShape));
-        overlay.AddResetRequested(RefreshCameraList2);
+        overlay.AddResetRequested(OnCameraHideRequested);
         overlay.AddMenuItemPicked(new Action(UpdateAltState));
-        overlayTimer.Tick += OnTabChanged;
-        exclusionTimer.Tick += OnCloseRequested;
-        cameraKeyBox.AddSelectionChanged(OnTabIndexChanged);
-        zoomKeySwapLink.Click += OnInvokeClose;
-        cameraKeySwapLink.Click += OnInvokeCloseAlt;
-        cameraSwitch.AddCheckedChanged(OnSoundToggled);
-        cameraBox.AddSelectionChanged(OnRecordToggled);
-        cameraSizeBox.AddSelectionChanged(OnMicToggled);
-        cameraShapeBar.AddSelectionChanged(OnThemeIndexChanged);
-        cameraMirrorSwitch.AddCheckedChanged(OnSystemSoundToggled);
-        cameraBorderSwitch.AddCheckedChanged(OnMicSettingChanged);
-        fullHotkeyPicker.AddSelectionChanged(OnRecordEnabledChanged);
-        showHotkeyPicker.AddSelectionChanged(OnRecordDisabledChanged);
+        overlayTimer.Tick += OnOverlayTick;
+        exclusionTimer.Tick += OnExclusionTick;
+        cameraKeyBox.AddSelectionChanged(OnCameraKeyPicked);
+        zoomKeySwapLink.Click += OnZoomKeySwapClicked;
+        cameraKeySwapLink.Click += OnCameraKeySwapClicked;
+        cameraSwitch.AddCheckedChanged(OnCameraToggled);
+        cameraBox.AddSelectionChanged(OnCameraPicked);
+        cameraSizeBox.AddSelectionChanged(OnCameraSizePicked);
+        cameraShapeBar.AddSelectionChanged(OnCameraShapePicked);
+        cameraMirrorSwitch.AddCheckedChanged(OnMirrorToggled);
+        cameraBorderSwitch.AddCheckedChanged(OnBorderToggled);
+        fullHotkeyPicker.AddSelectionChanged(OnFullKeyPicked);
+        showHotkeyPicker.AddSelectionChanged(OnShowKeyPicked);
         resetCameraButton.Click += OnResetRequested;
-        Activated += OnGeneralTabShown;
+        Activated += OnFormActivated;
     }
 
     private void RefreshCameraList()
@@ -188,7 +188,7 @@ public sealed partial class MainForm : Form
         UpdateCameraControls();
     }
 
-    private CaptureJob PreferredCamera => cameraDevices.FirstOrDefault(MatchesClipboardText) ?? cameraDevices.FirstOrDefault();
+    private CaptureJob PreferredCamera => cameraDevices.FirstOrDefault(MatchesSelectedCamera) ?? cameraDevices.FirstOrDefault();
 
     private void RefreshCameraCandidates()
     {

@@ -12,7 +12,7 @@ namespace ScreenRecorder;
 /// Records one recording as numbered MP4 segments in a temp folder, each with its own QPC-aligned
 /// WAV, and concatenates them on finish. Calls that change state hold syncRoot.
 /// </summary>
-public sealed class ScreenRecorder2 : IDisposable
+public sealed class SegmentRecorder : IDisposable
 {
     public const string RecoveryMarkerFileName = "recovered.txt";
 
@@ -123,11 +123,11 @@ public sealed class ScreenRecorder2 : IDisposable
     /// Used as the current segment's frame count for its duration and audio length; 0 before any
     /// segment.
     /// </summary>
-    public long GetSegmentFrameCount() => timestampMapper?.LastTimestamp() ?? 0L;
+    public long GetSegmentFrameCount() => timestampMapper?.FramesRecorded() ?? 0L;
 
-    public long GetScheduledFrameCount() => timestampMapper?.DuplicatedFrames() ?? 0L;
+    public long GetDuplicatedFrameCount() => timestampMapper?.DuplicatedFrames() ?? 0L;
 
-    public long GetSegmentElapsedTicks() => timestampMapper?.DroppedFrames() ?? 0L;
+    public long GetDroppedFrameCount() => timestampMapper?.DroppedFrames() ?? 0L;
 
     public VoiceLevel? GetVoiceReport() => voiceLevel;
 
@@ -628,7 +628,7 @@ public sealed class ScreenRecorder2 : IDisposable
                 // skipped.
                 if (slot < 0)
                 {
-                    RaisePipeEvent("skip-same-slot", captureTicks, timestampMapper.LastTimestamp() - 1, false);
+                    RaisePipeEvent("skip-same-slot", captureTicks, timestampMapper.FramesRecorded() - 1, false);
                     return;
                 }
 
@@ -644,7 +644,7 @@ public sealed class ScreenRecorder2 : IDisposable
                 // in, so frameBuffer still holds the older image here. At 30 fps, if the last
                 // frame took slot 10 and this one maps to slot 13, slots 11 and 12 repeat the
                 // earlier frame.
-                while (timestampMapper.LastTimestamp() < slot)
+                while (timestampMapper.FramesRecorded() < slot)
                 {
                     WriteBufferedFrame(lastFrameQpc, true);
                 }
@@ -689,7 +689,7 @@ public sealed class ScreenRecorder2 : IDisposable
     private void WriteBufferedFrame(long ticks, bool duplicate)
     {
         // The index is read before RecordFrame so both events carry the same slot.
-        var index = timestampMapper!.LastTimestamp();
+        var index = timestampMapper!.FramesRecorded();
         RaisePipeEvent("pipe-start", ticks, index, duplicate);
         encoderInput!.Write(frameBuffer!, 0, frameBuffer!.Length);
         timestampMapper.RecordFrame(duplicate);
@@ -758,8 +758,8 @@ public sealed class ScreenRecorder2 : IDisposable
             {
                 // Pads with duplicates up to the slot of the stop instant, so the video length
                 // reaches the moment the audio was stopped.
-                var lastSlot = timestampMapper.NextTimestamp(timestamp);
-                while (timestampMapper.LastTimestamp() < lastSlot)
+                var lastSlot = timestampMapper.FramesUntil(timestamp);
+                while (timestampMapper.FramesRecorded() < lastSlot)
                 {
                     WriteBufferedFrame(lastFrameQpc, true);
                 }
