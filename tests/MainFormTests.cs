@@ -114,7 +114,7 @@ public class MainFormTests
             Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
             Thread.Sleep(1000);
             Xdotool("key F9");
-            Until(() => Get<bool>(form, "isPaused") && !Get<bool>(form, "finalizing"));
+            Until(() => Get<bool>(form, "isIdle") && !Get<bool>(form, "finalizing"));
             Xdotool("key F5");
             Until(() => !Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
             Assert.True(File.Exists(Get<string>(form, "lastSavedPath")));

@@ -92,12 +92,12 @@ namespace ScreenRecorder {
 			// reset them as a consistent pair.
 			lock (syncRoot)
 				if (ba && ContainsPoint(aq)) {
-					cameraWheelDelta += az;
+					pendingWheelDelta += az;
 					return;
 				}
 				else {
 					accumulatedWheelDelta += az;
-					lastWheelPoint = aq;
+					lastPoint = aq;
 					return;
 				}
 		}
@@ -160,7 +160,7 @@ namespace ScreenRecorder {
 			// Leaves the UI alone while the recording is being finalized.
 			if (finalizing)
 				return;
-			if (IsRecordingMode && !isPaused)
+			if (IsRecordingMode && !isIdle)
 				headerSection.Glow = ((headerSection.Glow <= 0.5f) ? 1 : 0);
 			UpdateRecordButton();
 			UpdateStatusText();
@@ -203,7 +203,7 @@ namespace ScreenRecorder {
 			savedPanel.Visible = false;
 		}
 
-		private void OnWatchTick(object s, EventArgs aq) {
+		private void RefreshAllState(object s, EventArgs aq) {
 			FrameRateMeter();
 			CheckDiskSpace();
 			FlushNotice();
@@ -255,7 +255,7 @@ namespace ScreenRecorder {
 			// Frames that arrive while the encoder is down are dropped. The warning is logged only
 			// once, through the warnedNotRunning latch, so a steady stream of frames cannot flood
 			// the log.
-			if (!isPaused && !warnedNotRunning) {
+			if (!isIdle && !warnedNotRunning) {
 				warnedNotRunning = true;
 				Logger.Error($"Frame arrived but recorder is not running. IsRunning={activeRecorder?.IsEncoderRunning()}", null);
 			}

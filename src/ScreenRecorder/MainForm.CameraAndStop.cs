@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
             catch (Exception e) { Logger.Error("Recording stop failed", e); stopFailure = e; }
             finally
             {
-                if (cameraRequested) CancelCameraPick(); IsRecordingMode = false; finalizing = false; isPaused = false; SetRecordingActive(false); Overlay.Redraw();
+                if (cameraRequested) CancelCameraPick(); IsRecordingMode = false; finalizing = false; isIdle = false; SetRecordingActive(false); Overlay.Redraw();
                 lastSavedPath = activeRecorder?.GetOutputPath(); bool saved = !string.IsNullOrEmpty(lastSavedPath) && File.Exists(lastSavedPath); statusKey = !string.IsNullOrEmpty(activeRecorder?.GetErrorMessage()) ? "ui.stError" : saved ? "ui.stSaved" : "ui.stReady"; ApplyRecordingLayout(); RefreshRecordingState();
                 // A save counts as successful only if the file exists, the stop did not throw and
                 // the recorder reported no error.

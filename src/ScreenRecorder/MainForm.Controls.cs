@@ -24,7 +24,7 @@ namespace ScreenRecorder
         private readonly System.Windows.Forms.Timer uiRefreshTimer = new() { Interval = 16 };
         private readonly object syncRoot = new();
         private readonly Dictionary<string, List<CameraSize>> cameraSizes = new();
-        private readonly System.Windows.Forms.Timer exclusionTimer = new() { Interval = 30 };
+        private readonly System.Windows.Forms.Timer followTimer = new() { Interval = 30 };
         private readonly ToolTip statusTips = new();
         private RegionOverlay Overlay = new();
         private readonly ViewportController viewport = new();
@@ -57,8 +57,8 @@ namespace ScreenRecorder
         private readonly DropdownSelector fpsSource = new();
         private LicenseManager licenseService = AppInfo.CreateLicenseManager();
         private readonly TextLabel detailsLabel = new(string.Empty) { Style = ExposureMode.Manual, Visible = false };
-        private readonly ColorModeControl sourcesPanel = new();
-        private readonly TextLabel sourcesLabel = new(string.Empty) { Style = ExposureMode.Aperture };
+        private readonly ColorModeControl advancedPanel = new();
+        private readonly TextLabel advancedLabel = new(string.Empty) { Style = ExposureMode.Aperture };
         private readonly ToggleSwitch systemSoundSwitch = new();
         private readonly ToggleSwitch microphoneSwitch = new();
         private readonly ToggleSwitch cameraSwitch = new();
@@ -130,7 +130,7 @@ namespace ScreenRecorder
         private readonly DropdownSelector languageBox = new() { AllowOpen = false };
         private readonly TextLabel resetSettingsLink = new(string.Empty) { Style = ExposureMode.Custom };
         private readonly LicenseRow aboutPanel = new();
-        private readonly BrandHeader brandHeader = new();
+        private readonly BrandHeader proFeatures = new();
         private readonly ActionButton upgradeButton = new(string.Empty) { Style = QualityLevel.Ultra, PreferredHeight3 = 44, FontSize = 15, IsBold = true };
         private readonly TextLabel aboutNote = new(string.Empty) { Style = ExposureMode.Manual };
         private readonly LicenseKeyPanel licenseButton = new();
@@ -143,7 +143,7 @@ namespace ScreenRecorder
         private readonly KeyValueLabel supportLink = new(string.Empty, "support@product.example");
         private readonly KeyValueLabel emailLink = new(string.Empty, string.Empty);
         private readonly KeyValueLabel logsLink = new(string.Empty, string.Empty) { ShowDivider = false };
-        private readonly TextLabel copyrightLabel = new(string.Empty) { Style = ExposureMode.Manual };
+        private readonly TextLabel licenseHint = new(string.Empty) { Style = ExposureMode.Manual };
         private readonly TextLabel noticesLink = new(string.Empty) { Style = ExposureMode.Custom };
 
         /// <summary>
@@ -429,11 +429,11 @@ namespace ScreenRecorder
                 // -10.
                 wheelSteps = accumulatedWheelDelta / 120;
                 accumulatedWheelDelta %= 120;
-                wheelPoint = lastWheelPoint;
+                wheelPoint = lastPoint;
                 // The second wheel accumulator is drained the same way, into its own count that is
                 // passed to ZoomBy instead of ZoomAt.
-                zoomSteps = cameraWheelDelta / 120;
-                cameraWheelDelta %= 120;
+                zoomSteps = pendingWheelDelta / 120;
+                pendingWheelDelta %= 120;
             }
             finally
             {

@@ -28,7 +28,7 @@ namespace ScreenRecorder
 
         private static readonly Color AccentColor = Color.FromArgb(255, 190, 0);
 
-        internal static TimeSpan DiskCheckInterval = TimeSpan.FromSeconds(2);
+        internal static TimeSpan ToastDuration = TimeSpan.FromSeconds(2);
 
         internal static Func<IWin32Window, string, string, FreeLimitChoice> ShowFreeLimitDialog = new Func<IWin32Window, string, string, FreeLimitChoice>(LambdaCache.Instance.ShowFreeLimitDialog);
 
@@ -52,7 +52,7 @@ namespace ScreenRecorder
 
         internal static Action<string, string, bool> ShowMessageAction = new Action<string, string, bool>(LambdaCache.Instance.ShowMessage);
 
-        internal static readonly int ActivateMessage = NativeMethods.RegisterWindowMessage("Fenteria.Activate");
+        internal static readonly int ActivationMutexId = NativeMethods.RegisterWindowMessage("Fenteria.Activate");
 
         private void BuildSettingsPanels(StackPanel panel)
         {
@@ -158,7 +158,7 @@ namespace ScreenRecorder
 
         private void BuildAboutPanel(StackPanel panel)
         {
-            panel.AddItem<BrandHeader>(brandHeader, 4);
+            panel.AddItem<BrandHeader>(proFeatures, 4);
             ColorModeControl licensePanel = AddPanel(panel, "about.license", 10f);
             licensePanel.AddItem<LicenseRow>(aboutPanel, 10);
             licensePanel.AddItem<ActionButton>(upgradeButton, 14);
@@ -185,7 +185,7 @@ namespace ScreenRecorder
                 linksPanel.AddItem(supportLink);
             }
             linksPanel.AddItem(logsLink);
-            panel.AddItem(copyrightLabel, 40);
+            panel.AddItem(licenseHint, 40);
             panel.AddItem(noticesLink, 4);
         }
 
@@ -206,7 +206,7 @@ namespace ScreenRecorder
                 string key = entry.Item2;
                 label.Text = App.Widgets.Translations.Translate(key);
             }
-            sourcesLabel.Text = App.Widgets.Translations.Translate("ui.sound");
+            advancedLabel.Text = App.Widgets.Translations.Translate("ui.sound");
             systemSoundRow.Text = App.Widgets.Translations.Translate("ui.systemSound");
             microphoneRow.Text = App.Widgets.Translations.Translate("ui.microphone");
             cameraRow.Text = App.Widgets.Translations.Translate("ui.camera");
@@ -281,10 +281,10 @@ namespace ScreenRecorder
             languageRow.Text = App.Widgets.Translations.Translate("set.language");
             loggingRow.Text = App.Widgets.Translations.Translate("set.logging");
             resetSettingsLink.Text = App.Widgets.Translations.Translate("set.reset");
-            brandHeader.Subtitle = App.Widgets.Translations.Translate("about.tagline");
+            proFeatures.Subtitle = App.Widgets.Translations.Translate("about.tagline");
             // The version string comes from GetInformationalVersion, including its fallback when
             // the attribute is absent.
-            brandHeader.Description = string.Format(App.Widgets.Translations.Translate("about.version"), GetInformationalVersion());
+            proFeatures.Description = string.Format(App.Widgets.Translations.Translate("about.version"), GetInformationalVersion());
             renewButton.Text = App.Widgets.Translations.Translate("lic.deactivate");
             activateButton.Text = App.Widgets.Translations.Translate("lic.renew");
             buyButton.Text = App.Widgets.Translations.Translate("lic.renewLater");
@@ -299,7 +299,7 @@ namespace ScreenRecorder
             emailLink.Detail = App.Widgets.Translations.Translate("about.updatesNote");
             logsLink.Text = App.Widgets.Translations.Translate("about.logs");
             logsLink.Detail = App.Widgets.Translations.Translate("about.logsNote");
-            copyrightLabel.Text = App.Widgets.Translations.Translate("about.copyright");
+            licenseHint.Text = App.Widgets.Translations.Translate("about.copyright");
             noticesLink.Text = App.Widgets.Translations.Translate("about.thirdParty");
             // Translated texts change in length, so every page panel and the form are laid out and
             // repainted again at the end.
@@ -479,7 +479,7 @@ namespace ScreenRecorder
             return result;
         }
 
-        private Camera GetCameraFrame()
+        private Camera GetPresenter()
         {
             return activeCamera?.LatestFrame;
         }

@@ -334,7 +334,7 @@ public sealed partial class MainForm : Form
 	protected override void WndProc(ref Message m)
 	{
 		// The zero check keeps a message id of 0 from being taken as the activation message.
-		if (m.Msg == ActivateMessage && ActivateMessage != 0)
+		if (m.Msg == ActivationMutexId && ActivationMutexId != 0)
 		{
 			if (base.WindowState == FormWindowState.Minimized)
 			{
@@ -509,21 +509,21 @@ public sealed partial class MainForm : Form
 		mainSection.AddItem(aspectChoiceBox, 12f);
 		qualityFpsRow = mainSection.AddItem(new SplitPanel(qualityBox, fpsSource));
 		mainSection.AddItem(detailsLabel);
-		root.AddItem(sourcesPanel);
-		sourcesPanel.AddItem(sourcesLabel);
-		systemSoundRow = sourcesPanel.AddItem(new LabeledRow("", systemSoundSwitch)
+		root.AddItem(advancedPanel);
+		advancedPanel.AddItem(advancedLabel);
+		systemSoundRow = advancedPanel.AddItem(new LabeledRow("", systemSoundSwitch)
 		{
 			PreferredHeight2 = 30f
 		}, 8f);
-		microphoneRow = sourcesPanel.AddItem(new LabeledRow("", microphoneSwitch)
+		microphoneRow = advancedPanel.AddItem(new LabeledRow("", microphoneSwitch)
 		{
 			PreferredHeight2 = 30f
 		});
-		cameraRow = sourcesPanel.AddItem(new LabeledRow("", cameraSwitch)
+		cameraRow = advancedPanel.AddItem(new LabeledRow("", cameraSwitch)
 		{
 			PreferredHeight2 = 30f
 		});
-		sourcesPanel.AddItem(noCameraLabel, 0f);
+		advancedPanel.AddItem(noCameraLabel, 0f);
 		root.AddItem(overlayPanel);
 		biggerSideRow = overlayPanel.AddItem(new LabeledRow("", biggerSideSwitch)
 		{

@@ -118,18 +118,18 @@ namespace ScreenRecorder {
 			ApplyRecordingLayout();
 			try {
 				try {
-					if(isPaused) {
+					if(isIdle) {
 						await Task.Run(activeRecorder.RestartSegmentIfIdle);
 						// Pause time is excluded from the elapsed recording time; only the span
 						// since pauseStartedUtc is added.
 						pausedTotal+=DateTime.UtcNow-pauseStartedUtc;
-						isPaused=false;
+						isIdle=false;
 						screenCapture.SetPaused(false);
 						SetRecordingActive(false);
 						Logger.Info($"Recording resumed (segment #{activeRecorder.GetSegmentCount()})");
 					} else {
 						pauseStartedUtc=DateTime.UtcNow;
-						isPaused=true;
+						isIdle=true;
 						SetRecordingActive(true);
 						// Frames are stopped before the segment is finalized so no frame arrives
 						// after its end.
@@ -206,13 +206,13 @@ namespace ScreenRecorder {
 			lookup.inputWidth=inputWidth;
 			lookup.inputHeight=inputHeight;
 			diskRates=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,systemSoundSwitch.Checked);
-			recordingFolder=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
-			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingFolder ?? lookup.outputFile,diskRates,(0L,0L),true).FirstOrDefault();
+			recordingDrive=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
+			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile,diskRates,(0L,0L),true).FirstOrDefault();
 			if(diskInfo!=null && diskInfo.GetLevel()==LogLevel.Error) {
 				// 209715200 bytes is a 200 MB reserve; for example, at 1 MB/s one minute needs
 				// (200+60) = 260 MB.
 				Logger.Info($"Recording not started: drive {diskInfo.GetDrive()} has {diskInfo.GetFreeBytes()/1048576L:N0} MB free, "+$"a minute of recording needs about {(209715200L+diskInfo.GetBytesPerSecond()*60L)/1048576L:N0} MB with the reserve");
-				NotifyAction(App.Widgets.Translations.Translate("disk.startTitle"),StartDiskMessage(diskInfo,AppPaths.TempDirectory,recordingFolder ?? lookup.outputFile));
+				NotifyAction(App.Widgets.Translations.Translate("disk.startTitle"),StartDiskMessage(diskInfo,AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile));
 				return;
 			}
 			try {
@@ -244,7 +244,7 @@ namespace ScreenRecorder {
 					Logger.Info("ffmpeg process started");
 					recordingStartedUtc=DateTime.UtcNow;
 					pausedTotal=TimeSpan.Zero;
-					isPaused=false;
+					isIdle=false;
 					warnedNotRunning=false;
 					screenCapture?.Dispose();
 					var capture=new ScreenCapture(region,start.settings.frameRate,start.settings.inputWidth,start.settings.inputHeight);

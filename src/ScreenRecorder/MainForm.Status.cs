@@ -217,7 +217,7 @@ namespace ScreenRecorder
             TimeSpan remaining = AppInfo.FreeRecordingLimit() - ElapsedRecordingTime();
             // When paused, the recording is left alone even past the limit; the check waits until
             // recording resumes.
-            if (remaining <= TimeSpan.Zero && !isPaused)
+            if (remaining <= TimeSpan.Zero && !isIdle)
             {
                 if (AppInfo.IsUnlimited())
                 {
@@ -269,14 +269,14 @@ namespace ScreenRecorder
             if (!IsRecordingMode || finalizing || saving)
                 return;
             SegmentRecorder recorder = activeRecorder;
-            // The disk check is throttled: it runs at most once per DiskCheckInterval, timed by
+            // The disk check is throttled: it runs at most once per ToastDuration, timed by
             // clickStopwatch.
-            if (recorder == null || clickStopwatch.Elapsed < DiskCheckInterval)
+            if (recorder == null || clickStopwatch.Elapsed < ToastDuration)
                 return;
             clickStopwatch.Restart();
             // The check looks at the recording drive if known, otherwise the temp folder, and only
             // the first result is used.
-            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingFolder ?? AppPaths.TempDirectory, diskRates, recorder.GetDiskUsage(), false).FirstOrDefault();
+            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRates, recorder.GetDiskUsage(), false).FirstOrDefault();
             if (disk == null)
                 return;
             if (disk.GetLevel() == LogLevel.Error)
@@ -344,7 +344,7 @@ namespace ScreenRecorder
                 return;
             // A pending notice is dropped rather than kept hidden when the recording is paused,
             // saving or ended, when the countdown is showing, or when the deadline has passed.
-            if (!IsRecordingMode || saving || isPaused || countdownPanel.Visible || DateTime.UtcNow > noticeDeadlineUtc)
+            if (!IsRecordingMode || saving || isIdle || countdownPanel.Visible || DateTime.UtcNow > noticeDeadlineUtc)
             {
                 ClearNotice();
                 return;
@@ -545,14 +545,14 @@ namespace ScreenRecorder
 
         private void BindEvents2()
         {
-            normalFrameColor = Overlay.GetColor();
+            originalIndicatorColor = Overlay.GetColor();
             blinkTimer.Tick += OnBlinkTick;
             limitTimer.Tick += OnRecordTick;
             meterTimer.Tick += OnMeterTick;
             Resize += OnFormResized;
             saveProgressTimer.Tick += OnSaveProgressTick;
             savedPanelTimer.Tick += HideSavedPanel;
-            watchTimer.Tick += OnWatchTick;
+            watchTimer.Tick += RefreshAllState;
             savedPanel.CancelButton.Click += OnPlayOutputClicked;
             savedPanel.ConfirmButton.Click += OnRevealOutputClicked;
         }
@@ -588,7 +588,7 @@ namespace ScreenRecorder
                 blinkTimer.Stop();
                 headerSection.Glow = 0f;
                 recordButton.BlendAmount = 0f;
-                Overlay.SetColor(normalFrameColor);
+                Overlay.SetColor(originalIndicatorColor);
             }
             UpdateRecordButton();
             UpdateStatusText();
@@ -598,7 +598,7 @@ namespace ScreenRecorder
         {
             TimeSpan paused = pausedTotal;
             // A pause in progress is subtracted too, so the clock stands still while paused.
-            if (isPaused)
+            if (isIdle)
                 paused += DateTime.UtcNow - pauseStartedUtc;
             return DateTime.UtcNow - recordingStartedUtc - paused;
         }
@@ -642,9 +642,9 @@ namespace ScreenRecorder
                 parts.Add(string.Format(Localization.Translate("ui.frameSize"), viewport.GetCurrentWidth(), viewport.GetCurrentHeight()));
             // The finalizing text is shown only while the status key still asks for it. Otherwise
             // the recording state takes priority.
-            string state = finalizing && statusKey == "ui.stFinalizing" ? Localization.Translate("ui.stFinalizing") : IsRecordingMode ? Localization.Translate(isPaused ? "ui.stPaused" : "ui.stRecording") : Localization.Translate(statusKey);
+            string state = finalizing && statusKey == "ui.stFinalizing" ? Localization.Translate("ui.stFinalizing") : IsRecordingMode ? Localization.Translate(isIdle ? "ui.stPaused" : "ui.stRecording") : Localization.Translate(statusKey);
             parts.Add(state);
-            if (IsRecordingMode && !isPaused)
+            if (IsRecordingMode && !isIdle)
             {
                 ScreenCapture capture = screenCapture;
                 if (capture != null && capture.GetMeasuredFps() > 0)
@@ -652,7 +652,7 @@ namespace ScreenRecorder
             }
             if (viewport.IsFrozen())
                 parts.Add(Localization.Translate("ui.frozen"));
-            statusBar.SetTabs(parts.ToArray(), 2, FormatElapsed(), IsRecordingMode && isPaused);
+            statusBar.SetTabs(parts.ToArray(), 2, FormatElapsed(), IsRecordingMode && isIdle);
             statusTips.SetToolTip(statusBar, activeRecorder != null ? string.Format(Localization.Translate("status.frames"), activeRecorder.GetFramesWritten()) : "");
         }
 
@@ -666,7 +666,7 @@ namespace ScreenRecorder
             bool recording = IsRecordingMode && !saving;
             headerSection.Visible = recording;
             if (recording)
-                headerSection.SetPlan(isPaused, Localization.Translate(isPaused ? "ui.sessionPaused" : "ui.sessionRec"), FormatElapsed(), Localization.Translate(isPaused ? "ui.hintPaused" : "ui.hintRec"));
+                headerSection.SetPlan(isIdle, Localization.Translate(isIdle ? "ui.sessionPaused" : "ui.sessionRec"), FormatElapsed(), Localization.Translate(isIdle ? "ui.hintPaused" : "ui.hintRec"));
             formatLabel.Text = Localization.Translate(recording ? "ui.formatLocked" : "ui.format");
             QualityOption quality = CurrentQuality;
             detailsLabel.Text = (quality != null ? ComboLabelText(quality) : "") + " · " + string.Format(Localization.Translate("ui.fps"), ReadFpsSetting());
@@ -677,7 +677,7 @@ namespace ScreenRecorder
                 recordButton.Text = Localization.Translate("ui.start");
                 recordButton.Subtitle = KeyName(recorderSettings.HotkeyStart);
             }
-            else if (isPaused)
+            else if (isIdle)
             {
                 recordButton.Style = QualityLevel.Medium;
                 recordButton.Icon = FrameFormat.Yuy2;

@@ -17,7 +17,7 @@ public sealed partial class MainForm : Form
     private CameraPreviewForm overlay;
     private bool cameraOpening;
     private (double, string)? pendingCameraLoss;
-    private int cameraWheelDelta;
+    private int pendingWheelDelta;
     internal static Func<List<CaptureJob>> DeviceListOverride;
     internal static Func<CaptureJob, CameraSource> DeviceOpenerOverride;
     internal static Point OverlayOffset;
@@ -34,7 +34,7 @@ public sealed partial class MainForm : Form
     private SegmentRecorder activeRecorder;
     private MouseHook mouseHook;
     private HotkeyBinder HotkeyRegistrar;
-    private bool isPaused;
+    private bool isIdle;
     private bool IsRecordingMode;
     private bool finalizing;
     private bool closeAllowed;
@@ -49,12 +49,12 @@ public sealed partial class MainForm : Form
     private Rectangle savedBounds;
     private Rectangle currentRegion;
     private DateTime lastRegionChangeUtc;
-    private Color normalFrameColor;
+    private Color originalIndicatorColor;
     private LevelSource levelMeterLeft;
     private LevelSource levelMeterRight;
     private string previewDeviceId;
     private int accumulatedWheelDelta;
-    private Point lastWheelPoint;
+    private Point lastPoint;
     private bool IsLoading;
     private string encoderName;
     private bool saving;
@@ -67,7 +67,7 @@ public sealed partial class MainForm : Form
     private DateTime noticeDeadlineUtc;
     private bool freeLimitStopped;
     private (long, long) diskRates;
-    private string recordingFolder;
+    private string recordingDrive;
     private bool lowDiskWarned;
     private DiskInfo fullDrive;
     private bool freeLimitReached;
@@ -131,14 +131,14 @@ public sealed partial class MainForm : Form
 
     private void BindEvents()
     {
-        overlay = new CameraPreviewForm(cameraFocus) { FrameSource = GetCameraFrame, Localizer = Translations.Translate };
+        overlay = new CameraPreviewForm(cameraFocus) { FrameSource = GetPresenter, Localizer = Translations.Translate };
         overlay.AddReleased(OnCameraReleased);
         overlay.AddMenuItemPicked(new Action<int>(MoveCameraToCorner));
         overlay.AddMenuItemPicked(new Action<Verbosity>(ApplyCameraShape));
         overlay.AddResetRequested(OnCameraHideRequested);
         overlay.AddMenuItemPicked(new Action(UpdateAltState));
         overlayTimer.Tick += OnOverlayTick;
-        exclusionTimer.Tick += OnExclusionTick;
+        followTimer.Tick += OnExclusionTick;
         cameraKeyBox.AddSelectionChanged(OnCameraKeyPicked);
         zoomKeySwapLink.Click += OnZoomKeySwapClicked;
         cameraKeySwapLink.Click += OnCameraKeySwapClicked;
@@ -515,7 +515,7 @@ public sealed partial class MainForm : Form
                 overlay.Hide();
             lastCaptureRect = RectangleF.Empty;
             overlayTimer.Stop();
-            exclusionTimer.Stop();
+            followTimer.Stop();
             overlay.ApplyCaptureExclusion(false);
             return;
         }
@@ -523,7 +523,7 @@ public sealed partial class MainForm : Form
         overlay.Label = placeholder
             ? string.Format(Translations.Translate("cam.keyHint"), DescribeModifiers(recorderSettings.CameraModifier))
             : "";
-        exclusionTimer.Start();
+        followTimer.Start();
         Rectangle bounds = viewport.GetBounds();
         overlay.UpdateLayout(OverlayOffset.IsEmpty
             ? bounds

@@ -16,7 +16,7 @@ internal static class Startup
             {
                 // A second copy broadcasts (HWND 0xFFFF) an activation message to the running copy
                 // and exits without starting up.
-                NativeMethods.PostMessage((nint)65535, MainForm.ActivateMessage, IntPtr.Zero, IntPtr.Zero);
+                NativeMethods.PostMessage((nint)65535, MainForm.ActivationMutexId, IntPtr.Zero, IntPtr.Zero);
                 return;
             }
 
