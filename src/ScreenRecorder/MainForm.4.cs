@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
 			}
 			// The reason and fix are appended only when the e() branches above did not already
 			// include them, and only for a known problem.
-			if (!span.e() && span.d() != SoundOpenProblem.None && span.d() != SoundOpenProblem.Unknown)
+			if (!span.e() && span.d() != SoundOpenProblem.None && span.d() != SoundOpenProblem.Other)
 			{
 				note = note + " " + string.Format(Localization.Translate("snd.note.why"), reason, fix);
 			}
