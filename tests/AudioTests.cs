@@ -87,16 +87,16 @@ public class AudioTests
         var denied = new COMException("", AudioDeviceErrors.AccessDeniedHResult);
         try
         {
-            AudioDeviceErrors.cachedMicConsent = true;
+            AudioDeviceErrors.cachedMicAccessDenied = true;
             Assert.Equal(SoundOpenProblem.Denied, AudioDeviceErrors.ToSoundOpenProblem(denied, true));
             Assert.Equal(SoundOpenProblem.Busy, AudioDeviceErrors.ToSoundOpenProblem(denied, false));
-            AudioDeviceErrors.cachedMicConsent = false;
+            AudioDeviceErrors.cachedMicAccessDenied = false;
             Assert.Equal(SoundOpenProblem.Busy, AudioDeviceErrors.ToSoundOpenProblem(denied, true));
             Assert.Equal(SoundOpenProblem.NoResponse, AudioDeviceErrors.ToSoundOpenProblem(new TimeoutException(), true));
         }
         finally
         {
-            AudioDeviceErrors.cachedMicConsent = null;
+            AudioDeviceErrors.cachedMicAccessDenied = null;
         }
     }
 

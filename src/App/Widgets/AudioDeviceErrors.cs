@@ -33,7 +33,7 @@ namespace App.Widgets
         /// When it is set, the value replaces the registry lookup; null means the registry is read
         /// on each call.
         /// </summary>
-        internal static bool? cachedMicConsent;
+        internal static bool? cachedMicAccessDenied;
 
         /// <summary>
         /// A wait timeout is apart from the system codes: the device gave no response.
@@ -56,7 +56,7 @@ namespace App.Widgets
         /// </summary>
         public static bool IsMicrophoneAccessDenied()
         {
-            if (cachedMicConsent.HasValue) { return cachedMicConsent.Value; }
+            if (cachedMicAccessDenied.HasValue) { return cachedMicAccessDenied.Value; }
 
             // Machine settings, user settings, user settings for desktop apps, then policy; any
             // single Deny is enough.
