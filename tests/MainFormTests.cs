@@ -83,7 +83,7 @@ public class MainFormTests
         MainForm form = Open();
         try
         {
-            Click(form, "indicatorOverlay");
+            Click(form, "recordButton");
             Until(() => Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
             Thread.Sleep(3000);
             Click(form, "finishButton");
@@ -154,9 +154,9 @@ public class MainFormTests
         try
         {
             var name = Get<ValueRow>(form, "fileTemplateBox");
-            form.Invoke(new Action(() => name.ValueInput.Input.Text = " my clip! "));
+            form.Invoke(new Action(() => name.ValueInput.InputBox.Text = " my clip! "));
             Assert.StartsWith("myclip_", Path.GetFileName((string)Call(form, "BuildOutputPath")));
-            form.Invoke(new Action(() => name.ValueInput.Input.Text = "?!"));
+            form.Invoke(new Action(() => name.ValueInput.InputBox.Text = "?!"));
             string fallback = Path.GetFileName((string)Call(form, "BuildOutputPath"));
             Assert.Equal(("record_", ".mp4", "record_yyyyMMdd_HHmmss.mp4".Length), (fallback.Substring(0, 7), Path.GetExtension(fallback), fallback.Length));
         }
@@ -174,12 +174,12 @@ public class MainFormTests
         {
             var stop = Get<ActionButton>(form, "finishButton");
             // The pickers read below show what earlier tests saved; they are set here.
-            form.Invoke(new Action(() => { Get<DropdownSelector>(form, "fpsSource").SelectValue(30); Get<DropdownSelector>(form, "crfSelector").SelectValue(23); Get<DropdownSelector>(form, "cameraNote").SelectValue("wasapi:default"); }));
+            form.Invoke(new Action(() => { Get<DropdownSelector>(form, "fpsSource").SelectValue(30); Get<DropdownSelector>(form, "crfSelector").SelectValue(23); Get<DropdownSelector>(form, "microphoneBox").SelectValue("wasapi:default"); }));
             Call(form, "OnLanguageChangedByIndex", null, 0);
             Assert.Equal("Stop and save", stop.Text);
             Call(form, "OnLanguageChangedByIndex", null, 1);
             Assert.Equal("Стоп и сохранить", stop.Text);
-            string[] Pickers() => new[] { "fpsSource", "crfSelector", "cameraNote" }.Select(name => Get<DropdownSelector>(form, name).SelectedText).ToArray();
+            string[] Pickers() => new[] { "fpsSource", "crfSelector", "microphoneBox" }.Select(name => Get<DropdownSelector>(form, name).SelectedText).ToArray();
             Assert.Equal(new[] { "30 кадров/с", "Высокое (CRF 23)", "Микрофон по умолчанию" }, Pickers());
             Call(form, "OnLanguageChangedByIndex", null, 0);
             Assert.Equal(new[] { "30 fps", "High (CRF 23)", "Default microphone" }, Pickers());

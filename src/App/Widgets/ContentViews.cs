@@ -168,18 +168,18 @@ internal sealed class ChoiceButton : ThemedControl {
         // which keeps it clear of the 14-pixel chevron drawn 10 pixels in from the edge.
         Painter.DrawText(g, Text, CreateFont(13f, true, FontStyle.Regular), textColor, new Rectangle(ToPixels(12f), 0, Width - ToPixels(36f), Height), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         float chevron = ToPixels(14f);
-        Painter.DrawGlyph(g, FrameFormat.Depth16, new RectangleF(Width - ToPixels(10f) - chevron, (Height - chevron) / 2f, chevron, chevron), Theme().GetTextMuted());
+        Painter.DrawGlyph(g, Glyph.ChevronDown, new RectangleF(Width - ToPixels(10f) - chevron, (Height - chevron) / 2f, chevron, chevron), Theme().GetTextMuted());
     }
 }
 
 /// <summary>Push button in one of several color styles, with an optional leading glyph and a trailing subtitle pill.</summary>
 internal sealed class ActionButton : ThemedControl {
-    public FrameFormat Icon;
+    public Glyph Icon;
     public string? Subtitle;
     public bool IsBold;
     public bool IsHighlighted;
     public float BlendAmount;
-    public QualityLevel Style = QualityLevel.High;
+    public ButtonStyle Style = ButtonStyle.Normal;
     public float PreferredHeight3 = 44f;
     public float FontSize = 14f;
 
@@ -212,24 +212,24 @@ internal sealed class ActionButton : ThemedControl {
         Color fill, textColor, pillColor;
         Color border = Color.Empty;
         switch (Style) {
-            case QualityLevel.Low:
+            case ButtonStyle.Record:
                 fill = Theme().GetRecord();
                 textColor = Theme().GetRecordText();
                 pillColor = Theme().GetRecordKey();
                 break;
-            case QualityLevel.Medium:
+            case ButtonStyle.Pause:
                 // BlendAmount is scaled by 0.25, so a value of 1 shifts the fill only a quarter of
                 // the way toward the pause timer color.
                 fill = Palette.Blend(Theme().GetPauseButton(), Theme().GetPauseTimer(), BlendAmount * 0.25);
                 textColor = Theme().GetPauseButtonText();
                 pillColor = Theme().GetPauseKey();
                 break;
-            case QualityLevel.Ultra:
+            case ButtonStyle.Accent:
                 fill = Theme().GetAccent();
                 textColor = Theme().GetAccentText();
                 pillColor = Palette.Blend(Theme().GetAccent(), Color.Black, 0.2);
                 break;
-            case QualityLevel.Native:
+            case ButtonStyle.Flat:
                 fill = EffectiveBackColor();
                 textColor = Theme().GetTextMuted();
                 pillColor = Theme().GetInput();
@@ -243,9 +243,9 @@ internal sealed class ActionButton : ThemedControl {
         }
 
         if (!Enabled) {
-            // High and Native styles ignore their own fill when disabled and fade from the input
+            // Normal and Flat styles ignore their own fill when disabled and fade from the input
             // color; the coloured styles keep their hue and blend 55% toward the background.
-            bool neutral = Style is QualityLevel.High or QualityLevel.Native;
+            bool neutral = Style is ButtonStyle.Normal or ButtonStyle.Flat;
             fill = neutral ? Palette.Blend(Theme().GetInput(), EffectiveBackColor(), 0.5) : Palette.Blend(fill, EffectiveBackColor(), 0.55);
             textColor = Theme().GetTextDisabled();
             // The pill is blended toward the already faded fill, so it keeps the same contrast
@@ -408,7 +408,6 @@ internal sealed class LabeledRow : ThemedControl {
 /// <summary>Slider from 0 to 200 percent with the current percentage shown on the right.</summary>
 internal sealed class PercentageRow : ThemedControl {
     public readonly Slider PercentControl = new() { Maximum = 200, Step = 5, ResetValue = 100 };
-    public Slider Slider => PercentControl;
 
     public PercentageRow() {
         Controls.Add(PercentControl);
@@ -574,8 +573,6 @@ internal sealed class KeyValueLabel : ThemedControl {
 /// <summary>Borderless text box inside a rounded frame whose border turns to the accent while the box has focus.</summary>
 internal sealed class TextInputRow : ThemedControl {
     public readonly TextBox InputBox;
-    public TextBox Input => InputBox;
-    public TextBox nm => InputBox;
     public float PreferredRowHeight = 40f;
 
     public TextInputRow(string placeholder = "", TextBox? box = null) {

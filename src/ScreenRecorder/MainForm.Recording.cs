@@ -16,33 +16,33 @@ namespace ScreenRecorder {
 			var context=new CameraSizeContext();
 			if(IsBusy() || Controller!=null) return;
 			context.source=PreferredCamera;
-			if(context.source==null || hotkeyHandlers.ContainsKey(context.source.GetId())) return;
-			hotkeyHandlers[context.source.GetId()]=new List<CameraSize>();
+			if(context.source==null || hotkeyHandlers.ContainsKey(context.source.Id)) return;
+			hotkeyHandlers[context.source.Id]=new List<CameraSize>();
 			Stopwatch stopwatch=Stopwatch.StartNew();
 			// The mode list is read on a worker thread; the empty placeholder written above stops
 			// a second concurrent read for the same camera while this one runs.
 			List<CameraSize> sizes=await Task.Run(() => context.GetModes());
-			Logger.Info($"Camera sizes read without starting it: {context.source.GetName()}, {sizes.Count} sizes in {stopwatch.ElapsedMilliseconds} ms");
+			Logger.Info($"Camera sizes read without starting it: {context.source.Name}, {sizes.Count} sizes in {stopwatch.ElapsedMilliseconds} ms");
 			// The form may have closed during the await; touching state after disposal would fail.
 			if(IsDisposed) return;
-			hotkeyHandlers[context.source.GetId()]=sizes;
+			hotkeyHandlers[context.source.Id]=sizes;
 			// Candidates are refreshed only if the user has not switched cameras during the read,
 			// so a stale list never replaces the current one.
 			if(PreferredCamera==context.source) RefreshCameraCandidates();
 		}
 
-		private async void SaveClipAsync(CameraDevice session,string reason) {
+		private async void SaveClipAsync(CameraSource session,string reason) {
 			if(Controller!=session) return;
 			// Captured before stopping, because after the stop the elapsed time may no longer
 			// reflect the lost recording.
 			double lostSeconds=IsBusy()?ElapsedRecordingTime().TotalSeconds:0d;
 			Logger.Info("Camera lost "+(IsBusy()?"during the recording":"")+": "+reason);
-			Recorder.Stop(false,true);
+			Recorder.SetZoomed(false,true);
 			// Short pause so the stop settles before the overlay and camera list are touched.
 			await Task.Delay(TimeSpan.FromSeconds(0.35));
 			// Re-checked because another session may have taken over during the delay.
 			if(Controller==session) HideOverlay();
-			audioSectionTag.SetChecked(false);
+			cameraSwitch.SetChecked(false);
 			RefreshCameraList();
 			if(IsBusy()) {
 				// While busy, the notice is deferred and carries the recorded seconds; otherwise
@@ -88,7 +88,7 @@ namespace ScreenRecorder {
 				Close();
 				return;
 			}
-			HotkeyRegistrar?.UnregisterAll();
+			HotkeyRegistrar?.Unregister();
 			SaveSettings2();
 			mouseHook?.Dispose();
 			uiRefreshTimer.Dispose();
@@ -107,7 +107,7 @@ namespace ScreenRecorder {
 			clickTimer.Dispose();
 			countdownPanel.Dispose();
 			noticePanel.Dispose();
-			ThemeManager.RemoveThemeChanged(ApplyTheme);
+			ThemeManager.ThemeChanged -= ApplyTheme;
 			base.OnFormClosing(e);
 		}
 
@@ -165,13 +165,13 @@ namespace ScreenRecorder {
 				return;
 			}
 			licenseTimer.Stop();
-			countdownOverlay.Visible=false;
+			savedPanel.Visible=false;
 			// Any previous recorder is released before a fresh one is built with the current
 			// slider volumes.
 			OverlayEffect?.Dispose();
 			var recorder=new ScreenRecorder2();
-			recorder.SetSystemVolume(leftMeterPanel.Slider.Value/100f);
-			recorder.SetMicrophoneVolume(microphoneVolume.Slider.Value/100f);
+			recorder.SetSystemVolume(systemVolume.PercentControl.Value/100f);
+			recorder.SetMicrophoneVolume(microphoneVolume.PercentControl.Value/100f);
 			OverlayEffect=recorder;
 			lookup.frameRate=ReadFpsSetting();
 			lookup.bitRate=ReadCrfSetting();
@@ -195,19 +195,19 @@ namespace ScreenRecorder {
 				Logger.Info("Mic '"+lookup.deviceName+"' unavailable; recording without microphone");
 				// A null device name means the recording runs without a microphone from here on.
 				lookup.deviceName=null;
-				audioSectionSub.Checked=false;
+				microphoneSwitch.Checked=false;
 			}
 			// Falls back to the third quality preset and the first aspect when none is selected.
 			QualityOption quality=CurrentQuality ?? AspectPresets.Qualities[2];
-			(int width,int height)=AspectPresets.OutputSize(aspect ?? AspectPresets.Aspects[0],quality,region.Size);
+			(int width,int height)=AspectPresets.ComputeOutputSize(aspect ?? AspectPresets.Ratios[0],quality,region.Size);
 			lookup.widthPixels=width;
 			lookup.heightPixels=height;
 			(int left,int top)=PairFactory.MakePair(lookup.widthPixels,lookup.heightPixels);
 			lookup.cropLeft=left;
 			lookup.cropTop=top;
-			diskRequirement=DiskSpace.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,cameraOption.Checked);
+			diskRequirement=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,systemSoundSwitch.Checked);
 			recordingDrive=Path.GetDirectoryName(Path.GetFullPath(lookup.outputFile));
-			DiskInfo diskInfo=DiskSpace.CheckDrives(AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile,diskRequirement,(0L,0L),true).FirstOrDefault();
+			DiskInfo diskInfo=DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory,recordingDrive ?? lookup.outputFile,diskRequirement,(0L,0L),true).FirstOrDefault();
 			if(diskInfo!=null && diskInfo.GetLevel()==LogLevel.Error) {
 				// 209715200 bytes is a 200 MB reserve; for example, at 1 MB/s one minute needs
 				// (200+60) = 260 MB.
@@ -237,9 +237,9 @@ namespace ScreenRecorder {
 						}
 					}
 					OverlayEffect.AddErrorListener(ReportFfmpegError);
-					start.captureCursor=cameraOption.Checked;
+					start.captureCursor=systemSoundSwitch.Checked;
 					Logger.Info($"Capture pipeline: input={start.settings.cropLeft}x{start.settings.cropTop}, output={start.settings.widthPixels}x{start.settings.heightPixels}, systemAudio={start.captureCursor}");
-					levelMeterRight?.SetActive(false);
+					levelMeterRight?.SetEnabled(false);
 					await Task.Run(start.StartRecording);
 					Logger.Info("ffmpeg process started");
 					recordingStartedUtc=DateTime.UtcNow;
@@ -314,7 +314,7 @@ namespace ScreenRecorder {
 			activateButton.Enabled=false;
 			ServerResponse response;
 			try {
-				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==ScaleMode.English?"en":"ru");
+				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==Language.English?"en":"ru");
 			} finally {
 				activateButton.Enabled=true;
 			}

@@ -174,21 +174,21 @@ namespace ScreenRecorder
 
         private static string ProPriceText()
         {
-            if (Localization.CurrentLanguage != ScaleMode.None)
+            if (Localization.CurrentLanguage != Language.English)
                 return "от 2 000 ₽ в год";
             return "from $25 a year";
         }
 
         private static string HomeUrl()
         {
-            if (Localization.CurrentLanguage != ScaleMode.None)
+            if (Localization.CurrentLanguage != Language.English)
                 return "https://fenteria.example";
             return "https://fenteria.example/en/";
         }
 
         private static string PricingUrl()
         {
-            if (Localization.CurrentLanguage != ScaleMode.None)
+            if (Localization.CurrentLanguage != Language.English)
                 return "https://fenteria.example/#pricing";
             return "https://fenteria.example/en/#pricing";
         }
@@ -276,7 +276,7 @@ namespace ScreenRecorder
             clickStopwatch.Restart();
             // The check looks at the recording drive if known, otherwise the temp folder, and only
             // the first result is used.
-            DiskInfo disk = DiskSpace.Check(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRequirement, recorder.GetDiskUsage(), false).FirstOrDefault();
+            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRequirement, recorder.GetDiskUsage(), false).FirstOrDefault();
             if (disk == null)
                 return;
             if (disk.GetLevel() == LogLevel.Error)
@@ -313,7 +313,7 @@ namespace ScreenRecorder
             string message = string.Format(Localization.Translate("disk.startBody"), disk.GetDrive(), FormatByteSize(disk.GetFreeBytes()), FormatByteSize(209715200L + disk.GetBytesPerSecond() * 60L));
             // The extra hint is added only when a non-default folder sits on the same drive as the
             // default one.
-            if (!DiskSpace.IsSamePath(folder, defaultFolder) && disk.GetDrive() == DiskSpace.GetDriveName(defaultFolder))
+            if (!DiskSpaceHelper.IsSamePath(folder, defaultFolder) && disk.GetDrive() == DiskSpaceHelper.GetDriveName(defaultFolder))
                 message = message + " " + Localization.Translate("disk.otherFolder");
             return message;
         }
@@ -325,7 +325,7 @@ namespace ScreenRecorder
 
         internal static string FormatByteSize(long bytes)
         {
-            CultureInfo culture = Localization.CurrentLanguage == ScaleMode.Fill ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture;
+            CultureInfo culture = Localization.CurrentLanguage == Language.Russian ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture;
             // Negative input counts as 0. Any non-zero amount under 1 MB is shown as 1 MB rather
             // than 0.
             double megabytes = Math.Max(0L, bytes) / 1048576.0;
@@ -503,9 +503,9 @@ namespace ScreenRecorder
 
         private void UpdateSourceLabels()
         {
-            cameraSourceLabel.SetTrailingText(cameraOption.Checked ? null : Localization.Translate("set.sourceOff"));
-            micSourceLabel.SetTrailingText(audioSectionSub.Checked ? null : Localization.Translate("set.sourceOff"));
-            cameraNote.Enabled = audioSectionSub.Checked && !IsBusy();
+            systemSourceLabel.SetTrailingText(systemSoundSwitch.Checked ? null : Localization.Translate("set.sourceOff"));
+            micSourceLabel.SetTrailingText(microphoneSwitch.Checked ? null : Localization.Translate("set.sourceOff"));
+            microphoneBox.Enabled = microphoneSwitch.Checked && !IsBusy();
         }
 
         private void UpdatePreviewState()
@@ -516,7 +516,7 @@ namespace ScreenRecorder
                 levelMeterLeft = LevelSource.Create(false, null);
                 RefreshEncoderLabels();
             }
-            string deviceId = audioSectionSub.Checked ? cameraNote.GetSelectedValue() as string : null;
+            string deviceId = microphoneSwitch.Checked ? microphoneBox.GetSelectedValue() as string : null;
             // The preview meter is rebuilt when the selected device changes, and released whenever
             // the tab is hidden or the window is minimised.
             if (deviceId != previewDeviceId || !visible)
@@ -539,8 +539,8 @@ namespace ScreenRecorder
             }
             dimTimer.Stop();
             // The meters are reset so that a stale level isn't shown when the tab comes back.
-            groupHeader.Progress = 0f;
-            rightMeter.Progress = 0f;
+            systemLevelMeter.Progress = 0f;
+            microphoneLevelMeter.Progress = 0f;
         }
 
         private void BindEvents2()
@@ -553,8 +553,8 @@ namespace ScreenRecorder
             saveProgressTimer.Tick += OnAbortClicked;
             licenseTimer.Tick += HideCountdownOverlay;
             clickTimer.Tick += RefreshAllState;
-            countdownOverlay.CancelButton.Click += OnPlayOutputClicked;
-            countdownOverlay.ConfirmButton.Click += OnRevealOutputClicked;
+            savedPanel.CancelButton.Click += OnPlayOutputClicked;
+            savedPanel.ConfirmButton.Click += OnRevealOutputClicked;
         }
 
         internal static void SetLevelMeter(ProgressTrack meter, float level, int gainPercent)
@@ -587,7 +587,7 @@ namespace ScreenRecorder
             {
                 cursorTimer.Stop();
                 headerSection.Glow = 0f;
-                indicatorOverlay.BlendAmount = 0f;
+                recordButton.BlendAmount = 0f;
                 Overlay.SetColor(originalIndicatorColor);
             }
             UpdateRecordButton();
@@ -632,7 +632,7 @@ namespace ScreenRecorder
             CropSettings aspect = CurrentAspect;
             // With no aspect chosen, preset 1 is used. With no quality chosen, preset 2 is used.
             if (aspect == null)
-                aspect = AspectPresets.Aspects[1];
+                aspect = AspectPresets.Ratios[1];
             QualityOption quality = CurrentQuality ?? AspectPresets.Qualities[2];
             (int width, int height) = AspectPresets.ComputeOutputSize(aspect, quality, ZoomSettingsStore.GetBounds().Size);
             List<string> parts = new List<string> { $"{width}×{height}" };
@@ -672,26 +672,26 @@ namespace ScreenRecorder
             detailsLabel.Text = (quality != null ? ComboLabelText(quality) : "") + " · " + string.Format(Localization.Translate("ui.fps"), ReadFpsSetting());
             if (!recording)
             {
-                indicatorOverlay.Style = QualityLevel.Low;
-                indicatorOverlay.Icon = FrameFormat.Mjpeg;
-                indicatorOverlay.Text = Localization.Translate("ui.start");
-                indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyStart);
+                recordButton.Style = ButtonStyle.Record;
+                recordButton.Icon = Glyph.Record;
+                recordButton.Text = Localization.Translate("ui.start");
+                recordButton.Subtitle = KeyName(recorderSettings.HotkeyStart);
             }
             else if (isIdle)
             {
-                indicatorOverlay.Style = QualityLevel.Medium;
-                indicatorOverlay.Icon = FrameFormat.Yuy2;
-                indicatorOverlay.Text = Localization.Translate("ui.resume");
-                indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);
+                recordButton.Style = ButtonStyle.Pause;
+                recordButton.Icon = Glyph.Play;
+                recordButton.Text = Localization.Translate("ui.resume");
+                recordButton.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
             else
             {
-                indicatorOverlay.Style = QualityLevel.High;
-                indicatorOverlay.Icon = FrameFormat.Yuv420;
-                indicatorOverlay.Text = Localization.Translate("ui.pause");
-                indicatorOverlay.Subtitle = KeyName(recorderSettings.HotkeyPause);
+                recordButton.Style = ButtonStyle.Normal;
+                recordButton.Icon = Glyph.Pause;
+                recordButton.Text = Localization.Translate("ui.pause");
+                recordButton.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
-            indicatorOverlay.Invalidate();
+            recordButton.Invalidate();
         }
 
         private void ApplyRecordingLayout()
@@ -701,25 +701,25 @@ namespace ScreenRecorder
                 control.Enabled = !busy;
             // The settings panel is visible only while busy. Its controls are disabled in the same
             // state.
-            settingsPanel.Visible = busy;
+            lockedNotice.Visible = busy;
             centerHintRow.PerformLayout();
             if (!busy && TabBar.SelectedIndex == 1)
                 StartEncoderDetection();
             aspectChoiceBox.Enabled = !busy;
-            cameraSlider.Visible = !busy;
+            qualityFpsRow.Visible = !busy;
             detailsLabel.Visible = busy;
-            cameraOption.ReadOnly = audioSectionSub.ReadOnly = audioSectionTag.ReadOnly = busy;
-            startPanelLabel.Cursor = microphoneLabel.Cursor = audioSectionNote.Cursor = busy ? Cursors.Default : Cursors.Hand;
+            systemSoundSwitch.ReadOnly = microphoneSwitch.ReadOnly = cameraSwitch.ReadOnly = busy;
+            systemSoundRow.Cursor = microphoneRow.Cursor = cameraRow.Cursor = busy ? Cursors.Default : Cursors.Hand;
             UpdateSourceLabels();
             overlayPanel.Visible = !busy;
-            helpBlock.Visible = !busy;
+            saveToRow.Visible = !busy;
             TitleBar.LanguageToggle.Visible = !busy;
-            proLabel.Enabled = !busy;
-            indicatorOverlay.Enabled = !finalizing;
+            resetSettingsLink.Enabled = !busy;
+            recordButton.Enabled = !finalizing;
             bool recording = IsRecordingMode && !saving;
-            hotkeyStartButton.Visible = openLastButton.Visible = openFolderButton.Visible = !recording;
+            pauseButton.Visible = openLastButton.Visible = openFolderButton.Visible = !recording;
             openLastButton.Enabled = !busy && FindLastRecordingPath() != null;
-            finishButton.Visible = cancelButton.Visible = recording;
+            finishButton.Visible = freezeButton.Visible = recording;
             finishButton.Enabled = !finalizing;
             openFolderButton.Enabled = !busy;
             browseRow.PerformLayout();
@@ -729,8 +729,8 @@ namespace ScreenRecorder
             leftPanel.PerformLayout();
             // Focus moves to the record button so the keyboard keeps working while the other
             // controls are disabled.
-            if (busy && TabBar.SelectedIndex == 0 && indicatorOverlay.CanSelect)
-                ActiveControl = indicatorOverlay;
+            if (busy && TabBar.SelectedIndex == 0 && recordButton.CanSelect)
+                ActiveControl = recordButton;
         }
 
         private void BeginSaving()
@@ -742,7 +742,7 @@ namespace ScreenRecorder
             saveTimeOffset = TimeSpan.Zero;
             saveClock.Restart();
             licenseTimer.Stop();
-            countdownOverlay.Visible = false;
+            savedPanel.Visible = false;
             if (OverlayEffect != null)
                 OverlayEffect.AddErrorListener(UpdateElapsedTime);
             footerSection.Visible = true;
@@ -795,11 +795,11 @@ namespace ScreenRecorder
             // known.
             if (succeeded && lastSavedPath != null)
             {
-                countdownOverlay.CancelButton.Text = Localization.Translate("save.open");
-                countdownOverlay.ConfirmButton.Text = Localization.Translate("save.reveal");
-                countdownOverlay.ShowButtons(Localization.Translate("save.done"), lastSavedPath);
-                statusTips.SetToolTip(countdownOverlay, lastSavedPath);
-                countdownOverlay.Visible = true;
+                savedPanel.CancelButton.Text = Localization.Translate("save.open");
+                savedPanel.ConfirmButton.Text = Localization.Translate("save.reveal");
+                savedPanel.ShowButtons(Localization.Translate("save.done"), lastSavedPath);
+                statusTips.SetToolTip(savedPanel, lastSavedPath);
+                savedPanel.Visible = true;
                 leftPanel.PerformLayout();
                 licenseTimer.Start();
             }
