@@ -81,7 +81,7 @@ namespace ScreenRecorder
             ColorModeControl cameraPanel = AddPanel(panel, "set.camera", 10f);
             cameraDeviceLabel = cameraPanel.AddItem(new TextLabel("")
             {
-                Style = ExposureMode.Manual
+                Style = LabelStyle.Muted
             }, 8);
             cameraPanel.AddItem(cameraBox, 6);
             cameraModeLabel = cameraPanel.AddItem(new LabeledRow("", cameraSizeBox)
@@ -90,7 +90,7 @@ namespace ScreenRecorder
             }, 10);
             cameraShapeLabel = cameraPanel.AddItem(new TextLabel("")
             {
-                Style = ExposureMode.Manual
+                Style = LabelStyle.Muted
             }, 10);
             cameraPanel.AddItem(cameraShapeBar, 6);
             cameraMirrorLabel = cameraPanel.AddItem(new LabeledRow("", cameraMirrorSwitch), 10);
@@ -441,7 +441,7 @@ namespace ScreenRecorder
 
         private void ApplyTheme()
         {
-            BackColor = ThemeManager.AppliedTheme().a();
+            BackColor = ThemeManager.AppliedTheme().GetBackground();
             int darkMode = (ThemeManager.IsDark() ? 1 : 0);
             if (base.IsHandleCreated)
             {
@@ -455,7 +455,7 @@ namespace ScreenRecorder
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            using (Pen pen = new Pen(ThemeManager.AppliedTheme().b(), Math.Max(1, Dpi.ScaleToPixels(1f))))
+            using (Pen pen = new Pen(ThemeManager.AppliedTheme().GetCardBorder(), Math.Max(1, Dpi.ScaleToPixels(1f))))
             {
                 // Width and height are reduced by 1 so the right and bottom edges of the outline
                 // fall inside the client area.
@@ -468,7 +468,7 @@ namespace ScreenRecorder
             using Bitmap bitmap = new Bitmap(64, 64);
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
-                Painter.DrawGlyph(graphics, FrameFormat.Rgb32, new RectangleF(2f, 2f, 60f, 60f), Color.White);
+                Painter.DrawGlyph(graphics, Glyph.Logo, new RectangleF(2f, 2f, 60f, 60f), Color.White);
             }
             // Icon.FromHandle does not own the HICON. The icon is cloned so the result owns its
             // own copy, and the temporary handle is then released with DestroyIcon to avoid a GDI
@@ -893,14 +893,14 @@ namespace ScreenRecorder
             {
                 // Only the value "en" selects language 0. Any other value selects language 1, and
                 // a null value is ignored.
-                SetLanguage((App.Widgets.ScaleMode)((!(text == "en")) ? 1 : 0));
+                SetLanguage((App.Widgets.Language)((!(text == "en")) ? 1 : 0));
             }
         }
 
         private void OnLanguageChangedByIndex(object sender, int index)
         {
             // Index 0 maps to language 0, and every other index maps to language 1.
-            SetLanguage((App.Widgets.ScaleMode)((index != 0) ? 1 : 0));
+            SetLanguage((App.Widgets.Language)((index != 0) ? 1 : 0));
         }
 
         private void OnLoggingToggled(object sender, EventArgs e)

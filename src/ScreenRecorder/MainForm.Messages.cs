@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
 			}
 			// The reason and fix are appended only when the AtStart branches above did not already
 			// include them, and only for a known problem.
-			if (!span.AtStart && span.Problem != SoundOpenProblem.None && span.Problem != SoundOpenProblem.Unknown)
+			if (!span.AtStart && span.Problem != SoundOpenProblem.None && span.Problem != SoundOpenProblem.Other)
 			{
 				note = note + " " + string.Format(Localization.Translate("snd.note.why"), reason, fix);
 			}
@@ -101,7 +101,7 @@ public sealed partial class MainForm : Form
 
 	internal static string FormatDuration(double seconds)
 	{
-		CultureInfo culture = ((Localization.CurrentLanguage == ScaleMode.Fill) ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture);
+		CultureInfo culture = ((Localization.CurrentLanguage == Language.Russian) ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture);
 		// Anything under 0.05 s gets a fixed text instead of a number.
 		if (seconds < 0.05)
 		{
@@ -249,7 +249,7 @@ public sealed partial class MainForm : Form
 			try
 			{
 				// If this conversion fails, the name is treated as having no match.
-				savedName = aD.C(savedName);
+				savedName = MicrophoneHelpers.WasapiIdFromDirectShowName(savedName);
 			}
 			catch
 			{
@@ -408,7 +408,7 @@ public sealed partial class MainForm : Form
 			}
 			recorderSettings.MicrophoneDevice = this.ReadMicrophoneName() ?? "";
 			recorderSettings.ShowOverlay = true;
-			recorderSettings.Language = ((Localization.CurrentLanguage == default(ScaleMode)) ? "en" : "ru");
+			recorderSettings.Language = ((Localization.CurrentLanguage == default(Language)) ? "en" : "ru");
 			recorderSettings.Theme = ThemeManager.FormatPreference(ThemeManager.Preference());
 			recorderSettings.DimOutside = dimOutsideToggle.Checked;
 			recorderSettings.DimOpacityPercent = dimOpacityControl.Value;
@@ -479,7 +479,7 @@ public sealed partial class MainForm : Form
 		// The first tab is shown only after all the panels exist.
 		ShowTab(0);
 		base.Icon = CreateTrayIcon();
-		ThemeManager.AddThemeChanged(ApplyTheme);
+		ThemeManager.ThemeChanged += ApplyTheme;
 		Application.AddMessageFilter(new MouseWheelFilter(this));
 	}
 
@@ -491,7 +491,7 @@ public sealed partial class MainForm : Form
 		});
 		TextLabel title = panel.AddItem(new TextLabel("")
 		{
-			Style = ExposureMode.Aperture
+			Style = LabelStyle.Section
 		});
 		// The title starts empty. It is registered with its key so its text can be set from
 		// translations later.

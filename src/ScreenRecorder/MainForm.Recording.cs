@@ -107,7 +107,7 @@ namespace ScreenRecorder {
 			watchTimer.Dispose();
 			countdownPanel.Dispose();
 			noticePanel.Dispose();
-			ThemeManager.RemoveThemeChanged(ApplyTheme);
+			ThemeManager.ThemeChanged -= ApplyTheme;
 			base.OnFormClosing(e);
 		}
 
@@ -170,8 +170,8 @@ namespace ScreenRecorder {
 			// slider volumes.
 			activeRecorder?.Dispose();
 			var recorder=new SegmentRecorder();
-			recorder.SetSystemVolume(systemVolume.Slider.Value/100f);
-			recorder.SetMicrophoneVolume(microphoneVolume.Slider.Value/100f);
+			recorder.SetSystemVolume(systemVolume.PercentControl.Value/100f);
+			recorder.SetMicrophoneVolume(microphoneVolume.PercentControl.Value/100f);
 			activeRecorder=recorder;
 			lookup.frameRate=ReadFpsSetting();
 			lookup.crf=ReadCrfSetting();
@@ -314,7 +314,7 @@ namespace ScreenRecorder {
 			activateButton.Enabled=false;
 			ServerResponse response;
 			try {
-				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==ScaleMode.English?"en":"ru");
+				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==Language.English?"en":"ru");
 			} finally {
 				activateButton.Enabled=true;
 			}
