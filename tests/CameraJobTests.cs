@@ -34,7 +34,7 @@ public class CameraJobTests
             var (shown, bounds, place) = ((bool, Rectangle, RectangleF))form.Invoke(new Func<object>(() => (preview.Visible, preview.Bounds, preview.GetOverlayBounds())));
             Assert.True(shown, "the camera picture is not on screen");
             Assert.Equal(Rectangle.Round(place), bounds);
-            Rectangle region = Get<ViewportController>(form, "ZoomSettingsStore").GetBounds();
+            Rectangle region = Get<ViewportController>(form, "viewport").GetBounds();
             Thread.Sleep(2000);
             Click(form, "finishButton");
             Until(() => !Get<bool>(form, "IsRecordingMode") && !Get<bool>(form, "finalizing"));
@@ -67,8 +67,8 @@ public class CameraJobTests
             form.Invoke(new Action(() => { quality.SelectValue(AspectPresets.Qualities.First(q => q.GetShortSide() == 720)); size.SelectedIndex = 0; }));
             Click(form, "cameraSwitch");
             Call(form, "BeginCameraPick");    // As a recording's start does
-            Until(() => Get<CameraSource>(form, "Controller") != null, 10);
-            Assert.Equal(new CameraSize(1280, 720, 30), Get<CameraSource>(form, "Controller").GetCurrentFormat());
+            Until(() => Get<CameraSource>(form, "activeCamera") != null, 10);
+            Assert.Equal(new CameraSize(1280, 720, 30), Get<CameraSource>(form, "activeCamera").GetCurrentFormat());
         }
         finally
         {
@@ -84,7 +84,7 @@ public class CameraJobTests
     public void CameraHotkeysFillAndHideAndAPickedKeyIsSavedAndRegistered()
     {
         MainForm form = Open();
-        var camera = Get<FocusController>(form, "Recorder");
+        var camera = Get<FocusController>(form, "cameraFocus");
         try
         {
             Click(form, "cameraSwitch");
@@ -97,7 +97,7 @@ public class CameraJobTests
             Xdotool("key F7");
             Until(() => camera.IsZoomed, 5);
 
-            Call(form, "OnRecordEnabledChanged", null, 0);    // F2 for fill ↔ window
+            Call(form, "OnFullKeyPicked", null, 0);    // F2 for fill ↔ window
             Assert.Equal(113, RecorderSettings.Load().HotkeyCameraFull);
             Xdotool("key F2");
             Until(() => camera.IsFullShown, 5);
@@ -106,7 +106,7 @@ public class CameraJobTests
         }
         finally
         {
-            Call(form, "OnRecordEnabledChanged", null, 3);    // F6 again
+            Call(form, "OnFullKeyPicked", null, 3);    // F6 again
             if (Get<ToggleSwitch>(form, "cameraSwitch").Checked)
                 Click(form, "cameraSwitch");
             Close(form);

@@ -104,7 +104,7 @@ public class MainFormTests
         MainForm form = Open();
         try
         {
-            var viewport = Get<ViewportController>(form, "ZoomSettingsStore");
+            var viewport = Get<ViewportController>(form, "viewport");
             Xdotool("key F8");
             Until(() => viewport.IsFrozen());
             Xdotool("key F8");

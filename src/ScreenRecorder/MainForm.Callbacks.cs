@@ -62,15 +62,15 @@ namespace ScreenRecorder {
 			SaveRenewLaterState();
 		}
 
-		private void OnHideOverlay(object s, EventArgs aq) {
+		private void OnSupportLinkClicked(object s, EventArgs aq) {
 			EmailSupport();
 		}
 
-		private void OnPreviewClicked(object s, EventArgs aq) {
+		private void OnNoticesClicked(object s, EventArgs aq) {
 			OpenThirdPartyNotices();
 		}
 
-		private void OnSourceChanged(object s, EventArgs aq) {
+		private void OnQuietLinkClicked(object s, EventArgs aq) {
 			ShowTab(global::App.Widgets.MicrophoneHelpers.OpenSoundSettings(microphoneBox.GetSelectedValue() as string));
 		}
 
@@ -110,11 +110,11 @@ namespace ScreenRecorder {
 			HandleMouseMove(CursorPosition(), az);
 		}
 
-		private void OnRefreshClicked(object s, EventArgs aq) {
+		private void OnCenterClicked(object s, EventArgs aq) {
 			CenterOnScreen();
 		}
 
-		private void OnCloseRequested2(object s, EventArgs aq) {
+		private void OnFormShown(object s, EventArgs aq) {
 			RefreshRecordingState();
 		}
 
@@ -190,16 +190,16 @@ namespace ScreenRecorder {
 			SetLevelMeter(bc, be, microphoneVolume.PercentControl.Value);
 		}
 
-		private void OnResumeClicked(object s, EventArgs aq) {
+		private void OnFormResized(object s, EventArgs aq) {
 			UpdatePreviewState();
 		}
 
-		private void OnAbortClicked(object s, EventArgs aq) {
+		private void OnSaveProgressTick(object s, EventArgs aq) {
 			UpdateSaveProgress();
 		}
 
-		private void HideCountdownOverlay(object s, EventArgs aq) {
-			licenseTimer.Stop();
+		private void HideSavedPanel(object s, EventArgs aq) {
+			savedPanelTimer.Stop();
 			savedPanel.Visible = false;
 		}
 
@@ -238,18 +238,18 @@ namespace ScreenRecorder {
 			// whose recorder exists but whose encoder has stopped.
 			if (!IsRecordingMode || finalizing)
 				return;
-			ScreenRecorder2? ba = OverlayEffect;
+			SegmentRecorder? ba = activeRecorder;
 			if (ba == null || ba.IsEncoderRunning())
 				return;
-			await AudioCapability();
+			await StopRecordingAsync();
 		}
 
 		private void OnFrameArrived(nint aq, int az, int ba, int bb, int bc, long bd) {
 			// A frame is drawn and then passed to the encoder, but only while the encoder is
 			// running.
-			if (OverlayEffect != null && OverlayEffect.IsEncoderRunning()) {
+			if (activeRecorder != null && activeRecorder.IsEncoderRunning()) {
 				RenderFrame(aq, az, ba, bb, bd);
-				OverlayEffect.WriteFrame(aq, az, ba, bb, bc, bd);
+				activeRecorder.WriteFrame(aq, az, ba, bb, bc, bd);
 				return;
 			}
 			// Frames that arrive while the encoder is down are dropped. The warning is logged only
@@ -257,12 +257,12 @@ namespace ScreenRecorder {
 			// the log.
 			if (!isIdle && !warnedNotRunning) {
 				warnedNotRunning = true;
-				Logger.Error($"Frame arrived but recorder is not running. IsRunning={OverlayEffect?.IsEncoderRunning()}", null);
+				Logger.Error($"Frame arrived but recorder is not running. IsRunning={activeRecorder?.IsEncoderRunning()}", null);
 			}
 		}
 
 		private void StopRecorder() {
-			OverlayEffect?.FinishRecording();
+			activeRecorder?.FinishRecording();
 		}
 
 		private void UpdateElapsedTime(double aq) {
@@ -298,7 +298,7 @@ namespace ScreenRecorder {
 			Close();
 		}
 
-		private void ApplyCameraIndex(object aq, int az) {
+		private void OnTabClicked(object aq, int az) {
 			ShowTab(az);
 		}
 
@@ -470,8 +470,8 @@ namespace ScreenRecorder {
 			}
 
 			internal bool IsNotReservedKey(int aq) {
-				// A key in ZoomLevels cannot be offered as a binding.
-				return !((ReadOnlySpan<int>)MainForm.ZoomLevels).Contains(aq);
+				// A key in AspectButtonPresets cannot be offered as a binding.
+				return !((ReadOnlySpan<int>)MainForm.AspectButtonPresets).Contains(aq);
 			}
 
 			internal string? GetPresetName(int aq) {
@@ -479,7 +479,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void OpenOutputFolder(object? s, EventArgs aq) {
-				MainForm.MessageDialog(MainForm.HomeUrl());
+				MainForm.OpenUrlOrLog(MainForm.HomeUrl());
 			}
 
 			internal void OpenLogsFolder(object? s, EventArgs aq) {
@@ -683,11 +683,11 @@ namespace ScreenRecorder {
 
 			public int frameRate;
 
-			public int bitRate;
+			public int crf;
 
-			public int cropLeft;
+			public int inputWidth;
 
-			public int cropTop;
+			public int inputHeight;
 
 			public MainForm owner;
 
@@ -701,7 +701,7 @@ namespace ScreenRecorder {
 
 		[Serializable]
 		private sealed class StartRecordingClosure {
-			public bool captureCursor;
+			public bool systemAudio;
 
 			public DeviceLookupClosure? settings;
 
@@ -709,7 +709,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void StartRecording() {
-				settings.owner.OverlayEffect.Start(settings.outputFile, settings.widthPixels, settings.heightPixels, settings.frameRate, settings.bitRate, settings.deviceName, 44100, 1, captureCursor, settings.cropLeft, settings.cropTop);
+				settings.owner.activeRecorder.Start(settings.outputFile, settings.widthPixels, settings.heightPixels, settings.frameRate, settings.crf, settings.deviceName, 44100, 1, systemAudio, settings.inputWidth, settings.inputHeight);
 			}
 		}
 
@@ -807,9 +807,9 @@ namespace ScreenRecorder {
 			internal void OnCameraReady() {
 				// Ignores a ready signal from a camera that has since been replaced as the active
 				// controller.
-				if ((object)owner.Controller == camera) {
+				if ((object)owner.activeCamera == camera) {
 					Logger.Info($"Camera ready: first picture {openClock.ElapsedMilliseconds} ms after it was asked to open (opened in {openMs} ms)");
-					owner.Recorder.SetZoomed(true, true);
+					owner.cameraFocus.SetZoomed(true, true);
 					owner.RefreshOverlayLayout();
 				}
 			}
@@ -840,7 +840,7 @@ namespace ScreenRecorder {
 			}
 
 			internal void ApplyStatus() {
-				opener.owner.SaveClipAsync(opener.camera, statusText);
+				opener.owner.OnCameraLost(opener.camera, statusText);
 			}
 		}
 

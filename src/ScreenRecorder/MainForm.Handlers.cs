@@ -18,7 +18,7 @@ namespace ScreenRecorder
 
         internal static readonly int[] ChoiceOrder = new int[5] { 2, 1, 4, 5, 3 };
 
-        internal static Func<int, bool> IsValidChoice = new Func<int, bool>(LambdaCache.Instance.IsKeyDown);
+        internal static Func<int, bool> IsKeyHeld = new Func<int, bool>(LambdaCache.Instance.IsKeyDown);
 
         internal static Action ResetAction = new Action(LambdaCache.Instance.ResetHotkeyState);
 
@@ -36,9 +36,9 @@ namespace ScreenRecorder
 
         internal static Func<string, string, DialogResult> InfoDialog = new Func<string, string, DialogResult>(LambdaCache.Instance.AskContinueWarning);
 
-        private static readonly int[] ZoomLevels = new int[4] { 1, 2, 3, 4 };
+        private static readonly int[] AspectButtonPresets = new int[4] { 1, 2, 3, 4 };
 
-        private static readonly int[] FreezeKeys = new int[4] { 18, 17, 16, 0 };
+        private static readonly int[] ZoomKeys = new int[4] { 18, 17, 16, 0 };
 
         private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
@@ -46,9 +46,9 @@ namespace ScreenRecorder
 
         internal static TimeSpan StatusDuration = TimeSpan.FromSeconds(10);
 
-        internal static Func<string, string, bool, string, bool> ValidateLicense = new Func<string, string, bool, string, bool>(LambdaCache.Instance.ConfirmWithButton);
+        internal static Func<string, string, bool, string, bool> AskWithButton = new Func<string, string, bool, string, bool>(LambdaCache.Instance.ConfirmWithButton);
 
-        internal static Action<string> WarnAction = new Action<string>(LambdaCache.Instance.OpenUrl);
+        internal static Action<string> OpenLink = new Action<string>(LambdaCache.Instance.OpenUrl);
 
         internal static Action<string, string, bool> ShowMessageAction = new Action<string, string, bool>(LambdaCache.Instance.ShowMessage);
 
@@ -158,7 +158,7 @@ namespace ScreenRecorder
 
         private void BuildAboutPanel(StackPanel panel)
         {
-            panel.AddItem<BrandHeader>(brandHeader, 4);
+            panel.AddItem<BrandHeader>(proFeatures, 4);
             ColorModeControl licensePanel = AddPanel(panel, "about.license", 10f);
             licensePanel.AddItem<LicenseRow>(aboutPanel, 10);
             licensePanel.AddItem<ActionButton>(upgradeButton, 14);
@@ -185,7 +185,7 @@ namespace ScreenRecorder
                 linksPanel.AddItem(supportLink);
             }
             linksPanel.AddItem(logsLink);
-            panel.AddItem(copyrightLabel, 40);
+            panel.AddItem(licenseHint, 40);
             panel.AddItem(noticesLink, 4);
         }
 
@@ -200,13 +200,13 @@ namespace ScreenRecorder
             };
             // The toggle has two positions. Any language other than 0 maps to the second position.
             TitleBar.LanguageToggle.SelectedIndex = ((App.Widgets.Translations.CurrentLanguage != 0) ? 1 : 0);
-            foreach (var entry in deviceNames)
+            foreach (var entry in panelTitles)
             {
                 TextLabel label = entry.Item1;
                 string key = entry.Item2;
                 label.Text = App.Widgets.Translations.Translate(key);
             }
-            sourcesLabel.Text = App.Widgets.Translations.Translate("ui.sound");
+            advancedLabel.Text = App.Widgets.Translations.Translate("ui.sound");
             systemSoundRow.Text = App.Widgets.Translations.Translate("ui.systemSound");
             microphoneRow.Text = App.Widgets.Translations.Translate("ui.microphone");
             cameraRow.Text = App.Widgets.Translations.Translate("ui.camera");
@@ -281,10 +281,10 @@ namespace ScreenRecorder
             languageRow.Text = App.Widgets.Translations.Translate("set.language");
             loggingRow.Text = App.Widgets.Translations.Translate("set.logging");
             resetSettingsLink.Text = App.Widgets.Translations.Translate("set.reset");
-            brandHeader.Subtitle = App.Widgets.Translations.Translate("about.tagline");
+            proFeatures.Subtitle = App.Widgets.Translations.Translate("about.tagline");
             // The version string comes from GetInformationalVersion, including its fallback when
             // the attribute is absent.
-            brandHeader.Description = string.Format(App.Widgets.Translations.Translate("about.version"), GetInformationalVersion());
+            proFeatures.Description = string.Format(App.Widgets.Translations.Translate("about.version"), GetInformationalVersion());
             renewButton.Text = App.Widgets.Translations.Translate("lic.deactivate");
             activateButton.Text = App.Widgets.Translations.Translate("lic.renew");
             buyButton.Text = App.Widgets.Translations.Translate("lic.renewLater");
@@ -299,7 +299,7 @@ namespace ScreenRecorder
             emailLink.Detail = App.Widgets.Translations.Translate("about.updatesNote");
             logsLink.Text = App.Widgets.Translations.Translate("about.logs");
             logsLink.Detail = App.Widgets.Translations.Translate("about.logsNote");
-            copyrightLabel.Text = App.Widgets.Translations.Translate("about.copyright");
+            licenseHint.Text = App.Widgets.Translations.Translate("about.copyright");
             noticesLink.Text = App.Widgets.Translations.Translate("about.thirdParty");
             // Translated texts change in length, so every page panel and the form are laid out and
             // repainted again at the end.
@@ -337,7 +337,7 @@ namespace ScreenRecorder
             if (index == 1 && !IsBusy())
             {
                 StartEncoderDetection();
-                ShowOverlayAsync();
+                ReadCameraSizesAsync();
             }
             UpdatePreviewState();
         }
@@ -481,17 +481,17 @@ namespace ScreenRecorder
 
         private Camera GetPresenter()
         {
-            return Controller?.LatestFrame;
+            return activeCamera?.LatestFrame;
         }
 
-        private void SaveAndClose()
+        private void OnCameraReleased()
         {
             SaveSettings2();
         }
 
-        private void ApplyHotkeyChoice(int index)
+        private void MoveCameraToCorner(int index)
         {
-            Recorder.MoveToCorner(index, CaptureAspect());
+            cameraFocus.MoveToCorner(index, CaptureAspect());
             SaveSettings2();
             RefreshOverlayLayout();
         }
@@ -501,43 +501,43 @@ namespace ScreenRecorder
             ApplyOverlayShape(shape);
         }
 
-        private void RefreshCameraList2()
+        private void OnCameraHideRequested()
         {
             ToggleVisibility();
         }
 
-        private void OnTabChanged(object sender, EventArgs e)
+        private void OnOverlayTick(object sender, EventArgs e)
         {
             RefreshOverlayLayout();
         }
 
-        private void OnCloseRequested(object sender, EventArgs e)
+        private void OnExclusionTick(object sender, EventArgs e)
         {
             RefreshOverlayVisibility();
         }
 
-        private void OnTabIndexChanged(object sender, int index)
+        private void OnCameraKeyPicked(object sender, int index)
         {
             OnCameraModifierChanged(index);
         }
 
-        private void OnInvokeClose(object sender, EventArgs e)
+        private void OnZoomKeySwapClicked(object sender, EventArgs e)
         {
-            if (CloseAction != null)
+            if (swapAction != null)
             {
-                CloseAction();
+                swapAction();
             }
         }
 
-        private void OnInvokeCloseAlt(object sender, EventArgs e)
+        private void OnCameraKeySwapClicked(object sender, EventArgs e)
         {
-            if (CloseAction != null)
+            if (swapAction != null)
             {
-                CloseAction();
+                swapAction();
             }
         }
 
-        private void OnSoundToggled(object sender, EventArgs e)
+        private void OnCameraToggled(object sender, EventArgs e)
         {
             // Changes made while IsLoading is set come from restoring saved values, so they are
             // not written back. The same guard is used by the handlers below.
@@ -548,17 +548,17 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnRecordToggled(object sender, EventArgs e)
+        private void OnCameraPicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
                 RefreshCameraCandidates();
                 SaveSettings2();
-                ShowOverlayAsync();
+                ReadCameraSizesAsync();
             }
         }
 
-        private void OnMicToggled(object sender, EventArgs e)
+        private void OnCameraSizePicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -566,16 +566,16 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnThemeIndexChanged(object sender, int index)
+        private void OnCameraShapePicked(object sender, int index)
         {
             ApplyOverlayShape((Verbosity)index);
         }
 
-        private void OnSystemSoundToggled(object sender, EventArgs e)
+        private void OnMirrorToggled(object sender, EventArgs e)
         {
             // The mirror setting reaches the recorder even during loading. Only the save is
             // skipped.
-            Recorder.Mirror = cameraMirrorSwitch.Checked;
+            cameraFocus.Mirror = cameraMirrorSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -583,9 +583,9 @@ namespace ScreenRecorder
             RefreshOverlayLayout();
         }
 
-        private void OnMicSettingChanged(object sender, EventArgs e)
+        private void OnBorderToggled(object sender, EventArgs e)
         {
-            Recorder.Border = cameraBorderSwitch.Checked;
+            cameraFocus.Border = cameraBorderSwitch.Checked;
             if (!IsLoading)
             {
                 SaveSettings2();
@@ -593,26 +593,26 @@ namespace ScreenRecorder
             RefreshOverlayLayout();
         }
 
-        private void OnRecordEnabledChanged(object sender, int index)
+        private void OnFullKeyPicked(object sender, int index)
         {
             SetHotkeySlot(true, index);
         }
 
-        private void OnRecordDisabledChanged(object sender, int index)
+        private void OnShowKeyPicked(object sender, int index)
         {
             SetHotkeySlot(false, index);
         }
 
         private void OnResetRequested(object sender, EventArgs e)
         {
-            Recorder.ResetLayout(CaptureAspect());
-            Recorder.SetFull(false, false);
-            Recorder.SetZoomed(true, false);
+            cameraFocus.ResetLayout(CaptureAspect());
+            cameraFocus.SetFull(false, false);
+            cameraFocus.SetZoomed(true, false);
             SaveSettings2();
             RefreshOverlayLayout();
         }
 
-        private void OnGeneralTabShown(object sender, EventArgs e)
+        private void OnFormActivated(object sender, EventArgs e)
         {
             if (!IsBusy())
             {
@@ -620,7 +620,7 @@ namespace ScreenRecorder
             }
         }
 
-        private bool MatchesClipboardText(CaptureJob job)
+        private bool MatchesSelectedCamera(CaptureJob job)
         {
             // A job matches when its Id equals the selected value of the camera box,
             // compared as a string. A null selection matches only a null Id.
@@ -651,9 +651,9 @@ namespace ScreenRecorder
         {
             // The first four choices map straight to a fixed zoom level. Any later index opens a
             // menu of the preset names instead.
-            if (index < ZoomLevels.Length)
+            if (index < AspectButtonPresets.Length)
             {
-                SetAspectIndex(ZoomLevels[index]);
+                SetAspectIndex(AspectButtonPresets[index]);
                 return;
             }
             ListItemClosure closure = new ListItemClosure();
@@ -664,7 +664,7 @@ namespace ScreenRecorder
             PopupMenu.ShowMenu(aspectChoiceBox, Enumerable.ToList(Enumerable.Select(closure.itemIndexes, LambdaCache.Instance.GetPresetName)), closure.itemIndexes.IndexOf(aspectIndex), closure.ApplyItem, aspectChoiceBox.Width / 2);
         }
 
-        private void HandleClose(object sender, EventArgs e)
+        private void OnQualityPicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -673,7 +673,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnCameraChanged(object sender, EventArgs e)
+        private void OnFpsPicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -689,7 +689,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnShapeChanged(object sender, EventArgs e)
+        private void OnSystemSoundToggled(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -699,7 +699,7 @@ namespace ScreenRecorder
             UpdatePreviewState();
         }
 
-        private void HandleStateChanged(object sender, EventArgs e)
+        private void OnMicrophoneToggled(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -709,7 +709,7 @@ namespace ScreenRecorder
             UpdatePreviewState();
         }
 
-        private void OnBorderChanged(object sender, EventArgs e)
+        private void OnMicrophonePicked(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -718,12 +718,12 @@ namespace ScreenRecorder
             UpdatePreviewState();
         }
 
-        private void OnCameraScaleChanged(object sender, EventArgs e)
+        private void OnSystemVolumeChanged(object sender, EventArgs e)
         {
-            if (OverlayEffect != null)
+            if (activeRecorder != null)
             {
                 // The percent value becomes a 0 to 1 gain. For example, 75 gives 0.75.
-                OverlayEffect.SetSystemVolume((float)systemVolume.PercentControl.Value / 100f);
+                activeRecorder.SetSystemVolume((float)systemVolume.PercentControl.Value / 100f);
             }
             if (!IsLoading)
             {
@@ -731,11 +731,11 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnCameraOpacityChanged(object sender, EventArgs e)
+        private void OnMicrophoneVolumeChanged(object sender, EventArgs e)
         {
-            if (OverlayEffect != null)
+            if (activeRecorder != null)
             {
-                OverlayEffect.SetMicrophoneVolume((float)microphoneVolume.PercentControl.Value / 100f);
+                activeRecorder.SetMicrophoneVolume((float)microphoneVolume.PercentControl.Value / 100f);
             }
             if (!IsLoading)
             {
@@ -743,9 +743,9 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnResetCamera(object sender, EventArgs e)
+        private void OnBiggerSideToggled(object sender, EventArgs e)
         {
-            ZoomSettingsStore.SetFitInside(biggerSideSwitch.Checked);
+            viewport.SetFitInside(biggerSideSwitch.Checked);
             OnFrameAvailable();
             if (!IsLoading)
             {
@@ -753,7 +753,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnFollowChanged(object sender, EventArgs e)
+        private void OnCursorToggled(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -761,12 +761,12 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnZoneChanged(object sender, EventArgs e)
+        private void OnFollowToggled(object sender, EventArgs e)
         {
             SetFollowEnabled(followSwitch.Checked);
         }
 
-        private void OnFreezeChanged(object sender, EventArgs e)
+        private void OnFollowSettingToggled(object sender, EventArgs e)
         {
             SetFollowEnabled(followSettingSwitch.Checked);
         }
@@ -793,12 +793,12 @@ namespace ScreenRecorder
             followSettings.Save();
         }
 
-        private void OnLanguageIndexChanged(object sender, int index)
+        private void OnZoomKeyPicked(object sender, int index)
         {
             OnZoomModifierChanged(index);
         }
 
-        private void OnSmoothingChanged(object sender, EventArgs e)
+        private void OnZoomStepChanged(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -809,7 +809,7 @@ namespace ScreenRecorder
         private void OnMaxZoomChanged(object sender, EventArgs e)
         {
             recorderSettings.MaxZoomInPercent = maxZoomBox.Value;
-            ZoomSettingsStore.SetZoomPercent(maxZoomBox.Value);
+            viewport.SetZoomPercent(maxZoomBox.Value);
             maxZoomHint.Text = string.Format(App.Widgets.Translations.Translate("set.maxZoomHint"), maxZoomBox.Value);
             if (!IsLoading)
             {
@@ -826,7 +826,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnZoomKeyChanged(object sender, EventArgs e)
+        private void OnThicknessChanged(object sender, EventArgs e)
         {
             Overlay.SetThickness(frameThicknessBox.Value);
             if (!IsLoading)
@@ -866,7 +866,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnQualityChanged(object sender, EventArgs e)
+        private void OnFileNameChanged(object sender, EventArgs e)
         {
             if (!IsLoading)
             {
@@ -915,7 +915,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnOpenOutput(object sender, EventArgs e)
+        private void OnResetSettingsClicked(object sender, EventArgs e)
         {
             ResetSettingsToDefaults();
         }
@@ -932,19 +932,19 @@ namespace ScreenRecorder
             }
         }
 
-        private void OnPauseClicked(object sender, EventArgs e)
+        private void OnFreezeClicked(object sender, EventArgs e)
         {
             ToggleFreezeHotkey();
         }
 
-        private void OnLicenseClicked(object sender, EventArgs e)
+        private void OnRecordingsClicked(object sender, EventArgs e)
         {
             OpenRecordingsFolder();
         }
 
-        private void OnRenewClicked(object sender, EventArgs e)
+        private void OnPlayLastClicked(object sender, EventArgs e)
         {
-            LocalizedText();
+            OpenLastRecording();
         }
 
         private void OnBrowseFolder(object sender, EventArgs e)

@@ -20,7 +20,7 @@ public sealed partial class MainForm : Form
 	/// Builds the timeline notes for a finished recording. Each note is paired with a time in
 	/// seconds for sorting, and only the texts are returned.
 	/// </summary>
-	internal static List<string> BuildSoundNotes(ScreenRecorder2 recorder, (double Time, string Text)? cameraLost)
+	internal static List<string> BuildSoundNotes(SegmentRecorder recorder, (double Time, string Text)? cameraLost)
 	{
 		List<(double, string)> notes = new List<(double, string)>();
 		if (cameraLost.HasValue)
@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
 			}
 			// The reason and fix are appended only when the AtStart branches above did not already
 			// include them, and only for a known problem.
-			if (!span.AtStart && span.Problem != SoundOpenProblem.None && span.Problem != SoundOpenProblem.Unknown)
+			if (!span.AtStart && span.Problem != SoundOpenProblem.None && span.Problem != SoundOpenProblem.Other)
 			{
 				note = note + " " + string.Format(Localization.Translate("snd.note.why"), reason, fix);
 			}
@@ -133,7 +133,7 @@ public sealed partial class MainForm : Form
 		return message.Trim();
 	}
 
-	internal static string BuildStopFailedMessage(ScreenRecorder2 recorder, Exception error)
+	internal static string BuildStopFailedMessage(SegmentRecorder recorder, Exception error)
 	{
 		string format = Localization.Translate("msg.stopFailed");
 		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form
 		return string.Format(format, ((disk != null) ? (DiskFullMessage(disk) + "\n" + string.Format(Localization.Translate("disk.freeUp"), disk.GetDrive())) : TrimToLimit(error.Message)), recorder.GetSegmentDirectory());
 	}
 
-	internal static string BuildSavedMessage(ScreenRecorder2 recorder)
+	internal static string BuildSavedMessage(SegmentRecorder recorder)
 	{
 		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
 		string reason = ((disk != null) ? DiskFullMessage(disk) : TrimToLimit(recorder.GetErrorMessage() ?? ""));
@@ -309,13 +309,13 @@ public sealed partial class MainForm : Form
 		CropSettings aspect = this.CurrentAspect;
 		if (!(aspect == null))
 		{
-			ZoomSettingsStore.SetAspectRatio(aspect.GetWidth(), aspect.GetHeight());
+			viewport.SetAspectRatio(aspect.GetWidth(), aspect.GetHeight());
 			if (!aspect.IsFree())
 			{
-				ZoomSettingsStore.ResetToAspect();
+				viewport.ResetToAspect();
 			}
-			(float Min, float Max, float Value) target = Recorder.CenterAndSize;
-			Recorder.SetTarget(target.Min, target.Max, target.Value, this.CaptureAspect());
+			(float Min, float Max, float Value) target = cameraFocus.CenterAndSize;
+			cameraFocus.SetTarget(target.Min, target.Max, target.Value, this.CaptureAspect());
 			this.OnFrameAvailable();
 		}
 	}
@@ -328,7 +328,7 @@ public sealed partial class MainForm : Form
 		{
 			return true;
 		}
-		return IsValidChoice(zoomModifierVk);
+		return IsKeyHeld(zoomModifierVk);
 	}
 
 	protected override void WndProc(ref Message m)
@@ -425,15 +425,15 @@ public sealed partial class MainForm : Form
 			recorderSettings.MaxZoomInPercent = maxZoomBox.Value;
 			recorderSettings.ZoomToBiggerSide = biggerSideSwitch.Checked;
 			// The clamp maps a selection of -1 to the first key, and keeps any index in range.
-			recorderSettings.ZoomModifierVk = FreezeKeys[Math.Clamp(zoomKeyBox.SelectedIndex, 0, FreezeKeys.Length - 1)];
+			recorderSettings.ZoomModifierVk = ZoomKeys[Math.Clamp(zoomKeyBox.SelectedIndex, 0, ZoomKeys.Length - 1)];
 			recorderSettings.FileTemplate = this.OutputFileName();
 			// The frame bounds are read from the zoom store, and the field is refreshed before
 			// being saved.
-			clientBounds = ZoomSettingsStore.GetBounds();
-			recorderSettings.FrameX = clientBounds.X;
-			recorderSettings.FrameY = clientBounds.Y;
-			recorderSettings.FrameWidth = clientBounds.Width;
-			recorderSettings.FrameHeight = clientBounds.Height;
+			savedBounds = viewport.GetBounds();
+			recorderSettings.FrameX = savedBounds.X;
+			recorderSettings.FrameY = savedBounds.Y;
+			recorderSettings.FrameWidth = savedBounds.Width;
+			recorderSettings.FrameHeight = savedBounds.Height;
 			recorderSettings.Save();
 		}
 		catch (Exception ex)
@@ -470,7 +470,7 @@ public sealed partial class MainForm : Form
 		Dpi.BaseDpi = 96;
 		TitleBar.MinimizeClicked += OnMinimizeClicked;
 		TitleBar.CloseClicked += OnExitClicked;
-		TabBar.ItemClicked += ApplyCameraIndex;
+		TabBar.ItemClicked += OnTabClicked;
 		// Each builder fills the viewport of the panel that is added to Controls below.
 		BuildLayout(leftPanel.Viewport);
 		BuildSettingsPanels(centerHintRow.Viewport);
@@ -495,7 +495,7 @@ public sealed partial class MainForm : Form
 		});
 		// The title starts empty. It is registered with its key so its text can be set from
 		// translations later.
-		deviceNames.Add((title, titleKey));
+		panelTitles.Add((title, titleKey));
 		return panel;
 	}
 
@@ -509,21 +509,21 @@ public sealed partial class MainForm : Form
 		mainSection.AddItem(aspectChoiceBox, 12f);
 		qualityFpsRow = mainSection.AddItem(new SplitPanel(qualityBox, fpsSource));
 		mainSection.AddItem(detailsLabel);
-		root.AddItem(sourcesPanel);
-		sourcesPanel.AddItem(sourcesLabel);
-		systemSoundRow = sourcesPanel.AddItem(new LabeledRow("", systemSoundSwitch)
+		root.AddItem(advancedPanel);
+		advancedPanel.AddItem(advancedLabel);
+		systemSoundRow = advancedPanel.AddItem(new LabeledRow("", systemSoundSwitch)
 		{
 			RowHeight = 30f
 		}, 8f);
-		microphoneRow = sourcesPanel.AddItem(new LabeledRow("", microphoneSwitch)
+		microphoneRow = advancedPanel.AddItem(new LabeledRow("", microphoneSwitch)
 		{
 			RowHeight = 30f
 		});
-		cameraRow = sourcesPanel.AddItem(new LabeledRow("", cameraSwitch)
+		cameraRow = advancedPanel.AddItem(new LabeledRow("", cameraSwitch)
 		{
 			RowHeight = 30f
 		});
-		sourcesPanel.AddItem(noCameraLabel, 0f);
+		advancedPanel.AddItem(noCameraLabel, 0f);
 		root.AddItem(overlayPanel);
 		biggerSideRow = overlayPanel.AddItem(new LabeledRow("", biggerSideSwitch)
 		{

@@ -232,7 +232,7 @@ namespace ScreenRecorder
                 // the recording, so the stop can be told apart from a user stop.
                 freeLimitStopped = true;
                 Logger.Info($"Free limit of {AppInfo.FreeRecordingLimit().TotalSeconds:0} s reached: stopping the recording");
-                AudioCapability();
+                StopRecordingAsync();
                 return;
             }
             if (remaining <= TimeSpan.FromSeconds(10))
@@ -268,7 +268,7 @@ namespace ScreenRecorder
         {
             if (!IsRecordingMode || finalizing || saving)
                 return;
-            ScreenRecorder2 recorder = OverlayEffect;
+            SegmentRecorder recorder = activeRecorder;
             // The disk check is throttled: it runs at most once per ToastDuration, timed by
             // clickStopwatch.
             if (recorder == null || clickStopwatch.Elapsed < ToastDuration)
@@ -276,7 +276,7 @@ namespace ScreenRecorder
             clickStopwatch.Restart();
             // The check looks at the recording drive if known, otherwise the temp folder, and only
             // the first result is used.
-            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRequirement, recorder.GetDiskUsage(), false).FirstOrDefault();
+            DiskInfo disk = DiskSpaceHelper.CheckDrives(AppPaths.TempDirectory, recordingDrive ?? AppPaths.TempDirectory, diskRates, recorder.GetDiskUsage(), false).FirstOrDefault();
             if (disk == null)
                 return;
             if (disk.GetLevel() == LogLevel.Error)
@@ -285,7 +285,7 @@ namespace ScreenRecorder
                 // stopped.
                 fullDrive = disk;
                 Logger.Info($"Drive {disk.GetDrive()} is almost full: {disk.GetFreeBytes() / 1048576L:N0} MB free, saving the recording needs about {disk.GetRequiredBytes() / 1048576L:N0} MB plus the 200 MB reserve: stopping the recording");
-                AudioCapability();
+                StopRecordingAsync();
                 return;
             }
             // The low-space notice is shown once per recording. lowDiskWarned stays set after it.
@@ -374,7 +374,7 @@ namespace ScreenRecorder
                 OpenProPage();
         }
 
-        private static void MessageDialog(string url)
+        private static void OpenUrlOrLog(string url)
         {
             try
             {
@@ -416,7 +416,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void LocalizedText()
+        private void OpenLastRecording()
         {
             if (IsBusy())
                 return;
@@ -469,7 +469,7 @@ namespace ScreenRecorder
             string language = recorderSettings.Language;
             recorderSettings = new Fenteria.RecorderSettings { Language = language };
             followSettings = new Fenteria.FollowSettings();
-            ZoomSettingsStore.SetFrozen(false);
+            viewport.SetFrozen(false);
             ThemeManager.ApplyPreference(ThemeManager.ParsePreference(recorderSettings.Theme));
             LoadSettings2();
             UpdateFreezeButton();
@@ -534,10 +534,10 @@ namespace ScreenRecorder
             levelMeterRight?.SetEnabled(visible && !IsRecordingMode && !finalizing);
             if (visible)
             {
-                dimTimer.Start();
+                meterTimer.Start();
                 return;
             }
-            dimTimer.Stop();
+            meterTimer.Stop();
             // The meters are reset so that a stale level isn't shown when the tab comes back.
             systemLevelMeter.Progress = 0f;
             microphoneLevelMeter.Progress = 0f;
@@ -546,13 +546,13 @@ namespace ScreenRecorder
         private void BindEvents2()
         {
             originalIndicatorColor = Overlay.GetColor();
-            cursorTimer.Tick += OnBlinkTick;
+            blinkTimer.Tick += OnBlinkTick;
             limitTimer.Tick += OnRecordTick;
-            dimTimer.Tick += OnMeterTick;
-            Resize += OnResumeClicked;
-            saveProgressTimer.Tick += OnAbortClicked;
-            licenseTimer.Tick += HideCountdownOverlay;
-            clickTimer.Tick += RefreshAllState;
+            meterTimer.Tick += OnMeterTick;
+            Resize += OnFormResized;
+            saveProgressTimer.Tick += OnSaveProgressTick;
+            savedPanelTimer.Tick += HideSavedPanel;
+            watchTimer.Tick += RefreshAllState;
             savedPanel.CancelButton.Click += OnPlayOutputClicked;
             savedPanel.ConfirmButton.Click += OnRevealOutputClicked;
         }
@@ -580,12 +580,12 @@ namespace ScreenRecorder
             if (active)
             {
                 blinkClock.Restart();
-                cursorTimer.Start();
+                blinkTimer.Start();
                 Overlay.SetColor(AccentColor);
             }
             else
             {
-                cursorTimer.Stop();
+                blinkTimer.Stop();
                 headerSection.Glow = 0f;
                 recordButton.BlendAmount = 0f;
                 Overlay.SetColor(originalIndicatorColor);
@@ -614,12 +614,12 @@ namespace ScreenRecorder
 
         private void OnFrameAvailable()
         {
-            captureBounds = ZoomSettingsStore.GetBounds();
+            captureBounds = viewport.GetBounds();
             if (Overlay.GetShown())
-                Overlay.UpdateRegion(ZoomSettingsStore.GetBounds());
+                Overlay.UpdateRegion(viewport.GetBounds());
             RefreshOverlayLayout();
             RefreshStatusBar();
-            frameRateMeter?.SetRegion(ZoomSettingsStore.GetBounds());
+            screenCapture?.SetRegion(viewport.GetBounds());
         }
 
         private void RefreshStatusBar()
@@ -634,26 +634,26 @@ namespace ScreenRecorder
             if (aspect == null)
                 aspect = AspectPresets.Ratios[1];
             QualityOption quality = CurrentQuality ?? AspectPresets.Qualities[2];
-            (int width, int height) = AspectPresets.ComputeOutputSize(aspect, quality, ZoomSettingsStore.GetBounds().Size);
+            (int width, int height) = AspectPresets.ComputeOutputSize(aspect, quality, viewport.GetBounds().Size);
             List<string> parts = new List<string> { $"{width}×{height}" };
             if (IsRecordingMode)
-                parts.Add(string.Format(Localization.Translate("ui.segment"), Math.Max(1, OverlayEffect?.GetSegmentCount() ?? 1)));
+                parts.Add(string.Format(Localization.Translate("ui.segment"), Math.Max(1, activeRecorder?.GetSegmentCount() ?? 1)));
             else
-                parts.Add(string.Format(Localization.Translate("ui.frameSize"), ZoomSettingsStore.GetCurrentWidth(), ZoomSettingsStore.GetCurrentHeight()));
+                parts.Add(string.Format(Localization.Translate("ui.frameSize"), viewport.GetCurrentWidth(), viewport.GetCurrentHeight()));
             // The finalizing text is shown only while the status key still asks for it. Otherwise
             // the recording state takes priority.
             string state = finalizing && statusKey == "ui.stFinalizing" ? Localization.Translate("ui.stFinalizing") : IsRecordingMode ? Localization.Translate(isIdle ? "ui.stPaused" : "ui.stRecording") : Localization.Translate(statusKey);
             parts.Add(state);
             if (IsRecordingMode && !isIdle)
             {
-                ScreenCapture capture = frameRateMeter;
+                ScreenCapture capture = screenCapture;
                 if (capture != null && capture.GetMeasuredFps() > 0)
                     parts.Add($"{capture.GetMeasuredFps()} fps");
             }
-            if (ZoomSettingsStore.IsFrozen())
+            if (viewport.IsFrozen())
                 parts.Add(Localization.Translate("ui.frozen"));
             statusBar.SetTabs(parts.ToArray(), 2, FormatElapsed(), IsRecordingMode && isIdle);
-            statusTips.SetToolTip(statusBar, OverlayEffect != null ? string.Format(Localization.Translate("status.frames"), OverlayEffect.GetFramesWritten()) : "");
+            statusTips.SetToolTip(statusBar, activeRecorder != null ? string.Format(Localization.Translate("status.frames"), activeRecorder.GetFramesWritten()) : "");
         }
 
         private bool IsBusy()
@@ -741,10 +741,10 @@ namespace ScreenRecorder
             saveProgress = null;
             saveTimeOffset = TimeSpan.Zero;
             saveClock.Restart();
-            licenseTimer.Stop();
+            savedPanelTimer.Stop();
             savedPanel.Visible = false;
-            if (OverlayEffect != null)
-                OverlayEffect.AddErrorListener(UpdateElapsedTime);
+            if (activeRecorder != null)
+                activeRecorder.AddErrorListener(UpdateElapsedTime);
             footerSection.Visible = true;
             UpdateSaveProgress();
             saveProgressTimer.Start();
@@ -801,7 +801,7 @@ namespace ScreenRecorder
                 statusTips.SetToolTip(savedPanel, lastSavedPath);
                 savedPanel.Visible = true;
                 leftPanel.PerformLayout();
-                licenseTimer.Start();
+                savedPanelTimer.Start();
             }
         }
 
@@ -822,29 +822,29 @@ namespace ScreenRecorder
             }
         }
 
-        internal static string AppLog(string endpointId)
+        internal static string SoundSettingsUri(string endpointId)
         {
             if (!string.IsNullOrEmpty(endpointId))
                 return "ms-settings:sound-properties?endpointId=" + endpointId;
             return "ms-settings:sound";
         }
 
-        internal static void AppDataPaths(string endpointId)
+        internal static void OpenSoundSettings(string endpointId)
         {
             // A known endpoint opens that device's page, and the general Sound page is used as the
             // fallback.
-            string uri = AppLog(endpointId);
+            string uri = SoundSettingsUri(endpointId);
             Logger.Info("Opening the microphone's Windows settings: " + uri);
             try
             {
-                WarnAction(uri);
+                OpenLink(uri);
             }
             catch (Exception ex)
             {
                 Logger.Error("Could not open " + uri + "; opening the Sound page", ex);
                 try
                 {
-                    WarnAction("ms-settings:sound");
+                    OpenLink("ms-settings:sound");
                 }
                 catch (Exception inner)
                 {
@@ -853,16 +853,16 @@ namespace ScreenRecorder
             }
         }
 
-        private static void ShowQuietPrompt(ScreenRecorder2 recorder, string title, string body, bool isError)
+        private static void ShowQuietPrompt(SegmentRecorder recorder, string title, string body, bool isError)
         {
             VoiceLevel report = recorder.GetVoiceReport();
             // A quiet microphone swaps the normal message for one with a button that opens its
             // settings.
             if (report != null && report.IsQuiet())
             {
-                if (ValidateLicense(title, body, isError, Localization.Translate("quiet.open")))
+                if (AskWithButton(title, body, isError, Localization.Translate("quiet.open")))
                 {
-                    AppDataPaths(recorder.GetMicrophoneSavedPath());
+                    OpenSoundSettings(recorder.GetMicrophoneSavedPath());
                     return;
                 }
             }
@@ -872,12 +872,12 @@ namespace ScreenRecorder
             }
         }
 
-        private void ShowRecordingOutcome(ScreenRecorder2 recorder, Exception error)
+        private void ShowRecordingOutcome(SegmentRecorder recorder, Exception error)
         {
             // Pending values are taken and cleared before the null check, so they never carry over
             // to the next recording.
-            var progress = pendingSaveProgress;
-            pendingSaveProgress = null;
+            var progress = pendingCameraLoss;
+            pendingCameraLoss = null;
             DiskInfo stoppedDrive = fullDrive;
             fullDrive = null;
             if (recorder == null)
