@@ -47,7 +47,7 @@ namespace ScreenRecorder
         private readonly ScrollablePanel leftPanel = new();
         private readonly ScrollablePanel centerHintRow = new();
         private readonly ScrollablePanel bottomRow = new();
-        private readonly PlanCard headerSection = new() { Visible = false };
+        private readonly SessionCard headerSection = new() { Visible = false };
         private readonly SettingRow footerSection = new() { Visible = false };
         private readonly SettingRow savedPanel = new() { Visible = false };
         private readonly ColorModeControl mainSection = new();

@@ -666,7 +666,7 @@ namespace ScreenRecorder
             bool recording = IsRecordingMode && !saving;
             headerSection.Visible = recording;
             if (recording)
-                headerSection.SetPlan(isIdle, Localization.Translate(isIdle ? "ui.sessionPaused" : "ui.sessionRec"), FormatElapsed(), Localization.Translate(isIdle ? "ui.hintPaused" : "ui.hintRec"));
+                headerSection.SetSession(isIdle, Localization.Translate(isIdle ? "ui.sessionPaused" : "ui.sessionRec"), FormatElapsed(), Localization.Translate(isIdle ? "ui.hintPaused" : "ui.hintRec"));
             formatLabel.Text = Localization.Translate(recording ? "ui.formatLocked" : "ui.format");
             QualityOption quality = CurrentQuality;
             detailsLabel.Text = (quality != null ? ComboLabelText(quality) : "") + " · " + string.Format(Localization.Translate("ui.fps"), ReadFpsSetting());

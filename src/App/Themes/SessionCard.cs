@@ -3,23 +3,23 @@ using App.Widgets;
 namespace App.Themes;
 
 /// <summary>
-/// Plan card: a name pill with a dot, a large price and a note. The current plan uses the pause
-/// colours and a pulsing pill.
+/// Recording session card: a status pill with a dot, the large elapsed time and a hint. While
+/// paused it uses the pause colours and a pulsing pill.
 /// </summary>
-internal sealed class PlanCard : ThemedControl
+internal sealed class SessionCard : ThemedControl
 {
-    public bool IsCurrent;
-    public string PlanName = "";
-    public string Price = "00:00:00";
-    public string Note = "";
+    public bool IsPaused;
+    public string Status = "";
+    public string Elapsed = "00:00:00";
+    public string Hint = "";
     public float Glow;
 
-    public void SetPlan(bool isCurrent, string planName, string price, string note)
+    public void SetSession(bool isPaused, string status, string elapsed, string hint)
     {
-        IsCurrent = isCurrent;
-        PlanName = planName;
-        Price = price;
-        Note = note;
+        IsPaused = isPaused;
+        Status = status;
+        Elapsed = elapsed;
+        Hint = hint;
         Invalidate();
     }
 
@@ -37,8 +37,8 @@ internal sealed class PlanCard : ThemedControl
             Width,
             Height
         );
-        var background = IsCurrent ? Theme().GetPauseBack() : Theme().GetCard();
-        var border = IsCurrent ? Theme().GetPauseBorder() : Theme().GetCardBorder();
+        var background = IsPaused ? Theme().GetPauseBack() : Theme().GetCard();
+        var border = IsPaused ? Theme().GetPauseBorder() : Theme().GetCardBorder();
         Painter.FillRoundedRect(
             g,
             background,
@@ -58,7 +58,7 @@ internal sealed class PlanCard : ThemedControl
             FontStyle.Regular
         );
         var nameWidth = Painter.MeasureText(
-            PlanName,
+            Status,
             pillFont,
             int.MaxValue,
             false
@@ -74,11 +74,11 @@ internal sealed class PlanCard : ThemedControl
             pillWidth,
             pillHeight
         );
-        // Glow drives the pulse. The current plan blends the pill up to 55% toward the pill
-        // colour; other plans get a fixed 15% record tint, and only their white dot pulses, up to
+        // Glow drives the pulse. While paused the pill blends up to 55% toward the pill colour;
+        // while recording it gets a fixed 15% record tint, and only its white dot pulses, up to
         // 70%.
-        var pillColor = IsCurrent ? Palette.Blend(Theme().GetPausePill(), background, Glow * 0.55) : Palette.Blend(Theme().GetRecord(), background, 0.15);
-        var pillTextColor = IsCurrent ? Theme().GetPausePillText() : Theme().GetRecordText();
+        var pillColor = IsPaused ? Palette.Blend(Theme().GetPausePill(), background, Glow * 0.55) : Palette.Blend(Theme().GetRecord(), background, 0.15);
+        var pillTextColor = IsPaused ? Theme().GetPausePillText() : Theme().GetRecordText();
         Painter.FillRoundedRect(
             g,
             pillColor,
@@ -86,9 +86,9 @@ internal sealed class PlanCard : ThemedControl
             pillHeight / 2f
         );
         float dotLeft = pill.X + ToPixels(14);
-        // The current plan draws a glyph 4 px larger than the dot, offset 2 px left so it stays
+        // While paused a glyph 4 px larger than the dot is drawn, offset 2 px left so it stays
         // centred on the same spot.
-        if (IsCurrent)
+        if (IsPaused)
         {
             Painter.DrawGlyph(
                 g,
@@ -120,7 +120,7 @@ internal sealed class PlanCard : ThemedControl
 
         Painter.DrawText(
             g,
-            PlanName,
+            Status,
             pillFont,
             pillTextColor,
             new Rectangle(
@@ -133,13 +133,13 @@ internal sealed class PlanCard : ThemedControl
         );
         Painter.DrawText(
             g,
-            Price,
+            Elapsed,
             CreateFont(
                 44f,
                 true,
                 FontStyle.Regular
             ),
-            IsCurrent ? Theme().GetPauseTimer() : Theme().GetText(),
+            IsPaused ? Theme().GetPauseTimer() : Theme().GetText(),
             new Rectangle(
                 0,
                 ToPixels(48),
@@ -150,9 +150,9 @@ internal sealed class PlanCard : ThemedControl
         );
         Painter.DrawText(
             g,
-            Note,
+            Hint,
             CreateFont(13f, false, FontStyle.Regular),
-            IsCurrent ? Theme().GetPauseText() : Theme().GetTextMuted(),
+            IsPaused ? Theme().GetPauseText() : Theme().GetTextMuted(),
             new Rectangle(
                 ToPixels(12),
                 ToPixels(112),
