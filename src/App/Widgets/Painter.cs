@@ -26,19 +26,19 @@ internal static class Painter
 
         // The diameter is capped by the shorter side, so the arcs never overlap. A radius of 10 on
         // a 12-pixel-tall box gives a diameter of 12.
-        float num = Math.Min(Radius * 2f, Math.Min(Shape.Width, Shape.Height));
+        float diameter = Math.Min(Radius * 2f, Math.Min(Shape.Width, Shape.Height));
         // A diameter of 0.5 or less, including a zero or negative radius, gives a plain rectangle.
         // AddArc can fail on degenerate sizes.
-        if (num <= 0.5f)
+        if (diameter <= 0.5f)
         {
             GraphicsPath.AddRectangle(Shape);
             return GraphicsPath;
         }
 
-        GraphicsPath.AddArc(Shape.X, Shape.Y, num, num, 180f, 90f);
-        GraphicsPath.AddArc(Shape.Right - num, Shape.Y, num, num, 270f, 90f);
-        GraphicsPath.AddArc(Shape.Right - num, Shape.Bottom - num, num, num, 0f, 90f);
-        GraphicsPath.AddArc(Shape.X, Shape.Bottom - num, num, num, 90f, 90f);
+        GraphicsPath.AddArc(Shape.X, Shape.Y, diameter, diameter, 180f, 90f);
+        GraphicsPath.AddArc(Shape.Right - diameter, Shape.Y, diameter, diameter, 270f, 90f);
+        GraphicsPath.AddArc(Shape.Right - diameter, Shape.Bottom - diameter, diameter, diameter, 0f, 90f);
+        GraphicsPath.AddArc(Shape.X, Shape.Bottom - diameter, diameter, diameter, 90f, 90f);
         GraphicsPath.CloseFigure();
         return GraphicsPath;
     }
@@ -135,7 +135,7 @@ internal static class Painter
         frame.Left = Shape.X;
         frame.Top = Shape.Y;
         // The stroke is 10% of the size with a floor of 1.2. A 20-pixel glyph gets a 2-pixel line.
-        System.Drawing.Pen pen0 = new(
+        using Pen pen = new(
             Color,
             Math.Max(1.2f, frame.Size * 0.1f))
         {
@@ -143,8 +143,6 @@ internal static class Painter
             EndCap = LineCap.Round,
             LineJoin = LineJoin.Round
         };
-
-        using Pen pen = pen0;
         using SolidBrush solidBrush = new(Color);
         switch (Glyph)
         {
@@ -157,40 +155,39 @@ internal static class Painter
                 // brackets are drawn over it.
                 FillRoundedRect(Graphics, ThemeManager.AppliedTheme().GetAccent(), Shape, frame.Size * 0.22f);
 
-                System.Drawing.Pen pen2 = new(Color.White, Math.Max(1.5f, frame.Size * 0.11f))
+                using Pen bracketPen = new(Color.White, Math.Max(1.5f, frame.Size * 0.11f))
                 {
                     StartCap = LineCap.Square,
                     EndCap = LineCap.Square
                 };
-                using Pen pen3 = pen2;
                 // The brackets are drawn at 27% and 73% with arms 15% long, so they mirror around
                 // the centre.
-                float num2 = 0.27f;
-                float num3 = 0.73f;
-                float num4 = 0.15f;
-                Graphics.DrawLines(pen3,
+                float near = 0.27f;
+                float far = 0.73f;
+                float arm = 0.15f;
+                Graphics.DrawLines(bracketPen,
                 [
-                    At(num2, num2 + num4, ref frame),
-                    At(num2, num2, ref frame),
-                    At(num2 + num4, num2, ref frame)
+                    At(near, near + arm, ref frame),
+                    At(near, near, ref frame),
+                    At(near + arm, near, ref frame)
                 ]);
-                Graphics.DrawLines(pen3,
+                Graphics.DrawLines(bracketPen,
                 [
-                    At(num3 - num4, num2, ref frame),
-                    At(num3, num2, ref frame),
-                    At(num3, num2 + num4, ref frame)
+                    At(far - arm, near, ref frame),
+                    At(far, near, ref frame),
+                    At(far, near + arm, ref frame)
                 ]);
-                Graphics.DrawLines(pen3,
+                Graphics.DrawLines(bracketPen,
                 [
-                    At(num2, num3 - num4, ref frame),
-                    At(num2, num3, ref frame),
-                    At(num2 + num4, num3, ref frame)
+                    At(near, far - arm, ref frame),
+                    At(near, far, ref frame),
+                    At(near + arm, far, ref frame)
                 ]);
-                Graphics.DrawLines(pen3,
+                Graphics.DrawLines(bracketPen,
                 [
-                    At(num3 - num4, num3, ref frame),
-                    At(num3, num3, ref frame),
-                    At(num3, num3 - num4, ref frame)
+                    At(far - arm, far, ref frame),
+                    At(far, far, ref frame),
+                    At(far, far - arm, ref frame)
                 ]);
                 return;
             }
