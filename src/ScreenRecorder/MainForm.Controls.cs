@@ -50,14 +50,14 @@ namespace ScreenRecorder
         private readonly SessionCard headerSection = new() { Visible = false };
         private readonly SettingRow footerSection = new() { Visible = false };
         private readonly SettingRow savedPanel = new() { Visible = false };
-        private readonly ColorModeControl mainSection = new();
+        private readonly CardPanel mainSection = new();
         private readonly TextLabel formatLabel = new(string.Empty) { Style = LabelStyle.Section };
         private readonly SegmentedBar aspectChoiceBox = new() { Weights = new[] { 1f, 1f, 1f, 1f, 0.55f } };
         private readonly DropdownSelector qualityBox = new();
         private readonly DropdownSelector fpsSource = new();
         private LicenseManager licenseService = AppInfo.CreateLicenseManager();
         private readonly TextLabel detailsLabel = new(string.Empty) { Style = LabelStyle.Muted, Visible = false };
-        private readonly ColorModeControl advancedPanel = new();
+        private readonly CardPanel advancedPanel = new();
         private readonly TextLabel advancedLabel = new(string.Empty) { Style = LabelStyle.Section };
         private readonly ToggleSwitch systemSoundSwitch = new();
         private readonly ToggleSwitch microphoneSwitch = new();
@@ -85,8 +85,8 @@ namespace ScreenRecorder
         private readonly DropdownSelector microphoneBox = new() { ItemHeight = 32f };
         private readonly TextLabel quietLink = new(string.Empty) { Style = LabelStyle.Link };
         private readonly TextLabel lockedNotice = new(string.Empty) { Style = LabelStyle.Muted, Wrap = true, Visible = false };
-        private readonly List<ColorModeControl> settingsControls = new();
-        private readonly ColorModeControl overlayPanel = new() { Gap = 2, TopPadding = 10, BottomPadding = 10 };
+        private readonly List<CardPanel> settingsControls = new();
+        private readonly CardPanel overlayPanel = new() { Gap = 2, TopPadding = 10, BottomPadding = 10 };
         private readonly ToggleSwitch biggerSideSwitch = new();
         private readonly ToggleSwitch cursorSwitch = new();
         private readonly ToggleSwitch followSwitch = new();

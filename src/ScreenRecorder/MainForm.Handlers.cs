@@ -78,7 +78,7 @@ namespace ScreenRecorder
             {
                 RowHeight = 34f
             }, 10);
-            ColorModeControl cameraPanel = AddPanel(panel, "set.camera", 10f);
+            CardPanel cameraPanel = AddPanel(panel, "set.camera", 10f);
             cameraDeviceLabel = cameraPanel.AddItem(new TextLabel("")
             {
                 Style = LabelStyle.Muted
@@ -99,7 +99,7 @@ namespace ScreenRecorder
             cameraKeyShowLabel = cameraPanel.AddItem(new LabeledRow("", showHotkeyPicker));
             cameraPanel.AddItem(modifierTipLabel, 6);
             cameraPanel.AddItem(resetCameraButton, 10);
-            ColorModeControl framePanel = AddPanel(panel, "set.frame", 10f);
+            CardPanel framePanel = AddPanel(panel, "set.frame", 10f);
             followSettingRow = framePanel.AddItem(new LabeledRow("", followSettingSwitch), 8);
             zoneLabel = framePanel.AddItem(new LabeledRow("", null)
             {
@@ -120,7 +120,7 @@ namespace ScreenRecorder
             zoomStepRow = framePanel.AddItem(new LabeledRow("", zoomSpeedBox));
             maxZoomTip = framePanel.AddItem(new LabeledRow("", maxZoomBox));
             framePanel.AddItem(maxZoomHint, 2);
-            ColorModeControl lookPanel = AddPanel(panel, "set.look", 10f);
+            CardPanel lookPanel = AddPanel(panel, "set.look", 10f);
             thicknessRow = lookPanel.AddItem(new LabeledRow("", frameThicknessBox), 8);
             dimRow = lookPanel.AddItem(new LabeledRow("", dimOutsideToggle));
             dimStrengthRow = lookPanel.AddItem(new LabeledRow("", null)
@@ -129,7 +129,7 @@ namespace ScreenRecorder
             }, 6);
             lookPanel.AddItem(dimOpacityControl, 4);
             excludeRow = lookPanel.AddItem(new LabeledRow("", excludeSwitch), 8);
-            ColorModeControl videoPanel = AddPanel(panel, "set.video", 10f);
+            CardPanel videoPanel = AddPanel(panel, "set.video", 10f);
             crfRow = videoPanel.AddItem(new LabeledRow("", crfSelector)
             {
                 RowHeight = 34f
@@ -138,11 +138,11 @@ namespace ScreenRecorder
             {
                 RowHeight = 34f
             });
-            ColorModeControl filesPanel = AddPanel(panel, "set.files", 10f);
+            CardPanel filesPanel = AddPanel(panel, "set.files", 10f);
             fileNameRow = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
             startKeyRow = filesPanel.AddItem(new LabeledRow("", startHotkeyLabel));
             pauseKeyRow = filesPanel.AddItem(new LabeledRow("", pauseHotkeyLabel));
-            ColorModeControl generalPanel = AddPanel(panel, "set.general", 10f);
+            CardPanel generalPanel = AddPanel(panel, "set.general", 10f);
             generalPanel.AddItem(themeLabel, 8);
             generalPanel.AddItem(themeBar, 8);
             languageRow = generalPanel.AddItem(new LabeledRow("", languageBox)
@@ -153,13 +153,13 @@ namespace ScreenRecorder
             panel.AddItem(resetSettingsLink, 16);
             // Only these six sections are kept in settingsControls. The sound section is not
             // included.
-            settingsControls.AddRange(new ColorModeControl[6] { cameraPanel, framePanel, lookPanel, videoPanel, filesPanel, generalPanel });
+            settingsControls.AddRange(new CardPanel[6] { cameraPanel, framePanel, lookPanel, videoPanel, filesPanel, generalPanel });
         }
 
         private void BuildAboutPanel(StackPanel panel)
         {
             panel.AddItem<BrandHeader>(proFeatures, 4);
-            ColorModeControl licensePanel = AddPanel(panel, "about.license", 10f);
+            CardPanel licensePanel = AddPanel(panel, "about.license", 10f);
             licensePanel.AddItem<LicenseRow>(aboutPanel, 10);
             licensePanel.AddItem<ActionButton>(upgradeButton, 14);
             licensePanel.AddItem<TextLabel>(aboutNote, 14);
@@ -169,7 +169,7 @@ namespace ScreenRecorder
             licensePanel.AddItem<ActionButton>(activateButton, 8);
             licensePanel.AddItem<ActionButton>(buyButton, 6);
             licensePanel.AddItem<ActionButton>(renewButton, 14);
-            ColorModeControl linksPanel = panel.AddItem(new ColorModeControl
+            CardPanel linksPanel = panel.AddItem(new CardPanel
             {
                 Gap = 0f,
                 TopPadding = 4f,

@@ -483,9 +483,9 @@ public sealed partial class MainForm : Form
 		Application.AddMessageFilter(new MouseWheelFilter(this));
 	}
 
-	private ColorModeControl AddPanel(StackPanel parent, string titleKey, float gap = 10f)
+	private CardPanel AddPanel(StackPanel parent, string titleKey, float gap = 10f)
 	{
-		ColorModeControl panel = parent.AddItem(new ColorModeControl
+		CardPanel panel = parent.AddItem(new CardPanel
 		{
 			Gap = gap
 		});

@@ -697,7 +697,7 @@ namespace ScreenRecorder
         private void ApplyRecordingLayout()
         {
             bool busy = IsBusy();
-            foreach (ColorModeControl control in settingsControls)
+            foreach (CardPanel control in settingsControls)
                 control.Enabled = !busy;
             // The settings panel is visible only while busy. Its controls are disabled in the same
             // state.

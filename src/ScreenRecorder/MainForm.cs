@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
     private LabeledRow cameraBorderLabel;
     private LabeledRow cameraKeyFullLabel;
     private LabeledRow cameraKeyShowLabel;
-    private ColorModeControl soundTab;
+    private CardPanel soundTab;
     private LabeledRow systemSourceLabel;
     private LabeledRow micSourceLabel;
     private LabeledRow biggerSideRow;
