@@ -257,12 +257,12 @@ namespace App.Widgets
 
                         IntPtr pixels = IntPtr.Zero;
                         int stride = 0;
-                        long vTicks = 0;
+                        long timestamp = 0;
                         long t0 = Stopwatch.GetTimestamp();
 
                         try
                         {
-                            pixels = capture.CopyRegion(region, GetCaptureCursor(), out stride, out vTicks);
+                            pixels = capture.CopyRegion(region, GetCaptureCursor(), out stride, out timestamp);
                             Interlocked.Add(ref _captureTicksTotal, Stopwatch.GetTimestamp() - t0);
                             Interlocked.Increment(ref _captureTickCount);
                         }
@@ -277,7 +277,7 @@ namespace App.Widgets
                             capture = new GdiCapture(_outWidth, _outHeight);
                             // Retries the same frame on GDI so this tick still delivers a frame
                             // when it can.
-                            try { pixels = capture.CopyRegion(region, GetCaptureCursor(), out stride, out vTicks); }
+                            try { pixels = capture.CopyRegion(region, GetCaptureCursor(), out stride, out timestamp); }
                             catch (Exception e) { Logger.Error("GDI capture failed", e); }
                         }
 
@@ -287,7 +287,7 @@ namespace App.Widgets
                             {
                                 // Pause is checked again because it can be set while the copy is
                                 // running.
-                                if (!_paused) { FrameCaptured?.Invoke(pixels, _outWidth, _outHeight, stride, 4, vTicks); }
+                                if (!_paused) { FrameCaptured?.Invoke(pixels, _outWidth, _outHeight, stride, 4, timestamp); }
                             }
                             finally
                             {
