@@ -76,12 +76,12 @@ public sealed class CameraPreviewForm : Form
     protected override bool ShowWithoutActivation => true;
 
     public void AddReleased(Action handler) { Released += handler; }
-    public void AddMenuItemPicked(Action<int> handler) { CornerPicked += handler; }
+    public void AddCornerPicked(Action<int> handler) { CornerPicked += handler; }
     public void AddMenuItemPicked(Action<Verbosity> handler) { ShapePicked += handler; }
     /// <summary>Runs after any menu item.</summary>
     public void AddMenuItemPicked(Action handler) { Picked += handler; }
     /// <summary>The "cam.hide" item.</summary>
-    public void AddResetRequested(Action handler) { HideRequested += handler; }
+    public void AddHideRequested(Action handler) { HideRequested += handler; }
 
     private void Pick(Action action)
     {

@@ -133,9 +133,9 @@ public sealed partial class MainForm : Form
     {
         overlay = new CameraPreviewForm(cameraFocus) { FrameSource = GetPresenter, Localizer = Translations.Translate };
         overlay.AddReleased(OnCameraReleased);
-        overlay.AddMenuItemPicked(new Action<int>(MoveCameraToCorner));
+        overlay.AddCornerPicked(MoveCameraToCorner);
         overlay.AddMenuItemPicked(new Action<Verbosity>(ApplyCameraShape));
-        overlay.AddResetRequested(OnCameraHideRequested);
+        overlay.AddHideRequested(OnCameraHideRequested);
         overlay.AddMenuItemPicked(new Action(UpdateAltState));
         overlayTimer.Tick += OnOverlayTick;
         followTimer.Tick += OnExclusionTick;
