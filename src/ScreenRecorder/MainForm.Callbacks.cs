@@ -62,15 +62,15 @@ namespace ScreenRecorder {
 			SaveRenewLaterState();
 		}
 
-		private void OnSupportLinkClicked(object s, EventArgs aq) {
+		private void OnSupportLinkClicked(object s, EventArgs e) {
 			EmailSupport();
 		}
 
-		private void OnNoticesClicked(object s, EventArgs aq) {
+		private void OnNoticesClicked(object s, EventArgs e) {
 			OpenThirdPartyNotices();
 		}
 
-		private void OnQuietLinkClicked(object s, EventArgs aq) {
+		private void OnQuietLinkClicked(object s, EventArgs e) {
 			ShowTab(global::App.Widgets.MicrophoneHelpers.OpenSoundSettings(microphoneBox.GetSelectedValue() as string));
 		}
 
@@ -110,11 +110,11 @@ namespace ScreenRecorder {
 			HandleMouseMove(CursorPosition(), az);
 		}
 
-		private void OnCenterClicked(object s, EventArgs aq) {
+		private void OnCenterClicked(object s, EventArgs e) {
 			CenterOnScreen();
 		}
 
-		private void OnFormShown(object s, EventArgs aq) {
+		private void OnFormShown(object s, EventArgs e) {
 			RefreshRecordingState();
 		}
 
@@ -167,7 +167,6 @@ namespace ScreenRecorder {
 		}
 
 		private void OnMeterTick(object s, EventArgs aq) {
-			global::App.Widgets.ProgressTrack az = systemLevelMeter;
 			float bb;
 			// An unchecked source, or one with no level source yet, shows a meter level of 0.
 			if (!systemSoundSwitch.Checked) {
@@ -177,8 +176,7 @@ namespace ScreenRecorder {
 				LevelSource? ba = levelMeterLeft;
 				bb = ((ba != null) ? ba.GetPeak() : 0f);
 			}
-			SetLevelMeter(az, bb, systemVolume.PercentControl.Value);
-			global::App.Widgets.ProgressTrack bc = microphoneLevelMeter;
+			SetLevelMeter(systemLevelMeter, bb, systemVolume.PercentControl.Value);
 			float be;
 			if (!microphoneSwitch.Checked) {
 				be = 0f;
@@ -187,18 +185,18 @@ namespace ScreenRecorder {
 				LevelSource? bd = levelMeterRight;
 				be = ((bd != null) ? bd.GetPeak() : 0f);
 			}
-			SetLevelMeter(bc, be, microphoneVolume.PercentControl.Value);
+			SetLevelMeter(microphoneLevelMeter, be, microphoneVolume.PercentControl.Value);
 		}
 
-		private void OnFormResized(object s, EventArgs aq) {
+		private void OnFormResized(object s, EventArgs e) {
 			UpdatePreviewState();
 		}
 
-		private void OnSaveProgressTick(object s, EventArgs aq) {
+		private void OnSaveProgressTick(object s, EventArgs e) {
 			UpdateSaveProgress();
 		}
 
-		private void HideSavedPanel(object s, EventArgs aq) {
+		private void HideSavedPanel(object s, EventArgs e) {
 			savedPanelTimer.Stop();
 			savedPanel.Visible = false;
 		}
@@ -517,8 +515,8 @@ namespace ScreenRecorder {
 				return aq.LastWriteTimeUtc;
 			}
 
-			internal bool HasPositiveValue(SoundDeviceEvent aq) {
-				return aq.SilenceSeconds > 0.0;
+			internal bool HasPositiveValue(SoundDeviceEvent span) {
+				return span.SilenceSeconds > 0.0;
 			}
 
 			internal double GetDoubleItem(ValueTuple<double, string> i) {
@@ -529,24 +527,24 @@ namespace ScreenRecorder {
 				return "• " + i.Item2;
 			}
 
-			internal double GetSourceLevel(AudioLoss aq) {
-				return aq.StartSeconds;
+			internal double GetStartSeconds(AudioLoss gap) {
+				return gap.StartSeconds;
 			}
 
-			internal string? FormatAudioGapMessage(AudioLoss aq) {
+			internal string? FormatAudioGapMessage(AudioLoss gap) {
 				// The source is labelled microphone or system. A failed source wraps that label in
 				// the failure text.
-				string az = global::App.Widgets.Translations.Translate(aq.Microphone ? "msg.audioSourceMic" : "msg.audioSourceSystem");
-				if (aq.SourceFailed)
+				string az = global::App.Widgets.Translations.Translate(gap.Microphone ? "msg.audioSourceMic" : "msg.audioSourceSystem");
+				if (gap.SourceFailed)
 					az = string.Format(global::App.Widgets.Translations.Translate("msg.audioSourceFailed"), az);
 				string bc = global::App.Widgets.Translations.Translate("msg.audioGapLine");
 				// The gap start is floored and its end ceiled to whole seconds, so a gap at 12.4 s
 				// lasting 1.3 s shows "0:12" to "0:14".
 				return string.Format(bc,
-					MainForm.FormatDuration2(Math.Floor(aq.StartSeconds)),
-					MainForm.FormatDuration2(Math.Ceiling(aq.StartSeconds + aq.DurationSeconds)),
+					MainForm.FormatDuration2(Math.Floor(gap.StartSeconds)),
+					MainForm.FormatDuration2(Math.Ceiling(gap.StartSeconds + gap.DurationSeconds)),
 					az,
-					MainForm.FormatDuration(aq.DurationSeconds));
+					MainForm.FormatDuration(gap.DurationSeconds));
 			}
 
 			internal bool IsSecondaryScreen(Screen aq) {
@@ -807,7 +805,7 @@ namespace ScreenRecorder {
 			internal void OnCameraReady() {
 				// Ignores a ready signal from a camera that has since been replaced as the active
 				// controller.
-				if ((object)owner.activeCamera == camera) {
+				if (owner.activeCamera == camera) {
 					Logger.Info($"Camera ready: first picture {openClock.ElapsedMilliseconds} ms after it was asked to open (opened in {openMs} ms)");
 					owner.cameraFocus.SetZoomed(true, true);
 					owner.RefreshOverlayLayout();

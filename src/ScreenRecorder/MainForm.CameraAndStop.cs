@@ -24,7 +24,7 @@ public sealed partial class MainForm : Form
             var w = PreferredCamera; if (w == null) { UpdateCameraControls(); return; }
             cameraOpening = true;
             open.openClock = Stopwatch.StartNew();
-            this.cameraFocus.SetZoomed(false, false);
+            cameraFocus.SetZoomed(false, false);
             var prev = cameraSizeBox.GetSelectedValue() as CameraSize?;
             // The default request height is half the capture height, capped at 1080. For example,
             // a capture 1440 high asks for 720.
@@ -41,14 +41,14 @@ public sealed partial class MainForm : Form
                 if (match.target != null) { if (cameraSizes.TryGetValue(w.Id, out var rm)) rm.RemoveAll(match.MatchesTargetResolution); Logger.Info($"Camera size {match.target.GetExpectedFormat()} removed from the list: {e.Message}"); RefreshCameraCandidates(); cameraSizeBox.SelectedIndex = 0; SaveSettings2(); }
                 var s = e is FrameSizeMismatchException ja ? string.Format(Translations.Translate("cam.modeUnsupported"), ja.GetExpectedFormat()) : Translations.Translate(MediaFoundationCamera.DescribeCameraError(e));
                 Logger.Error($"Camera could not start: {w.Name}: {s}", e);
-                this.cameraFocus.SetZoomed(true, false); cameraSwitch.SetChecked(false); SaveSettings2();
+                cameraFocus.SetZoomed(true, false); cameraSwitch.SetChecked(false); SaveSettings2();
                 if (cameraRequested) cameraStartWarning = string.Format(Translations.Translate("cam.startFailed"), w.Name, s); else LogAction(string.Format(Translations.Translate("cam.startFailed"), w.Name, s));
                 return;
             }
             cameraOpening = false; open.openMs = open.openClock.ElapsedMilliseconds;
             // The overlay may have been turned off or the form closed during the await. In that
             // case the camera that just opened is released instead of being kept.
-            if (!cameraSwitch.Checked || IsDisposed || !cameraRequested) { open.camera.Dispose(); this.cameraFocus.SetZoomed(true, false); return; }
+            if (!cameraSwitch.Checked || IsDisposed || !cameraRequested) { open.camera.Dispose(); cameraFocus.SetZoomed(true, false); return; }
             // Fills the mode list from the device only when none has been saved yet.
             if (!(cameraSizes.TryGetValue(w.Id, out var ck) && ck.Count > 0)) { cameraSizes[w.Id] = open.camera.GetFormats().ToList(); RefreshCameraCandidates(); }
             open.camera.CameraLost += open.ReportStatus; activeCamera = open.camera; open.openStarted = 0; open.camera.Drawn += open.OpenCameraOnce; if (open.camera.LatestFrame != null) open.OpenCameraOnce();

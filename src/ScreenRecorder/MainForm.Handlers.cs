@@ -38,7 +38,7 @@ namespace ScreenRecorder
 
         private static readonly int[] AspectButtonPresets = new int[4] { 1, 2, 3, 4 };
 
-        private static readonly int[] ZoomKeys = new int[4] { 18, 17, 16, 0 };
+        private static readonly int[] ZoomKeys = new int[4] { NativeMethods.VkMenu, NativeMethods.VkControl, NativeMethods.VkShift, 0 };
 
         private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
@@ -723,7 +723,7 @@ namespace ScreenRecorder
             if (activeRecorder != null)
             {
                 // The percent value becomes a 0 to 1 gain. For example, 75 gives 0.75.
-                activeRecorder.SetSystemVolume((float)systemVolume.PercentControl.Value / 100f);
+                activeRecorder.SetSystemVolume(systemVolume.PercentControl.Value / 100f);
             }
             if (!IsLoading)
             {
@@ -735,7 +735,7 @@ namespace ScreenRecorder
         {
             if (activeRecorder != null)
             {
-                activeRecorder.SetMicrophoneVolume((float)microphoneVolume.PercentControl.Value / 100f);
+                activeRecorder.SetMicrophoneVolume(microphoneVolume.PercentControl.Value / 100f);
             }
             if (!IsLoading)
             {

@@ -300,7 +300,7 @@ public sealed partial class MainForm : Form
 		return -1;
 	}
 
-	private CropSettings CurrentAspect => AspectPresets.Ratios[this.aspectIndex];
+	private CropSettings CurrentAspect => AspectPresets.Ratios[aspectIndex];
 
 	private QualityOption? CurrentQuality => qualityBox.GetSelectedValue() as QualityOption;
 
@@ -314,8 +314,8 @@ public sealed partial class MainForm : Form
 			{
 				viewport.ResetToAspect();
 			}
-			(float Min, float Max, float Value) target = cameraFocus.CenterAndSize;
-			cameraFocus.SetTarget(target.Min, target.Max, target.Value, this.CaptureAspect());
+			var (centerX, centerY, size) = cameraFocus.CenterAndSize;
+			cameraFocus.SetTarget(centerX, centerY, size, CaptureAspect());
 			this.OnFrameAvailable();
 		}
 	}
