@@ -27,6 +27,6 @@ public sealed record SoundDeviceEvent(
 
 internal static class SoundDeviceEventCopy
 {
-    // A record may not declare a member named Clone, so the callers' Clone() is this extension.
+    // A record may not declare a member named Clone, so Clone() is this extension.
     public static SoundDeviceEvent Clone(this SoundDeviceEvent item) => item with { };
 }
