@@ -20,9 +20,9 @@ public static class Icons
 
     private static Bitmap? documentIcon;
 
-    private static Bitmap? flagIcon;
+    private static Bitmap? britishFlagIcon;
 
-    private static Bitmap? menuIcon;
+    private static Bitmap? russianFlagIcon;
 
     /// <summary>
     /// Draws into a fresh 20x20 bitmap with anti-aliasing on. The Graphics is disposed on return
@@ -176,11 +176,11 @@ public static class Icons
         }
     }
 
-    public static Bitmap FlagIcon
+    public static Bitmap BritishFlagIcon
     {
         get
         {
-            Bitmap? bitmap = flagIcon;
+            Bitmap? bitmap = britishFlagIcon;
             if (bitmap is null)
             {
                 bitmap = Render(delegate(System.Drawing.Graphics g)
@@ -252,17 +252,17 @@ public static class Icons
                     // disposed right after, so nothing later depends on this.
                     g.Restore(gs);
                 });
-                flagIcon = bitmap;
+                britishFlagIcon = bitmap;
             }
             return bitmap;
         }
     }
 
-    public static Bitmap MenuIcon
+    public static Bitmap RussianFlagIcon
     {
         get
         {
-            Bitmap? bitmap = menuIcon;
+            Bitmap? bitmap = russianFlagIcon;
             if (bitmap is null)
             {
                 bitmap = Render(delegate(System.Drawing.Graphics g)
@@ -275,7 +275,7 @@ public static class Icons
                     g.FillRectangle(solidBrush, 2, 7, 16, 6);
                     g.FillRectangle(brush1, 2, 13, 16, 5);
                 });
-                menuIcon = bitmap;
+                russianFlagIcon = bitmap;
             }
             return bitmap;
         }
