@@ -77,11 +77,11 @@ public class CoreRulesTests
         var saved = Translations.CurrentLanguage;
         try
         {
-            Translations.CurrentLanguage = Language.English;
+            Translations.CurrentLanguage = ScaleMode.English;
             Assert.Equal("Record", Translations.Translate("tab.record"));
             Assert.Equal("no.such", Translations.Translate("no.such"));
             Assert.Equal("TAB.RECORD", Translations.Translate("TAB.RECORD"));
-            Translations.CurrentLanguage = Language.Russian;
+            Translations.CurrentLanguage = ScaleMode.Russian;
             Assert.Equal("Запись", Translations.Translate("tab.record"));
         }
         finally

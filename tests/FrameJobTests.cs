@@ -242,7 +242,7 @@ public class FrameJobTests
             string saved = Get<string>(form, "lastSavedPath");
             Assert.InRange(MeanVolume(saved, 0.5, 1.5), -22.5, -19.5);
             // The quiet-microphone check ran on the saved recording; a steady tone is no speech, so it is not quiet.
-            VoiceLevel report = Get<SegmentRecorder>(form, "activeRecorder").GetVoiceReport();
+            VoiceLevel report = Get<ScreenRecorder2>(form, "activeRecorder").GetVoiceReport();
             Assert.NotNull(report);
             Assert.False(report.IsQuiet());
         }

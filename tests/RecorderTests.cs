@@ -17,7 +17,7 @@ public class RecorderTests
     }
 
     /// <summary>Writes a BGRA frame whose grey level follows its number, captured at this tick.</summary>
-    private static void Write(SegmentRecorder recorder, int number, long ticks)
+    private static void Write(ScreenRecorder2 recorder, int number, long ticks)
     {
         byte[] frame = Enumerable.Repeat((byte)(number * 7 % 256), Width * Height * 4).ToArray();
         GCHandle pin = GCHandle.Alloc(frame, GCHandleType.Pinned);
@@ -32,7 +32,7 @@ public class RecorderTests
     }
 
     /// <summary>Frames as a capture loop hands them over: on the 30 fps grid, stamped with the real time.</summary>
-    private static void WriteLive(SegmentRecorder recorder, double seconds)
+    private static void WriteLive(ScreenRecorder2 recorder, double seconds)
     {
         var clock = Stopwatch.StartNew();
         for (int number = 0; number < seconds * Fps; number++)
@@ -61,7 +61,7 @@ public class RecorderTests
     public void PausedRecordingWithSystemSoundBecomesOneMp4()
     {
         string output = NewOutput();
-        using var recorder = new SegmentRecorder();
+        using var recorder = new ScreenRecorder2();
         recorder.Start(output, Width, Height, Fps, 23, captureSystemAudio: true);
         WriteLive(recorder, 1.5);
         recorder.StopSegment();
@@ -87,7 +87,7 @@ public class RecorderTests
     public void LateFramesAreRepeatedAndEarlyOnesDropped()
     {
         string output = NewOutput();
-        using var recorder = new SegmentRecorder();
+        using var recorder = new ScreenRecorder2();
         var stages = new List<PipeEvent>();
         recorder.AddErrorListener((PipeEvent step) => stages.Add(step));
         recorder.Start(output, Width, Height, Fps, 23);
@@ -117,22 +117,22 @@ public class RecorderTests
     [Fact]
     public void ParseProgressReadsMicrosecondsOfEitherKey()
     {
-        Assert.Equal(0.25, SegmentRecorder.ParseProgress("out_time_us=15000000", 60));
-        Assert.Equal(0.5, SegmentRecorder.ParseProgress("out_time_ms=30000000", 60));
-        Assert.Equal(1.0, SegmentRecorder.ParseProgress("out_time_us=90000000", 60));
-        Assert.Equal(1.0, SegmentRecorder.ParseProgress("progress=end", 60));
-        Assert.Null(SegmentRecorder.ParseProgress("progress=continue", 60));
-        Assert.Null(SegmentRecorder.ParseProgress("out_time_us=N/A", 60));
-        Assert.Null(SegmentRecorder.ParseProgress("out_time_us=1000", 0));
+        Assert.Equal(0.25, ScreenRecorder2.ParseProgress("out_time_us=15000000", 60));
+        Assert.Equal(0.5, ScreenRecorder2.ParseProgress("out_time_ms=30000000", 60));
+        Assert.Equal(1.0, ScreenRecorder2.ParseProgress("out_time_us=90000000", 60));
+        Assert.Equal(1.0, ScreenRecorder2.ParseProgress("progress=end", 60));
+        Assert.Null(ScreenRecorder2.ParseProgress("progress=continue", 60));
+        Assert.Null(ScreenRecorder2.ParseProgress("out_time_us=N/A", 60));
+        Assert.Null(ScreenRecorder2.ParseProgress("out_time_us=1000", 0));
     }
 
     [Fact]
     public void SoundThatCannotBeWrittenForADiskFullEndsInAVideoWithoutSound()
     {
         string output = NewOutput();
-        using var recorder = new SegmentRecorder();
+        using var recorder = new ScreenRecorder2();
         // Every sound render (segment sound, then silence for the merge) fails as on a full disk.
-        SegmentRecorder.commandInterceptor = args => args.Contains("pcm_s16le") ? "Error writing trailer: No space left on device" : null;
+        ScreenRecorder2.commandInterceptor = args => args.Contains("pcm_s16le") ? "Error writing trailer: No space left on device" : null;
         try
         {
             recorder.Start(output, Width, Height, Fps, 23);
@@ -143,12 +143,12 @@ public class RecorderTests
             Assert.True(recorder.IsRecoveryAttempted());
             Assert.True(recorder.IsVideoOnly());
             Assert.Equal(new[] { "video," + recorder.GetFramesWritten() }, Probe(recorder.GetOutputPath()).Streams);
-            Assert.True(File.Exists(Path.Combine(segments, SegmentRecorder.RecoveryMarkerFileName)));
+            Assert.True(File.Exists(Path.Combine(segments, ScreenRecorder2.RecoveryMarkerFileName)));
             Assert.Equal(DiskSpaceHelper.GetDriveName(segments), recorder.GetDiskSpaceReport().GetDrive());
         }
         finally
         {
-            SegmentRecorder.commandInterceptor = null;
+            ScreenRecorder2.commandInterceptor = null;
         }
     }
 

@@ -20,5 +20,5 @@ internal sealed class CropSettings
 
     public bool IsFree() => width <= 0 || height <= 0;
 
-    public string Describe() => IsFree() ? (Translations.CurrentLanguage == Language.English ? "Free" : "Свободное") : $"{width}:{height}";
+    public string Describe() => IsFree() ? (Translations.CurrentLanguage == ScaleMode.English ? "Free" : "Свободное") : $"{width}:{height}";
 }

@@ -236,7 +236,7 @@ namespace ScreenRecorder {
 			// whose recorder exists but whose encoder has stopped.
 			if (!IsRecordingMode || finalizing)
 				return;
-			SegmentRecorder? ba = activeRecorder;
+			ScreenRecorder2? ba = activeRecorder;
 			if (ba == null || ba.IsEncoderRunning())
 				return;
 			await StopRecordingAsync();

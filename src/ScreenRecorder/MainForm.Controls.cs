@@ -47,22 +47,22 @@ namespace ScreenRecorder
         private readonly ScrollablePanel leftPanel = new();
         private readonly ScrollablePanel centerHintRow = new();
         private readonly ScrollablePanel bottomRow = new();
-        private readonly SessionCard headerSection = new() { Visible = false };
+        private readonly PlanCard headerSection = new() { Visible = false };
         private readonly SettingRow footerSection = new() { Visible = false };
         private readonly SettingRow savedPanel = new() { Visible = false };
-        private readonly CardPanel mainSection = new();
-        private readonly TextLabel formatLabel = new(string.Empty) { Style = LabelStyle.Section };
+        private readonly ColorModeControl mainSection = new();
+        private readonly TextLabel formatLabel = new(string.Empty) { Style = ExposureMode.Section };
         private readonly SegmentedBar aspectChoiceBox = new() { Weights = new[] { 1f, 1f, 1f, 1f, 0.55f } };
         private readonly DropdownSelector qualityBox = new();
         private readonly DropdownSelector fpsSource = new();
         private LicenseManager licenseService = AppInfo.CreateLicenseManager();
-        private readonly TextLabel detailsLabel = new(string.Empty) { Style = LabelStyle.Muted, Visible = false };
-        private readonly CardPanel advancedPanel = new();
-        private readonly TextLabel advancedLabel = new(string.Empty) { Style = LabelStyle.Section };
+        private readonly TextLabel detailsLabel = new(string.Empty) { Style = ExposureMode.Muted, Visible = false };
+        private readonly ColorModeControl advancedPanel = new();
+        private readonly TextLabel advancedLabel = new(string.Empty) { Style = ExposureMode.Section };
         private readonly ToggleSwitch systemSoundSwitch = new();
         private readonly ToggleSwitch microphoneSwitch = new();
         private readonly ToggleSwitch cameraSwitch = new();
-        private readonly TextLabel noCameraLabel = new(string.Empty) { Style = LabelStyle.Hint, Visible = false };
+        private readonly TextLabel noCameraLabel = new(string.Empty) { Style = ExposureMode.Hint, Visible = false };
         private readonly DropdownSelector cameraBox = new() { ItemHeight = 32f };
         private readonly DropdownSelector cameraSizeBox = new() { ItemHeight = 32f, AllowOpen = false };
         private readonly SegmentedBar cameraShapeBar = new() { BarHeight = 34f };
@@ -71,7 +71,7 @@ namespace ScreenRecorder
         private readonly ChoiceButton fullHotkeyPicker = new(string.Empty);
         private readonly ChoiceButton showHotkeyPicker = new(string.Empty);
         private readonly ActionButton resetCameraButton = new(string.Empty) { ButtonHeight = 34, FontSize = 13 };
-        private readonly TextLabel modifierTipLabel = new(string.Empty) { Style = LabelStyle.Hint, Wrap = true };
+        private readonly TextLabel modifierTipLabel = new(string.Empty) { Style = ExposureMode.Hint, Wrap = true };
         private readonly InfoPanel countdownPanel = new();
         private readonly InfoPanel noticePanel = new();
         private readonly System.Windows.Forms.Timer watchTimer = new() { Interval = 50 };
@@ -83,27 +83,27 @@ namespace ScreenRecorder
         private readonly PercentageRow systemVolume = new();
         private readonly PercentageRow microphoneVolume = new();
         private readonly DropdownSelector microphoneBox = new() { ItemHeight = 32f };
-        private readonly TextLabel quietLink = new(string.Empty) { Style = LabelStyle.Link };
-        private readonly TextLabel lockedNotice = new(string.Empty) { Style = LabelStyle.Muted, Wrap = true, Visible = false };
-        private readonly List<CardPanel> settingsControls = new();
-        private readonly CardPanel overlayPanel = new() { Gap = 2, TopPadding = 10, BottomPadding = 10 };
+        private readonly TextLabel quietLink = new(string.Empty) { Style = ExposureMode.Link };
+        private readonly TextLabel lockedNotice = new(string.Empty) { Style = ExposureMode.Muted, Wrap = true, Visible = false };
+        private readonly List<ColorModeControl> settingsControls = new();
+        private readonly ColorModeControl overlayPanel = new() { Gap = 2, TopPadding = 10, BottomPadding = 10 };
         private readonly ToggleSwitch biggerSideSwitch = new();
         private readonly ToggleSwitch cursorSwitch = new();
         private readonly ToggleSwitch followSwitch = new();
         private readonly ActionButton centerButton = new(string.Empty) { ButtonHeight = 30, FontSize = 13 };
         private readonly ActionRow saveToRow = new();
-        private readonly ActionButton recordButton = new(string.Empty) { Style = ButtonStyle.Record, ButtonHeight = 50, FontSize = 16, IsBold = true, Icon = Glyph.Record, Subtitle = "F5" };
+        private readonly ActionButton recordButton = new(string.Empty) { Style = QualityLevel.Record, ButtonHeight = 50, FontSize = 16, IsBold = true, Icon = FrameFormat.Record, Subtitle = "F5" };
         private readonly ColumnPanel browseRow = new();
-        private readonly ActionButton pauseButton = new(string.Empty) { Icon = Glyph.Pause, Subtitle = "F9", Enabled = false };
-        private readonly ActionButton openLastButton = new(string.Empty) { Icon = Glyph.Play, Enabled = false };
-        private readonly ActionButton openFolderButton = new(string.Empty) { Icon = Glyph.Video };
-        private readonly ActionButton finishButton = new(string.Empty) { Icon = Glyph.Stop, Subtitle = "F5", Visible = false };
-        private readonly ActionButton freezeButton = new(string.Empty) { Icon = Glyph.Lock, Visible = false };
+        private readonly ActionButton pauseButton = new(string.Empty) { Icon = FrameFormat.Pause, Subtitle = "F9", Enabled = false };
+        private readonly ActionButton openLastButton = new(string.Empty) { Icon = FrameFormat.Play, Enabled = false };
+        private readonly ActionButton openFolderButton = new(string.Empty) { Icon = FrameFormat.Video };
+        private readonly ActionButton finishButton = new(string.Empty) { Icon = FrameFormat.Stop, Subtitle = "F5", Visible = false };
+        private readonly ActionButton freezeButton = new(string.Empty) { Icon = FrameFormat.Lock, Visible = false };
         private readonly System.Collections.Generic.List<(TextLabel captionLabel, string baseKey)> panelTitles = new();
         private readonly ToggleSwitch followSettingSwitch = new();
         private readonly ToggleSwitch invertWheelFlag = new();
         private readonly Slider zoneSlider = new() { Maximum = 40 };
-        private readonly TextLabel zoneHint = new(string.Empty) { Style = LabelStyle.Hint, Wrap = true };
+        private readonly TextLabel zoneHint = new(string.Empty) { Style = ExposureMode.Hint, Wrap = true };
         private readonly TextLabel smoothingLabel = new(string.Empty);
         private readonly SegmentedBar smoothingControl = new() { BarHeight = 34f };
         private readonly ChoiceButton freezeHotkeyLabel = new(string.Empty);
@@ -111,13 +111,13 @@ namespace ScreenRecorder
         private readonly ChoiceButton startHotkeyLabel = new(string.Empty);
         private readonly ChoiceButton pauseHotkeyLabel = new(string.Empty);
         private readonly ChoiceButton cameraKeyBox = new(string.Empty);
-        private readonly TextLabel zoomKeyBusyHint = new(string.Empty) { Style = LabelStyle.Hint, Wrap = true, Visible = false };
-        private readonly TextLabel zoomKeySwapLink = new(string.Empty) { Style = LabelStyle.Link, Visible = false };
-        private readonly TextLabel cameraKeyBusyHint = new(string.Empty) { Style = LabelStyle.Hint, Wrap = true, Visible = false };
-        private readonly TextLabel cameraKeySwapLink = new(string.Empty) { Style = LabelStyle.Link, Visible = false };
+        private readonly TextLabel zoomKeyBusyHint = new(string.Empty) { Style = ExposureMode.Hint, Wrap = true, Visible = false };
+        private readonly TextLabel zoomKeySwapLink = new(string.Empty) { Style = ExposureMode.Link, Visible = false };
+        private readonly TextLabel cameraKeyBusyHint = new(string.Empty) { Style = ExposureMode.Hint, Wrap = true, Visible = false };
+        private readonly TextLabel cameraKeySwapLink = new(string.Empty) { Style = ExposureMode.Link, Visible = false };
         private readonly NumericSpinner zoomSpeedBox = new() { Minimum = 1, Maximum = 50, Suffix = "%" };
         private readonly NumericSpinner maxZoomBox = new() { Minimum = 10, Maximum = 100, Step = 5, Suffix = "%" };
-        private readonly TextLabel maxZoomHint = new(string.Empty) { Style = LabelStyle.Hint, Wrap = true };
+        private readonly TextLabel maxZoomHint = new(string.Empty) { Style = ExposureMode.Hint, Wrap = true };
         private readonly NumericSpinner frameThicknessBox = new() { Minimum = 1, Maximum = 10, Suffix = " px" };
         private readonly ToggleSwitch dimOutsideToggle = new();
         private readonly ToggleSwitch excludeSwitch = new();
@@ -128,23 +128,23 @@ namespace ScreenRecorder
         private readonly SegmentedBar themeBar = new() { BarHeight = 34f };
         private readonly TextLabel themeLabel = new(string.Empty);
         private readonly DropdownSelector languageBox = new() { AllowOpen = false };
-        private readonly TextLabel resetSettingsLink = new(string.Empty) { Style = LabelStyle.Link };
+        private readonly TextLabel resetSettingsLink = new(string.Empty) { Style = ExposureMode.Link };
         private readonly LicenseRow aboutPanel = new();
         private readonly BrandHeader proFeatures = new();
-        private readonly ActionButton upgradeButton = new(string.Empty) { Style = ButtonStyle.Accent, ButtonHeight = 44, FontSize = 15, IsBold = true };
-        private readonly TextLabel aboutNote = new(string.Empty) { Style = LabelStyle.Muted };
+        private readonly ActionButton upgradeButton = new(string.Empty) { Style = QualityLevel.Accent, ButtonHeight = 44, FontSize = 15, IsBold = true };
+        private readonly TextLabel aboutNote = new(string.Empty) { Style = ExposureMode.Muted };
         private readonly LicenseKeyPanel licenseButton = new();
-        private readonly TextLabel bannerLabel = new(string.Empty) { Style = LabelStyle.Hint, Wrap = true, Visible = false };
+        private readonly TextLabel bannerLabel = new(string.Empty) { Style = ExposureMode.Hint, Wrap = true, Visible = false };
         private readonly ActionButton renewButton = new(string.Empty) { ButtonHeight = 36, FontSize = 13, Visible = false };
-        private readonly TextLabel renewLabel = new(string.Empty) { Style = LabelStyle.Hint, Wrap = true, Visible = false };
-        private readonly ActionButton activateButton = new(string.Empty) { Style = ButtonStyle.Accent, ButtonHeight = 40, FontSize = 14, IsBold = true, Visible = false };
+        private readonly TextLabel renewLabel = new(string.Empty) { Style = ExposureMode.Hint, Wrap = true, Visible = false };
+        private readonly ActionButton activateButton = new(string.Empty) { Style = QualityLevel.Accent, ButtonHeight = 40, FontSize = 14, IsBold = true, Visible = false };
         private readonly ActionButton buyButton = new(string.Empty) { ButtonHeight = 30, FontSize = 12, Visible = false };
         private readonly KeyValueLabel websiteLink = new(string.Empty, "https://product.example".Replace("https://", "").Replace("http://", "").TrimEnd('/'));
         private readonly KeyValueLabel supportLink = new(string.Empty, "support@product.example");
         private readonly KeyValueLabel emailLink = new(string.Empty, string.Empty);
         private readonly KeyValueLabel logsLink = new(string.Empty, string.Empty) { ShowDivider = false };
-        private readonly TextLabel licenseHint = new(string.Empty) { Style = LabelStyle.Muted };
-        private readonly TextLabel noticesLink = new(string.Empty) { Style = LabelStyle.Link };
+        private readonly TextLabel licenseHint = new(string.Empty) { Style = ExposureMode.Muted };
+        private readonly TextLabel noticesLink = new(string.Empty) { Style = ExposureMode.Link };
 
         /// <summary>
         /// Language and theme are applied before any control is built so the first layout already
@@ -153,7 +153,7 @@ namespace ScreenRecorder
         public MainForm()
         {
             Logger.Info("MainForm constructing");
-            Translations.CurrentLanguage = recorderSettings.Language == "en" ? Language.English : Language.Russian;
+            Translations.CurrentLanguage = recorderSettings.Language == "en" ? ScaleMode.English : ScaleMode.Russian;
             ThemeManager.ApplyPreference(ThemeManager.ParsePreference(recorderSettings.Theme));
             ConfigureWindow();
             BuildMicrophoneList();
@@ -201,7 +201,7 @@ namespace ScreenRecorder
                 crfSelector.SetItems(new[] { 23, 18, 2, 1 }.Select(LambdaCache.Instance.ToCrfOption), null);
                 microphoneBox.SetItems(microphoneDevices.Select(LambdaCache.Instance.ToDeviceOption), null);
                 languageBox.SetItems(new (string, object)[] { ("Русский", "ru"), ("English", "en") }, null);
-                languageBox.SelectValue(Translations.CurrentLanguage == Language.English ? "en" : "ru");
+                languageBox.SelectValue(Translations.CurrentLanguage == ScaleMode.English ? "en" : "ru");
                 string[] array = new string[4];
                 array[0] = "Alt";
                 array[1] = "Ctrl";
@@ -679,7 +679,7 @@ namespace ScreenRecorder
         /// Returns early for the current language to avoid rebuilding every label and rewriting
         /// settings.
         /// </summary>
-        private void SetLanguage(Language language)
+        private void SetLanguage(ScaleMode language)
         {
             if (Translations.CurrentLanguage == language)
             {
@@ -733,7 +733,7 @@ namespace ScreenRecorder
         {
             bool frozen = viewport.IsFrozen();
             freezeButton.Text = Translations.Translate(frozen ? "ui.unfreeze" : "ui.freeze");
-            freezeButton.Icon = frozen ? Glyph.Stop : Glyph.None;
+            freezeButton.Icon = frozen ? FrameFormat.Stop : FrameFormat.None;
             freezeButton.IsHighlighted = frozen;
             freezeButton.Invalidate();
         }
@@ -767,7 +767,7 @@ namespace ScreenRecorder
             if (num < 0)
             {
                 CropSettings preset = AspectPresets.Ratios[aspectIndex];
-                items[4] = (preset.IsFree() ? (Translations.CurrentLanguage == Language.English ? "Free" : "Своб.") : $"{preset.GetWidth()}:{preset.GetHeight()}");
+                items[4] = (preset.IsFree() ? (Translations.CurrentLanguage == ScaleMode.English ? "Free" : "Своб.") : $"{preset.GetWidth()}:{preset.GetHeight()}");
             }
             aspectChoiceBox.Items = items;
             aspectChoiceBox.Weights = new[] { 1f, 1f, 1f, 1f, num < 0 ? 0.8f : 0.55f };

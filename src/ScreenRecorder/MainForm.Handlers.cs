@@ -78,10 +78,10 @@ namespace ScreenRecorder
             {
                 RowHeight = 34f
             }, 10);
-            CardPanel cameraPanel = AddPanel(panel, "set.camera", 10f);
+            ColorModeControl cameraPanel = AddPanel(panel, "set.camera", 10f);
             cameraDeviceLabel = cameraPanel.AddItem(new TextLabel("")
             {
-                Style = LabelStyle.Muted
+                Style = ExposureMode.Muted
             }, 8);
             cameraPanel.AddItem(cameraBox, 6);
             cameraModeLabel = cameraPanel.AddItem(new LabeledRow("", cameraSizeBox)
@@ -90,7 +90,7 @@ namespace ScreenRecorder
             }, 10);
             cameraShapeLabel = cameraPanel.AddItem(new TextLabel("")
             {
-                Style = LabelStyle.Muted
+                Style = ExposureMode.Muted
             }, 10);
             cameraPanel.AddItem(cameraShapeBar, 6);
             cameraMirrorLabel = cameraPanel.AddItem(new LabeledRow("", cameraMirrorSwitch), 10);
@@ -99,7 +99,7 @@ namespace ScreenRecorder
             cameraKeyShowLabel = cameraPanel.AddItem(new LabeledRow("", showHotkeyPicker));
             cameraPanel.AddItem(modifierTipLabel, 6);
             cameraPanel.AddItem(resetCameraButton, 10);
-            CardPanel framePanel = AddPanel(panel, "set.frame", 10f);
+            ColorModeControl framePanel = AddPanel(panel, "set.frame", 10f);
             followSettingRow = framePanel.AddItem(new LabeledRow("", followSettingSwitch), 8);
             zoneLabel = framePanel.AddItem(new LabeledRow("", null)
             {
@@ -120,7 +120,7 @@ namespace ScreenRecorder
             zoomStepRow = framePanel.AddItem(new LabeledRow("", zoomSpeedBox));
             maxZoomTip = framePanel.AddItem(new LabeledRow("", maxZoomBox));
             framePanel.AddItem(maxZoomHint, 2);
-            CardPanel lookPanel = AddPanel(panel, "set.look", 10f);
+            ColorModeControl lookPanel = AddPanel(panel, "set.look", 10f);
             thicknessRow = lookPanel.AddItem(new LabeledRow("", frameThicknessBox), 8);
             dimRow = lookPanel.AddItem(new LabeledRow("", dimOutsideToggle));
             dimStrengthRow = lookPanel.AddItem(new LabeledRow("", null)
@@ -129,7 +129,7 @@ namespace ScreenRecorder
             }, 6);
             lookPanel.AddItem(dimOpacityControl, 4);
             excludeRow = lookPanel.AddItem(new LabeledRow("", excludeSwitch), 8);
-            CardPanel videoPanel = AddPanel(panel, "set.video", 10f);
+            ColorModeControl videoPanel = AddPanel(panel, "set.video", 10f);
             crfRow = videoPanel.AddItem(new LabeledRow("", crfSelector)
             {
                 RowHeight = 34f
@@ -138,11 +138,11 @@ namespace ScreenRecorder
             {
                 RowHeight = 34f
             });
-            CardPanel filesPanel = AddPanel(panel, "set.files", 10f);
+            ColorModeControl filesPanel = AddPanel(panel, "set.files", 10f);
             fileNameRow = filesPanel.AddItem(new LabeledRow("", fileTemplateBox), 8);
             startKeyRow = filesPanel.AddItem(new LabeledRow("", startHotkeyLabel));
             pauseKeyRow = filesPanel.AddItem(new LabeledRow("", pauseHotkeyLabel));
-            CardPanel generalPanel = AddPanel(panel, "set.general", 10f);
+            ColorModeControl generalPanel = AddPanel(panel, "set.general", 10f);
             generalPanel.AddItem(themeLabel, 8);
             generalPanel.AddItem(themeBar, 8);
             languageRow = generalPanel.AddItem(new LabeledRow("", languageBox)
@@ -153,13 +153,13 @@ namespace ScreenRecorder
             panel.AddItem(resetSettingsLink, 16);
             // Only these six sections are kept in settingsControls. The sound section is not
             // included.
-            settingsControls.AddRange(new CardPanel[6] { cameraPanel, framePanel, lookPanel, videoPanel, filesPanel, generalPanel });
+            settingsControls.AddRange(new ColorModeControl[6] { cameraPanel, framePanel, lookPanel, videoPanel, filesPanel, generalPanel });
         }
 
         private void BuildAboutPanel(StackPanel panel)
         {
             panel.AddItem<BrandHeader>(proFeatures, 4);
-            CardPanel licensePanel = AddPanel(panel, "about.license", 10f);
+            ColorModeControl licensePanel = AddPanel(panel, "about.license", 10f);
             licensePanel.AddItem<LicenseRow>(aboutPanel, 10);
             licensePanel.AddItem<ActionButton>(upgradeButton, 14);
             licensePanel.AddItem<TextLabel>(aboutNote, 14);
@@ -169,7 +169,7 @@ namespace ScreenRecorder
             licensePanel.AddItem<ActionButton>(activateButton, 8);
             licensePanel.AddItem<ActionButton>(buyButton, 6);
             licensePanel.AddItem<ActionButton>(renewButton, 14);
-            CardPanel linksPanel = panel.AddItem(new CardPanel
+            ColorModeControl linksPanel = panel.AddItem(new ColorModeControl
             {
                 Gap = 0f,
                 TopPadding = 4f,
@@ -468,7 +468,7 @@ namespace ScreenRecorder
             using Bitmap bitmap = new Bitmap(64, 64);
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
-                Painter.DrawGlyph(graphics, Glyph.Logo, new RectangleF(2f, 2f, 60f, 60f), Color.White);
+                Painter.DrawGlyph(graphics, FrameFormat.Logo, new RectangleF(2f, 2f, 60f, 60f), Color.White);
             }
             // Icon.FromHandle does not own the HICON. The icon is cloned so the result owns its
             // own copy, and the temporary handle is then released with DestroyIcon to avoid a GDI
@@ -877,7 +877,7 @@ namespace ScreenRecorder
         private void OnThemeChangedByIndex(object sender, int index)
         {
             themeBar.SelectedIndex = index;
-            ThemeManager.ApplyPreference((App.Widgets.ThemePreference)index);
+            ThemeManager.ApplyPreference((App.Widgets.Orientation)index);
             // The theme choice is applied and saved at once, without checking IsLoading.
             SaveSettings2();
         }
@@ -893,14 +893,14 @@ namespace ScreenRecorder
             {
                 // Only the value "en" selects language 0. Any other value selects language 1, and
                 // a null value is ignored.
-                SetLanguage((App.Widgets.Language)((!(text == "en")) ? 1 : 0));
+                SetLanguage((App.Widgets.ScaleMode)((!(text == "en")) ? 1 : 0));
             }
         }
 
         private void OnLanguageChangedByIndex(object sender, int index)
         {
             // Index 0 maps to language 0, and every other index maps to language 1.
-            SetLanguage((App.Widgets.Language)((index != 0) ? 1 : 0));
+            SetLanguage((App.Widgets.ScaleMode)((index != 0) ? 1 : 0));
         }
 
         private void OnLoggingToggled(object sender, EventArgs e)

@@ -20,7 +20,7 @@ public sealed partial class MainForm : Form
 	/// Builds the timeline notes for a finished recording. Each note is paired with a time in
 	/// seconds for sorting, and only the texts are returned.
 	/// </summary>
-	internal static List<string> BuildSoundNotes(SegmentRecorder recorder, (double Time, string Text)? cameraLost)
+	internal static List<string> BuildSoundNotes(ScreenRecorder2 recorder, (double Time, string Text)? cameraLost)
 	{
 		List<(double, string)> notes = new List<(double, string)>();
 		if (cameraLost.HasValue)
@@ -101,7 +101,7 @@ public sealed partial class MainForm : Form
 
 	internal static string FormatDuration(double seconds)
 	{
-		CultureInfo culture = ((Localization.CurrentLanguage == Language.Russian) ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture);
+		CultureInfo culture = ((Localization.CurrentLanguage == ScaleMode.Russian) ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture);
 		// Anything under 0.05 s gets a fixed text instead of a number.
 		if (seconds < 0.05)
 		{
@@ -133,7 +133,7 @@ public sealed partial class MainForm : Form
 		return message.Trim();
 	}
 
-	internal static string BuildStopFailedMessage(SegmentRecorder recorder, Exception error)
+	internal static string BuildStopFailedMessage(ScreenRecorder2 recorder, Exception error)
 	{
 		string format = Localization.Translate("msg.stopFailed");
 		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form
 		return string.Format(format, ((disk != null) ? (DiskFullMessage(disk) + "\n" + string.Format(Localization.Translate("disk.freeUp"), disk.GetDrive())) : TrimToLimit(error.Message)), recorder.GetSegmentDirectory());
 	}
 
-	internal static string BuildSavedMessage(SegmentRecorder recorder)
+	internal static string BuildSavedMessage(ScreenRecorder2 recorder)
 	{
 		DiskSpaceReport disk = recorder.GetDiskSpaceReport();
 		string reason = ((disk != null) ? DiskFullMessage(disk) : TrimToLimit(recorder.GetErrorMessage() ?? ""));
@@ -408,7 +408,7 @@ public sealed partial class MainForm : Form
 			}
 			recorderSettings.MicrophoneDevice = this.ReadMicrophoneName() ?? "";
 			recorderSettings.ShowOverlay = true;
-			recorderSettings.Language = ((Localization.CurrentLanguage == default(Language)) ? "en" : "ru");
+			recorderSettings.Language = ((Localization.CurrentLanguage == default(ScaleMode)) ? "en" : "ru");
 			recorderSettings.Theme = ThemeManager.FormatPreference(ThemeManager.Preference());
 			recorderSettings.DimOutside = dimOutsideToggle.Checked;
 			recorderSettings.DimOpacityPercent = dimOpacityControl.Value;
@@ -483,15 +483,15 @@ public sealed partial class MainForm : Form
 		Application.AddMessageFilter(new MouseWheelFilter(this));
 	}
 
-	private CardPanel AddPanel(StackPanel parent, string titleKey, float gap = 10f)
+	private ColorModeControl AddPanel(StackPanel parent, string titleKey, float gap = 10f)
 	{
-		CardPanel panel = parent.AddItem(new CardPanel
+		ColorModeControl panel = parent.AddItem(new ColorModeControl
 		{
 			Gap = gap
 		});
 		TextLabel title = panel.AddItem(new TextLabel("")
 		{
-			Style = LabelStyle.Section
+			Style = ExposureMode.Section
 		});
 		// The title starts empty. It is registered with its key so its text can be set from
 		// translations later.

@@ -169,7 +169,7 @@ namespace ScreenRecorder {
 			// Any previous recorder is released before a fresh one is built with the current
 			// slider volumes.
 			activeRecorder?.Dispose();
-			var recorder=new SegmentRecorder();
+			var recorder=new ScreenRecorder2();
 			recorder.SetSystemVolume(systemVolume.PercentControl.Value/100f);
 			recorder.SetMicrophoneVolume(microphoneVolume.PercentControl.Value/100f);
 			activeRecorder=recorder;
@@ -202,7 +202,7 @@ namespace ScreenRecorder {
 			(int width,int height)=AspectPresets.ComputeOutputSize(aspect ?? AspectPresets.Ratios[0],quality,region.Size);
 			lookup.widthPixels=width;
 			lookup.heightPixels=height;
-			(int inputWidth,int inputHeight)=CaptureSize.FromOutputSize(lookup.widthPixels,lookup.heightPixels);
+			(int inputWidth,int inputHeight)=PairFactory.MakePair(lookup.widthPixels,lookup.heightPixels);
 			lookup.inputWidth=inputWidth;
 			lookup.inputHeight=inputHeight;
 			diskRates=DiskSpaceHelper.Estimate(lookup.widthPixels,lookup.heightPixels,lookup.frameRate,lookup.deviceName!=null,systemSoundSwitch.Checked);
@@ -314,7 +314,7 @@ namespace ScreenRecorder {
 			activateButton.Enabled=false;
 			ServerResponse response;
 			try {
-				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==Language.English?"en":"ru");
+				response=await ActivationApi.RenewLinkAsync(deviceId,licenseKey,App.Widgets.Translations.CurrentLanguage==ScaleMode.English?"en":"ru");
 			} finally {
 				activateButton.Enabled=true;
 			}

@@ -174,21 +174,21 @@ namespace ScreenRecorder
 
         private static string ProPriceText()
         {
-            if (Localization.CurrentLanguage != Language.English)
+            if (Localization.CurrentLanguage != ScaleMode.English)
                 return "от 2 000 ₽ в год";
             return "from $25 a year";
         }
 
         private static string HomeUrl()
         {
-            if (Localization.CurrentLanguage != Language.English)
+            if (Localization.CurrentLanguage != ScaleMode.English)
                 return "https://fenteria.example";
             return "https://fenteria.example/en/";
         }
 
         private static string PricingUrl()
         {
-            if (Localization.CurrentLanguage != Language.English)
+            if (Localization.CurrentLanguage != ScaleMode.English)
                 return "https://fenteria.example/#pricing";
             return "https://fenteria.example/en/#pricing";
         }
@@ -268,7 +268,7 @@ namespace ScreenRecorder
         {
             if (!IsRecordingMode || finalizing || saving)
                 return;
-            SegmentRecorder recorder = activeRecorder;
+            ScreenRecorder2 recorder = activeRecorder;
             // The disk check is throttled: it runs at most once per ToastDuration, timed by
             // clickStopwatch.
             if (recorder == null || clickStopwatch.Elapsed < ToastDuration)
@@ -325,7 +325,7 @@ namespace ScreenRecorder
 
         internal static string FormatByteSize(long bytes)
         {
-            CultureInfo culture = Localization.CurrentLanguage == Language.Russian ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture;
+            CultureInfo culture = Localization.CurrentLanguage == ScaleMode.Russian ? CultureInfo.GetCultureInfo("ru-RU") : CultureInfo.InvariantCulture;
             // Negative input counts as 0. Any non-zero amount under 1 MB is shown as 1 MB rather
             // than 0.
             double megabytes = Math.Max(0L, bytes) / 1048576.0;
@@ -672,22 +672,22 @@ namespace ScreenRecorder
             detailsLabel.Text = (quality != null ? ComboLabelText(quality) : "") + " · " + string.Format(Localization.Translate("ui.fps"), ReadFpsSetting());
             if (!recording)
             {
-                recordButton.Style = ButtonStyle.Record;
-                recordButton.Icon = Glyph.Record;
+                recordButton.Style = QualityLevel.Record;
+                recordButton.Icon = FrameFormat.Record;
                 recordButton.Text = Localization.Translate("ui.start");
                 recordButton.Subtitle = KeyName(recorderSettings.HotkeyStart);
             }
             else if (isIdle)
             {
-                recordButton.Style = ButtonStyle.Pause;
-                recordButton.Icon = Glyph.Play;
+                recordButton.Style = QualityLevel.Pause;
+                recordButton.Icon = FrameFormat.Play;
                 recordButton.Text = Localization.Translate("ui.resume");
                 recordButton.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
             else
             {
-                recordButton.Style = ButtonStyle.Normal;
-                recordButton.Icon = Glyph.Pause;
+                recordButton.Style = QualityLevel.Normal;
+                recordButton.Icon = FrameFormat.Pause;
                 recordButton.Text = Localization.Translate("ui.pause");
                 recordButton.Subtitle = KeyName(recorderSettings.HotkeyPause);
             }
@@ -697,7 +697,7 @@ namespace ScreenRecorder
         private void ApplyRecordingLayout()
         {
             bool busy = IsBusy();
-            foreach (CardPanel control in settingsControls)
+            foreach (ColorModeControl control in settingsControls)
                 control.Enabled = !busy;
             // The settings panel is visible only while busy. Its controls are disabled in the same
             // state.
@@ -853,7 +853,7 @@ namespace ScreenRecorder
             }
         }
 
-        private static void ShowQuietPrompt(SegmentRecorder recorder, string title, string body, bool isError)
+        private static void ShowQuietPrompt(ScreenRecorder2 recorder, string title, string body, bool isError)
         {
             VoiceLevel report = recorder.GetVoiceReport();
             // A quiet microphone swaps the normal message for one with a button that opens its
@@ -872,7 +872,7 @@ namespace ScreenRecorder
             }
         }
 
-        private void ShowRecordingOutcome(SegmentRecorder recorder, Exception error)
+        private void ShowRecordingOutcome(ScreenRecorder2 recorder, Exception error)
         {
             // Pending values are taken and cleared before the null check, so they never carry over
             // to the next recording.

@@ -31,7 +31,7 @@ public sealed partial class MainForm : Form
 
     // ---- recording state ----
     private ScreenCapture screenCapture;
-    private SegmentRecorder activeRecorder;
+    private ScreenRecorder2 activeRecorder;
     private MouseHook mouseHook;
     private HotkeyBinder HotkeyRegistrar;
     private bool isIdle;
@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
     private LabeledRow cameraBorderLabel;
     private LabeledRow cameraKeyFullLabel;
     private LabeledRow cameraKeyShowLabel;
-    private CardPanel soundTab;
+    private ColorModeControl soundTab;
     private LabeledRow systemSourceLabel;
     private LabeledRow micSourceLabel;
     private LabeledRow biggerSideRow;

@@ -16,5 +16,5 @@ internal sealed class QualityOption
 
     public int GetShortSide() => shortSide;
 
-    public string GetLabel() => shortSide > 0 ? label : (Translations.CurrentLanguage == Language.English ? "As on screen" : "Как на экране");
+    public string GetLabel() => shortSide > 0 ? label : (Translations.CurrentLanguage == ScaleMode.English ? "As on screen" : "Как на экране");
 }

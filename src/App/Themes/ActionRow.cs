@@ -10,7 +10,7 @@ internal sealed class ActionRow : ThemedControl
 {
     public readonly ActionButton IconButton = new("")
     {
-        Icon = Glyph.Folder,
+        Icon = FrameFormat.Folder,
         ButtonHeight = 44f
     };
 

@@ -23,7 +23,7 @@ internal sealed class BrandHeader : ThemedControl
         float logoSize = ToPixels(56f);
         Painter.DrawGlyph(
             g,
-            Glyph.Logo,
+            FrameFormat.Logo,
             new RectangleF(
                 ToPixels(2f),
                 (Height - logoSize) / 2f,

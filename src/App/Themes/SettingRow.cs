@@ -126,7 +126,7 @@ internal sealed class SettingRow : ThemedControl
             float iconSize = ToPixels(18);
             Painter.DrawGlyph(
                 g,
-                Glyph.Check,
+                FrameFormat.Check,
                 new RectangleF(
                     ToPixels(14),
                     (Height - iconSize) / 2f,

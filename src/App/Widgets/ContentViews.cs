@@ -168,18 +168,18 @@ internal sealed class ChoiceButton : ThemedControl {
         // which keeps it clear of the 14-pixel chevron drawn 10 pixels in from the edge.
         Painter.DrawText(g, Text, CreateFont(13f, true, FontStyle.Regular), textColor, new Rectangle(ToPixels(12f), 0, Width - ToPixels(36f), Height), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         float chevron = ToPixels(14f);
-        Painter.DrawGlyph(g, Glyph.ChevronDown, new RectangleF(Width - ToPixels(10f) - chevron, (Height - chevron) / 2f, chevron, chevron), Theme().GetTextMuted());
+        Painter.DrawGlyph(g, FrameFormat.ChevronDown, new RectangleF(Width - ToPixels(10f) - chevron, (Height - chevron) / 2f, chevron, chevron), Theme().GetTextMuted());
     }
 }
 
 /// <summary>Push button in one of several color styles, with an optional leading glyph and a trailing subtitle pill.</summary>
 internal sealed class ActionButton : ThemedControl {
-    public Glyph Icon;
+    public FrameFormat Icon;
     public string? Subtitle;
     public bool IsBold;
     public bool IsHighlighted;
     public float BlendAmount;
-    public ButtonStyle Style = ButtonStyle.Normal;
+    public QualityLevel Style = QualityLevel.Normal;
     public float ButtonHeight = 44f;
     public float FontSize = 14f;
 
@@ -212,24 +212,24 @@ internal sealed class ActionButton : ThemedControl {
         Color fill, textColor, pillColor;
         Color border = Color.Empty;
         switch (Style) {
-            case ButtonStyle.Record:
+            case QualityLevel.Record:
                 fill = Theme().GetRecord();
                 textColor = Theme().GetRecordText();
                 pillColor = Theme().GetRecordKey();
                 break;
-            case ButtonStyle.Pause:
+            case QualityLevel.Pause:
                 // BlendAmount is scaled by 0.25, so a value of 1 shifts the fill only a quarter of
                 // the way toward the pause timer color.
                 fill = Palette.Blend(Theme().GetPauseButton(), Theme().GetPauseTimer(), BlendAmount * 0.25);
                 textColor = Theme().GetPauseButtonText();
                 pillColor = Theme().GetPauseKey();
                 break;
-            case ButtonStyle.Accent:
+            case QualityLevel.Accent:
                 fill = Theme().GetAccent();
                 textColor = Theme().GetAccentText();
                 pillColor = Palette.Blend(Theme().GetAccent(), Color.Black, 0.2);
                 break;
-            case ButtonStyle.Flat:
+            case QualityLevel.Flat:
                 fill = EffectiveBackColor();
                 textColor = Theme().GetTextMuted();
                 pillColor = Theme().GetInput();
@@ -245,7 +245,7 @@ internal sealed class ActionButton : ThemedControl {
         if (!Enabled) {
             // Normal and Flat styles ignore their own fill when disabled and fade from the input
             // color; the coloured styles keep their hue and blend 55% toward the background.
-            bool neutral = Style is ButtonStyle.Normal or ButtonStyle.Flat;
+            bool neutral = Style is QualityLevel.Normal or QualityLevel.Flat;
             fill = neutral ? Palette.Blend(Theme().GetInput(), EffectiveBackColor(), 0.5) : Palette.Blend(fill, EffectiveBackColor(), 0.55);
             textColor = Theme().GetTextDisabled();
             // The pill is blended toward the already faded fill, so it keeps the same contrast

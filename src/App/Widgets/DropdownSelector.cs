@@ -152,7 +152,7 @@ internal sealed class DropdownSelector : ThemedControl
             new Rectangle(ThemedControl.ToPixels(12f), 0, Width - ThemedControl.ToPixels(44f), Height),
             TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
         var arrowSize = ThemedControl.ToPixels(16f);
-        Painter.DrawGlyph(g, Glyph.ChevronDown,
+        Painter.DrawGlyph(g, FrameFormat.ChevronDown,
             new RectangleF(Width - ThemedControl.ToPixels(12f) - arrowSize, (Height - arrowSize) / 2f, arrowSize,
                 arrowSize),
             Enabled ? ThemedControl.Theme().GetTextMuted() : ThemedControl.Theme().GetTextDisabled());

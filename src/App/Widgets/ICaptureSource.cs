@@ -1,7 +1,7 @@
 using System.Drawing;
 namespace App.Widgets;
 
-public enum Language { English, Russian }
+public enum ScaleMode { English, Russian }
 /// <summary>
 /// CopyRegion returns a native pointer; stride and timestamp describe that buffer.
 /// </summary>

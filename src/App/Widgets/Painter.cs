@@ -125,7 +125,7 @@ internal static class Painter
     /// <param name="Glyph">Glyph to draw</param>
     /// <param name="Shape">Glyph bounds; the width sets the glyph size</param>
     /// <param name="Color">Stroke and fill color</param>
-    public static void DrawGlyph(System.Drawing.Graphics Graphics, Glyph Glyph, RectangleF Shape, Color Color)
+    public static void DrawGlyph(System.Drawing.Graphics Graphics, FrameFormat Glyph, RectangleF Shape, Color Color)
     {
         Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         GlyphFrame frame;
@@ -149,7 +149,7 @@ internal static class Painter
             default:
                 return;
 
-            case Glyph.Logo:
+            case FrameFormat.Logo:
             {
                 // Fills the tile with the theme accent, not the given color. The white corner
                 // brackets are drawn over it.
@@ -192,7 +192,7 @@ internal static class Painter
                 return;
             }
 
-            case Glyph.Folder:
+            case FrameFormat.Folder:
                 Graphics.DrawLines(pen,
                 [
                     At(0.12f, 0.3f, ref frame),
@@ -206,7 +206,7 @@ internal static class Painter
                 ]);
                 return;
 
-            case Glyph.Pause:
+            case FrameFormat.Pause:
                 Graphics.FillRectangle(solidBrush,
                     new RectangleF(
                         frame.Left + frame.Size * 0.28f,
@@ -220,7 +220,7 @@ internal static class Painter
                         frame.Size * 0.56f));
                 return;
 
-            case Glyph.Stop:
+            case FrameFormat.Stop:
                 FillRoundedRect(Graphics, Color,
                     new RectangleF(
                         frame.Left + frame.Size * 0.28f,
@@ -229,7 +229,7 @@ internal static class Painter
                         frame.Size * 0.44f), frame.Size * 0.06f);
                 return;
 
-            case Glyph.Play:
+            case FrameFormat.Play:
             {
                 Graphics.FillPolygon(solidBrush,
                 [
@@ -240,7 +240,7 @@ internal static class Painter
                 return;
             }
 
-            case Glyph.Record:
+            case FrameFormat.Record:
                 Graphics.FillEllipse(solidBrush,
                     new RectangleF(
                         frame.Left + frame.Size * 0.2f,
@@ -249,8 +249,8 @@ internal static class Painter
                         frame.Size * 0.6f));
                 return;
 
-            case Glyph.Lock:
-            case Glyph.Unlock:
+            case FrameFormat.Lock:
+            case FrameFormat.Unlock:
             {
                 // Drawn with the glyph pen's width, so this outline matches the other strokes.
                 DrawRoundedRect(
@@ -266,7 +266,7 @@ internal static class Painter
 
                 // The two padlocks differ only in arc height and sweep (180 against 140 degrees)
                 // and in whether the right stem is drawn.
-                if (Glyph == Glyph.Lock)
+                if (Glyph == FrameFormat.Lock)
                 {
                     Graphics.DrawArc(
                         pen,
@@ -289,7 +289,7 @@ internal static class Painter
                         140f);
                 }
 
-                if (Glyph == Glyph.Lock)
+                if (Glyph == FrameFormat.Lock)
                 {
                     Graphics.DrawLine(
                         pen,
@@ -311,7 +311,7 @@ internal static class Painter
                 return;
             }
 
-            case Glyph.ChevronDown:
+            case FrameFormat.ChevronDown:
                 Graphics.DrawLines(pen,
                 [
                     At(0.28f, 0.4f, ref frame),
@@ -320,16 +320,16 @@ internal static class Painter
                 ]);
                 return;
 
-            case Glyph.Minimize:
+            case FrameFormat.Minimize:
                 Graphics.DrawLine(pen, At(0.25f, 0.5f, ref frame), At(0.75f, 0.5f, ref frame));
                 return;
 
-            case Glyph.Close:
+            case FrameFormat.Close:
                 Graphics.DrawLine(pen, At(0.27f, 0.27f, ref frame), At(0.73f, 0.73f, ref frame));
                 Graphics.DrawLine(pen, At(0.73f, 0.27f, ref frame), At(0.27f, 0.73f, ref frame));
                 return;
 
-            case Glyph.Video:
+            case FrameFormat.Video:
                 DrawRoundedRect(
                     Graphics,
                     Color,
@@ -348,7 +348,7 @@ internal static class Painter
                 ]);
                 return;
 
-            case Glyph.Check:
+            case FrameFormat.Check:
                 Graphics.DrawLines(pen,
                 [
                     At(0.22f, 0.52f, ref frame),

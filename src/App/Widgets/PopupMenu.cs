@@ -56,7 +56,7 @@ internal static class PopupMenu
             var size = Math.Min(e.ImageRectangle.Width, e.ImageRectangle.Height);
             var rect = new RectangleF(e.ImageRectangle.X + ((e.ImageRectangle.Width - size) / 2f),
                 e.ImageRectangle.Y + ((e.ImageRectangle.Height - size) / 2f), size, size);
-            Painter.DrawGlyph(e.Graphics, Glyph.Check, rect, ThemeManager.AppliedTheme().GetAccent());
+            Painter.DrawGlyph(e.Graphics, FrameFormat.Check, rect, ThemeManager.AppliedTheme().GetAccent());
         }
     }
 

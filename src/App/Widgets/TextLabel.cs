@@ -11,7 +11,7 @@ namespace App.Widgets;
 /// </summary>
 internal sealed class TextLabel : ThemedControl
 {
-    public LabelStyle Style;
+    public ExposureMode Style;
 
     public bool Bold;
 
@@ -42,17 +42,17 @@ internal sealed class TextLabel : ThemedControl
         {
             switch (Style)
             {
-                case LabelStyle.Section:
+                case ExposureMode.Section:
                     // This style ignores FontSize and Bold and always uses 11pt bold.
                     return CreateFont(11f, true, FontStyle.Regular);
-                case LabelStyle.Title:
+                case ExposureMode.Title:
                     return CreateFont(FontSize, true, FontStyle.Regular);
-                case LabelStyle.Hint:
+                case ExposureMode.Hint:
                     return CreateFont(12f, false, FontStyle.Regular);
                 default:
                     // Only the Link style gets an underline. Bold applies just in this default
                     // branch.
-                    return CreateFont(FontSize, Bold, Style == LabelStyle.Link ? FontStyle.Underline : FontStyle.Regular);
+                    return CreateFont(FontSize, Bold, Style == ExposureMode.Link ? FontStyle.Underline : FontStyle.Regular);
             }
         }
     }
@@ -61,7 +61,7 @@ internal sealed class TextLabel : ThemedControl
     {
         get
         {
-            if (Style != LabelStyle.Section)
+            if (Style != ExposureMode.Section)
             {
                 return Text;
             }
@@ -98,11 +98,11 @@ internal sealed class TextLabel : ThemedControl
             }
             switch (Style)
             {
-                case LabelStyle.Muted:
-                case LabelStyle.Hint:
-                case LabelStyle.Section:
+                case ExposureMode.Muted:
+                case ExposureMode.Hint:
+                case ExposureMode.Section:
                     return Theme().GetTextMuted();
-                case LabelStyle.Link:
+                case ExposureMode.Link:
                     // Hovered Link labels use the main text color. IsHovered is kept by the base
                     // class, which repaints on enter and leave.
                     return IsHovered ? Theme().GetText() : Theme().GetTextMuted();
@@ -116,7 +116,7 @@ internal sealed class TextLabel : ThemedControl
     {
         // Clamps the width to 1 so an unlaid-out label with zero or negative width still measures.
         // The Section style adds 1 logical pixel of height.
-        return Painter.MeasureText(DisplayText, LabelFont, Math.Max(1, AvailableWidth), Wrap).Height + ToPixels(Style == LabelStyle.Section ? 1 : 0);
+        return Painter.MeasureText(DisplayText, LabelFont, Math.Max(1, AvailableWidth), Wrap).Height + ToPixels(Style == ExposureMode.Section ? 1 : 0);
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ internal sealed class TextLabel : ThemedControl
     protected override void OnClick(EventArgs e)
     {
         // Clicks reach subscribers only for the Link style.
-        if (Style == LabelStyle.Link)
+        if (Style == ExposureMode.Link)
         {
             base.OnClick(e);
         }
@@ -154,7 +154,7 @@ internal sealed class TextLabel : ThemedControl
 
     protected override void OnMouseEnter(EventArgs e)
     {
-        if (Style == LabelStyle.Link)
+        if (Style == ExposureMode.Link)
         {
             // The cursor is never reset. If Style changes later, the hand cursor stays.
             Cursor = Cursors.Hand;

@@ -10,14 +10,14 @@ public static class ThemeManager
     /// Stores the theme choice: dark, light or system. ParsePreference and FormatPreference map it
     /// to and from the saved text.
     /// </summary>
-    private static ThemePreference currentPreference = ThemePreference.Dark;
+    private static Orientation currentPreference = Orientation.Dark;
 
     // The palette controls read their colours from. ApplyPreference() switches it.
     private static Palette appliedTheme = Palette.DarkTheme;
 
     public static Palette AppliedTheme() => appliedTheme;
 
-    public static ThemePreference Preference() => currentPreference;
+    public static Orientation Preference() => currentPreference;
 
     public static bool IsDark() => appliedTheme == Palette.DarkTheme;
 
@@ -29,23 +29,23 @@ public static class ThemeManager
         // registry and re-apply the theme. A fixed dark or light choice ignores these events.
         SystemEvents.UserPreferenceChanged += delegate(object? _, UserPreferenceChangedEventArgs e)
         {
-            if (currentPreference == ThemePreference.System && e.Category == UserPreferenceCategory.General)
+            if (currentPreference == Orientation.System && e.Category == UserPreferenceCategory.General)
             {
-                ApplyPreference(ThemePreference.System);
+                ApplyPreference(Orientation.System);
             }
         };
     }
 
     // Switches to the given theme and notifies the subscribers (open windows repaint themselves).
-    public static void ApplyPreference(ThemePreference value)
+    public static void ApplyPreference(Orientation value)
     {
         currentPreference = value;
         // Anything other than light or system gives the dark palette, so unknown values fall back
         // to dark.
         appliedTheme = value switch
         {
-            ThemePreference.Light => Palette.LightTheme,
-            ThemePreference.System => (SystemUsesLightTheme() ? Palette.LightTheme : Palette.DarkTheme),
+            Orientation.Light => Palette.LightTheme,
+            Orientation.System => (SystemUsesLightTheme() ? Palette.LightTheme : Palette.DarkTheme),
             _ => Palette.DarkTheme,
         };
         ThemeChanged?.Invoke();
@@ -54,22 +54,22 @@ public static class ThemeManager
     /// <summary>
     /// Null, empty or unrecognised text parses as dark. Matching ignores case.
     /// </summary>
-    public static ThemePreference ParsePreference(string? text)
+    public static Orientation ParsePreference(string? text)
     {
         return text?.ToLowerInvariant() switch
         {
-            "light" => ThemePreference.Light,
-            "system" => ThemePreference.System,
-            _ => ThemePreference.Dark,
+            "light" => Orientation.Light,
+            "system" => Orientation.System,
+            _ => Orientation.Dark,
         };
     }
 
-    public static string FormatPreference(ThemePreference value)
+    public static string FormatPreference(Orientation value)
     {
         return value switch
         {
-            ThemePreference.Light => "light",
-            ThemePreference.System => "system",
+            Orientation.Light => "light",
+            Orientation.System => "system",
             _ => "dark",
         };
     }

@@ -119,7 +119,7 @@ internal sealed class TitleBar : ThemedControl
         float logoSize = ToPixels(22f);
         Painter.DrawGlyph(
             g,
-            Glyph.Logo,
+            FrameFormat.Logo,
             new RectangleF(
                 ToPixels(15f),
                 (Height - logoSize) / 2f,
@@ -159,7 +159,7 @@ internal sealed class TitleBar : ThemedControl
             float iconSize = ToPixels(16f);
             Painter.DrawGlyph(
                 g,
-                index == 0 ? Glyph.Minimize : Glyph.Close,
+                index == 0 ? FrameFormat.Minimize : FrameFormat.Close,
                 new RectangleF(
                     button.X + (button.Width - iconSize) / 2f,
                     button.Y + (button.Height - iconSize) / 2f,

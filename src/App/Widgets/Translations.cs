@@ -12,7 +12,7 @@ public static class Translations
     ///     Текущий язык интерфейса: при значении по умолчанию берётся английский текст,
     ///     иначе русский.
     /// </summary>
-    public static Language CurrentLanguage = Language.Russian;
+    public static ScaleMode CurrentLanguage = ScaleMode.Russian;
 
     /// <summary>
     /// Every key maps to an English and a Russian text, and both must carry the same placeholders.
@@ -422,10 +422,10 @@ public static class Translations
         // TryGetValue throws ArgumentNullException for a null key, so callers must pass a non-null
         // key. An empty string is simply not found and comes back as the empty string.
         if (!Entries.TryGetValue(key, out var tuple)) return key;
-        // Only the zero value of Language selects English. Every other value, including any value
+        // Only the zero value of ScaleMode selects English. Every other value, including any value
         // not named by the enum, selects Russian. CurrentLanguage is read on each call, so
         // changing it affects only texts fetched afterwards. Texts already placed on controls keep
         // their old language until they are fetched again.
-        return CurrentLanguage != default(Language) ? tuple.Ru : tuple.En;
+        return CurrentLanguage != default(ScaleMode) ? tuple.Ru : tuple.En;
     }
 }

@@ -3,4 +3,4 @@ namespace App.Widgets;
 /// <summary>
 /// The theme the user picked; System follows the Windows light/dark setting.
 /// </summary>
-public enum ThemePreference { Dark, Light, System }
+public enum Orientation { Dark, Light, System }

@@ -12,7 +12,7 @@ namespace ScreenRecorder;
 /// Records one recording as numbered MP4 segments in a temp folder, each with its own QPC-aligned
 /// WAV, and concatenates them on finish. Calls that change state hold syncRoot.
 /// </summary>
-public sealed class SegmentRecorder : IDisposable
+public sealed class ScreenRecorder2 : IDisposable
 {
     public const string RecoveryMarkerFileName = "recovered.txt";
 

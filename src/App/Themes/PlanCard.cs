@@ -6,7 +6,7 @@ namespace App.Themes;
 /// Recording session card: a status pill with a dot, the large elapsed time and a hint. While
 /// paused it uses the pause colours and a pulsing pill.
 /// </summary>
-internal sealed class SessionCard : ThemedControl
+internal sealed class PlanCard : ThemedControl
 {
     public bool IsPaused;
     public string Status = "";
@@ -92,7 +92,7 @@ internal sealed class SessionCard : ThemedControl
         {
             Painter.DrawGlyph(
                 g,
-                Glyph.Pause,
+                FrameFormat.Pause,
                 new RectangleF(
                     dotLeft - ToPixels(2),
                     pill.Y + (pillHeight - dotSize - ToPixels(4)) / 2f,

@@ -10,11 +10,11 @@ namespace App.Themes;
 /// capture state: pause colors while starting, no card while running and
 /// the regular card colors otherwise.
 /// </summary>
-internal sealed class CardPanel : StackPanel
+internal sealed class ColorModeControl : StackPanel
 {
     public CaptureState Mode;
 
-    public CardPanel()
+    public ColorModeControl()
     {
         SidePadding = 15f;
         TopPadding = 15f;

@@ -1,7 +1,7 @@
 namespace ScreenRecorder;
 
 /// <summary>Makes the capture size from the output size: frames are captured at the size they are encoded.</summary>
-internal static class CaptureSize
+internal static class PairFactory
 {
-    public static (int, int) FromOutputSize(int width, int height) => (width, height);
+    public static (int, int) MakePair(int width, int height) => (width, height);
 }
